@@ -1,0 +1,23 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EmdsForArcGisPro3.DatabaseServices
+{
+    [Table("tbl_EMDS_MetadataAnalysis_BayesFusion")]
+
+    public class MetadataBayesFusion
+    {
+        public Guid Id { get; set; }
+        public string ModelFileNames { get; set; }
+        public string Descriptions { get; set; }
+        public string AnswerTableNames { get; set; }
+        public string Symbology { get; set; }
+        public string Comments { get; set; }
+        public string Misc { get; set; }
+        public int VersionID { get; set; }
+        public bool IsCurrent { get; set; }
+        public bool IsDeleted { get; set; }
+        public TaskDetails TaskDetail { get; set; }
+        public Guid TaskDetailId { get; set; }
+    }
+}

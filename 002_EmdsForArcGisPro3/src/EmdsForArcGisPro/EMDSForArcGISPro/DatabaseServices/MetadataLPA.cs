@@ -1,0 +1,22 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EmdsForArcGisPro3.DatabaseServices
+{
+    [Table("tbl_EMDS_MetadataAnalysis_LPA")]
+
+    public class MetadataLPA
+    {
+        public Guid Id { get; set; }
+        public string PrologFileNames { get; set; }
+        public string KslFileNames { get; set; }
+        public string Symbology { get; set; }
+        public string Comments { get; set; }
+        public string Misc { get; set; }
+        public int VersionID { get; set; }
+        public bool IsCurrent { get; set; }
+        public bool IsDeleted { get; set; }
+        public TaskDetails TaskDetail { get; set; }
+        public Guid TaskDetailId { get; set; }
+    }
+}

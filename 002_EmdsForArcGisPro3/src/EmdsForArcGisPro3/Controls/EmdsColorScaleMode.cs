@@ -1,0 +1,8 @@
+namespace EmdsForArcGisPro3.Controls
+{
+    public enum EmdsColorScaleMode
+    {
+        Ranges,
+        Continuous
+    }
+}

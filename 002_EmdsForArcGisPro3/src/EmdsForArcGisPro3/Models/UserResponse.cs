@@ -1,0 +1,8 @@
+namespace EmdsForArcGisPro3.Models
+{
+    public enum UserResponse
+    {
+        Yes,
+        No
+    }
+}

@@ -1,0 +1,9 @@
+using ArcGIS.Desktop.Framework.Colors;
+namespace EmdsForArcGisPro3.Engines
+{
+    public class AliasMap
+    {
+        public string DbAliasName { get; set; }
+        public string NodeName { get; set; }
+    }
+}

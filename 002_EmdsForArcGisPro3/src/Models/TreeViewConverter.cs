@@ -1,0 +1,5 @@
+namespace EmdsForArcGisPro3.Models;
+class TreeViewConverter
+{
+
+}

@@ -1,0 +1,4 @@
+namespace WDObjNet
+{
+    enum RuleTypes { SimpleRule = 0, IfThenRule = 1, }
+}

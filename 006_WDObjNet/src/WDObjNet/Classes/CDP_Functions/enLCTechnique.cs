@@ -1,0 +1,4 @@
+namespace WDObjNet
+{
+    enum enLCTechnique {SMART, AHP}
+}

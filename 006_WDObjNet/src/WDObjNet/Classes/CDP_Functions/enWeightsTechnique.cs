@@ -1,0 +1,4 @@
+namespace WDObjNet
+{
+    enum enPreferenceTechnique {Weights, Tradeoffs}
+}

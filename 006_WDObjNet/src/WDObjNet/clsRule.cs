@@ -1,0 +1,7 @@
+namespace WDObjNet
+{
+    internal class clsRule
+    {
+        public RuleTypes RuleType { get; set; }
+    }
+}
