@@ -227,8 +227,8 @@ namespace CDPNet
                 return Engine.ExecuteAgainstDataTable(emdsDataTable);
 
             //No model loaded
-            Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-            Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+            Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+            Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             return null;
         }
 
@@ -237,8 +237,8 @@ namespace CDPNet
             if (IsModelLoaded)
                 return Engine.ExecuteAgainstDataTable(emdsDataTable, mappingTable);
 
-            Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-            Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+            Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+            Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             return null;
         }
 
@@ -253,8 +253,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtResults;
         }
@@ -270,8 +270,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtContributions;
         }
@@ -290,8 +290,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtTradeoffs;
         }
@@ -310,8 +310,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtSensitivity;
         }
@@ -329,8 +329,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLevels;
         }
@@ -348,8 +348,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLlCriteria;
         }
@@ -367,8 +367,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAllCriteria;
         }
@@ -386,8 +386,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLlCriteria;
         }
@@ -405,8 +405,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAltRatings;
         }
@@ -424,8 +424,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAlts;
         }
@@ -442,8 +442,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtWeights;
         }

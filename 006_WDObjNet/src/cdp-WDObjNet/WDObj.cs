@@ -78,11 +78,11 @@ namespace WDObjNet
         {
             switch (Convert.ToInt32(et, CultureInfo.InvariantCulture))
             {
-                case (int)ErrorType.eNoError:
+                case (int)ErrorType.eeNoError:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
-                case (int)ErrorType.eUnknown:
+                case (int)ErrorType.eeGeneralException:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercUnknownError);
-                case (int)ErrorType.eModelNotLoaded:
+                case (int)ErrorType.eeModelNotLoaded:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercModelNotloadedS1);
                 default:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercErrorCdpErrCodeUnkownS1);

@@ -198,7 +198,7 @@ namespace WDObjNet
 
                 int indexOfConLevel = calcParms.ContributionsLevelIndex;
                 bool bOnlySelectedBlocks = true;
-                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, bAllPHAncestor: false);
+                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, butNoCarets: false);
                 string tableName = "AltPVs";
                 string firstColHeader = "Alternatives";
                 string secondColName = "AltCounter";
@@ -428,8 +428,8 @@ namespace WDObjNet
                 //the designated level for contributions - that will be the column headers in dtMiniAWs
                 int indexOfConLevel = calcParms.ContributionsLevelIndex;
                 bool bOnlySelectedBlocks = true;
-                List<ClsHBlock> lstLevelHBlocks = hblocks.GetList_BlocksInLevel(hierarchy, indexOfConLevel, bOnlySelectedBlocks, bAllPHAncestor: false);
-                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, bAllPHAncestor: false);
+                List<ClsHBlock> lstLevelHBlocks = hblocks.GetList_BlocksInLevel(hierarchy, indexOfConLevel, bOnlySelectedBlocks, butNoCarets: false);
+                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, butNoCarets: false);
                 string tableName = "dtMiniAWs";
                 string firstColHeader = "LevelBlocks";
                 DtMiniAWs = PrvConfigureTableColsFromList(lstHBlocksInLevel, tableName, firstColHeader, typeof(double));
@@ -539,8 +539,8 @@ namespace WDObjNet
 
                 int indexOfConLevel = calcParms.ContributionsLevelIndex;
                 bool bOnlySelectedBlocks = true;
-                List<ClsHBlock> lstLevelHBlocks = hblocks.GetList_BlocksInLevel(hierarchy, indexOfConLevel, bOnlySelectedBlocks, bAllPHAncestor: false);
-                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, bAllPHAncestor: false);
+                List<ClsHBlock> lstLevelHBlocks = hblocks.GetList_BlocksInLevel(hierarchy, indexOfConLevel, bOnlySelectedBlocks, butNoCarets: false);
+                List<ClsHBlock> lstHBlocksInLevel = hblocks.GetList_BlocksInLevel(hierarchy, (hierarchy.LevelCount - 2), bOnlySelectedBlocks, butNoCarets: false);
                 string tableName = "dtMiniAWs";
                 string firstColHeader = "LevelBlocks";
                 DtMiniAWs = PrvConfigureTableColsFromList(lstHBlocksInLevel, tableName, firstColHeader, typeof(double));
@@ -739,7 +739,7 @@ namespace WDObjNet
                             if (j == 0) priority.WeightNumeric = minScaleWeight;
                             else if (j == 1) priority.WeightNumeric = maxScaleWeight;
 
-                            bool res = hblocks.RecalculateAccumulatedWeights(hierarchy: hierarchy, bOnlySelectedBlocks: false, hierarchy.GoalHBlockID);
+                            bool res = hblocks.RecalculateAccumulatedWeights(hierarchy: hierarchy, useMiniAWs: false, hierarchy.GoalHBlockID);
                             if (!res)
                             {
                                 this.Error = hblocks.Error;
@@ -811,7 +811,7 @@ namespace WDObjNet
                             ClsCurve curve = new ClsCurve(icrit, pvMin, dsScores[0, icrit], pvMax, dsScores[1, icrit]);
                             curves.Add(icrit, curve);
                         }
-                        Dictionary<int, PointD> altIntersections = curves.IntersectManyLines(neverMet: iAltIndex);
+                        Dictionary<int, PointD> altIntersections = curves.IntersectManyLines(focusid: iAltIndex);
                         Dictionary<int, double> differences = new Dictionary<int, double>();
                         double distance = 0;
                         for (int j = 0; j < altIntersections.Count; j++)
@@ -853,7 +853,7 @@ namespace WDObjNet
                         dtSensitivity.Rows.Add(dataRow);
                         //restore original weights and pvs before processing the next weight
                         priority.WeightNumeric = originalWeight;
-                        bool restored = hblocks.RecalculateAccumulatedWeights(hierarchy, bOnlySelectedBlocks: false, hierarchy.GoalHBlockID);
+                        bool restored = hblocks.RecalculateAccumulatedWeights(hierarchy, useMiniAWs: false, hierarchy.GoalHBlockID);
                         if (!restored)
                         {
                             this.Error = hblocks.Error;
