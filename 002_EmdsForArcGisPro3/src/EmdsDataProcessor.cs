@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
 {

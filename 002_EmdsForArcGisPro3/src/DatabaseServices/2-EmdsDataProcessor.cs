@@ -1,9 +1,11 @@
 using System.Data;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices;
 
@@ -136,10 +138,12 @@ public partial class EmdsDataProcessor
         return shortName;
     }
 
+#if !ARCGISPRO
     private static string QuoteSqliteIdentifier(string name)
     {
         return "\"" + name.Replace("\"", "\"\"") + "\"";
     }
+#endif
 
     private static string QuoteSqlServerIdentifier(string name)
     {

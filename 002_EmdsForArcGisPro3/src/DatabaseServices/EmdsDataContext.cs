@@ -5,18 +5,10 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
-using ArcGIS.Core.Data;
-using ArcGIS.Desktop.Catalog;
-using ArcGIS.Desktop.Core;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
-using ArcGIS.Desktop.Mapping;
 
 using CDPNet;
 
-using EmdsForArcGisPro3.DataModels;
 using EmdsForArcGisPro3.Engines;
-using EmdsForArcGisPro3.Helpers;
-using EmdsForArcGisPro3.Properties;
 
 using Microsoft.EntityFrameworkCore;
 
@@ -92,6 +84,7 @@ public class EMDSDataContext : DbContext
 
 #region Data Models
 
+#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
 public class ProjectTableLookup
 {
     public Guid ID { get; set; }
@@ -228,6 +221,8 @@ public class Provenance
     public Guid SpatialReferenceId { get; set; }
 }
 
+#endif
+
 public class AppSetting
 {
     public Guid Id { get; set; }
@@ -240,6 +235,7 @@ public class AppSetting
     public string EmdsProjectTree { get; set; }
 }
 
+#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
 public class TaskDetails
 {
     public Guid Id { get; set; }
@@ -260,6 +256,8 @@ public class TaskDetails
     public string EngineType { get; set; }
     public string ExecutableCommand { get; set; }
 }
+
+#endif
 
 public class Alias
 {
@@ -283,6 +281,7 @@ public class Alias
     public Guid TaskDetailId { get; set; }
 }
 
+#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
 public class MetadataCDP
 {
     public Guid Id { get; set; }
@@ -410,4 +409,5 @@ public class MetadataActivity
     public bool IsCurrent { get; set; }
     public bool IsDeleted { get; set; }
 }
+#endif
 #endregion

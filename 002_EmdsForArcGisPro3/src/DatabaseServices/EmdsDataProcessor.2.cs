@@ -1,7 +1,5 @@
 namespace EmdsForArcGisPro3.DatabaseServices
 {
-    using ArcGIS.Core.Data;
-    using EmdsForArcGisPro3.GeodatabaseServices;
     using Microsoft.Data.Sqlite;
     using Microsoft.Data.SqlClient;
     using Microsoft.EntityFrameworkCore;
@@ -16,6 +14,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
     using System.Linq;
     using System.Text;
     using System.Threading.Tasks;
+    using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
     public partial class EmdsDataProcessor
     {
@@ -27,7 +26,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             if (IsSpatialLite)
             {
                 DatabaseName = DatabaseName.Replace(".gdb", ".Sqlite");
-                string connetionString = this.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
+                string connetionString = SqliteSupportServices.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
                 DataTable tblToRet = new DataTable();
                 var sql = sqlString + " '" + TableName.Replace("'", "''") + "'";
                 
@@ -442,7 +441,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     DatabaseName = @"\\" + DatabaseName;
 
                 DatabaseName = DatabaseName.Replace(".gdb", ".Sqlite");
-                string connetionString = this.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
+                string connetionString = SqliteSupportServices.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
 
                 SqliteConnection conn = new SqliteConnection(connetionString);
                 conn.Open();
@@ -567,7 +566,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 if (DatabaseName.StartsWith(@"\\", StringComparison.OrdinalIgnoreCase))
                     DatabaseName = @"\\" + DatabaseName;
 
-                string connetionString = this.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
+                string connetionString = SqliteSupportServices.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
 
                 SqliteConnection dbConnection = new SqliteConnection(connetionString);
 
@@ -715,7 +714,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             try
             {
-                var b = this.SaveDataSetAsync(databaseName, resultsTableName, tblData, false, false, false, false, false, false, true, progress).Result;
+                var b = SaveDataSetAsync(databaseName, resultsTableName, tblData, false, false, false, false, false, false, true, progress).Result;
                 response.Add("Status", "success");
             }
             catch (Exception ex)
@@ -736,7 +735,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             try
             {
-                var b = this.SaveDataSetAsync(databaseName, resultsTableName, tblData, false, false, false, false, false, false, true, progress).Result;
+                var b = SaveDataSetAsync(databaseName, resultsTableName, tblData, false, false, false, false, false, false, true, progress).Result;
                 response.Add("Status", "success");
             }
             catch (Exception ex)
@@ -757,7 +756,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 DataTable results = JsonConvert.DeserializeObject<DataTable>(resultTable);
                 PrimaryKey = results.PrimaryKey[0].ColumnName;
-                await this.SaveDataSetAsync(DatabaseName, ResultTableName, results, IsNetweaver, IsCDP, IsLPA, false, false, false, true, progress, string.Empty, string.Empty, @".\", PrimaryKey, IsBig).ConfigureAwait(false);
+                await SaveDataSetAsync(DatabaseName, ResultTableName, results, IsNetweaver, IsCDP, IsLPA, false, false, false, true, progress, string.Empty, string.Empty, @".\", PrimaryKey, IsBig).ConfigureAwait(false);
 
                 result.Add("success", "true");
                 results.Dispose();

@@ -1,4 +1,3 @@
-using E2modelIntegration;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,10 +9,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using EmdsForArcGisPro3.Helpers;
-using EmdsForArcGisPro3.Views;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 
 namespace EmdsForArcGisPro3.DatabaseServices;

@@ -8,10 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using EmdsForArcGisPro3.UserInterfaceControls.SqlInfrastructure;
 using Newtonsoft.Json;
-using static EmdsForArcGisPro3.DatabaseServices.SqliteAccessServices;
-using static EmdsForArcGisPro3.DatabaseServices.SqliteHelpers;
 using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices

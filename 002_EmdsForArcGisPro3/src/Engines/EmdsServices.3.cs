@@ -2,20 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using ArcGIS.Core.Data;
-using ArcGIS.Core.Data.Raster;
-using ArcGIS.Desktop.Core;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
-using ArcGIS.Desktop.Mapping;
 
 using CDPNet;
-using CDPNet.Events;
-using CDPNet.Log;
 
 using EmdsForArcGisPro3.DatabaseServices;
-using EmdsForArcGisPro3.Helpers;
 
-using OpenAI.Audio;
 
 namespace EmdsForArcGisPro3.Engines;
 
@@ -110,12 +101,12 @@ public partial class EmdsServices
 
     public static Dictionary<string, object> ShowSteve()
     {
-        return ShowSteveAsync().Result;
+        return ShowLorvezaAsync().Result;
     }
 
     public Dictionary<string, object> ShowSteve2(string s, int i)
     {
-        return ShowSteve2Async(s, i).Result;
+        return ShowLorveza2Async(s, i).Result;
     }
 
     public Dictionary<string, object> UpdateProjectTree(string tree)

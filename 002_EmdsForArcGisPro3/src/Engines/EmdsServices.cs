@@ -1,19 +1,12 @@
 using ArcGIS.Core.Data;
 using EmdsForArcGisPro3.DatabaseServices;
-using EmdsForArcGisPro3.Scripts;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using static EmdsForArcGisPro3.MainWindow;
-using static EmdsForArcGisPro3.Utilities.Utilities;
-using static EmdsForArcGisPro3.Engines.EmdsClientService;
-using static EmdsForArcGisPro3.Core.Algorithms.GeneralSorting;
-using EmdsForArcGisPro3.Core.Nwea;
 using EmdsForArcGisPro3;
-using EmdsForArcGisPro3.Core.Cdp;
 
 namespace EmdsForArcGisPro3.Engines
 {
@@ -334,7 +327,7 @@ namespace EmdsForArcGisPro3.Engines
             try
             {
                 IProgress<string> reporter = new Progress<string>();
-                await DataProcessor.UpdateAssessmentStatusAsync(projectId, spatialReferenceId, isDeleted, reporter).ConfigureAwait(false);
+                await DataProcessor.UpdateAssessmentStateAsync(projectId, spatialReferenceId, isDeleted, reporter).ConfigureAwait(false);
                 response.Add("Status", "success");
             }
             catch (Exception ex)

@@ -182,7 +182,7 @@ public class EmdsSmileProcessor
                     foreach (DataColumn column in localTable.Columns)
                         paramList.Add(column.ColumnName, Convert.ToString(dataRow[column.ColumnName]));
 
-                    engine.ExecuteAgainstDataRow(Guid.Empty, paramList);
+                    dataSet.Tables.Add(engine.ExecuteAgainstDataRow(Guid.Empty, paramList));
                 }
                 catch (Exception error)
                 {

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
-using NWEng_dotNET_core;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -7,10 +7,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ArcGIS.Core.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Geodatabase = ArcGIS.Core.Data.Geodatabase;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
 {

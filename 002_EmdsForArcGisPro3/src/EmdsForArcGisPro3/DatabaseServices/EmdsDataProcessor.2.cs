@@ -10,10 +10,9 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using OpenAI.Chat;
-using ArcGIS.Core.Data;
 using Geodatabase = ArcGIS.Core.Data.Geodatabase;
 using System.Runtime;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
 {
@@ -643,7 +642,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 case > 10000:
                 {
-                    bool s = CreateSqlLiteTableFromLargeDataTableAsync(tableName, savenewtable,
+                    var s = CreateSqlLiteTableFromLargeDataTableAsync(tableName, savenewtable,
                         databaseName, false, false, false, PrimaryKey, rowcount, progress).Result;
                     break;
                 }
@@ -653,7 +652,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         tableName, false, false, true,
                         false, progress, "", "", @".\", -1,
                         0, false, false, string.Empty, string.Empty, true, false, null).Result;
-                    bool x = CreateSqlLiteTableFromDataTableAsync(dataTable, savenewtable, databaseName,
+                    var x = CreateSqlLiteTableFromDataTableAsync(dataTable, savenewtable, databaseName,
                         false, false, false, PrimaryKey, false, progress).Result;
                     dataTable.Dispose();
                     break;

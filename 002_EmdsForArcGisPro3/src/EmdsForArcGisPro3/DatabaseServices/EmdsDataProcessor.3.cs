@@ -1,6 +1,5 @@
 #if ARCGISPRO
 
-using EmdsForArcGisPro3.PropertyControls;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -12,13 +11,11 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ArcGIS.Core.Data;
-using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Internal.Mapping.Locate;
-using ArcGIS.Desktop.Internal.Catalog.ViewModels.PropertySheets.CoordinateSystems;
 using Microsoft.Data.Sqlite;
 using Color = System.Drawing.Color;
 using EmdsForArcGisPro3.Models;
 using System.Reflection.Metadata;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 
 namespace EmdsForArcGisPro3.DatabaseServices

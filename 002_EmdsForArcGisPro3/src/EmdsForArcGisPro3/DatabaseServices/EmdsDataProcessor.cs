@@ -4,27 +4,17 @@ using Microsoft.Data.Sqlite;
 using System.Data;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using ArcGIS.Core.Data.UtilityNetwork;
 using System.Windows;
-using ArcGIS.Core.CIM;
 using Microsoft.Win32;
 using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
-using ArcGIS.Core.Data.Exceptions;
-using ArcGIS.Core.Geometry;
-using ArcGIS.Core.Data.Realtime;
-using ArcGIS.Core.Data.DDL;
 using System.Diagnostics;
 using System.Linq;
-using ArcGIS.Core.Internal.CIM;
-using ArcGIS.Desktop.Core;
 using Serilog;
-using DotSpatial.Data;
-using EmdsForArcGisPro3.Controls.Models.Assessments;
-using Sentry;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
 {

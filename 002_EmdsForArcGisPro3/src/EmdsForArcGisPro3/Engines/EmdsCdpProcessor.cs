@@ -1,7 +1,7 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Core.Geoprocessing;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
 
+using ArcGIS.Desktop.Framework.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -18,7 +18,7 @@ namespace EmdsForArcGisPro3.Engines;
 /// <summary>
 /// Main processor routines
 /// </summary>
-public class EmdsCdpProcessor
+public partial class EmdsCdpProcessor
 {
     public string ClientUniqueId;
     public string OgrDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\Emds9_Projects\logs\";
@@ -134,7 +134,7 @@ public class EmdsCdpProcessor
             if (progress != null)
                 this.UpdateInformation("Finished recalculations --- 80");
 
-            DataTable dt = await this.RetrieveContributionsAsync(projectId, SpatialReferenceID, ProvenanceID,  workflowTaskID, cdpModelFileName, TargetID, SourceID, progress, cdp).ConfigureAwait(false);
+            DataTable dt = await RetrieveContributionsAsync(projectId, SpatialReferenceID, ProvenanceID,  workflowTaskID, cdpModelFileName, TargetID, SourceID, progress, cdp).ConfigureAwait(false);
             if (progress != null)
                 this.UpdateInformation("Retrieving results --- 90");
 

@@ -1,15 +1,13 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
-using CDPNet.CDPEngine.Buisness;
 using EmdsForArcGisPro3.DatabaseServices;
 using EmdsForArcGisPro3.Services.Lpa;
-using EmdsForArcGisPro3.Services.NetWeaver;
 using System.Data;
 using Task = System.Threading.Tasks.Task;
 
 namespace EmdsForArcGisPro3.Engines;
 
-public class EmdsServices
+public partial class EmdsServices
 {
     public EmdsServices()
     {

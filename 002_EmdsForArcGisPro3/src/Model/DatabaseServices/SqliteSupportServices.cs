@@ -87,7 +87,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             return results;
         }
 
-        private static async Task<DataTable> RetrieveSchemaAsync(string databaseName, string tableName, IProgress<string> progress)
+        internal static async Task<DataTable> RetrieveSchemaAsync(string databaseName, string tableName, IProgress<string> progress)
         {
             string connString = "Data Source=" + databaseName.Replace(".gdb", ".sqlite");
 

@@ -8,10 +8,9 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text;
 using System.Threading.Tasks;
-using DotSpatial.Data;
-using EmdsForArcGisPro3.Services.Base;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
 {
@@ -344,7 +343,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             foreach (var proj in projects.Where(proj => proj.Id == projGuid))
             {
-                CheckContext(projGuid, forceReload: true);
+                CheckContext(projGuid, ForceRenew: true);
 
                 #region Find all exisitng tasks including parents and children for current assessment/spatial reference
 

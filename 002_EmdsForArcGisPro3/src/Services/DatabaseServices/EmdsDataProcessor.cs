@@ -8,9 +8,10 @@ using System.Text;
 using System.Threading.Tasks;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Microsoft.Data.SqlClient;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices;
 

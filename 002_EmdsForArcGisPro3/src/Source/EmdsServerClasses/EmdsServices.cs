@@ -4,23 +4,18 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ArcGIS.Core.Data;
-using ArcGIS.Desktop.Framework;
-using ArcGIS.Desktop.Framework.Contracts;
 using EmdsForArcGisPro3.DatabaseServices;
 using Reporter = System.IProgress<string>;
-using EmdsSharedClasses.BusinessLogic;
-using OpenAI;
 using static System.Net.Mime.MediaTypeNames;
 namespace EmdsForArcGisPro3.Engines
 {
-    public class EmdsServices
+    public partial class EmdsServices
     {
         public static async Task<Dictionary<string, object>> RetrieveCdpModelAsync(Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskOffset, string modelFileName, bool updateMe)
         {
             return await RetrieveCDPModelAsync(projectId, spatialReferenceId, provenanceId, workflowTaskOffset, modelFileName, updateMe).ConfigureAwait(false);
         }
 
-        public EmdsDataProcessor DataProcessor { get; set; }
         public static async Task<Dictionary<string, object>> RetrieveCDPModelAsync(Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskOffset, string modelFileName, bool updateMe)
         {
             var st = new StackTrace(0, true);
@@ -160,7 +155,7 @@ namespace EmdsForArcGisPro3.Engines
             try
             {
                 Reporter reporter = new Progress<string>();
-                response = await DataProcessor.RetrieveEmdsProjectCommentsAsync(projectId, showAllInformation, reporter).ConfigureAwait(false);
+                response = await DataProcessor.OpenProjectForInfoAsync(projectId, showAllInformation, reporter).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -178,7 +173,7 @@ namespace EmdsForArcGisPro3.Engines
             try
             {
                 Reporter reporter = new Progress<string>();
-                response = await DataProcessor.RetrieveEmdsProjectMetadataAsync(projectId, reporter).ConfigureAwait(false);
+                response = await DataProcessor.OpenProjectForInfoAsync(projectId, true, reporter).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -1,4 +1,3 @@
-using ArcGIS.Desktop.Framework.Colors;
 namespace EmdsForArcGisPro3.Engines
 {
     public class AliasMap
