@@ -6,9 +6,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
 
-using CDPNet;
 
-using EmdsForArcGisPro3.Engines;
 
 using Microsoft.EntityFrameworkCore;
 

@@ -198,7 +198,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Directory.CreateDirectory(destinationPath + "data");
             }
             catch (Exception) { }
-            File.WriteAllText(destinationPath + "data\\metadata.txt", info);
+            File.WriteAllText(Path.Combine(destinationPath + "data", "metadata.txt"), info);
 
             var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.sqlite";
 
@@ -319,7 +319,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 ExportAllModels(destinationPath + "data");
             if (progress != null)
                 UpdateInformation("Compressing metadata and map --- 60");
-            File.WriteAllText(destinationPath + "data\\metadata.txt", info);
+            File.WriteAllText(Path.Combine(destinationPath + "data", "metadata.txt"), info);
 
             var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.sqlite";
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Data;
-using System.Windows.Media;
 using NetTopologySuite.Geometries;
 using Geometry = NetTopologySuite.Geometries.Geometry;
 

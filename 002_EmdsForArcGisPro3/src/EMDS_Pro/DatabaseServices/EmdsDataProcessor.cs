@@ -26,7 +26,7 @@ public partial class EmdsDataProcessor
             EMDSProject = tt1.First();
         }
 
-        if (EMDSProject.Id != ProjectID)
+        if (EMDSProject?.Id != ProjectID)
         {
             Context = new EMDSDataContext();
             List<Project> testComp = Context.Projects.Include(prjt => prjt.ProjectTableLookups).Include(ls=>ls.LayerSymbologies).Include(s => s.SpatialReferences).ThenInclude(

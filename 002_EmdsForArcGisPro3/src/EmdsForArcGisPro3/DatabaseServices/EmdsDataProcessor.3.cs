@@ -36,7 +36,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             try
             {
-                var tempConnection = new SqliteConnection($"Data Source={DatabaseName}");
+                var tempConnection = new SqliteConnection($"Data Source={DatabaseName.GetPath().LocalPath}");
                 tempConnection.Open();
                 tempConnection.EnableExtensions(true);
                 tempConnection.LoadExtension("mod_spatialite");

@@ -1,0 +1,152 @@
+using System.Data;
+using ArcGIS.Core.Data;
+using EmdsForArcGisPro3.DatabaseServices;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace EmdsForArcGisPro3.Tests;
+
+// The EMDS database sits under My Documents (HOME/Documents here): each test gets a HOME of its own.
+public class DataLayerTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "emds" + Guid.NewGuid().ToString("N"));
+    private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
+
+    public DataLayerTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_home, "Documents"));
+        Environment.SetEnvironmentVariable("HOME", _home);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _oldHome);
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_home, true);
+    }
+
+    private async Task<(EmdsDataProcessor Processor, Guid ProjectId, string ProjectDirectory)> NewProjectAsync()
+    {
+        var processor = new EmdsDataProcessor();
+        await processor.InitDb(string.Empty, "existing", Path.Combine(_home, "emds9_projects"));
+        var projectDirectory = Path.Combine(_home, "trout_creek");
+        Directory.CreateDirectory(projectDirectory);
+        File.WriteAllText(Path.Combine(projectDirectory, "emds.sqlite"), string.Empty);
+        var now = DateTime.Now;
+        var created = await processor.NewEmdsProject("Trout Creek", "tester", now, "tester", now, projectDirectory, "streams", Path.Combine(projectDirectory, "emds.sqlite"),
+            string.Empty, "Sqlite", string.Empty, "emds.sqlite", string.Empty, "first comments", string.Empty, string.Empty, "9.0", string.Empty, string.Empty, string.Empty,
+            string.Empty, null);
+        return (processor, Guid.Parse((string)created["ProjectID"]), projectDirectory);
+    }
+
+    [Fact]
+    public async Task CreateProjectDatabase()
+    {
+        var (processor, projectId, _) = await NewProjectAsync();
+
+        var info = await processor.OpenProjectForInfoAsync(projectId, true, null);
+
+        Assert.Equal("Trout Creek", info["ProjectName"]);
+        Assert.Equal("first comments", info["Comments"]);
+        Assert.Equal(projectId, processor.RetrieveProjectID("trout creek"));
+    }
+
+    [Fact]
+    public async Task AddAssessmentAndTask()
+    {
+        var (processor, projectId, _) = await NewProjectAsync();
+        var now = DateTime.Now;
+
+        var assessment = await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams;roads",
+            "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+        var assessmentId = Guid.Parse((string)assessment["SpatialReferenceID"]);
+        var taskPath = await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, string.Empty, string.Empty,
+            string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds",
+            string.Empty, string.Empty, string.Empty, string.Empty, "Netweaver");
+        var provenanceId = processor.EMDSProject.SpatialReferences.Single().Provenances.Single().Id;
+        var task = await processor.SaveNewTask(projectId, assessmentId, provenanceId, "Stream condition", "tester", now, "tester", now, string.Empty, string.Empty,
+            string.Empty, string.Empty, now, now, string.Empty, "watersheds", string.Empty, string.Empty, "watersheds_results", string.Empty, string.Empty, string.Empty,
+            "task comments", string.Empty, "Netweaver", Guid.Empty);
+
+        Assert.False(taskPath.ContainsKey("ErrorMsg"));
+        Assert.False(task.ContainsKey("ErrorMsg"));
+        var fresh = new EmdsDataProcessor();
+        fresh.RetrieveProject(projectId);
+        var storedTask = fresh.EMDSProject.SpatialReferences.Single().Provenances.Single().TaskDetails.Single(t => t.Id == Guid.Parse((string)task["WorkflowTaskID"]));
+        Assert.Equal("Stream condition", storedTask.TaskDetailName);
+        Assert.Equal("watersheds_results", storedTask.ResultsTables);
+    }
+
+    [Fact]
+    public async Task ReadProjectTreeBack()
+    {
+        var (processor, projectId, _) = await NewProjectAsync();
+        var now = DateTime.Now;
+        var assessment = await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
+            "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+        var assessmentId = Guid.Parse((string)assessment["SpatialReferenceID"]);
+        var taskPath = await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, string.Empty, string.Empty,
+            string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds",
+            string.Empty, string.Empty, string.Empty, string.Empty, "Netweaver");
+        var parentId = Guid.Parse((string)taskPath["WorkflowTaskID"]);
+        await processor.SaveNewTask(projectId, assessmentId, Guid.Parse((string)taskPath["ProvenanceID"]), "Scenario A", "tester", now, "tester", now, string.Empty,
+            string.Empty, string.Empty, string.Empty, now, now, string.Empty, "watersheds", string.Empty, string.Empty, "r2", string.Empty, string.Empty, string.Empty,
+            string.Empty, string.Empty, "Netweaver", parentId);
+
+        var opened = await new EmdsDataProcessor().OpenProjectAsync(projectId, null);
+        var tree = await new EmdsDataProcessor().RetrieveListOfTasksAndParentsPerAssessmentAsync(projectId.ToString(), assessmentId.ToString());
+
+        Assert.Equal("watersheds", opened["OverlayLayerName"]);
+        var lines = ((string)tree["data"]).Split(',');
+        Assert.Equal(2, lines.Length);
+        Assert.Contains(parentId + "------Condition------" + assessmentId + "------Watershed", lines);
+        Assert.Contains(lines, l => l.EndsWith("------Scenario A------" + parentId + "------Condition"));
+    }
+
+    [Fact]
+    public async Task ExportProjectToZipAndImportIt()
+    {
+        var (processor, projectId, projectDirectory) = await NewProjectAsync();
+        File.WriteAllText(Path.Combine(projectDirectory, "emds.sqlite"), "project data");
+        var exportDirectory = Path.Combine(_home, "export");
+
+        var exported = await processor.ExportProjectAsync(projectId, exportDirectory, "trout", false, false, null);
+        var zip = (string)exported["OutputFile"];
+
+        // import on another machine: another HOME with an EMDS database of its own
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(_home, "other"));
+        Directory.CreateDirectory(Path.Combine(_home, "other", "Documents"));
+        var importer = new EmdsDataProcessor();
+        await importer.InitDb(string.Empty, "existing", Path.Combine(_home, "other", "emds9_projects"));
+        var imported = await importer.ImportProjectAsync(zip, Path.Combine(_home, "other", "projects"), null);
+
+        Assert.False(imported.ContainsKey("ErrorMsg"), imported.GetValueOrDefault("ErrorMsg") as string);
+        var database = (string)imported["OutputFile"];
+        Assert.Equal("project data", File.ReadAllText(database));
+        var info = await new EmdsDataProcessor().OpenProjectForInfoAsync(projectId, true, null);
+        Assert.Equal("Trout Creek", info["ProjectName"]);
+        Assert.Equal(database, info["GeoDatabaseName"]);
+    }
+
+    [Fact]
+    public void DifferenceTableOfTwoResults()
+    {
+        var database = Path.Combine(_home, "project.geodatabase");
+        using (var connection = new SqliteConnection("Data Source=" + database))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE run1 (OBJECTID INTEGER PRIMARY KEY, score REAL); CREATE TABLE run2 (OBJECTID INTEGER PRIMARY KEY, score REAL);" +
+                                  "INSERT INTO run1 VALUES (1, 0.75), (2, 0.5), (3, 0.25); INSERT INTO run2 VALUES (1, 0.5), (2, 0.5), (4, 1.0);";
+            command.ExecuteNonQuery();
+        }
+        var geodatabase = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(database)));
+
+        var differences = EmdsDataProcessor.ReturnDifferenceTable(geodatabase, "run1", "score", "run2", "score", false);
+
+        Assert.Equal(2, differences.Rows.Count);
+        var first = differences.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "1");
+        Assert.Equal(0.25, (double)first["difference"], 10);
+        Assert.Equal(0.0, (double)differences.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "2")["difference"], 10);
+    }
+}
