@@ -95,11 +95,13 @@ namespace CDPNet
             {
                 MemoryStream buffer = new MemoryStream();
                 stream.CopyTo(buffer);
+                buffer.Position = 0;
                 Engine.LoadModel(string.Empty, buffer);
             }
             catch (Exception)
             {
             }
+            IsModelLoaded = Engine.IsModelLoaded;
         }
 
         #endregion
@@ -123,10 +125,11 @@ namespace CDPNet
 
         public bool SetModelParameters(Dictionary<string, string> parameters)
         {
-            Debug.WriteLine(Engine.SetModelParameters(parameters).ToString());
+            bool bSuccess = Engine.SetModelParameters(parameters);
+            Debug.WriteLine(bSuccess.ToString());
             if (Engine.error.ErrorNumber == 0)
             {
-                return false;
+                return bSuccess;
             }
             else
             {
@@ -148,7 +151,7 @@ namespace CDPNet
 
         #region WDObj calculation functions
 
-        public EMDSErrorInfo Execute(bool useExternalDataTable = true)
+        public EMDSErrorInfo Execute(bool useExternalDataTable = false)
         {
             return Engine.Execute(useExternalDataTable);
         }

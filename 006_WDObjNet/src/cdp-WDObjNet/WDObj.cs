@@ -146,9 +146,9 @@ namespace WDObjNet
 
                 XmlNode xnAlternatives = xmlCDP.SelectSingleNode("//CDP//" + g_Alternatives.XmltagAlternativesTag);
                 g_Alternatives = new ColAlternatives(xnAlternatives, g_HBlocks, g_Levels);
-                if (g_LLCriteria.error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
+                if (g_Alternatives.Error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
                 {
-                    error = g_LLCriteria.error;
+                    error = g_Alternatives.Error;
                     return false;
                 }
 
@@ -254,9 +254,9 @@ namespace WDObjNet
 
                 XmlNode xnAlternatives = xmlCDP.SelectSingleNode("//CDP//" + g_Alternatives.XmltagAlternativesTag);
                 g_Alternatives = new ColAlternatives(xnAlternatives, g_HBlocks, g_Levels);
-                if (g_LLCriteria.error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
+                if (g_Alternatives.Error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
                 {
-                    error = g_LLCriteria.error;
+                    error = g_Alternatives.Error;
                     return false;
                 }
 
@@ -314,11 +314,22 @@ namespace WDObjNet
 
         public bool LoadModel(string ModelName, MemoryStream mstream)
         {
-            error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNotYetImplementedS1, "Load model from stream");
-            ModelContents ??= new MemoryStream();
+            ModelContents = new MemoryStream();
             mstream.CopyTo(ModelContents);
+            ModelContents.Position = 0;
 
-            return false;
+            XmlDocument xmlCDP = new XmlDocument();
+            try
+            {
+                xmlCDP.Load(ModelContents);
+            }
+            catch (XmlException excXml)
+            {
+                error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercXmlLoadXmlParseFailEx1S, excXml, ModelName);
+                return false;
+            }
+
+            return LoadModel(xmlCDP, ModelName);
         }
 
         public bool UnLoadModel()
@@ -1435,6 +1446,8 @@ namespace WDObjNet
                             {
                                 // then you know the column name in dtPVs should be dr[clsMappingTable.TagModelFieldName];
                                 string sCol = dr[clsMappingTable.TagModelFieldName].ToString();
+                                if (int.TryParse(dr[clsMappingTable.TagModelFieldId].ToString(), out int nHbId))
+                                    sCol = g_HBlocks.GetCriterion(nHbId).Name;
 
                                 bool bIsDataSummaryDisplayFieldName = dr[clsMappingTable.TagIsDisplayField] != DBNull.Value && Convert.ToBoolean(dr[clsMappingTable.TagIsDisplayField]);
                                 if (bIsDataSummaryDisplayFieldName)
@@ -1811,8 +1824,6 @@ namespace WDObjNet
 
             error = new EMDSErrorInfo();
 
-            ColTradeOffs colTradeoffs = new ColTradeOffs(g_HRC, g_HBlocks, g_LLCriteria, g_Scales, ReferenceLCriterionHBLockID);
-
             string sErrMsg = string.Empty;
             int iDefaultLCHandle = g_HBlocks.GetList_LowestCriteria()[0].HbLockId;
 
@@ -1833,6 +1844,7 @@ namespace WDObjNet
             }
 
 
+            ColTradeOffs colTradeoffs = new ColTradeOffs(g_HRC, g_HBlocks, g_LLCriteria, g_Scales, ReferenceLCriterionHBLockID);
             g_CalParamaters.TradeoffsReferenceLcIndex = ReferenceLCriterionHBLockID;
             dtTradeoffs = colTradeoffs.GetTradeoffs(g_CalParamaters);
 

@@ -218,7 +218,7 @@ namespace WDObjNet
                     {
                         ClsHBlock hbChild = lstHBlocksInLevel[iChild];
                         clsLLCriterion llCriterion = llcs.GetLCriterion_ByLLIndex(hbChild.LlIndex);
-                        double cellValue = llCriterion.GetPV(iAlt);
+                        double cellValue = llCriterion.GetPV(alternResult.AltCounter);
                         dtRow[iChild + 2] = cellValue;
                     }
                     dtAltPVs.Rows.Add(dtRow);
@@ -902,14 +902,16 @@ namespace WDObjNet
                 //2) gives UIs that are worried about whether the columns in ourTable are in the 
                 //same ordering as their alts teh ability to map by oid instead of index
                 if (!columns.Contains(mappings.TagOid)) dtOutput.Columns.Add(mappings.TagOid, typeof(int)).SetOrdinal(0);
-                    for (int j = 0; j < LstResults.Count; j++)
+                    for (int j = 0; j < dtOutput.Rows.Count; j++)
                     {
-                        //remember the AlternativesTables have header rows
-                        var dr = dtOutput.Rows[j + 1] ;
-                        var altResult = GetResult_ByAltCounter(j);
+                        //remember the AlternativesTables have header rows, the results table has none and is sorted by score
+                        var dr = dtOutput.Rows[j] ;
+                        int altCounter = Convert.ToInt32(dr[result.TagAltCounter], CultureInfo.InvariantCulture);
+                        if (altCounter == gCONST.NOT_APPLICABLE) continue;
+                        var altResult = GetResult_ByAltCounter(altCounter);
                         int val = 0;
                         bool res = int.TryParse(altResult.AltXid, out val);
-                        dr[mappings.TagOid] = res? val : j;
+                        dr[mappings.TagOid] = res? val : altCounter;
                     }
                 if (calcOids)
                 {
