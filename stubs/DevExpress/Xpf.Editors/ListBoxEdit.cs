@@ -1,0 +1,32 @@
+// Stand-in for DevExpress.Xpf.Editors.ListBoxEdit: a WPF ListBox; with CheckedListBoxEditStyleSettings each item carries a check box that selects it.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace DevExpress.Xpf.Editors;
+
+public class ListBoxEdit : ListBox
+{
+    private CheckedListBoxEditStyleSettings _styleSettings;
+
+    public CheckedListBoxEditStyleSettings StyleSettings
+    {
+        get => _styleSettings;
+        set
+        {
+            _styleSettings = value;
+            SelectionMode = SelectionMode.Multiple;
+            var check = new FrameworkElementFactory(typeof(CheckBox));
+            check.SetBinding(CheckBox.IsCheckedProperty, new Binding(nameof(ListBoxItem.IsSelected))
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ListBoxItem), 1)
+            });
+            check.SetBinding(ContentControl.ContentProperty, new Binding());
+            ItemTemplate = new DataTemplate { VisualTree = check };
+        }
+    }
+}
+
+public class CheckedListBoxEditStyleSettings
+{
+}
