@@ -566,31 +566,31 @@ public partial class NodeViewer : System.Windows.Controls.UserControl
 
 		switch (funcNode.fFuncCode)
 		{
-			case NW_NodeCodes.nmMIN: return "MIN";
-			case NW_NodeCodes.nmMAX: return "MAX";
-			case NW_NodeCodes.nmAVE: return "AVE";
-			case NW_NodeCodes.nmAVENZ: return "AVENZ";
-			case NW_NodeCodes.nmCOS: return "COS";
-			case NW_NodeCodes.nmSIN: return "SIN";
-			case NW_NodeCodes.nmTAN: return "TAN";
-			case NW_NodeCodes.nmCOSH: return "COSH";
-			case NW_NodeCodes.nmSINH: return "SINH";
-			case NW_NodeCodes.nmTANH: return "TANH";
-			case NW_NodeCodes.nmACOS: return "ACOS";
-			case NW_NodeCodes.nmASIN: return "ASIN";
-			case NW_NodeCodes.nmLN: return "LN";
-			case NW_NodeCodes.nmEXP: return "EXP";
-			case NW_NodeCodes.nmSQRT: return "SQRT";
-			case NW_NodeCodes.nmABS: return "ABS";
-			case NW_NodeCodes.nmCEIL: return "CEIL";
-			case NW_NodeCodes.nmFLOOR: return "FLOOR";
-			case NW_NodeCodes.nmROUND: return "ROUND";
-			case NW_NodeCodes.nmD2R: return "D2R";
-			case NW_NodeCodes.nmR2D: return "R2D";
-			case NW_NodeCodes.nmATAN: return "ATAN";
-			case NW_NodeCodes.nmLOG: return "LOG";
-			case NW_NodeCodes.nmPOW: return "POW";
-			case NW_NodeCodes.nmMOD: return "MOD";
+			case NW_NodeCodes.__MIN: return "MIN";
+			case NW_NodeCodes.__MAX: return "MAX";
+			case NW_NodeCodes.__AVE: return "AVE";
+			case NW_NodeCodes.__AVENZ: return "AVENZ";
+			case NW_NodeCodes.__COS: return "COS";
+			case NW_NodeCodes.__SIN: return "SIN";
+			case NW_NodeCodes.__TAN: return "TAN";
+			case NW_NodeCodes.__COSH: return "COSH";
+			case NW_NodeCodes.__SINH: return "SINH";
+			case NW_NodeCodes.__TANH: return "TANH";
+			case NW_NodeCodes.__ACOS: return "ACOS";
+			case NW_NodeCodes.__ASIN: return "ASIN";
+			case NW_NodeCodes.__LN: return "LN";
+			case NW_NodeCodes.__EXP: return "EXP";
+			case NW_NodeCodes.__SQRT: return "SQRT";
+			case NW_NodeCodes.__ABS: return "ABS";
+			case NW_NodeCodes.__CEIL: return "CEIL";
+			case NW_NodeCodes.__FLOOR: return "FLOOR";
+			case NW_NodeCodes.__ROUND: return "ROUND";
+			case NW_NodeCodes.__D2R: return "D2R";
+			case NW_NodeCodes.__R2D: return "R2D";
+			case NW_NodeCodes.__ATAN: return "ATAN";
+			case NW_NodeCodes.__LOG: return "LOG";
+			case NW_NodeCodes.__POW: return "POW";
+			case NW_NodeCodes.__MOD: return "MOD";
 			default: return "FUNC";
 		}
 	}

@@ -87,7 +87,6 @@ public class GridControl : ContentControl
             dataRow[fieldName] = value;
         else if (row != null)
             TypeDescriptor.GetProperties(row)[fieldName]?.SetValue(row, value);
-        _view.Items.Refresh();
     }
 
     public void PrintPreview()
