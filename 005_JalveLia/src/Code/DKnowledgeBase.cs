@@ -3,27 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using JalveLia.Strings;
 using JalveLia.Security;
-using JalveLia.Variant;
-using JalveLia.Files;
 using JalveLia.Lists;
 using JalveLia.Types;
-using JalveLia.Hashes;
 using JalveLia.Time;
 using JalveLia.XML;
 using JalveLia.TranslatedText;
 using JalveLia.DbUtils;
 using JalveLia.Dialog;
 using static JalveLia.Math.TLannenoMathUtils;
-using static JalveLia.Files.TLannenoFile;
 using static JalveLia.DotNetHelpers.SysUtils;
 using static JalveLia.DotNetHelpers.DateUtils;
-using static JalveLia.Strings.TLannenoSubstring;
 using System.Data;
 using NWEng_dotNET_core.JalveLia.Stream;
 using System.Diagnostics;
-using NWEng_dotNET_core.JalveLia.DotNetHelpers;
 
 namespace NetWeaver2.Engine
 {
@@ -1956,8 +1949,8 @@ namespace NetWeaver2.Engine
 
                 //OK - we've loaded the model and decided how to read this thing - 
                 //    now we need to restore the license key
-                oLicense = StreamExtensions.ReadAnsiString(stream);
-                StreamExtensions.ReadAnsiString(stream);
+                oLicense = stream.ReadString();
+                stream.ReadString();
 
                 // Security data...
                 fSecurityFlags = stream.ReadUInt();

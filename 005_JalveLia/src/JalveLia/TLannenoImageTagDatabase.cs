@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DorroDex.JalveLia.Stream;
+using NWEng_dotNET_core.JalveLia.Stream;
 
 namespace JalveLia.RuntimeDatabase
 {

@@ -381,7 +381,7 @@ namespace JalveLia.Lists
         public static void LoadFromFile(this SortedDictionary<string, object> dictionary, string fn)
         {
             FileInfo fi = new FileInfo(fn);
-            using (FileStream s = fi.OpenRead())
+            using (System.IO.FileStream s = fi.OpenRead())
             {
                 byte[] b = new byte[s.Length];
                 s.Read(b, 0, b.Length);
@@ -399,7 +399,7 @@ namespace JalveLia.Lists
         public static void SaveToFile(this SortedDictionary<string, object> dictionary, string fn)
         {
             FileInfo fi = new FileInfo(fn);
-            using (FileStream s = fi.Create())
+            using (System.IO.FileStream s = fi.Create())
             {
                 string resultJson = JsonSerializer.Serialize(dictionary);
                 s.Write(Encoding.UTF8.GetBytes(resultJson));

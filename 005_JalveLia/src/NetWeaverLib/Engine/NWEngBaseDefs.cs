@@ -51,6 +51,8 @@ namespace NetWeaver2.Engine
         use_affirmative = 3,
         use_negative = 4,
         use_constant = 5,
+        use_boolean = 6,
+        use_numeric_boolean = 7,
     }
 
     /// <summary>

@@ -6,11 +6,8 @@ using System.Text;
 using System.Web;
 using JalveLia.DotNetHelpers;
 using JalveLia.FileStream;
-using JalveLia.FormatSetting;
 using JalveLia.Lists;
 using JalveLia.Math;
-using JalveLia.ProcessThreads;
-using JalveLia.Threading;
 
 namespace JalveLia.String {
 	public static class	TLannenoStringUtils {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JalveLia.DotNetHelpers;
-using JalveLia.Threading;
 
 namespace JalveLia.String {
 

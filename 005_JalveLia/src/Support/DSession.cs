@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace NetWeaver2.Engine
+{
+    /// <summary>
+    /// Process-wide engine state: the open knowledge bases, the streams being read, the user and the change notices.
+    /// </summary>
+    public static class DSession
+    {
+        private static readonly List<WeakReference<DKnowledgeBase>> fKBs = new List<WeakReference<DKnowledgeBase>>();
+        private static readonly Dictionary<Stream, int> fStreamVersions = new Dictionary<Stream, int>();
+        private static readonly HashSet<NW_ChangeType> fPendingChanges = new HashSet<NW_ChangeType>();
+
+        /// <summary>True while a knowledge base is being read; suppresses change tracking.</summary>
+        public static bool GReading { get; set; }
+
+        /// <summary>Dirt counter: bumped on every change that can alter a value, so cached values know they are stale.</summary>
+        public static int gLastDirt = 1;
+
+        public static string License { get; set; } = "";
+        public static string UserName { get; set; } = Environment.UserName;
+        public static string UserOrganization { get; set; } = "";
+        public static string UserEmailAddress { get; set; } = "";
+        public static string CurrentLangCode { get; set; } = "en";
+
+        public static List<INetWeaverChangeListener> Listeners { get; } = new List<INetWeaverChangeListener>();
+
+        public static void AddKB(DKnowledgeBase kb)
+        {
+            lock (fKBs)
+            {
+                fKBs.RemoveAll(w => !w.TryGetTarget(out _));
+                fKBs.Add(new WeakReference<DKnowledgeBase>(kb));
+            }
+        }
+
+        public static void AddStream(Stream stream, int version)
+        {
+            lock (fStreamVersions)
+                fStreamVersions[stream] = version;
+        }
+
+        public static void RemoveStream(Stream stream)
+        {
+            lock (fStreamVersions)
+                fStreamVersions.Remove(stream);
+        }
+
+        public static void TrackChange(NW_ChangeType typeChange, object obj)
+        {
+            gLastDirt++;
+            lock (fPendingChanges)
+                fPendingChanges.Add(typeChange);
+        }
+
+        public static bool HasChanges(NW_ChangeType typeChange)
+        {
+            lock (fPendingChanges)
+                return fPendingChanges.Contains(typeChange);
+        }
+
+        public static void ClearPendingChangeNotices()
+        {
+            lock (fPendingChanges)
+                fPendingChanges.Clear();
+        }
+
+        public static void BroadcastChanges()
+        {
+            foreach (INetWeaverChangeListener listener in Listeners.ToArray())
+                listener.UpdateChanges();
+            ClearPendingChangeNotices();
+        }
+    }
+
+    /// <summary>
+    /// Progress and busy notices of long loads and saves, passed on to whoever registered for them.
+    /// </summary>
+    public static class TNW_Callbacks
+    {
+        public static NW_BusyCallback OnBusy;
+        public static NW_ProgressCallback OnProgress;
+
+        public static void Busy()
+        {
+            OnBusy?.Invoke();
+        }
+
+        public static void UpdateStatus(double ratio)
+        {
+            OnProgress?.Invoke(ratio);
+        }
+    }
+
+    /// <summary>
+    /// Raised when a knowledge base stream cannot be read.
+    /// </summary>
+    public class NetWeaverStreamReadException : Exception
+    {
+        public NetWeaverStreamReadException(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The user interface that reacts to engine actions; none is active in a headless engine.
+    /// </summary>
+    public abstract class NWEng_ActionController
+    {
+        public static NWEng_ActionController ActiveController { get; set; }
+
+        public abstract void CloseDbTableMonitor(TDbTableInfo aTable);
+    }
+}
