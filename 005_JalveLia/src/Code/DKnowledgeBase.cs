@@ -456,7 +456,7 @@ namespace NetWeaver2.Engine
             string retVal = "";
             string delimiter = ",";
 
-            SortedDictionary<string, object> rows = new SortedDictionary<string, object>();
+            var rows = new System.Collections.Specialized.OrderedDictionary();
 
             try
             {
@@ -487,7 +487,7 @@ namespace NetWeaver2.Engine
                     rows.Add(AddQuotes(node.GetName()) + delimiter + AddQuotes(node.GetHint()) + delimiter + ("dependency network") + delimiter + tempString + delimiter + Convert.ToString(Convert.ToInt32(node.Forced(out lastResult))) + delimiter + Convert.ToString(Convert.ToInt32(node.Ignore)), AddQuotes(node.GetName()) + delimiter + AddQuotes(node.GetHint()) + delimiter + ("dependency network") + delimiter + tempString + delimiter + Convert.ToString(Convert.ToInt32(node.Forced(out lastResult))) + delimiter + Convert.ToString(Convert.ToInt32(node.Ignore)));
                 }
 
-                retVal = rows[title].ToString();
+                retVal = string.Join(Environment.NewLine, rows.Values.Cast<object>());
             }
             finally
             {
@@ -520,7 +520,7 @@ namespace NetWeaver2.Engine
             string retVal = "";
             string delimiter = "\t";
 
-            SortedDictionary<string, object> rows = new SortedDictionary<string, object>();
+            var rows = new System.Collections.Specialized.OrderedDictionary();
 
             try
             {
@@ -552,7 +552,7 @@ namespace NetWeaver2.Engine
 
                 }
 
-                retVal = rows[title].ToString();
+                retVal = string.Join(Environment.NewLine, rows.Values.Cast<object>());
             }
             finally
             {
@@ -983,7 +983,7 @@ namespace NetWeaver2.Engine
                     }
             }
 
-            if (options.Contains(NW_JsonOutputOptions.joPrettyOutput))
+            if (!options.Contains(NW_JsonOutputOptions.joPrettyOutput))
                 retVal = jBase.EmitJSON();
             else
                 retVal = jBase.EmitPrettyJSON();
@@ -1029,7 +1029,7 @@ namespace NetWeaver2.Engine
 
             string delimiter = "\t";
 
-            SortedDictionary<string, object> sl = new SortedDictionary<string, object>();
+            var sl = new System.Collections.Specialized.OrderedDictionary();
             try
             {
                 if (GoalCount() > 0)
@@ -1100,7 +1100,7 @@ namespace NetWeaver2.Engine
                     }
                 }
 
-                sl.SaveToFile(fn);
+                File.WriteAllLines(fn, sl.Values.Cast<object>().Select(v => v.ToString()));
             }
             finally
             {
@@ -2000,7 +2000,7 @@ namespace NetWeaver2.Engine
 
                 length = stream.ReadVersion(1, "DKnowledgeBase.ReadBin (1)");
                 if (length > 0)
-                    TranslatedInformation.LoadFromStream(stream);
+                    fDisplayName = TranslatedInformation.LoadFromStream(stream);
 
                 // Make sure we don't have to resize the lists too much as we load items into them.
                 fGroups.Capacity = stream.ReadInt();
@@ -2865,6 +2865,7 @@ namespace NetWeaver2.Engine
                     if (length2 % 5 == 0)
                         TNW_Callbacks.Busy();
 
+                    stream.WriteInt(tsLst[length2].ID);
                     tsLst[length2].WriteBin(ref stream);
                     TNW_Callbacks.UpdateStatus((double)length2 / (double)recordCount);
                 }

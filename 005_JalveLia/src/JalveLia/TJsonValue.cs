@@ -36,7 +36,7 @@ namespace JalveLia.Types
 
     public string AsEscapedString
     {
-      get => this.ToString();
+      get => IsString() ? "\"" + System.Text.Json.JsonEncodedText.Encode(fValue) + "\"" : IsNumber() ? fValueX.ToString("R", fCultureInfo) : IsBoolean() ? AsString : "null";
 
       set => SetAsEscapedString(value);
     }
@@ -254,14 +254,11 @@ namespace JalveLia.Types
       throw new System.Exception("Badly formatted JSON at position " + Convert.ToString((idx + 1)) + ".");
     }
 
-    public static string StringToNextDelimiter2(int idx, int len, ref StringBuilder sb)
+    public static string StringToNextDelimiter2(ref int idx, int len, ref StringBuilder sb)
     {
       string s = sb.ToString();
       string result = string.Empty;
-      bool done = false;
-      for (int i = 0; i < 33; i++)
-        if (s[idx] == i) { done = true; break; }
-      while (!EOS2(idx, len) & done)
+      while (!EOS2(idx, len) && s[idx] > ' ' && s[idx] != ',' && s[idx] != ']' && s[idx] != '}')
       {
         result += s[idx];
         idx++;
@@ -270,17 +267,17 @@ namespace JalveLia.Types
       return result;
     }
 
-    public static void ParseForNull2(int idx, int len, ref StringBuilder sb)
+    public static void ParseForNull2(ref int idx, int len, ref StringBuilder sb)
     {
-      if (StringToNextDelimiter2(idx, len, ref sb) != "null")
+      if (StringToNextDelimiter2(ref idx, len, ref sb) != "null")
         PostBadJsonException2(idx);
     }
 
-    public static bool ParseForBoolean2(int idx, int len, ref StringBuilder sb)
+    public static bool ParseForBoolean2(ref int idx, int len, ref StringBuilder sb)
     {
       bool result = default;
 
-      string s = StringToNextDelimiter2(idx, len, ref sb);
+      string s = StringToNextDelimiter2(ref idx, len, ref sb);
       if (s == "true")
       {
         result = true;
@@ -298,9 +295,9 @@ namespace JalveLia.Types
       return result;
     }
 
-    public static double ParseForNumber2(int idx, int len, ref StringBuilder sb)
+    public static double ParseForNumber2(ref int idx, int len, ref StringBuilder sb)
     {
-      double result = Convert.ToDouble(StringToNextDelimiter2(idx, len, ref sb), fCultureInfo);
+      double result = Convert.ToDouble(StringToNextDelimiter2(ref idx, len, ref sb), fCultureInfo);
       return result;
     }
 
@@ -518,16 +515,16 @@ namespace JalveLia.Types
         case '7':
         case '8':
         case '9':
-          value.AsFloat = ParseForNumber2(idx, len, ref sb);
+          value.AsFloat = ParseForNumber2(ref idx, len, ref sb);
           break;
 
         case 'f':
         case 't':
-          value.AsBoolean = ParseForBoolean2(idx, len, ref sb);
+          value.AsBoolean = ParseForBoolean2(ref idx, len, ref sb);
           break;
 
         case 'n':
-          ParseForNull2(idx, len, ref sb);
+          ParseForNull2(ref idx, len, ref sb);
           break;
 
         case '\"':

@@ -187,6 +187,14 @@ namespace NetWeaver2.Engine
             return fChildren.Count > 0 && !(fChildren[0] is DCoordinatePairNode) ? fChildren[0].GetName() : base.GetName();
         }
 
+        /// <summary>
+        /// The curve drops out when its input topic is ignored.
+        /// </summary>
+        public override bool Excluded()
+        {
+            return fChildren.Count > 0 && fChildren[0].Excluded();
+        }
+
         public DCoordinatePairNode AddPoint(double x, double y)
         {
             return (DCoordinatePairNode)AddChild(new DCoordinatePairNode(x, y));
@@ -268,6 +276,11 @@ namespace NetWeaver2.Engine
         public override string GetName()
         {
             return fChildren.Count > 0 ? fChildren[0].GetName() : base.GetName();
+        }
+
+        public override bool Excluded()
+        {
+            return fChildren.Count > 0 && fChildren[0].Excluded();
         }
 
         public int ArgCount()
