@@ -161,6 +161,7 @@ namespace NetWeaverNodeDisplay
                     nodeViewer.dgControl.Name = "dgControl" + Convert.ToString(DateTime.Now.Millisecond + DateTime.Now.Second);
 
 
+                    nodeViewer.StartNodeName = e.Name;
                     nodeViewer.NodeViewerName = e.Name;
                     nodeViewer.NodeTitle.Content = e.Name;
                     nodeViewer.NodeTitle.Tag = nodeViewer.NodeViewerId.ToString();
@@ -291,6 +292,7 @@ namespace NetWeaverNodeDisplay
 
                 nodeDisplay.StartNodeName = nodeName;
                 nodeDisplay.NwEngine = NwEngine;
+                nodeDisplay.DbMapping = DbMapping;
                 nodeDisplay.NodeNameDisplayed = nodeName;
                 nodeDisplay.InitViewer();
 

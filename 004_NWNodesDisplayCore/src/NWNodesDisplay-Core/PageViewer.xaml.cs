@@ -212,6 +212,7 @@ public partial class NodeViewer : System.Windows.Controls.UserControl
 			}
 			else // it's not init, so values and colors are displayed
 			{
+				if (data != null) JoinData(kb);
 				// if the node has children, process them        
 				if (goalNode.ChildrenCount() > 0)
 				{
@@ -683,6 +684,19 @@ public partial class NodeViewer : System.Windows.Controls.UserControl
 		}
 
 		return connector;
+	}
+
+	// Puts the data row's value of each input variable (its field found through DbMapping) into the engine.
+	private void JoinData(DKnowledgeBase kb)
+	{
+		for (int i = 0; i < kb.VarCount(); i++)
+		{
+			var field = LookupDBField(kb.GetVar(i).GetName());
+			var value = data.Table.Columns.Contains(field) ? data[field] : DBNull.Value;
+			if (value == DBNull.Value) kb.GetVar(i).ClearValue();
+			else kb.GetVar(i).SetValue(value is string text ? new DChoiceItem(text, "", "", false, NW_ArgumentOperators.EQ, false)
+				: new DChoiceItem(Convert.ToDouble(value), "", "", NW_ArgumentOperators.EQ));
+		}
 	}
 
 	private string LookupDBField(string v)
