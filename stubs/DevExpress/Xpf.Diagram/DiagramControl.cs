@@ -78,7 +78,7 @@ public class DiagramControl : ItemsControl
         base.OnPreviewMouseLeftButtonDown(e);
         var hit = e.OriginalSource as DependencyObject;
         while (hit != null && hit is not DiagramShape && hit != this)
-            hit = VisualTreeHelper.GetParent(hit);
+            hit = hit is Visual ? VisualTreeHelper.GetParent(hit) : LogicalTreeHelper.GetParent(hit);
         var selected = hit is DiagramShape shape ? new List<DiagramItem> { shape } : [];
         if (selected.SequenceEqual(_selected)) return;
         _selected = selected;

@@ -16,21 +16,14 @@ internal class DiagramPanel : Panel
         return owner == null ? point : new Point((point.X - owner.Origin.X) * owner.Zoom, (point.Y - owner.Origin.Y) * owner.Zoom);
     }
 
+    // Like a DevExpress diagram page, the panel takes the room it is given (800 x 600 where unbounded), whatever its items.
     protected override Size MeasureOverride(Size availableSize)
     {
         if (Owner != null) Owner.Panel = this;
-        var extent = new Size();
         foreach (UIElement child in InternalChildren)
-        {
             child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            if (child is DiagramShape shape)
-            {
-                var corner = Map(shape.Bounds.BottomRight);
-                extent = new Size(System.Math.Max(extent.Width, corner.X), System.Math.Max(extent.Height, corner.Y));
-            }
-        }
-        return new Size(double.IsInfinity(availableSize.Width) ? extent.Width : System.Math.Min(extent.Width, availableSize.Width),
-            double.IsInfinity(availableSize.Height) ? extent.Height : System.Math.Min(extent.Height, availableSize.Height));
+        return new Size(double.IsInfinity(availableSize.Width) ? 800 : availableSize.Width,
+            double.IsInfinity(availableSize.Height) ? 600 : availableSize.Height);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
