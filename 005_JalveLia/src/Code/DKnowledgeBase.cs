@@ -1846,12 +1846,12 @@ namespace NetWeaver2.Engine
                     switch (aCode)
                     {
                         case NW_LegacyCodes._END:
-                        case NW_LegacyCodes._BOGUS:
                             aNode = new DSimpleVarNode(this, NextTempName(ref tempCnt));
                             aNode.Read(stream);
                             AddTopic(aNode);
                             break;
 
+                        case NW_LegacyCodes._BOGUS:
                         case NW_LegacyCodes._TEXT:
                             break;
 

@@ -165,6 +165,11 @@ namespace NetWeaver2.Engine
             return NW_NodeCodes.__K;
         }
 
+        public string ConstantName
+        {
+            get { return fName; }
+        }
+
         public override string GetName()
         {
             return fName.Length > 0 ? fName : JalveLia.DotNetHelpers.SysUtils.FloatToStr(fK);

@@ -11,8 +11,9 @@ namespace NetWeaver2.Engine
      *  Tokenizer (and writer) of the NetWeaver 1 text script (.nw): a parenthesised keyword script,
      *  "(keyword arg arg (keyword ...) ...)", whose keywords are the NW_LegacyCodes.  Strings are quoted
      *  with double quotes (a doubled quote stands for one); ';' starts a comment to the end of the line.
-     *  FindKeyWord() moves to the next "(keyword" and gives its code (_END for a ")", _BOGUS at the end);
-     *  ReadMore() reads the next atom into ReadBuffer (empty at a parenthesis).
+     *  Keywords are the code names in lower case ("and", "curve") or, for the first codes, operator
+     *  symbols ("+", "<=").  FindKeyWord() moves to the next "(keyword" and gives its code (_END for a
+     *  ")", _BOGUS at the end); ReadMore() reads the next atom into ReadBuffer (empty at a parenthesis).
      */
     public class DLegacyStream
     {
@@ -21,6 +22,7 @@ namespace NetWeaver2.Engine
         private readonly string fText = "";
         private readonly TextWriter fWriter;
         private int fPos;
+        private int fDepth;
 
         public DLegacyStream(string text)
         {
@@ -86,7 +88,7 @@ namespace NetWeaver2.Engine
 
         /// <summary>
         /// Moves past the next "(keyword" and returns its code; a ")" gives _END, the end of the text _BOGUS.
-        /// Atoms met on the way are skipped.
+        /// Atoms met on the way are skipped.  Unbalanced parentheses and unknown keywords fail with the line number.
         /// </summary>
         public NW_LegacyCodes FindKeyWord()
         {
@@ -95,21 +97,27 @@ namespace NetWeaver2.Engine
                 char c = PeekChar();
                 if (c == '\0')
                 {
+                    if (fDepth > 0)
+                        throw new FormatException("Unbalanced parentheses: ')' missing at the end, line " + LineNumber);
                     ReadBuffer = "";
                     return NW_LegacyCodes._BOGUS;
                 }
                 if (c == ')')
                 {
+                    if (fDepth == 0)
+                        throw new FormatException("Unbalanced parentheses: ')' without '(' at line " + LineNumber);
                     fPos++;
+                    fDepth--;
                     ReadBuffer = "";
                     return NW_LegacyCodes._END;
                 }
                 if (c == '(')
                 {
                     fPos++;
+                    fDepth++;
                     string word = ReadAtom(false);
-                    NW_LegacyCodes code;
-                    if (!Enum.TryParse("_" + word.ToUpperInvariant(), out code) || code <= NW_LegacyCodes._TEXT || code >= NW_LegacyCodes._LAST)
+                    NW_LegacyCodes code = KeyWordCode(word);
+                    if (code == NW_LegacyCodes._BOGUS)
                         throw new FormatException("Unknown keyword '" + word + "' at line " + LineNumber);
                     ReadMore();
                     return code;
@@ -118,14 +126,50 @@ namespace NetWeaver2.Engine
             }
         }
 
+        private static readonly string[] fSymbols = { "<>", "*", "+", "-", "/", "<", "<=", "=", "==", ">", ">=" };
+        private static readonly NW_LegacyCodes[] fSymbolCodes =
+        {
+            NW_LegacyCodes._NEQ, NW_LegacyCodes._MULT, NW_LegacyCodes._ADD, NW_LegacyCodes._SUB, NW_LegacyCodes._DIV,
+            NW_LegacyCodes._LT, NW_LegacyCodes._LE, NW_LegacyCodes._EQ, NW_LegacyCodes._EQQ, NW_LegacyCodes._GT, NW_LegacyCodes._GE
+        };
+
+        /// <summary>
+        /// The code of a keyword (a word or an operator symbol); _BOGUS when there is none.
+        /// </summary>
+        public static NW_LegacyCodes KeyWordCode(string word)
+        {
+            int i = Array.IndexOf(fSymbols, word);
+            if (i >= 0)
+                return fSymbolCodes[i];
+            if (word.Length > 0 && char.IsLetter(word[0]) && Enum.TryParse("_" + word.ToUpperInvariant(), out NW_LegacyCodes code)
+                && code > NW_LegacyCodes._END && code < NW_LegacyCodes._ZFILLER1)
+                return code;
+            return NW_LegacyCodes._BOGUS;
+        }
+
+        /// <summary>
+        /// The keyword written for a code.
+        /// </summary>
+        public static string KeyWord(NW_LegacyCodes code)
+        {
+            int i = Array.IndexOf(fSymbolCodes, code);
+            return i >= 0 ? fSymbols[i] : code.ToString().Substring(1).ToLowerInvariant();
+        }
+
         /// <summary>
         /// Reads the next atom (word, number or quoted string) into ReadBuffer; at a parenthesis it reads nothing.
         /// </summary>
         public void ReadMore()
         {
             char c = PeekChar();
+            Quoted = c == '"';
             ReadBuffer = c == '(' || c == ')' || c == '\0' ? "" : ReadAtom(true);
         }
+
+        /// <summary>
+        /// True when the atom in ReadBuffer was a quoted string.
+        /// </summary>
+        public bool Quoted { get; private set; }
 
         private string ReadAtom(bool allowQuoted)
         {
@@ -166,10 +210,7 @@ namespace NetWeaver2.Engine
             int depth = 0;
             while (true)
             {
-                NW_LegacyCodes code = FindKeyWord();
-                if (code == NW_LegacyCodes._BOGUS)
-                    throw new FormatException("Unbalanced parentheses at line " + LineNumber);
-                if (code != NW_LegacyCodes._END)
+                if (FindKeyWord() != NW_LegacyCodes._END)
                     depth++;
                 else if (depth-- == 0)
                     return;
