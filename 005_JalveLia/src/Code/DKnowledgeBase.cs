@@ -3,27 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using JalveLia.Strings;
 using JalveLia.Security;
-using JalveLia.Variant;
-using JalveLia.Files;
 using JalveLia.Lists;
 using JalveLia.Types;
-using JalveLia.Hashes;
 using JalveLia.Time;
 using JalveLia.XML;
 using JalveLia.TranslatedText;
 using JalveLia.DbUtils;
 using JalveLia.Dialog;
 using static JalveLia.Math.TLannenoMathUtils;
-using static JalveLia.Files.TLannenoFile;
 using static JalveLia.DotNetHelpers.SysUtils;
 using static JalveLia.DotNetHelpers.DateUtils;
-using static JalveLia.Strings.TLannenoSubstring;
 using System.Data;
 using NWEng_dotNET_core.JalveLia.Stream;
 using System.Diagnostics;
-using NWEng_dotNET_core.JalveLia.DotNetHelpers;
 
 namespace NetWeaver2.Engine
 {
@@ -463,7 +456,7 @@ namespace NetWeaver2.Engine
             string retVal = "";
             string delimiter = ",";
 
-            SortedDictionary<string, object> rows = new SortedDictionary<string, object>();
+            var rows = new System.Collections.Specialized.OrderedDictionary();
 
             try
             {
@@ -494,7 +487,7 @@ namespace NetWeaver2.Engine
                     rows.Add(AddQuotes(node.GetName()) + delimiter + AddQuotes(node.GetHint()) + delimiter + ("dependency network") + delimiter + tempString + delimiter + Convert.ToString(Convert.ToInt32(node.Forced(out lastResult))) + delimiter + Convert.ToString(Convert.ToInt32(node.Ignore)), AddQuotes(node.GetName()) + delimiter + AddQuotes(node.GetHint()) + delimiter + ("dependency network") + delimiter + tempString + delimiter + Convert.ToString(Convert.ToInt32(node.Forced(out lastResult))) + delimiter + Convert.ToString(Convert.ToInt32(node.Ignore)));
                 }
 
-                retVal = rows[title].ToString();
+                retVal = string.Join(Environment.NewLine, rows.Values.Cast<object>());
             }
             finally
             {
@@ -527,7 +520,7 @@ namespace NetWeaver2.Engine
             string retVal = "";
             string delimiter = "\t";
 
-            SortedDictionary<string, object> rows = new SortedDictionary<string, object>();
+            var rows = new System.Collections.Specialized.OrderedDictionary();
 
             try
             {
@@ -559,7 +552,7 @@ namespace NetWeaver2.Engine
 
                 }
 
-                retVal = rows[title].ToString();
+                retVal = string.Join(Environment.NewLine, rows.Values.Cast<object>());
             }
             finally
             {
@@ -990,7 +983,7 @@ namespace NetWeaver2.Engine
                     }
             }
 
-            if (options.Contains(NW_JsonOutputOptions.joPrettyOutput))
+            if (!options.Contains(NW_JsonOutputOptions.joPrettyOutput))
                 retVal = jBase.EmitJSON();
             else
                 retVal = jBase.EmitPrettyJSON();
@@ -1036,7 +1029,7 @@ namespace NetWeaver2.Engine
 
             string delimiter = "\t";
 
-            SortedDictionary<string, object> sl = new SortedDictionary<string, object>();
+            var sl = new System.Collections.Specialized.OrderedDictionary();
             try
             {
                 if (GoalCount() > 0)
@@ -1107,7 +1100,7 @@ namespace NetWeaver2.Engine
                     }
                 }
 
-                sl.SaveToFile(fn);
+                File.WriteAllLines(fn, sl.Values.Cast<object>().Select(v => v.ToString()));
             }
             finally
             {
@@ -1853,12 +1846,12 @@ namespace NetWeaver2.Engine
                     switch (aCode)
                     {
                         case NW_LegacyCodes._END:
-                        case NW_LegacyCodes._BOGUS:
                             aNode = new DSimpleVarNode(this, NextTempName(ref tempCnt));
                             aNode.Read(stream);
                             AddTopic(aNode);
                             break;
 
+                        case NW_LegacyCodes._BOGUS:
                         case NW_LegacyCodes._TEXT:
                             break;
 
@@ -1956,8 +1949,8 @@ namespace NetWeaver2.Engine
 
                 //OK - we've loaded the model and decided how to read this thing - 
                 //    now we need to restore the license key
-                oLicense = StreamExtensions.ReadAnsiString(stream);
-                StreamExtensions.ReadAnsiString(stream);
+                oLicense = stream.ReadString();
+                stream.ReadString();
 
                 // Security data...
                 fSecurityFlags = stream.ReadUInt();
@@ -2007,7 +2000,7 @@ namespace NetWeaver2.Engine
 
                 length = stream.ReadVersion(1, "DKnowledgeBase.ReadBin (1)");
                 if (length > 0)
-                    TranslatedInformation.LoadFromStream(stream);
+                    fDisplayName = TranslatedInformation.LoadFromStream(stream);
 
                 // Make sure we don't have to resize the lists too much as we load items into them.
                 fGroups.Capacity = stream.ReadInt();
@@ -2872,6 +2865,7 @@ namespace NetWeaver2.Engine
                     if (length2 % 5 == 0)
                         TNW_Callbacks.Busy();
 
+                    stream.WriteInt(tsLst[length2].ID);
                     tsLst[length2].WriteBin(ref stream);
                     TNW_Callbacks.UpdateStatus((double)length2 / (double)recordCount);
                 }
