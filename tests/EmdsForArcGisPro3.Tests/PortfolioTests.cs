@@ -1,0 +1,63 @@
+using System.Data;
+using EmdsForArcGisPro3.DatabaseServices;
+using EmdsForArcGisPro3.Services.Portfolio;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace EmdsForArcGisPro3.Tests;
+
+public class PortfolioTests
+{
+    private static DataTable Projects()
+    {
+        var table = new DataTable("stands");
+        table.Columns.Add("id", typeof(int));
+        table.Columns.Add("benefit", typeof(double));
+        table.Columns.Add("cost", typeof(double));
+        table.Columns.Add("fund", typeof(string));
+        table.Rows.Add(1, 10.0, 5.0, "state");
+        table.Rows.Add(2, 9.0, 1.0, "federal");
+        table.Rows.Add(3, 4.0, 4.0, "state");
+        table.Rows.Add(4, 6.0, 2.0, "state");
+        return table;
+    }
+
+    private static Dictionary<int, (int Rank, int Selected)> Read(Dictionary<string, object> response)
+    {
+        var table = EmdsDataProcessor.ConvertXmlStringToDataTable((string)response["outputTable"], null).Result;
+        return table.Rows.Cast<DataRow>().ToDictionary(r => (int)r["id"], r => ((int)r["PortfolioRank"], (int)r["Selected"]));
+    }
+
+    [Fact]
+    public async Task SelectsByBenefitCostRatioWhileTheBudgetHolds()
+    {
+        var response = await new EmdsPortfolioProcessor().LpaProcessPortfolio1(Projects(), "id", "benefit", "fund", "cost", "_", 8.0, Guid.Empty,
+            Guid.Empty, Guid.Empty, Guid.Empty, "plan", string.Empty, "acres", "$", false, false, true, false, false, false, null);
+
+        var rows = Read(response);
+        Assert.Equal((1, 1), rows[2]);
+        Assert.Equal((2, 1), rows[4]);
+        Assert.Equal((3, 1), rows[1]);
+        Assert.Equal((4, 0), rows[3]);
+        Assert.Equal(8.0, (double)response["TotalCost"]);
+    }
+
+    [Fact]
+    public async Task FundingCategoryBudgetsLimitTheirOwnRows()
+    {
+        var budgets = new DataTable();
+        budgets.Columns.Add("category", typeof(string));
+        budgets.Columns.Add("budget", typeof(string));
+        budgets.Rows.Add("state", "$6");
+
+        var response = await new EmdsPortfolioProcessor().LpaProcessPortfolioWithPortfolio(Projects(), "id", "benefit", "fund", "cost", 100.0,
+            Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, "plan", string.Empty, "acres", "$", false, true, false, false, string.Empty,
+            JsonConvert.SerializeObject(budgets), null);
+
+        var rows = Read(response);
+        Assert.Equal(1, rows[1].Selected);
+        Assert.Equal(1, rows[2].Selected);
+        Assert.Equal(0, rows[4].Selected);
+        Assert.Equal(0, rows[3].Selected);
+    }
+}
