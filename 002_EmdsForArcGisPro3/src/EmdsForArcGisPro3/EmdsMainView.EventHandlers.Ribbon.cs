@@ -13,7 +13,6 @@ using DevExpress.Xpf.Grid;
 using EmdsForArcGisPro3.Controls;
 using EmdsForArcGisPro3.DatabaseServices;
 using EmdsForArcGisPro3.Models;
-using EmdsForArcGisPro3.Utilities;
 using EmdsForArcGisPro3.Wizards;
 using System;
 using System.Collections.Generic;
@@ -32,6 +31,7 @@ using FrameworkApplication = ArcGIS.Desktop.Framework.FrameworkApplication;
 using ItemClickEventArgs = DevExpress.Xpf.Bars.ItemClickEventArgs;
 using Path = System.IO.Path;
 using Project = ArcGIS.Desktop.Core.Project;
+using Layer = ArcGIS.Desktop.Mapping.Layer;
 
 
 namespace EmdsForArcGisPro3

@@ -21,7 +21,6 @@ using DevExpress.Mvvm;
 using DevExpress.Xpf.Core;
 using EmdsForArcGisPro3.Controls;
 using EmdsForArcGisPro3.Models;
-using EmdsForArcGisPro3.Utilities;
 using EmdsForArcGisPro3.Wizards;
 using Serilog;
 using GeometryType = ArcGIS.Core.Geometry.GeometryType;
@@ -153,7 +152,7 @@ namespace EmdsForArcGisPro3
                         newStrategicAnalysis.TxtAnalysisName.Text, id, newStrategicAnalysis.TxtNetWeaverFileName.Text,
                         newStrategicAnalysis.OutputTable, newStrategicAnalysis.OutputTable, newStrategicAnalysis.OutputTable, newStrategicAnalysis.OutputTable,
                         newStrategicAnalysis.OverlayName, newStrategicAnalysis.OverlayName, newStrategicAnalysis.OverlayName, string.Empty,
-                        Utility.ByteArrayToHexString(Utility.FileToByteArray(newStrategicAnalysis.TxtNetWeaverFileName.Text)),
+                        DatabaseServices.EmdsDataProcessor.ByteArrayToHexString(DatabaseServices.EmdsDataProcessor.FileToByteArray(newStrategicAnalysis.TxtNetWeaverFileName.Text)),
                         DateTime.Now, DateTime.Now, _masterEmdsDataName, newStrategicAnalysis.OverlayName, newStrategicAnalysis.OutputTable,
                         nodeList, textComment, newStrategicAnalysis.IgnoreString, "Netweaver", resultsString);
 

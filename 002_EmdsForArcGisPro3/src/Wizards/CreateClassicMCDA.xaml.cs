@@ -14,11 +14,9 @@ using System.Windows.Controls;
 using System.Xml;
 using System.Xml.Linq;
 using ArcGIS.Core.Data;
-using ArcGIS.Desktop.Catalog;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using EmdsForArcGisPro3.DatabaseServices;
-using EmdsForArcGisPro3.Dialogs;
 using EmdsForArcGisPro3.Engines;
 using Microsoft.Win32;
 using DevExpress.Xpf.Grid;
@@ -35,14 +33,10 @@ using TreeView = System.Windows.Controls.TreeView;
 using TableView = DevExpress.Xpf.Grid.TableView;
 using Path = System.IO.Path;
 using Microsoft.Win32.SafeHandles;
-using DevExpress.PivotGrid.OLAP;
 using Formatting = System.Xml.Formatting;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
-using ListBoxItem = DevExpress.Xpf.Editors.ListBoxItem;
 using TextBlock = System.Windows.Controls.TextBlock;
-using DevExpress.Data;
-using DevExpress.XtraPrinting.Native;
 
 #endregion
 
@@ -794,7 +788,9 @@ public partial class CreateClassicMCDA : Window
                 utopics,
                 Convert.ToInt32(LevelId ?? "1"),
                 string.Empty,
+                parentTaskOid: null,
                 outputTable: OutputTable,
+                IsRaster: IsRaster,
                 progress: progress);
 
             if (OutputResultsDictionary?.ContainsKey("ErrorMsg") == true)
@@ -815,11 +811,8 @@ public partial class CreateClassicMCDA : Window
             var returnTableDict = await _services.RetrieveDataTableAdvancedAsync(
                 (MasterDatabaseName ?? "").Replace(".gdb", ".sqlite"),
                 "classic__results",
-                useQueryFilter: false,
-                includeOnlySpareFields: false,
-                isNew: true,
-                isSelection: false,
-                progress: progress);
+                false, false, true, false,
+                progress);
 
             ImpactTable = ConvertXmlStringToDataTable(Convert.ToString(returnTableDict["TableData"]));
             GrdImpactTables.ItemsSource = ImpactTable.DefaultView;
@@ -1228,6 +1221,7 @@ public partial class CreateClassicMCDA : Window
                 string.Join("----", SecondPart),
                 string.Join("----", OtherItems),
                 currentAssessmentId,
+                null, null, true,
                 progress: progressFinal);
 
             Responses = new Dictionary<string, string>();

@@ -20,7 +20,6 @@ using ArcGIS.Desktop.Mapping;
 using DevExpress.Xpf.Editors;
 using EmdsForArcGisPro3.Models;
 using EmdsForArcGisPro3.ResultsForm;
-using EmdsForArcGisPro3.Utilities;
 using Newtonsoft.Json;
 using DevExpress.Xpf.RichEdit;
 using ArcGIS.Core.Data;

@@ -9,8 +9,6 @@ using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Framework;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Settings;
-using EmdsForArcGisPro3.Utilities;
 
 
 namespace EmdsForArcGisPro3.Wizards

@@ -1,8 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using ArcGIS.Core.Data;
-using ArcGIS.Desktop.Threading.Tasks;
-using NetTopologySuite.Geometries;
 
 
 

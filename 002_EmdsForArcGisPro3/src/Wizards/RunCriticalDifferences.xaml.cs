@@ -6,7 +6,6 @@ using DevExpress.Xpf.Bars;
 using EmdsForArcGisPro3.Engines;
 using EmdsForArcGisPro3.Models;
 using EmdsForArcGisPro3.ResultsForm;
-using EmdsForArcGisPro3.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -14,7 +13,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using static NWEng_dotNET_core.EM_DotNETLib.Basic_Analysis.Basic_Statistics;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
 using Window = System.Windows.Window;
 
@@ -84,7 +82,7 @@ public partial class RunCriticalDifferences : Window
 		var fieldsArray = fields.Split(',');
 		CmbSelectedField.SelectionChanged -= CmbSelectedField_OnSelectionChanged;
 		foreach (var field in fieldsArray)
-		{ Fields.Add(field); }
+		{ Fields.Add(field); CmbSelectedField.Items.Add(field); }
 		CmbSelectedField.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
 		CmbSelectedField.SelectedIndex = 0;
 		CmbSelectedField.SelectionChanged += CmbSelectedField_OnSelectionChanged;
@@ -420,7 +418,7 @@ public partial class RunCriticalDifferences : Window
 		CmbSelectedField.SelectionChanged -= CmbSelectedField_OnSelectionChanged;
 		Fields.Clear();
 		foreach (var field in fieldsArray)
-		{ Fields.Add(field); }
+		{ Fields.Add(field); CmbSelectedField.Items.Add(field); }
 		CmbSelectedField.SelectedIndex = 0;
 		CmbSelectedField.SelectionChanged += CmbSelectedField_OnSelectionChanged;
 	}

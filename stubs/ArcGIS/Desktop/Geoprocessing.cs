@@ -18,24 +18,38 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
 
     public delegate object GPToolExecuteEventHandler(string eventName, object o);
 
+    public interface IGPMessage
+    {
+        string Text { get; }
+    }
+
     public interface IGPResult
     {
         bool IsFailed { get; }
 
+        bool HasWarnings { get; }
+
         string ReturnValue { get; }
 
-        IEnumerable<string> Messages { get; }
+        IEnumerable<IGPMessage> Messages { get; }
     }
 
-    public static class Geoprocessing
+    public static partial class Geoprocessing
     {
+        private class Message : IGPMessage
+        {
+            public string Text { get; set; }
+        }
+
         private class Result : IGPResult
         {
             public bool IsFailed { get; set; }
 
+            public bool HasWarnings { get; set; }
+
             public string ReturnValue { get; set; }
 
-            public IEnumerable<string> Messages { get; set; } = Array.Empty<string>();
+            public IEnumerable<IGPMessage> Messages { get; set; } = Array.Empty<IGPMessage>();
         }
 
         public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
@@ -75,7 +89,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         output = args[0];
                         break;
                     default:
-                        return Task.FromResult<IGPResult>(new Result { IsFailed = true, Messages = new[] { toolPath + " needs ArcGIS Pro." } });
+                        return Task.FromResult<IGPResult>(new Result { IsFailed = true, Messages = new[] { new Message { Text = toolPath + " needs ArcGIS Pro." } } });
                 }
                 using var connection = new SqliteConnection("Data Source=" + database);
                 connection.Open();
@@ -86,7 +100,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             }
             catch (Exception ex)
             {
-                return Task.FromResult<IGPResult>(new Result { IsFailed = true, Messages = new[] { ex.Message } });
+                return Task.FromResult<IGPResult>(new Result { IsFailed = true, Messages = new[] { new Message { Text = ex.Message } } });
             }
         }
     }

@@ -16,6 +16,10 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         public static Task<T> Run<T>(Func<Task<T>> function) => Task.Run(function);
 
         public static Task Run(Action action, TaskCreationOptions creationOptions) => Task.Factory.StartNew(action, creationOptions);
+
+        public static Task<T> Run<T>(Func<T> function, TaskCreationOptions creationOptions) => Task.Factory.StartNew(function, creationOptions);
+
+        public static Task<T> Run<T>(Func<Task<T>> function, TaskCreationOptions creationOptions) => Task.Factory.StartNew(function, creationOptions).Unwrap();
     }
 
     public class ProgressDialog : IDisposable

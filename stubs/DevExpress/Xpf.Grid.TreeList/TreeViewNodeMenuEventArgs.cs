@@ -3,7 +3,7 @@ using DevExpress.Xpf.Grid;
 
 namespace DevExpress.Xpf.Grid.TreeList;
 
-public class TreeViewNodeMenuEventArgs : System.EventArgs
+public class TreeViewNodeMenuEventArgs : System.Windows.RoutedEventArgs
 {
     public TreeListNode Node { get; set; }
 }

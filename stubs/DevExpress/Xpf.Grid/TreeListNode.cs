@@ -8,4 +8,12 @@ public class TreeListNode
     public object Content { get; set; }
 
     public List<TreeListNode> Nodes { get; } = [];
+
+    public bool IsExpanded { get; set; }
+
+    public void ExpandAll()
+    {
+        IsExpanded = true;
+        foreach (TreeListNode node in Nodes) node.ExpandAll();
+    }
 }

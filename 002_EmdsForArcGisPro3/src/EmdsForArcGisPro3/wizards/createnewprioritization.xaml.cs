@@ -14,7 +14,6 @@ using ArcGIS.Core.Data;
 using DevExpress.Xpf.Grid;
 using Microsoft.Win32;
 using EmdsForArcGisPro3.Engines;
-using EmdsForArcGisPro3.Utilities;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using ArcGIS.Desktop.Core;

@@ -34,7 +34,7 @@ namespace ArcGIS.Core.Data
         }
     }
 
-    public class Geodatabase : Datastore
+    public partial class Geodatabase : Datastore
     {
         private readonly Uri _path;
 
@@ -98,7 +98,7 @@ namespace ArcGIS.Core.Data
         {
             var fields = ReadFields(name);
             if (fields.Count == 0) throw new Exceptions.GeodatabaseTableException("No table named " + name + " in " + _path.LocalPath);
-            Dataset dataset = typeof(T) == typeof(Table) ? new Table(this, Unqualify(name), fields) : new FeatureClass(this, Unqualify(name), fields);
+            Dataset dataset = typeof(T) == typeof(Table) ? new Table(this, Unqualify(name), fields) : typeof(T) == typeof(RasterDataset) ? new RasterDataset(this, Unqualify(name)) : new FeatureClass(this, Unqualify(name), fields);
             return (T)dataset;
         }
     }

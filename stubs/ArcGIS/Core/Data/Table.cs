@@ -69,7 +69,7 @@ namespace ArcGIS.Core.Data
         }
     }
 
-    public class FeatureClassDefinition : TableDefinition
+    public partial class FeatureClassDefinition : TableDefinition
     {
         public FeatureClassDefinition(string name, IReadOnlyList<Field> fields) : base(name, fields)
         {
@@ -92,7 +92,7 @@ namespace ArcGIS.Core.Data
         }
     }
 
-    public class Table : Dataset
+    public partial class Table : Dataset
     {
         private readonly Geodatabase _geodatabase;
         private readonly string _name;
@@ -160,7 +160,7 @@ namespace ArcGIS.Core.Data
 
         private List<Field> Fields { get; }
 
-        public FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(GetName(), Fields);
+        public new FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(GetName(), Fields) { Owner = this };
     }
 
     public class Row : IDisposable

@@ -1,0 +1,444 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using ArcGIS.Core.Data;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
+using DevExpress.Xpf.Bars;
+using EmdsForArcGisPro3.DatabaseServices;
+using EmdsForArcGisPro3.Engines;
+using EmdsForArcGisPro3.Models;
+using EmdsForArcGisPro3.ResultsForm;
+using EmdsForArcGisPro3.Wizards;
+using Microsoft.Win32;
+using MessageBox = System.Windows.MessageBox;
+
+namespace EmdsForArcGisPro3
+{
+    /// <summary>
+    /// The handlers of the project tree's context menu and of the view's buttons.
+    /// </summary>
+    public partial class EmdsMainView : UserControl
+    {
+        private EmdsTreeViewItem SelectedNode => ProjectTree.SelectedItem as EmdsTreeViewItem;
+
+        private EmdsTreeViewItem ParentOf(EmdsTreeViewItem node) => projectItems.FirstOrDefault(x => x.ID == node.ParentID);
+
+        private static Guid TagGuid(EmdsTreeViewItem node, string key) =>
+            node != null && node.Tag.TryGetValue(key, out string value) && Guid.TryParse(value, out Guid id) ? id : Guid.Empty;
+
+        private void SaveProjectTree()
+        {
+            Services.UpdateProjectTree(JsonSerializer.Serialize(projectItems));
+            ProjectTree.ItemsSource = projectItems;
+            ProjectTree.RefreshData();
+        }
+
+        private async Task OpenProject()
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (node == null || node.NodeType != "project")
+                return;
+            ProjectOid = Guid.Parse(node.Tag["projectOid"]);
+            Dictionary<string, string> response = await Services.OpenProjectAsync(ProjectOid).ConfigureAwait(true);
+            if (response.TryGetValue("ErrorMsg", out string error))
+            {
+                MessageBox.Show("Error opening project: " + error);
+                return;
+            }
+            ProjectName = response["ProjectName"];
+            if (response.TryGetValue("OverlayLayerName", out string overlay))
+                MasterOverlayName = overlay;
+            CurrentProjectTag = node.Tag;
+            using (EMDSDataContext dbContext = new EMDSDataContext())
+                CurrentProject = dbContext.Projects.FirstOrDefault(p => p.Id == ProjectOid);
+            string projectDirectory = EmdsProjectsDirectory + ProjectName.Replace(" ", "_").Trim();
+            string geodatabase = Path.Combine(projectDirectory, "emds.geodatabase");
+            if (File.Exists(geodatabase))
+            {
+                await QueuedTask.Run(() =>
+                {
+                    MasterWorkspace = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(geodatabase)));
+                    MasterGeodatabaseFileName = MasterWorkspace.GetPath().LocalPath;
+                    MasterGeodatabaseSdeFile = MasterGeodatabaseFileName;
+                }).ConfigureAwait(true);
+                _masterEmdsDataName = MasterGeodatabaseFileName;
+            }
+            string aprx = Path.Combine(projectDirectory, ProjectName.Replace(" ", "_") + ".aprx");
+            if (File.Exists(aprx))
+                await ArcGIS.Desktop.Core.Project.OpenAsync(aprx).ConfigureAwait(true);
+            HighlightProjectNode(ProjectOid);
+            EmdsHelpText.Text = "Project " + ProjectName + " is open. Right-click it to create an assessment.";
+        }
+
+        private void CreateNewAssessmentButton_Click(object sender, RoutedEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (node == null || node.NodeType != "project" || ProjectOid != TagGuid(node, "projectOid") || MasterWorkspace == null)
+            {
+                MessageBox.Show("Please open a project and select it before creating an assessment.");
+                return;
+            }
+            List<string> layerNames = JsonSerializer.Deserialize<List<string>>(node.Tag["baseLayers"]);
+            if (layerNames.Count == 0)
+            {
+                MessageBox.Show("The project has no base layers.");
+                return;
+            }
+            string assessmentName = "Assessment " + (projectItems.Count(x => x.ParentID == node.ID) + 1);
+            string overlayName = assessmentName.Replace(" ", "_") + "__Overlay";
+            string[] operations = layerNames.Select((x, i) => i == 0 ? "include layer as target" : "include layer along with map").ToArray();
+            string userName = WindowsIdentity.GetCurrent().Name;
+            Dictionary<string, object> generated = Services.GenerateAssessment(ProjectOid, MasterWorkspace, layerNames.ToArray(), operations, overlayName);
+            if (generated.ContainsKey("ErrorMsg"))
+            {
+                MessageBox.Show("Error creating assessment: " + generated["ErrorMsg"]);
+                return;
+            }
+            Dictionary<string, object> saved = Services.SaveNewAssessment(ProjectOid, assessmentName, userName, DateTime.Now, userName, DateTime.Now, overlayName,
+                string.Join(",", layerNames), string.Join(",", layerNames), MasterGeodatabaseFileName, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+            int nodeId = Random.Next();
+            EmdsTreeViewItem assessment = new EmdsTreeViewItem(nodeId, node.ID, assessmentName, new Dictionary<string, string>
+            {
+                { "assessmentName", assessmentName },
+                { "assessmentOid", Convert.ToString(saved["SpatialReferenceID"]) },
+                { "parentOid", Convert.ToString(ProjectOid) },
+                { "overlayName", overlayName },
+                { "treeId", Convert.ToString(nodeId) },
+                { "nodeType", "assessment" }
+            }, "assessment");
+            projectItems.Add(assessment);
+            CurrentAssessment = assessmentName;
+            CurrentAssessmentTag = assessment.Tag;
+            MasterOverlayName = overlayName;
+            SaveProjectTree();
+            EmdsHelpText.Text = "Assessment created. Right-click it to create a task path.";
+        }
+
+        private void CreateNewTaskPathButton_Click(object sender, RoutedEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (node == null || node.NodeType != "assessment")
+            {
+                MessageBox.Show("Please select an assessment before creating a task path.");
+                return;
+            }
+            string userName = WindowsIdentity.GetCurrent().Name;
+            string taskPathName = "Task Path " + (projectItems.Count(x => x.ParentID == node.ID) + 1);
+            string overlayName = node.Tag["overlayName"];
+            Dictionary<string, object> saved = Services.SaveNewAnalysis(ProjectOid, TagGuid(node, "assessmentOid"), taskPathName, userName, DateTime.Now, userName, DateTime.Now,
+                string.Empty, overlayName, string.Empty, string.Empty, string.Empty, overlayName, string.Empty, string.Empty, overlayName, string.Empty, string.Empty,
+                DateTime.Now, DateTime.Now, MasterGeodatabaseFileName, overlayName, overlayName, string.Empty, string.Empty, "created task path", "TaskPath");
+            int nodeId = Random.Next();
+            Dictionary<string, string> tag = new Dictionary<string, string>(node.Tag)
+            {
+                ["analysisName"] = taskPathName,
+                ["analysisOid"] = Convert.ToString(saved["ProvenanceID"]),
+                ["treeId"] = Convert.ToString(nodeId),
+                ["nodeType"] = "analysis"
+            };
+            projectItems.Add(new EmdsTreeViewItem(nodeId, node.ID, taskPathName, tag, "analysis"));
+            SaveProjectTree();
+            EmdsHelpText.Text = "Task path created. Right-click it to create a task.";
+        }
+
+        // A task path's task: one item for each engine, shown as a second menu on the tree.
+        private void CreateNewTaskButton_Click(object sender, RoutedEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (node == null || node.NodeType != "analysis")
+            {
+                MessageBox.Show("Please select a task path before creating a task.");
+                return;
+            }
+            Guid assessmentOffset = TagGuid(node, "assessmentOid");
+            Guid analysisOffset = TagGuid(node, "analysisOid");
+            EmdsTreeViewItem assessment = ParentOf(node);
+            CurrentAssessmentTag = assessment.Tag;
+            CurrentAssessment = assessment.Name;
+            const int levelId = 1;
+            Dictionary<string, Func<Task>> tasks = new Dictionary<string, Func<Task>>
+            {
+                { "CDP Prioritization", () => NewPrioritization(false, assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) },
+                { "NetWeaver Analysis", () => RunNewNetWeaverWizard(false, assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) },
+                { "Classic MCDA", () => RunWizard(new CreateClassicMCDA { ProjectName = ProjectName, AssessmentName = assessment.Name, LevelId = Convert.ToString(levelId),
+                    MasterWorkspace = MasterWorkspace, MasterDatabaseName = MasterGeodatabaseFileName, OverlayName = assessment.Tag["overlayName"],
+                    CurrentSymbology = CurrentSymbology, IsSpatialLite = IsSpatialLite, IsNew = true }) },
+                { "Tactical Actions", () => RunWizard(new CreateTacticalActions { ProjectOid = ProjectOid, AssessmentOid = assessmentOffset, AnalysisOid = analysisOffset,
+                    ProjectName = ProjectName, AssessmentName = assessment.Name, OverlayName = assessment.Tag["overlayName"], MasterWorkspace = MasterWorkspace,
+                    MasterDatabaseName = MasterGeodatabaseFileName, CurrentSymbology = CurrentSymbology, IsNew = true, treeProjectInfo = PathAsWinFormsTree(node) }) },
+                { "LPA", () => RunWizard(new CreateNewLPA()) },
+                { "SMILE", () => RunWizard(new CreateNewSmile()) },
+                { "Portfolio", () => RunNewPortfolio(assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) }
+            };
+            MyContextMenu.Items.Clear();
+            foreach (KeyValuePair<string, Func<Task>> task in tasks)
+            {
+                BarButtonItem item = new BarButtonItem { Content = task.Key };
+                item.ItemClick += async delegate { await task.Value().ConfigureAwait(true); };
+                MyContextMenu.Items.Add(item);
+            }
+            MyContextMenu.IsOpen = true;
+        }
+
+        // The tree path down to node, as the WinForms tree that CreateTacticalActions reads its level and tags from.
+        private System.Windows.Forms.TreeView PathAsWinFormsTree(EmdsTreeViewItem node)
+        {
+            List<EmdsTreeViewItem> path = new List<EmdsTreeViewItem>();
+            for (EmdsTreeViewItem item = node; item != null; item = ParentOf(item))
+                path.Insert(0, item);
+            System.Windows.Forms.TreeView tree = new System.Windows.Forms.TreeView();
+            System.Windows.Forms.TreeNodeCollection nodes = tree.Nodes;
+            System.Windows.Forms.TreeNode last = null;
+            foreach (EmdsTreeViewItem item in path)
+            {
+                last = new System.Windows.Forms.TreeNode(item.Name) { Tag = item.Tag };
+                nodes.Add(last);
+                nodes = last.Nodes;
+            }
+            tree.SelectedNode = last;
+            return tree;
+        }
+
+        private static Task RunWizard(Window wizard)
+        {
+            wizard.ShowDialog();
+            return Task.CompletedTask;
+        }
+
+        private void btnAssessmentComments_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            Guid assessmentOid = TagGuid(node, "assessmentOid");
+            Dictionary<string, object> comments = Services.RetrieveAssessmentComments(ProjectOid, assessmentOid, false);
+            CommentsEditor commentsEditor = new CommentsEditor
+            {
+                Title = "Comments for " + node.Name,
+                RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
+            };
+            if (commentsEditor.ShowDialog() == true)
+                Services.SaveAssessmentComments(ProjectOid, assessmentOid, commentsEditor.RtfString);
+        }
+
+        private void btnTaskWorkflowComments_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            Guid assessmentOid = TagGuid(node, "assessmentOid");
+            Guid analysisOid = TagGuid(node, "analysisOid");
+            Guid taskOid = TagGuid(node, "workflowTaskOid");
+            Dictionary<string, object> comments = Services.RetrieveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, false);
+            CommentsEditor commentsEditor = new CommentsEditor
+            {
+                Title = "Comments for " + node.Name,
+                RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
+            };
+            if (commentsEditor.ShowDialog() == true)
+                Services.SaveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, commentsEditor.RtfString);
+        }
+
+        private void RemoveNodeAndChildren(EmdsTreeViewItem node)
+        {
+            foreach (EmdsTreeViewItem child in projectItems.Where(x => x.ParentID == node.ID).ToList())
+                RemoveNodeAndChildren(child);
+            projectItems.Remove(node);
+        }
+
+        private void btnDeleteAssessment_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (AskUserConfirmation() != UserResponse.Yes)
+                return;
+            Services.UpdateAssessmentStatus(ProjectOid, TagGuid(node, "assessmentOid"), true);
+            RemoveNodeAndChildren(node);
+            SaveProjectTree();
+        }
+
+        private void btnDeleteTaskWorkflow_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (AskUserConfirmation() != UserResponse.Yes)
+                return;
+            Services.UpdateTaskStatus(ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"), null, true);
+            RemoveNodeAndChildren(node);
+            SaveProjectTree();
+        }
+
+        private void btnExportProjects_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            new ExportProject().ShowDialog();
+            SaveFileDialog sfd = new SaveFileDialog
+            {
+                Filter = "EMDS Project (*.zip)|*.zip",
+                FileName = node.Name.Replace(" ", "_") + ".zip"
+            };
+            if (sfd.ShowDialog() != true)
+                return;
+            Dictionary<string, object> response = Services.ExportProject(TagGuid(node, "projectOid"), Path.GetDirectoryName(sfd.FileName), Path.GetFileName(sfd.FileName), true, true);
+            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + sfd.FileName);
+        }
+
+        private void btnImportProjects_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            OpenFileDialog ofd = new OpenFileDialog
+            {
+                Filter = "EMDS Project (*.zip)|*.zip"
+            };
+            if (ofd.ShowDialog() != true)
+                return;
+            Dictionary<string, object> response = Services.ImportProject(ofd.FileName, EmdsProjectsDirectory);
+            if (response.ContainsKey("ErrorMsg"))
+            {
+                MessageBox.Show("Error importing project: " + response["ErrorMsg"]);
+                return;
+            }
+            int nodeId = Random.Next();
+            string projectName = Convert.ToString(response["ProjectName"]);
+            projectItems.Add(new EmdsTreeViewItem(nodeId, 1, projectName, new Dictionary<string, string>
+            {
+                { "projectName", projectName },
+                { "projectOid", Convert.ToString(response["ProjectID"]) },
+                { "treeId", Convert.ToString(nodeId) },
+                { "nodeType", "project" },
+                { "baseLayers", "[]" }
+            }, "project"));
+            SaveProjectTree();
+        }
+
+        private void BtnPublishtoEMDS_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            new PublishToEmdsOnline().ShowDialog();
+        }
+
+        private void btnPublishtoArcGISOnline_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            new PublishToArcGis().ShowDialog();
+        }
+
+        private DataTable RetrieveResultsTable(EmdsTreeViewItem node)
+        {
+            Dictionary<string, object> response = Services.RetrieveTableByNumbers(MasterGeodatabaseFileName, ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"),
+                TagGuid(node, "workflowTaskOid"), string.Empty, string.Empty, false, false, false, MasterWorkspace);
+            return response["TableData"] as DataTable;
+        }
+
+        private void DisplayResultsGridButton_Click(object sender, RoutedEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (node == null || !node.Tag.ContainsKey("workflowTaskOid"))
+            {
+                MessageBox.Show("Please select a task's results first.");
+                return;
+            }
+            DisplayGrid displayGrid = new DisplayGrid
+            {
+                Table = RetrieveResultsTable(node)
+            };
+            displayGrid.InitInformation();
+            displayGrid.ShowDialog();
+        }
+
+        private void btnResultsInChart_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            DisplayChart displayChart = new DisplayChart
+            {
+                dataSet11 = RetrieveResultsTable(SelectedNode)
+            };
+            displayChart.InitCharts();
+            displayChart.ShowDialog();
+        }
+
+        // CDP results open in the prioritization display (contributions, sensitivity, trade-offs); other engines' in the grid.
+        private void btnResultsInHotlinkViewer_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            if (!node.Tag.TryGetValue("engine", out string engine) || !engine.Equals("cdp", StringComparison.OrdinalIgnoreCase))
+            {
+                DisplayResultsGridButton_Click(sender, e);
+                return;
+            }
+            Guid assessmentOid = TagGuid(node, "assessmentOid");
+            Guid analysisOid = TagGuid(node, "analysisOid");
+            Guid taskOid = TagGuid(node, "workflowTaskOid");
+            Dictionary<string, object> input = Services.RetrieveTableByNumbers(MasterGeodatabaseFileName, ProjectOid, assessmentOid, analysisOid, taskOid,
+                string.Empty, string.Empty, true, false, false, MasterWorkspace);
+            PaIndividualDisplay display = new PaIndividualDisplay
+            {
+                ProjectOid = ProjectOid,
+                AssessmentOid = assessmentOid,
+                ProvenanceOid = analysisOid,
+                TaskOid = taskOid,
+                CurrentNode = node,
+                PrioritizationName = node.Name,
+                CdpModelFileName = node.Tag["modelFileName"],
+                InputTableName = node.Tag["inputTableName"],
+                InputDataTable = input["TableData"] as DataTable,
+                ResultsTable = RetrieveResultsTable(node),
+                AliasTableString = Services.RetrieveAliasTableByNumbers(ProjectOid, assessmentOid, analysisOid, taskOid, true)["TableData"],
+                EmdsDatabaseName = MasterGeodatabaseFileName
+            };
+            if (!display.InitItems())
+                return;
+            if (File.Exists(display.CdpModelFileName))
+                display.HierarchyViewer.LoadFile(display.CdpModelFileName);
+            display.ShowDialog();
+        }
+
+        // The tasks of the project that hold results, each with the fields of its results table, to compare two or more of them.
+        private async void btnCompareDifferences_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            List<EmdsTreeViewItem> taskNodes = projectItems.Where(x => x.Tag.ContainsKey("workflowTaskOid") && x.Tag.ContainsKey("tableName")).ToList();
+            Dictionary<string, string> fields = new Dictionary<string, string>();
+            foreach (EmdsTreeViewItem taskNode in taskNodes)
+                fields[taskNode.Name] = string.Join(",", (await RetrieveFieldList(taskNode.Tag["tableName"]).ConfigureAwait(true))
+                    .Where(x => x.FieldType == FieldType.Double || x.FieldType == FieldType.Single).Select(x => x.Name));
+            RunCriticalDifferences differences = new RunCriticalDifferences
+            {
+                projectId = ProjectOid,
+                assessmentOid = TagGuid(node, "assessmentOid"),
+                analysisOid = TagGuid(node, "analysisOid"),
+                workflowTaskOid = TagGuid(node, "workflowTaskOid"),
+                AnalysisName = node.Name,
+                AssessmentName = node.Tag.TryGetValue("assessmentName", out string assessment) ? assessment : string.Empty,
+                DatabaseName = MasterGeodatabaseFileName,
+                Service = Services,
+                EmdsProjectsDirectory = EmdsProjectsDirectory,
+                IsSpatialLite = IsSpatialLite,
+                MasterGeodatabaseSdeFile = MasterGeodatabaseSdeFile,
+                MasterWorkspace = MasterWorkspace,
+                FeatureFieldsDictionary = fields,
+                tasks = taskNodes.Select(x => new TaskParentTask
+                {
+                    TaskName = x.Name,
+                    TaskOid = TagGuid(x, "workflowTaskOid"),
+                    ProvenanceOid = TagGuid(x, "analysisOid"),
+                    AssessmentOid = TagGuid(x, "assessmentOid")
+                }).ToList()
+            };
+            differences.CmbSelectedTable.ItemsSource = fields.Keys.ToList();
+            differences.CmbSelectedTable.SelectedItem = node.Name;
+            differences.InitDialog();
+            differences.ShowDialog();
+        }
+
+        // The report of a task: its comments and its steps, as saved with the task.
+        private void btnCreateReport_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            Dictionary<string, object> comments = Services.RetrieveTaskComments(ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"), TagGuid(node, "workflowTaskOid"), true);
+            CommentsEditor report = new CommentsEditor
+            {
+                Title = "Report for " + node.Name,
+                RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
+            };
+            report.ShowDialog();
+        }
+    }
+}

@@ -1,0 +1,145 @@
+// Stands in for ArcGIS.Desktop.Framework (ArcGIS Pro SDK): the add-in's Module, DockPane and Button base classes,
+// FrameworkApplication (modules named in Config.daml, the dock pane manager, map panes) and Dialogs.MessageBox.
+// Pro creates the module, dock panes and buttons from Config.daml; here they are created by whoever asks for them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using ArcGIS.Desktop.Framework.Contracts;
+using ArcGIS.Desktop.Mapping;
+
+namespace ArcGIS.Desktop.Framework.Contracts
+{
+    public abstract class PlugIn
+    {
+        public string ID { get; internal set; }
+
+        public string Caption { get; set; }
+    }
+
+    public abstract class Module : PlugIn
+    {
+        protected virtual bool Initialize() => true;
+
+        protected virtual bool CanUnload() => true;
+
+        internal bool Load() => Initialize();
+
+        internal bool Unload() => CanUnload();
+    }
+
+    public abstract class DockPane : PlugIn
+    {
+        public bool IsVisible { get; private set; }
+
+        public void Activate(bool focus = false)
+        {
+            IsVisible = true;
+            OnShow(true);
+        }
+
+        public void Hide()
+        {
+            IsVisible = false;
+            OnShow(false);
+        }
+
+        protected virtual void OnShow(bool isVisible)
+        {
+        }
+    }
+
+    public abstract class Button : PlugIn
+    {
+        public bool Enabled { get; set; } = true;
+
+        protected virtual void OnClick()
+        {
+        }
+
+        internal void Click()
+        {
+            if (Enabled) OnClick();
+        }
+    }
+}
+
+namespace ArcGIS.Desktop.Framework
+{
+    public class DockPaneManager
+    {
+        private readonly Dictionary<string, DockPane> _panes = new Dictionary<string, DockPane>();
+
+        public IEnumerable<DockPane> DockPanes => _panes.Values;
+
+        public void Register(string id, DockPane pane)
+        {
+            pane.ID = id;
+            _panes[id] = pane;
+        }
+
+        public DockPane Find(string id) => _panes.TryGetValue(id, out DockPane pane) ? pane : null;
+    }
+
+    public class PaneCollection
+    {
+        public Task<MapView> CreateMapPaneAsync(Map map)
+        {
+            MapView.Active = new MapView(map);
+            return Task.FromResult(MapView.Active);
+        }
+    }
+
+    public static class FrameworkApplication
+    {
+        private static readonly Dictionary<string, Module> Modules = new Dictionary<string, Module>();
+
+        public static DockPaneManager DockPaneManager { get; } = new DockPaneManager();
+
+        public static PaneCollection Panes { get; } = new PaneCollection();
+
+        public static void RegisterModule(string id, Module module)
+        {
+            module.ID = id;
+            Modules[id] = module;
+            module.Load();
+        }
+
+        public static Module FindModule(string id) => Modules.TryGetValue(id, out Module module) ? module : null;
+    }
+}
+
+namespace ArcGIS.Desktop.Framework.Dialogs
+{
+    /// <summary>Shows the message with WPF's MessageBox, loaded by name (Pro is a WPF program), or writes it to the console where WPF is absent.</summary>
+    public static class MessageBox
+    {
+        public static object Show(string messageText, string caption = "", Enum button = null, Enum icon = null)
+        {
+            Type wpf = Type.GetType("System.Windows.MessageBox, PresentationFramework");
+            var show = wpf?.GetMethods().FirstOrDefault(m => m.Name == "Show" && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(string), typeof(string) }));
+            if (show != null)
+                return show.Invoke(null, new object[] { messageText, caption });
+            Console.WriteLine((string.IsNullOrEmpty(caption) ? string.Empty : caption + ": ") + messageText);
+            return null;
+        }
+    }
+}
+
+namespace ArcGIS.Desktop.Framework.Threading.Tasks
+{
+    public class CancelableProgressor
+    {
+        public static CancelableProgressor None { get; } = new CancelableProgressor();
+    }
+}
+
+namespace ArcGIS.Desktop.Core.Geoprocessing
+{
+    public static partial class Geoprocessing
+    {
+        public static System.Threading.Tasks.Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values, IEnumerable<KeyValuePair<string, string>> environments,
+            ArcGIS.Desktop.Framework.Threading.Tasks.CancelableProgressor progressor, GPExecuteToolFlags flags) =>
+            ExecuteToolAsync(toolPath, values, environments, null, null, flags);
+    }
+}
