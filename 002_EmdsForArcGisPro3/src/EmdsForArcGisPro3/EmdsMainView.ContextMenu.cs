@@ -4,10 +4,12 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using DevExpress.Xpf.Bars;
@@ -298,16 +300,21 @@ namespace EmdsForArcGisPro3
                 MessageBox.Show("Error importing project: " + response["ErrorMsg"]);
                 return;
             }
-            int nodeId = Random.Next();
-            string projectName = Convert.ToString(response["ProjectName"]);
-            projectItems.Add(new EmdsTreeViewItem(nodeId, 1, projectName, new Dictionary<string, string>
+            // The imported project is the one of the database that the tree lacks.
+            foreach (KeyValuePair<string, string> project in Services.RetrieveProjectList())
             {
-                { "projectName", projectName },
-                { "projectOid", Convert.ToString(response["ProjectID"]) },
-                { "treeId", Convert.ToString(nodeId) },
-                { "nodeType", "project" },
-                { "baseLayers", "[]" }
-            }, "project"));
+                if (projectItems.Any(x => x.Tag.TryGetValue("projectOid", out string oid) && oid.Equals(project.Key, StringComparison.OrdinalIgnoreCase)))
+                    continue;
+                int nodeId = Random.Next();
+                projectItems.Add(new EmdsTreeViewItem(nodeId, 1, project.Value, new Dictionary<string, string>
+                {
+                    { "projectName", project.Value },
+                    { "projectOid", project.Key },
+                    { "treeId", Convert.ToString(nodeId) },
+                    { "nodeType", "project" },
+                    { "baseLayers", "[]" }
+                }, "project"));
+            }
             SaveProjectTree();
         }
 
@@ -428,17 +435,32 @@ namespace EmdsForArcGisPro3
             differences.ShowDialog();
         }
 
-        // The report of a task: its comments and its steps, as saved with the task.
+        // The report of a task: what was saved with it (name, engine, model, tables, dates) and its comments.
         private void btnCreateReport_ItemClick(object sender, ItemClickEventArgs e)
         {
             EmdsTreeViewItem node = SelectedNode;
-            Dictionary<string, object> comments = Services.RetrieveTaskComments(ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"), TagGuid(node, "workflowTaskOid"), true);
-            CommentsEditor report = new CommentsEditor
+            Dictionary<string, object> details = Services.RetrieveTaskComments(ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"), TagGuid(node, "workflowTaskOid"), true);
+            StringBuilder report = new StringBuilder();
+            foreach (KeyValuePair<string, object> detail in details.Where(x => x.Key != "Comments"))
+                report.AppendLine(detail.Key + ": " + detail.Value);
+            if (details.TryGetValue("Comments", out object comments))
+                report.AppendLine().Append(RtfToText(Convert.ToString(comments)));
+            new CommentsEditor
             {
                 Title = "Report for " + node.Name,
-                RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
-            };
-            report.ShowDialog();
+                RtfString = report.ToString()
+            }.ShowDialog();
+        }
+
+        private static string RtfToText(string rtf)
+        {
+            if (string.IsNullOrEmpty(rtf) || !rtf.TrimStart().StartsWith(@"{\rtf"))
+                return rtf;
+            FlowDocument document = new FlowDocument();
+            TextRange range = new TextRange(document.ContentStart, document.ContentEnd);
+            using (MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(rtf)))
+                range.Load(stream, DataFormats.Rtf);
+            return range.Text;
         }
     }
 }

@@ -6,7 +6,7 @@ using EmdsForArcGisPro3.Engines;
 namespace EmdsForArcGisPro3.Wizards
 {
     /// <summary>
-    /// Interaction logic for SampleWindow.xaml: lists the projects and deletes the one chosen.
+    /// Interaction logic for SampleWindow.xaml: lists the projects (id, name) and deletes the one chosen.
     /// </summary>
     public partial class SampleWindow : Window
     {
@@ -27,9 +27,9 @@ namespace EmdsForArcGisPro3.Wizards
         {
             if (LstProjects.SelectedItem is not System.Collections.Generic.KeyValuePair<string, string> project)
                 return;
-            if (MessageBox.Show("Delete project " + project.Key + "?", "Confirmation", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+            if (MessageBox.Show("Delete project " + project.Value + "?", "Confirmation", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
-            _services.DeleteProject(Guid.Parse(project.Value));
+            _services.DeleteProject(Guid.Parse(project.Key));
             LoadProjects();
         }
     }
