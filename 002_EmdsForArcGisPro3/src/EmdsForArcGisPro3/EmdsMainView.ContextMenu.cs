@@ -142,6 +142,7 @@ namespace EmdsForArcGisPro3
             {
                 ["analysisName"] = taskPathName,
                 ["analysisOid"] = Convert.ToString(saved["ProvenanceID"]),
+                ["workflowTaskOid"] = Convert.ToString(saved["WorkflowTaskID"]),
                 ["treeId"] = Convert.ToString(nodeId),
                 ["nodeType"] = "analysis"
             };
@@ -251,6 +252,15 @@ namespace EmdsForArcGisPro3
             projectItems.Remove(node);
         }
 
+        private void RemoveProjectNode(Guid projectId)
+        {
+            EmdsTreeViewItem node = projectItems.FirstOrDefault(x => x.NodeType == "project" && TagGuid(x, "projectOid") == projectId);
+            if (node == null)
+                return;
+            RemoveNodeAndChildren(node);
+            SaveProjectTree();
+        }
+
         private void btnDeleteAssessment_ItemClick(object sender, ItemClickEventArgs e)
         {
             EmdsTreeViewItem node = SelectedNode;
@@ -261,12 +271,15 @@ namespace EmdsForArcGisPro3
             SaveProjectTree();
         }
 
+        // A task path and its tasks: each is marked deleted on its own (a task id left out would mark every task of the assessment).
         private void btnDeleteTaskWorkflow_ItemClick(object sender, ItemClickEventArgs e)
         {
             EmdsTreeViewItem node = SelectedNode;
             if (AskUserConfirmation() != UserResponse.Yes)
                 return;
-            Services.UpdateTaskStatus(ProjectOid, TagGuid(node, "assessmentOid"), TagGuid(node, "analysisOid"), null, true);
+            foreach (EmdsTreeViewItem task in projectItems.Where(x => x == node || x.ParentID == node.ID).ToList())
+                if (TagGuid(task, "workflowTaskOid") != Guid.Empty)
+                    Services.UpdateTaskStatus(ProjectOid, TagGuid(task, "assessmentOid"), TagGuid(task, "analysisOid"), TagGuid(task, "workflowTaskOid"), true);
             RemoveNodeAndChildren(node);
             SaveProjectTree();
         }

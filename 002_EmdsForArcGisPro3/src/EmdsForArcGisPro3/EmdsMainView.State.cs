@@ -61,10 +61,16 @@ namespace EmdsForArcGisPro3
             set => ProjectProgress.Visibility = value;
         }
 
+        // Raised by the window that deletes projects (SampleWindow), so that the tree drops them.
+        internal static event Action<Guid> ProjectDeleted;
+
+        internal static void OnProjectDeleted(Guid projectId) => ProjectDeleted?.Invoke(projectId);
+
         public EmdsMainView()
         {
             InitializeComponent();
             LoadProjectTree();
+            ProjectDeleted += RemoveProjectNode;
         }
 
         // The tree of every project is kept as JSON in the app settings (Services.UpdateProjectTree); its root is the "mainProject" node.

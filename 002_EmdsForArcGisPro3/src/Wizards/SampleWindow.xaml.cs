@@ -30,6 +30,7 @@ namespace EmdsForArcGisPro3.Wizards
             if (MessageBox.Show("Delete project " + project.Value + "?", "Confirmation", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
             _services.DeleteProject(Guid.Parse(project.Key));
+            EmdsMainView.OnProjectDeleted(Guid.Parse(project.Key));
             LoadProjects();
         }
     }
