@@ -5,9 +5,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
-
-
-
 using Microsoft.EntityFrameworkCore;
 
 using Newtonsoft.Json;
