@@ -56,6 +56,18 @@ public class KnowledgeBaseTests
             "{\"name\": \"cover\", \"value\": " + cover + "}]}";
     }
 
+    // .nw2 as the add-in reads it: the WriteBin bytes, zlib-compressed
+    internal static Stream SaveZipped(DKnowledgeBase kb)
+    {
+        Stream raw = new MemoryStream();
+        kb.WriteBin(ref raw);
+        var zipped = new MemoryStream();
+        using (var deflater = new DeflaterOutputStream(zipped) { IsStreamOwner = false })
+            ((MemoryStream)raw).WriteTo(deflater);
+        zipped.Position = 0;
+        return zipped;
+    }
+
     private static double Goal(DKnowledgeBase kb, string name) => kb.GetNamedObject(name).Evaluate();
 
     [Fact]
@@ -65,15 +77,8 @@ public class KnowledgeBaseTests
         SetData(kb, "50", "10", "\"conifer\"");
         kb.GetNamedObject("Slope").PersistentIgnore = true;
 
-        Stream raw = new MemoryStream();
-        kb.WriteBin(ref raw);
-        var zipped = new MemoryStream();
-        using (var deflater = new DeflaterOutputStream(zipped) { IsStreamOwner = false })
-            ((MemoryStream)raw).WriteTo(deflater);
-        zipped.Position = 0;
-
         var loaded = new DKnowledgeBase();
-        loaded.LoadKbFromStream(new InflaterInputStream(zipped), "habitat.nw2");
+        loaded.LoadKbFromStream(new InflaterInputStream(SaveZipped(kb)), "habitat.nw2");
 
         Assert.Equal("Habitat model", loaded.GetName());
         Assert.Equal((1, 2, 1, 3), (loaded.GroupCount(), loaded.GoalCount(), loaded.CalcCount(), loaded.VarCount()));

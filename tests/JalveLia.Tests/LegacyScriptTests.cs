@@ -57,15 +57,9 @@ public class LegacyScriptTests
     public void Job3_ANwScriptConvertsToNw2AsTheAddInDoes()
     {
         var fromNw = ReadNw(WriteNw(KnowledgeBaseTests.BuildKb()));
-        Stream raw = new MemoryStream();
-        fromNw.WriteBin(ref raw);
-        var zipped = new MemoryStream();
-        using (var deflater = new DeflaterOutputStream(zipped) { IsStreamOwner = false })
-            ((MemoryStream)raw).WriteTo(deflater);
-        zipped.Position = 0;
 
         var kb = new DKnowledgeBase();
-        kb.LoadKbFromStream(new InflaterInputStream(zipped), "converted.nw2");
+        kb.LoadKbFromStream(new InflaterInputStream(KnowledgeBaseTests.SaveZipped(fromNw)), "converted.nw2");
         KnowledgeBaseTests.SetData(kb, "50", "10", "\"conifer\"");
 
         Assert.Equal(0.6875, kb.GetNamedObject("Habitat").Evaluate(), 10);

@@ -11,7 +11,7 @@ namespace NetWeaver2.Engine
      *
      *  A topic of the knowledge base (goal, group, calculated or simple variable, note).  Its value is
      *  its network's value (the first child), unless forced.  Values are cached until anything changes
-     *  (DSession.gLastDirt).  A topic can be ignored: for this session (Ignore), always (PersistentIgnore)
+     *  (DSession.ChangeCount).  A topic can be ignored: for this session (Ignore), always (PersistentIgnore)
      *  or whenever it has no data at all (ConditionalIgnore); an ignored topic drops out of the
      *  evaluation of the nodes that use it.
      */
@@ -21,7 +21,7 @@ namespace NetWeaver2.Engine
         protected List<DNode> fParents = new List<DNode>();
         private bool fForced;
         private double fForcedValue;
-        private int fEvalStamp;
+        private long fEvalStamp;
         private bool fPersistentIgnore;
         private bool fConditionalIgnore;
 
@@ -73,7 +73,7 @@ namespace NetWeaver2.Engine
 
         public override void Changed(NW_ChangeType typeChange)
         {
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
             fKB?.ObjectChanged(this, typeChange);
         }
 
@@ -91,7 +91,7 @@ namespace NetWeaver2.Engine
 
         public bool GetDirty()
         {
-            return fEvalStamp != DSession.gLastDirt;
+            return fEvalStamp != DSession.ChangeCount;
         }
 
         protected override double CurrentValue()
@@ -106,9 +106,8 @@ namespace NetWeaver2.Engine
             if (!GetDirty())
                 return fValue;
 
-            fEvalStamp = DSession.gLastDirt;
+            fEvalStamp = DSession.ChangeCount;
             fValue = ComputeValue();
-            fEvalStamp = DSession.gLastDirt;
             return fValue;
         }
 

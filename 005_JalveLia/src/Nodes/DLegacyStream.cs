@@ -17,6 +17,7 @@ namespace NetWeaver2.Engine
      */
     public class DLegacyStream
     {
+        [ThreadStatic]
         public static DKnowledgeBase currKnowledgeBase;
 
         private readonly string fText = "";

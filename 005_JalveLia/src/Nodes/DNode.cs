@@ -80,7 +80,7 @@ namespace NetWeaver2.Engine
         {
             fChildren.Add(child);
             child.BondTo(this);
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
             return child;
         }
 
@@ -97,7 +97,7 @@ namespace NetWeaver2.Engine
             parent.fChildren.Remove(this);
             if (fParent == parent)
                 fParent = null;
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
         }
 
         protected virtual double CurrentValue()

@@ -45,7 +45,7 @@ namespace NetWeaver2.Engine
             if (fConstants.TryGetValue(key, out double old) && old.Equals(x))
                 return false;
             fConstants[key] = x;
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
             return true;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 
 namespace NetWeaver2.Engine
 {
@@ -13,11 +14,30 @@ namespace NetWeaver2.Engine
         private static readonly Dictionary<Stream, int> fStreamVersions = new Dictionary<Stream, int>();
         private static readonly HashSet<NW_ChangeType> fPendingChanges = new HashSet<NW_ChangeType>();
 
-        /// <summary>True while a knowledge base is being read; suppresses change tracking.</summary>
-        public static bool GReading { get; set; }
+        [ThreadStatic]
+        private static bool fReading;
+        private static long fChangeCount = 1;
 
-        /// <summary>Dirt counter: bumped on every change that can alter a value, so cached values know they are stale.</summary>
+        /// <summary>True while a knowledge base is being read (on this thread); suppresses change tracking.</summary>
+        public static bool GReading
+        {
+            get { return fReading; }
+            set { fReading = value; }
+        }
+
+        /// <summary>Dirt counter of the knowledge bases.</summary>
         public static int gLastDirt = 1;
+
+        /// <summary>Count of the changes that can alter a value; a cached value is stale once it moves.</summary>
+        public static long ChangeCount
+        {
+            get { return Interlocked.Read(ref fChangeCount); }
+        }
+
+        public static void MarkDirty()
+        {
+            Interlocked.Increment(ref fChangeCount);
+        }
 
         public static string License { get; set; } = "";
         public static string UserName { get; set; } = Environment.UserName;
