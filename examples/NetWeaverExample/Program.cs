@@ -7,20 +7,23 @@ using WDObjNet;
 
 namespace NetWeaverExample
 {
-    // Loads a .nw2 knowledge base and a JSON data file, evaluates, and prints each goal with its truth value.
+    // Loads a .nw2 (or NetWeaver 1 .nw) knowledge base and a JSON data file, evaluates, and prints each goal with its truth value.
     public static class Program
     {
         public static int Main(string[] args)
         {
             if (args.Length != 2)
             {
-                Console.Error.WriteLine("usage: NetWeaverExample <knowledge-base.nw2> <data.json>");
+                Console.Error.WriteLine("usage: NetWeaverExample <knowledge-base.nw2|.nw> <data.json>");
                 return 2;
             }
 
             NetWeaverEngine engine = new NetWeaverEngine();
-            using (Stream stream = new InflaterInputStream(File.OpenRead(args[0])))
-                engine.KB.LoadKbFromStream(stream, args[0]);
+            if (Path.GetExtension(args[0]).Equals(".nw", StringComparison.OrdinalIgnoreCase))
+                engine.KB.Read(new DLegacyStream(File.ReadAllText(args[0])));
+            else
+                using (Stream stream = new InflaterInputStream(File.OpenRead(args[0])))
+                    engine.KB.LoadKbFromStream(stream, args[0]);
 
             engine.KB.CurrentDataAsJSON = File.ReadAllText(args[1]);
 
