@@ -121,7 +121,7 @@ public class KnowledgeBaseTests
         Assert.True(kb.GetConstant("gone", out double gone) && gone == double.MaxValue);
 
         var fn = Path.GetTempFileName();
-        File.WriteAllText(fn, "{\"k=7\": \"\", \"q=x\": \"\"}");
+        File.WriteAllLines(fn, new[] { "k=7", "q=x" });
         kb.ImportConstants(fn);
         File.Delete(fn);
         Assert.True(kb.GetConstant("k", out k) && k == 7);

@@ -1485,7 +1485,7 @@ namespace NetWeaver2.Engine
 
             try
             {
-                lst.LoadFromFile(fn);
+                foreach (string line in File.ReadAllLines(fn)) lst[line] = line;
                 if (lst.Count > 0)
                 {
                     foreach (KeyValuePair<string,object> item in lst)

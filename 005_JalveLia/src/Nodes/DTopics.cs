@@ -104,7 +104,7 @@ namespace NetWeaver2.Engine
 
         public override bool HasData()
         {
-            return fData != null || base.HasData();
+            return fData != null;
         }
 
         public override bool HasRawData()
@@ -199,7 +199,7 @@ namespace NetWeaver2.Engine
 
         internal override void CollectDataNeeds(List<DVarNode> needs, HashSet<DBossNode> seen)
         {
-            if (seen.Add(this))
+            if (!Forced(out _) && seen.Add(this))
                 needs.Add(this);
         }
     }
