@@ -61,11 +61,6 @@ namespace NetWeaver2.Engine
             set { base.Ignore = value; Changed(NW_ChangeType.changed_data); }
         }
 
-        public DKnowledgeBase ItsKnowledgeBase
-        {
-            get { return fKB; }
-        }
-
         protected override DKnowledgeBase GetItsKnowledgeBase()
         {
             return fKB;

@@ -89,12 +89,6 @@ namespace NetWeaver2.Engine
             return fHyperLink;
         }
 
-        public void SetHyperLink(string aLink)
-        {
-            fHyperLink = aLink ?? "";
-            Changed(NW_ChangeType.changed_docs);
-        }
-
         public bool HasHyperLink()
         {
             return fHyperLink.Length > 0;

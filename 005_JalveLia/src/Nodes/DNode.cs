@@ -43,11 +43,6 @@ namespace NetWeaver2.Engine
             set { fIgnore = value; }
         }
 
-        public DNode Parent
-        {
-            get { return fParent; }
-        }
-
         public virtual NW_NodeCodes ClassID()
         {
             return NW_NodeCodes.__NODE;

@@ -21,12 +21,6 @@ namespace JalveLia.TranslatedText
             return fTexts.Count > 0 ? fTexts[0].Value : "";
         }
 
-        public void SetTranslated(string lang, string text)
-        {
-            fTexts.RemoveAll(t => t.Key == lang);
-            fTexts.Add(new KeyValuePair<string, string>(lang, text));
-        }
-
         public static TranslatedInformation LoadFromStream(Stream stream)
         {
             TranslatedInformation result = new TranslatedInformation();
