@@ -8,10 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using EmdsForArcGisPro3.UserInterfaceControls.SqlInfrastructure;
 using Newtonsoft.Json;
-using static EmdsForArcGisPro3.DatabaseServices.SqliteAccessServices;
-using static EmdsForArcGisPro3.DatabaseServices.SqliteHelpers;
 using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
 namespace EmdsForArcGisPro3.DatabaseServices
@@ -201,7 +198,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Directory.CreateDirectory(destinationPath + "data");
             }
             catch (Exception) { }
-            File.WriteAllText(destinationPath + "data\\metadata.txt", info);
+            File.WriteAllText(Path.Combine(destinationPath + "data", "metadata.txt"), info);
 
             var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.sqlite";
 
@@ -322,7 +319,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 ExportAllModels(destinationPath + "data");
             if (progress != null)
                 UpdateInformation("Compressing metadata and map --- 60");
-            File.WriteAllText(destinationPath + "data\\metadata.txt", info);
+            File.WriteAllText(Path.Combine(destinationPath + "data", "metadata.txt"), info);
 
             var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.sqlite";
 

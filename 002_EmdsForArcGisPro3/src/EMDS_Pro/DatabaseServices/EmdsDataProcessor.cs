@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
-using NWEng_dotNET_core;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -27,7 +26,7 @@ public partial class EmdsDataProcessor
             EMDSProject = tt1.First();
         }
 
-        if (EMDSProject.Id != ProjectID)
+        if (EMDSProject?.Id != ProjectID)
         {
             Context = new EMDSDataContext();
             List<Project> testComp = Context.Projects.Include(prjt => prjt.ProjectTableLookups).Include(ls=>ls.LayerSymbologies).Include(s => s.SpatialReferences).ThenInclude(
