@@ -43,11 +43,6 @@ namespace NetWeaver2.Engine
             set { fIgnore = value; }
         }
 
-        public DNode Parent
-        {
-            get { return fParent; }
-        }
-
         public virtual NW_NodeCodes ClassID()
         {
             return NW_NodeCodes.__NODE;
@@ -80,7 +75,7 @@ namespace NetWeaver2.Engine
         {
             fChildren.Add(child);
             child.BondTo(this);
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
             return child;
         }
 
@@ -97,7 +92,7 @@ namespace NetWeaver2.Engine
             parent.fChildren.Remove(this);
             if (fParent == parent)
                 fParent = null;
-            DSession.gLastDirt++;
+            DSession.MarkDirty();
         }
 
         protected virtual double CurrentValue()
