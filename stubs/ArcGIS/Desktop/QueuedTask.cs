@@ -18,24 +18,9 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         public static Task Run(Action action, TaskCreationOptions creationOptions) => Task.Factory.StartNew(action, creationOptions);
     }
 
-    public class ProgressDialog : IDisposable
+    public class ProgressDialog
     {
         public ProgressDialog(string message, string cancelMessage, uint maxProgressValue, bool hideProgressBar)
-        {
-            Message = message;
-        }
-
-        public string Message { get; }
-
-        public void Show()
-        {
-        }
-
-        public void Hide()
-        {
-        }
-
-        public void Dispose()
         {
         }
     }

@@ -8,15 +8,6 @@ using Microsoft.Data.Sqlite;
 
 namespace ArcGIS.Core.Data
 {
-    public abstract class Datastore : IDisposable
-    {
-        public abstract Uri GetPath();
-
-        public void Dispose()
-        {
-        }
-    }
-
     public class FileGeodatabaseConnectionPath
     {
         public FileGeodatabaseConnectionPath(Uri path)
@@ -27,14 +18,7 @@ namespace ArcGIS.Core.Data
         public Uri Path { get; }
     }
 
-    public class MobileGeodatabaseConnectionPath : FileGeodatabaseConnectionPath
-    {
-        public MobileGeodatabaseConnectionPath(Uri path) : base(path)
-        {
-        }
-    }
-
-    public class Geodatabase : Datastore
+    public class Geodatabase
     {
         private readonly Uri _path;
 
@@ -43,7 +27,7 @@ namespace ArcGIS.Core.Data
             _path = connectionPath.Path;
         }
 
-        public override Uri GetPath() => _path;
+        public Uri GetPath() => _path;
 
         internal SqliteConnection Open()
         {

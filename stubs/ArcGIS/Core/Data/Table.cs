@@ -42,7 +42,7 @@ namespace ArcGIS.Core.Data
         }
     }
 
-    public abstract class Definition : IDisposable
+    public abstract class Definition
     {
         private readonly string _name;
         private readonly IReadOnlyList<Field> _fields;
@@ -56,10 +56,6 @@ namespace ArcGIS.Core.Data
         public string GetName() => _name;
 
         public IReadOnlyList<Field> GetFields() => _fields;
-
-        public void Dispose()
-        {
-        }
     }
 
     public class TableDefinition : Definition
