@@ -40,8 +40,7 @@ namespace SmilEMDS
             return _nodes.Select(n => new Parameter
             {
                 modelDataLinkName = n.Id,
-                modelDataLinkType = "String",
-                States = string.Join(";", n.States)
+                modelDataLinkType = "String"
             }).ToList();
         }
 
@@ -112,7 +111,5 @@ namespace SmilEMDS
         public string modelDataLinkName { get; set; }
 
         public string modelDataLinkType { get; set; }
-
-        public string States { get; set; }
     }
 }
