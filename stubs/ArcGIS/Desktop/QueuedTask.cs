@@ -22,24 +22,9 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         public static Task<T> Run<T>(Func<Task<T>> function, TaskCreationOptions creationOptions) => Task.Factory.StartNew(function, creationOptions).Unwrap();
     }
 
-    public class ProgressDialog : IDisposable
+    public class ProgressDialog
     {
         public ProgressDialog(string message, string cancelMessage, uint maxProgressValue, bool hideProgressBar)
-        {
-            Message = message;
-        }
-
-        public string Message { get; }
-
-        public void Show()
-        {
-        }
-
-        public void Hide()
-        {
-        }
-
-        public void Dispose()
         {
         }
     }

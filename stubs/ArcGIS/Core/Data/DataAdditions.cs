@@ -31,7 +31,7 @@ namespace ArcGIS.Core.Data
 
         public TableDefinition GetDefinition() => new TableDefinition(_name, _fields);
 
-        public Datastore GetDatastore() => _geodatabase;
+        public Geodatabase GetDatastore() => _geodatabase;
 
         public CIMDataConnection GetDataConnection() =>
             new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + _geodatabase.GetPath().LocalPath, Dataset = _name };
@@ -76,7 +76,7 @@ namespace ArcGIS.Core.Data
 
         public Uri GetPath() => new Uri(_geodatabase.GetPath().AbsoluteUri + "/" + _name);
 
-        public Datastore GetDatastore() => _geodatabase;
+        public Geodatabase GetDatastore() => _geodatabase;
     }
 
     public class Raster

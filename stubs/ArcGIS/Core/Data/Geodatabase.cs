@@ -8,15 +8,6 @@ using Microsoft.Data.Sqlite;
 
 namespace ArcGIS.Core.Data
 {
-    public abstract class Datastore : IDisposable
-    {
-        public abstract Uri GetPath();
-
-        public void Dispose()
-        {
-        }
-    }
-
     public class FileGeodatabaseConnectionPath
     {
         public FileGeodatabaseConnectionPath(Uri path)
@@ -34,7 +25,7 @@ namespace ArcGIS.Core.Data
         }
     }
 
-    public partial class Geodatabase : Datastore
+    public partial class Geodatabase
     {
         private readonly Uri _path;
 
@@ -43,7 +34,7 @@ namespace ArcGIS.Core.Data
             _path = connectionPath.Path;
         }
 
-        public override Uri GetPath() => _path;
+        public Uri GetPath() => _path;
 
         internal SqliteConnection Open()
         {
