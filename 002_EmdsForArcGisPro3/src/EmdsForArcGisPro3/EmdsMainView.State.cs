@@ -73,7 +73,8 @@ namespace EmdsForArcGisPro3
             ProjectDeleted += RemoveProjectNode;
         }
 
-        // The tree of every project is kept as JSON in the app settings (Services.UpdateProjectTree); its root is the "mainProject" node.
+        // The app settings keep the tree of every project as JSON (Services.UpdateProjectTree; its root is the "mainProject" node),
+        // the projects' directory and the symbology colours.
         private void LoadProjectTree()
         {
             try
@@ -81,6 +82,10 @@ namespace EmdsForArcGisPro3
                 Dictionary<string, string> settings = Services.RetrieveAppSettings();
                 if (settings.TryGetValue("EmdsProjectTree", out string tree) && !string.IsNullOrEmpty(tree))
                     projectItems = JsonSerializer.Deserialize<List<EmdsTreeViewItem>>(tree);
+                if (settings.TryGetValue("DefaultDataProjectDirectory", out string directory) && !string.IsNullOrEmpty(directory))
+                    EmdsProjectsDirectory = directory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                if (settings.TryGetValue("GeneralSymbology", out string symbology) && symbology?.Split(',').Length >= 15)
+                    CurrentSymbology = symbology;
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Contracts;
+using EmdsForArcGisPro3.Engines;
 
 namespace EmdsForArcGisPro3
 {
@@ -11,6 +12,13 @@ namespace EmdsForArcGisPro3
         private static EmdsModule _this;
 
         public static EmdsModule Current => _this ??= (EmdsModule)FrameworkApplication.FindModule("EmdsForArcGisPro3_Module");
+
+        // The EMDS database (projects, settings, the project tree) is made on the first start.
+        protected override bool Initialize()
+        {
+            new EmdsServices().InitDb(string.Empty, "exists", EmdsMainView.EmdsProjectsDirectory);
+            return true;
+        }
 
         protected override bool CanUnload()
         {
