@@ -406,7 +406,11 @@ namespace EmdsForArcGisPro3
             if (!display.InitItems())
                 return;
             if (File.Exists(display.CdpModelFileName))
+            {
+                display.LevelsViewer.ModelName = display.CdpModelFileName;
+                display.LevelsViewer.InitViewer();
                 display.HierarchyViewer.LoadFile(display.CdpModelFileName);
+            }
             display.ShowDialog();
         }
 

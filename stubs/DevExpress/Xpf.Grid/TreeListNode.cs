@@ -9,7 +9,19 @@ public class TreeListNode
 
     public List<TreeListNode> Nodes { get; } = [];
 
-    public bool IsExpanded { get; set; }
+    private bool _isExpanded;
+
+    internal System.Action<bool> ExpandedChanged { get; set; }
+
+    public bool IsExpanded
+    {
+        get => _isExpanded;
+        set
+        {
+            _isExpanded = value;
+            ExpandedChanged?.Invoke(value);
+        }
+    }
 
     public void ExpandAll()
     {

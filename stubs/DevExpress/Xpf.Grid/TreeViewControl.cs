@@ -103,8 +103,6 @@ public class TreeViewControl : TreeView
             node.IsExpanded = expanded;
             SetExpanded(node.Nodes, expanded);
         }
-        foreach (TreeViewItem item in AllItems(Items))
-            item.IsExpanded = ((TreeListNode)item.Tag).IsExpanded;
     }
 
     private static IEnumerable<TreeViewItem> AllItems(ItemCollection items)
@@ -125,6 +123,7 @@ public class TreeViewControl : TreeView
             header.Children.Add(new Image { Source = image, Width = 16, Margin = new Thickness(0, 0, 4, 0) });
         header.Children.Add(new TextBlock { Text = System.Convert.ToString(Value(node.Content, DisplayMember) ?? node.Content) });
         TreeViewItem item = new() { Header = header, Tag = node, IsExpanded = node.IsExpanded };
+        node.ExpandedChanged = expanded => item.IsExpanded = expanded;
         item.Expanded += (s, e) => { if (e.OriginalSource == item) node.IsExpanded = true; };
         item.Collapsed += (s, e) => { if (e.OriginalSource == item) node.IsExpanded = false; };
         foreach (TreeListNode child in node.Nodes)
