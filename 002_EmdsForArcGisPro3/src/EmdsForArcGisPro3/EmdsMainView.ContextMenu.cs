@@ -15,6 +15,7 @@ using ArcGIS.Desktop.Framework.Threading.Tasks;
 using DevExpress.Xpf.Bars;
 using EmdsForArcGisPro3.DatabaseServices;
 using EmdsForArcGisPro3.Engines;
+using EmdsForArcGisPro3.InformationForms;
 using EmdsForArcGisPro3.Models;
 using EmdsForArcGisPro3.ResultsForm;
 using EmdsForArcGisPro3.Wizards;
@@ -162,23 +163,25 @@ namespace EmdsForArcGisPro3
             }
             Guid assessmentOffset = TagGuid(node, "assessmentOid");
             Guid analysisOffset = TagGuid(node, "analysisOid");
+            // The task path's own task (SaveNewAnalysis) holds its input table and is the parent of the new task.
+            Guid scenarioOffset = TagGuid(node, "workflowTaskOid");
             EmdsTreeViewItem assessment = ParentOf(node);
             CurrentAssessmentTag = assessment.Tag;
             CurrentAssessment = assessment.Name;
             const int levelId = 1;
             Dictionary<string, Func<Task>> tasks = new Dictionary<string, Func<Task>>
             {
-                { "CDP Prioritization", () => NewPrioritization(false, assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) },
-                { "NetWeaver Analysis", () => RunNewNetWeaverWizard(false, assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) },
+                { "CDP Prioritization", () => NewPrioritization(false, assessmentOffset, analysisOffset, scenarioOffset, assessment, node, levelId) },
+                { "NetWeaver Analysis", () => RunNewNetWeaverWizard(false, assessmentOffset, analysisOffset, scenarioOffset, assessment, node, levelId) },
                 { "Classic MCDA", () => RunWizard(new CreateClassicMCDA { ProjectName = ProjectName, AssessmentName = assessment.Name, LevelId = Convert.ToString(levelId),
                     MasterWorkspace = MasterWorkspace, MasterDatabaseName = MasterGeodatabaseFileName, OverlayName = assessment.Tag["overlayName"],
                     CurrentSymbology = CurrentSymbology, IsSpatialLite = IsSpatialLite, IsNew = true }) },
-                { "Tactical Actions", () => RunWizard(new CreateTacticalActions { ProjectOid = ProjectOid, AssessmentOid = assessmentOffset, AnalysisOid = analysisOffset,
+                { "Tactical Actions", () => RunWizard(new CreateTacticalActions { ProjectOid = ProjectOid, AssessmentOid = assessmentOffset, AnalysisOid = analysisOffset, TaskDetailOid = scenarioOffset,
                     ProjectName = ProjectName, AssessmentName = assessment.Name, OverlayName = assessment.Tag["overlayName"], MasterWorkspace = MasterWorkspace,
                     MasterDatabaseName = MasterGeodatabaseFileName, CurrentSymbology = CurrentSymbology, IsNew = true, treeProjectInfo = PathAsWinFormsTree(node) }) },
                 { "LPA", () => RunWizard(new CreateNewLPA()) },
                 { "SMILE", () => RunWizard(new CreateNewSmile()) },
-                { "Portfolio", () => RunNewPortfolio(assessmentOffset, analysisOffset, Guid.Empty, assessment, node, levelId) }
+                { "Portfolio", () => RunNewPortfolio(assessmentOffset, analysisOffset, scenarioOffset, assessment, node, levelId) }
             };
             MyContextMenu.Items.Clear();
             foreach (KeyValuePair<string, Func<Task>> task in tasks)
@@ -288,15 +291,27 @@ namespace EmdsForArcGisPro3
         {
             EmdsTreeViewItem node = SelectedNode;
             new ExportProject().ShowDialog();
-            SaveFileDialog sfd = new SaveFileDialog
-            {
-                Filter = "EMDS Project (*.zip)|*.zip",
-                FileName = node.Name.Replace(" ", "_") + ".zip"
-            };
-            if (sfd.ShowDialog() != true)
+            SelectOutputDirectory selectOutputDirectory = new SelectOutputDirectory();
+            if (selectOutputDirectory.ShowDialog() != true || string.IsNullOrEmpty(selectOutputDirectory.TxtDirectory.Text))
                 return;
-            Dictionary<string, object> response = Services.ExportProject(TagGuid(node, "projectOid"), Path.GetDirectoryName(sfd.FileName), Path.GetFileName(sfd.FileName), true, true);
-            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + sfd.FileName);
+            string fileName = node.Name.Replace(" ", "_") + ".zip";
+            Dictionary<string, object> response = Services.ExportProject(TagGuid(node, "projectOid"), selectOutputDirectory.TxtDirectory.Text, fileName, true, true);
+            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + Path.Combine(selectOutputDirectory.TxtDirectory.Text, fileName));
+        }
+
+        // The assessment's overlay: the table its task paths start from.
+        private void btnViewOverlayTable_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            Dictionary<string, object> response = Services.RetrieveTableByNumbers(MasterGeodatabaseFileName, ProjectOid, TagGuid(node, "assessmentOid"), Guid.Empty, Guid.Empty,
+                string.Empty, string.Empty, true, false, false, MasterWorkspace);
+            FeatureAttributesDialog dialog = new FeatureAttributesDialog
+            {
+                Title = node.Name + " overlay",
+                tableToShow = response["TableData"] as DataTable ?? new DataTable()
+            };
+            dialog.SetupDialog();
+            dialog.ShowDialog();
         }
 
         private void btnImportProjects_ItemClick(object sender, ItemClickEventArgs e)

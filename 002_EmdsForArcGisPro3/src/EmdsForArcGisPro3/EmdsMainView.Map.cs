@@ -32,8 +32,8 @@ namespace EmdsForArcGisPro3
 
         public static string GetTableNameByNumbers(Guid assessmentOffset, Guid analysisOffset, Guid scenarioOffset, bool isInput)
         {
-            Dictionary<string, object> response = new Engines.EmdsServices().RetrieveTableNameByNumbers(ProjectOid, assessmentOffset, analysisOffset,
-                scenarioOffset == Guid.Empty ? null : scenarioOffset, string.Empty, string.Empty, isInput, false);
+            Dictionary<string, object> response = new Engines.EmdsServices().RetrieveTableNameByNumbers(ProjectOid, assessmentOffset, analysisOffset, scenarioOffset,
+                string.Empty, string.Empty, isInput, false);
             return Convert.ToString(response["TableName"]);
         }
 

@@ -165,9 +165,9 @@ namespace EmdsForArcGisPro3
 
                     BarButtonItem btnViewOverlayTable = new BarButtonItem();
                     btnViewOverlayTable.Content = "View Overlay Table";
-                    btnViewOverlayTable.ItemClick += delegate
+                    btnViewOverlayTable.ItemClick += delegate (object o, ItemClickEventArgs args)
                     {
-                        MessageBox.Show("View Tables");
+                        btnViewOverlayTable_ItemClick(sender, args);
                     };
 
                     BarButtonItem btnAssessmentComments = new BarButtonItem();
