@@ -216,16 +216,20 @@ namespace EmdsForArcGisPro3
 
         #region Tasks in the tree
 
+        // The callers give the task's output tables, then its input tables (the overlay last), the model, the times, the database,
+        // the input and results tables, the node list, comments, steps and engine; raster tables are the same tables when the assessment is a raster.
         private Dictionary<string, object> SaveNewTaskMetadata(Guid projectOid, Guid assessmentOffset, Guid analysisOffset, Guid scenarioOffset, string taskName, WindowsIdentity id,
-            string modelFileName, string finalOutputTableNames, string originalOutputTableNames, string inputRasterTables, string inputTables, string inputRasterFileNames,
-            string resultsRasterTableNames, string resultsRasterFileNames, string overlayTableName, string model, DateTime startDateTime, DateTime endDateTime,
+            string modelFileName, string finalOutputTableNames, string originalOutputTableNames, string outputTable3, string outputTable4, string inputTable1,
+            string inputTable2, string inputTable3, string overlayTableName, string model, DateTime startDateTime, DateTime endDateTime,
             string databaseConnectionString, string inputTableName, string resultsTables, string misc, string comments, string taskStepsPerformed, string engineType,
             Dictionary<string, object> info)
         {
+            string inputTables = string.IsNullOrEmpty(inputTableName) ? inputTable1 : inputTableName;
+            string rasterInput = IsAssessmentRaster ? inputTables : string.Empty;
+            string rasterResults = IsAssessmentRaster ? resultsTables : string.Empty;
             Dictionary<string, object> response = Services.SaveNewTask(projectOid, assessmentOffset, analysisOffset, taskName, id.Name, startDateTime, id.Name, endDateTime,
                 modelFileName, finalOutputTableNames, originalOutputTableNames, model, startDateTime, endDateTime, databaseConnectionString,
-                string.IsNullOrEmpty(inputTableName) ? overlayTableName : inputTableName, inputRasterFileNames, inputRasterTables, resultsTables,
-                resultsRasterTableNames, resultsRasterFileNames, misc, comments, taskStepsPerformed, engineType, scenarioOffset);
+                inputTables, rasterInput, rasterInput, resultsTables, rasterResults, rasterResults, misc, comments, taskStepsPerformed, engineType, scenarioOffset);
             foreach (KeyValuePair<string, object> pair in response)
                 info[pair.Key] = pair.Value;
             info["ModelFileName"] = modelFileName;
