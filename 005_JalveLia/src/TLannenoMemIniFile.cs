@@ -21,6 +21,7 @@ public class TLannenoMemIniFile
         fEncoding = Encoding.Unicode;
         fCaseSensitive = false;
         Filename = fn;
+        if (System.IO.File.Exists(fn)) SetLines(System.IO.File.ReadAllLines(fn));
     }
 
     public TLannenoMemIniFile(string fn, Encoding encoding) : this(fn)
@@ -95,7 +96,7 @@ public class TLannenoMemIniFile
 
                 for (int j = 0, _index__ = lSection.Count - 1; j <= _index__; j++)
                 {
-                    sl.Add(lItem.Value.ToString());
+                    sl.Add(lSection.ElementAt(j).Key + "=" + lSection.ElementAt(j).Value);
                 }
             }
         }
@@ -177,7 +178,7 @@ public class TLannenoMemIniFile
         if (lSection == null)
             result = defaultValue;
         else
-            result = TLannenoMemIniFileSection.ReadString(name, defaultValue);
+            result = lSection.TryGetValue(name, out var value) ? value.ToString() : defaultValue;
 
         return result;
     }
@@ -200,13 +201,33 @@ public class TLannenoMemIniFile
         fFilename = fn;
     }
 
-    public static void SetStrings(SortedDictionary<string, object> sl)
+    // sl: section name -> its values, as ReadSections gives them
+    public void SetStrings(SortedDictionary<string, object> sl)
     {
+        fSections.Clear();
+        foreach (var lItem in sl)
+            foreach (var lValue in (IDictionary<string, object>)lItem.Value)
+                WriteString(lItem.Key, lValue.Key, lValue.Value.ToString());
     }
 
-
-    public static void UpdateFile()
+    private void SetLines(string[] lines)
     {
+        var sectionName = "";
+        foreach (var line in lines)
+        {
+            if (line.StartsWith("[") && line.EndsWith("]"))
+                sectionName = line[1..^1];
+            else if (line.Contains('='))
+                AddSection(sectionName)[line[..line.IndexOf('=')]] = line[(line.IndexOf('=') + 1)..];
+        }
+    }
+
+    public void UpdateFile()
+    {
+        if (string.IsNullOrEmpty(fFilename)) return;
+        var sl = new List<string>();
+        GetStrings(ref sl);
+        System.IO.File.WriteAllLines(fFilename, sl, fEncoding);
     }
 
     #endregion
@@ -239,6 +260,7 @@ public class TLannenoMemIniFile
     public void WriteString(string sectionName, string name, string value)
     {
        var lSection = AddSection(sectionName);
+       lSection[name] = value;
 
         if (fAutoSave)
             UpdateFile();

@@ -1926,6 +1926,7 @@ namespace NetWeaver2.Engine
             DBossNode aNode;
             int length;
             MemoryStream stream = new MemoryStream();
+            long startPos = tststream.CanSeek ? tststream.Position : -1;
             tststream.CopyTo(stream);
 
             stream.Position = (0);
@@ -2098,6 +2099,7 @@ namespace NetWeaver2.Engine
             {
                 DSession.GReading = false;
                 DSession.RemoveStream(stream);
+                if (startPos >= 0) tststream.Position = startPos + stream.Position;
 
                 fDirty = false;
             }

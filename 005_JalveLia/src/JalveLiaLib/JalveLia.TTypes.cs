@@ -43,7 +43,8 @@ namespace JalveLia.Lists
                 int len = stream.ReadInt();
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    ms.CopyTo(ms, len);
+                    ms.Write(stream.ReadTBytes(len));
+                    this[nam] = ms.ToArray();
                     ms.Close();
                 }
             }

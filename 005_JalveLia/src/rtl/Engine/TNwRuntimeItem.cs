@@ -19,6 +19,7 @@ namespace NetWeaver2.Engine
         private readonly TNwRuntimeProperty propItemExtra9;
         protected TNwRuntimeProperty fPropTopic;
         public TNwRuntimeItem(TNwRuntimeModule aModule)
+            : this((TNwRuntimeSection)null)
         {   TNwRuntimeSection no = null;
             itsSection = no;
         }
@@ -89,7 +90,7 @@ namespace NetWeaver2.Engine
             return true;
         }
 
-        public virtual void LoadFromStream(Stream stream)
+        public override void LoadFromStream(Stream stream)
         {
             base.LoadFromStream(stream);
 
@@ -110,7 +111,7 @@ namespace NetWeaver2.Engine
 
         public abstract bool NodeMeetsCriteria(DBossNode node);
 
-        public virtual void SaveToStream(ref Stream stream)
+        public override void SaveToStream(ref Stream stream)
         {
             base.SaveToStream(ref stream);
 

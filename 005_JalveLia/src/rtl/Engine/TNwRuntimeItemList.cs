@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using JalveLia.DotNetHelpers;
-using JalveLia.Engine.LannenoLibEngine;
 using JalveLia.Lists;
 
 

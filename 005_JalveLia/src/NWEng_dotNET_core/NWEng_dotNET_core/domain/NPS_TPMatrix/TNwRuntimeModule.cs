@@ -6,7 +6,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Text;
 using JalveLia.String;
-using NetWeaver2.Engine.Extensions;
 using NWEng_dotNET_core.JalveLia.Stream;
 using JalveLia.File;
 using JalveLia.AppAccess;
@@ -18,18 +17,13 @@ using JalveLia.HTTP;
 using JalveLia.Lists;
 using System.IO;
 using JalveLia.IniFiles;
-using JalveLia.Debug;
 using JalveLia.DbUtils;
-using JalveLia.ErrorHandling;
 using JalveLia.Internet;
 using JalveLia.Math;
 using JalveLia.DotNetHelpers;
 using JalveLia.RuntimeDatabase;
-using JalveLia.Guid;
-using JalveLia.Network;
 using JalveLia.Colors;
 using JalveLia.Time;
-using JalveLia.Test;
 
 #endregion
 
@@ -1196,6 +1190,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             var n2 = action.IndexOf(')');
             parameters = n2 > n ? action.Substring(n + 1, n2 - n - 1).Trim() : "";
             s = n > 0 ? action[..n].Trim() : action.Trim();
+            if (parameters.Length > 0) foreach (var param in parameters.Split(',')) testValues.Add(testValues.Count.ToString("D2"), param.Trim());
 
             for (cnt = testValues.Count - 1; cnt >= 0; cnt--)
             {
@@ -1206,13 +1201,13 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             for (iVar = 0; iVar <= scriptCommands.Count - 1; iVar++)
             {
                 var kvPair = scriptCommands.ElementAt(iVar);
-                if (kvPair.Key.Contains(s))
+                if (string.Equals(kvPair.Key, s, StringComparison.OrdinalIgnoreCase))
                 {
                     break;
                 }
             }
 
-            switch (iVar)
+            switch (iVar < scriptCommands.Count ? (int)scriptCommands.ElementAt(iVar).Value : -1)
             {
                 // GoHome
                 case 0:
@@ -1634,7 +1629,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     }
                     finally
                     {
-                        TLannenoMemIniFile.UpdateFile();
+                        iniFile.UpdateFile();
                     }
 
                     break;
@@ -2323,8 +2318,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
     public static void AddFunction(ref SortedDictionary<string, object> fList, string func, string someParams)
     {
-        var objParams = new SortedDictionary<string, object>();
-        fList.Add(func, objParams);
+        fList.Add(func, fList.Count); // its number in the order added
     }
 
     private void Init()
@@ -2608,7 +2602,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         // DELETE EXISTING STUFF
         if (fSession != null)
         {
-            TLannenoMemIniFile.UpdateFile();
+            fSession.UpdateFile();
             fSession = null;
         }
 
@@ -2736,10 +2730,11 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         var iniVals = new SortedDictionary<string, object>();
         try
         {
-            DictionaryExtensionClass.LoadFromFile(iniVals, fn);
+            var sessionIni = new TLannenoMemIniFile(fn);
+            sessionIni.ReadSections(iniVals);
             var proj_Guid = propProjectGuid.AsWideString;
 
-            var aOK = iniVals["project_guid"].ToString() == proj_Guid;
+            var aOK = sessionIni.ReadString(".", "project_guid", "") == proj_Guid;
             if (!aOK)
             {
                 Console.WriteLine("Session Data From Different AppWarning");
@@ -2750,7 +2745,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             {
                 if (fSession == null) CreateSession();
 
-                TLannenoMemIniFile.SetStrings(iniVals);
+                fSession.SetStrings(iniVals);
 
                 RestoreSession();
             }
@@ -3704,7 +3699,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         if (fSession != null)
         {
             UpdateSession();
-            TLannenoMemIniFile.UpdateFile();
+            fSession.UpdateFile();
         }
     }
 
@@ -3735,7 +3730,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
             SaveSession();
             fSession.GetStrings(ref content);
-            File.WriteAllText(fn, string.Join(",", content));
+            File.WriteAllLines(fn, content);
         }
         finally
         {
@@ -3875,7 +3870,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         }
     }
 
-    private void SetSection(int i, TNwRuntimeSection? aSection)
+    public void SetSection(int i, TNwRuntimeSection? aSection)
     {
         if (aSection != null)
         {
@@ -3912,7 +3907,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
     {
         if (!fSessionVariables.ContainsKey(varName))
         {
-            DChoiceItem aCI = new(s, 0, "", "", false, NW_ArgumentOperators.EQ, false);
+            DChoiceItem aCI = new(s, "", "", false, NW_ArgumentOperators.EQ, false);
             fSessionVariables.Add(varName, aCI);
         }
         else
@@ -4066,7 +4061,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         foreach (var item in items)
                             if ((item as TNwRuntimeDataItem).propTopic.AsTopic == varNode)
                             {
-                                section.Items[section.ItemCount()] = item;
+                                section.Items.Add(item);
                                 changed = true;
                                 break;
                             }
