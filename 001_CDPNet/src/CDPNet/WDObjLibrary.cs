@@ -95,11 +95,13 @@ namespace CDPNet
             {
                 MemoryStream buffer = new MemoryStream();
                 stream.CopyTo(buffer);
+                buffer.Position = 0;
                 Engine.LoadModel(string.Empty, buffer);
             }
             catch (Exception)
             {
             }
+            IsModelLoaded = Engine.IsModelLoaded;
         }
 
         #endregion
@@ -123,10 +125,11 @@ namespace CDPNet
 
         public bool SetModelParameters(Dictionary<string, string> parameters)
         {
-            Debug.WriteLine(Engine.SetModelParameters(parameters).ToString());
+            bool bSuccess = Engine.SetModelParameters(parameters);
+            Debug.WriteLine(bSuccess.ToString());
             if (Engine.error.ErrorNumber == 0)
             {
-                return false;
+                return bSuccess;
             }
             else
             {
@@ -148,7 +151,7 @@ namespace CDPNet
 
         #region WDObj calculation functions
 
-        public EMDSErrorInfo Execute(bool useExternalDataTable = true)
+        public EMDSErrorInfo Execute(bool useExternalDataTable = false)
         {
             return Engine.Execute(useExternalDataTable);
         }
@@ -227,8 +230,8 @@ namespace CDPNet
                 return Engine.ExecuteAgainstDataTable(emdsDataTable);
 
             //No model loaded
-            Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-            Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+            Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+            Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             return null;
         }
 
@@ -237,8 +240,8 @@ namespace CDPNet
             if (IsModelLoaded)
                 return Engine.ExecuteAgainstDataTable(emdsDataTable, mappingTable);
 
-            Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-            Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+            Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+            Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             return null;
         }
 
@@ -253,8 +256,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtResults;
         }
@@ -270,8 +273,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtContributions;
         }
@@ -290,8 +293,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtTradeoffs;
         }
@@ -310,8 +313,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtSensitivity;
         }
@@ -329,8 +332,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLevels;
         }
@@ -348,8 +351,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLlCriteria;
         }
@@ -367,8 +370,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAllCriteria;
         }
@@ -386,8 +389,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtLlCriteria;
         }
@@ -405,8 +408,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAltRatings;
         }
@@ -424,8 +427,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtAlts;
         }
@@ -442,8 +445,8 @@ namespace CDPNet
             }
             else
             {
-                Error.ErrorNumber = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorNumber;
-                Error.ErrorDescription = Engine.errorDescribe(ErrorType._ModelNotLoaded).ErrorDescription;
+                Error.ErrorNumber = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorNumber;
+                Error.ErrorDescription = Engine.errorDescribe(ErrorType.eeModelNotLoaded).ErrorDescription;
             }
             return dtWeights;
         }
