@@ -76,6 +76,24 @@ public class RuntimeModuleTests
     }
 
     [Fact]
+    public void AnswersOutsideTheChoicesAndSessionsOfAnotherModuleAreRefused()
+    {
+        var (module, _) = BuildModule();
+        var cover = (DVarNode)module.itsKB.GetNamedObject("Cover");
+        cover.AddChoice(new DChoiceItem("conifer", "", "", false, NW_ArgumentOperators.EQ, false));
+        var item = module.TopicToDataItem(cover);
+        Assert.False(item.TryValue("desert"));
+        Assert.True(item.TryValue("Conifer") && item.Accepted);
+
+        var sessionFn = Path.GetTempFileName();
+        module.SaveSessionToFile(sessionFn);
+        var (other, _) = BuildModule();
+        other.LoadSessionFromFile(sessionFn);
+        File.Delete(sessionFn);
+        Assert.False(other.itsKB.GetNamedObject("Cover").HasData());
+    }
+
+    [Fact]
     public void ScriptActionsTakeTheirParametersAndAssignTheirResult()
     {
         var (module, summary) = BuildModule();
