@@ -94,6 +94,26 @@ public class RuntimeModuleTests
     }
 
     [Fact]
+    public void TheInterviewAsksForTheMissingDataThenShowsTheSummaryAndStepsBack()
+    {
+        var (module, summary) = BuildModule();
+        module.MoveHome();
+        for (int i = 0; i < 2; i++)
+        {
+            var topic = Assert.IsType<TNwRuntimeDataItem>(module.cItem).propTopic.AsTopic;
+            var form = new SortedDictionary<string, object> { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "" };
+            form["topic_choice"] = topic.GetName() == "Canopy" ? "60" : "10";
+            Assert.True(module.ProcessFormPost(form));
+            module.MoveNext();
+        }
+
+        Assert.Same(summary, module.cSection);
+        Assert.Equal(1, module.itsKB.GetNamedObject("Habitat").Evaluate());
+        Assert.True(module.MovePrev());
+        Assert.Equal("Slope", module.cItem.propTopic.AsTopic.GetName());
+    }
+
+    [Fact]
     public void ScriptActionsTakeTheirParametersAndAssignTheirResult()
     {
         var (module, summary) = BuildModule();

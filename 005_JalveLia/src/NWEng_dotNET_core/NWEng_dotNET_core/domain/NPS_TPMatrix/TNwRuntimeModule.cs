@@ -2900,7 +2900,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         cSection = nSection;
         cItem = nItem;
         var isNowhere = cSection == null && cItem == null;
-        if (isNowhere)
+        if (!isNowhere)
         {
             UpdateHistory();
             if (cItem is not TNwRuntimeDataItem)
