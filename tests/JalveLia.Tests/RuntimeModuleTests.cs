@@ -16,6 +16,10 @@ public class RuntimeModuleTests
         return (module, summary);
     }
 
+    // The module keeps its running session in the user's local app data, under its project guid.
+    private static void DeleteRunningSession(TNwRuntimeModule module) =>
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NetWeaverRuntime", module.propProjectGuid.AsWideString));
+
     private static string[] TopicNames(TNwRuntimeSection section) =>
         section.Items.Select(i => i.propTopic.AsTopic.GetName()).OrderBy(n => n).ToArray();
 
@@ -70,6 +74,7 @@ public class RuntimeModuleTests
         restored.LoadSessionFromFile(sessionFn);
         File.Delete(moduleFn);
         File.Delete(sessionFn);
+        DeleteRunningSession(module);
 
         Assert.Equal(50, ((DVarNode)restored.itsKB.GetNamedObject("Canopy")).GetValue().AsFloat());
         Assert.Equal(0.6875, restored.itsKB.GetNamedObject("Habitat").Evaluate(), 10);
@@ -90,6 +95,7 @@ public class RuntimeModuleTests
         var (other, _) = BuildModule();
         other.LoadSessionFromFile(sessionFn);
         File.Delete(sessionFn);
+        DeleteRunningSession(module);
         Assert.False(other.itsKB.GetNamedObject("Cover").HasData());
     }
 
