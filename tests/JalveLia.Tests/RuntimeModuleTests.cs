@@ -31,6 +31,10 @@ public class RuntimeModuleTests
         module.propAuthor.AsWideString = "A. Author";
         module.propIntermediatesDisplayLevel.AsInteger = 2;
         module.propShowPrivateDocs.AsBoolean = true;
+        var welcome = new TNwRuntimeMsgSection(module);
+        welcome.propTitle.AsWideString = "Welcome";
+        ((TNwRuntimeMessageItem)welcome.NewItem()).propContent.AsWideString = "WELCOME_TEXT";
+        module.SetSection(0, welcome);
 
         var fn = Path.GetTempFileName();
         module.SaveToFile(fn);
@@ -42,8 +46,10 @@ public class RuntimeModuleTests
         Assert.Equal(3, loaded.itsKB.VarCount());
         Assert.Equal(("A. Author", 2, true), (loaded.propAuthor.AsWideString, loaded.propIntermediatesDisplayLevel.AsInteger, loaded.propShowPrivateDocs.AsBoolean));
         Assert.Equal(module.propProjectGuid.AsWideString, loaded.propProjectGuid.AsWideString);
-        Assert.Equal(2, loaded.SectionCount());
-        Assert.Equal(new[] { "Canopy", "Slope" }, TopicNames(Assert.IsType<TNwRuntimeDataSection>(loaded.GetSection(0))));
+        Assert.Equal(3, loaded.SectionCount());
+        var message = Assert.IsType<TNwRuntimeMessageItem>(Assert.IsType<TNwRuntimeMsgSection>(loaded.GetSection(0)).Items.Single());
+        Assert.Equal(("Welcome", "WELCOME_TEXT"), (loaded.GetSection(0).propTitle.AsWideString, message.propContent.AsWideString));
+        Assert.Equal(new[] { "Canopy", "Slope" }, TopicNames(Assert.IsType<TNwRuntimeDataSection>(loaded.GetSection(1))));
         var summary = Assert.IsType<TNwRuntimeSummarySection>(loaded.GetSection("Results"));
         Assert.Same(loaded.itsKB.GetNamedObject("Habitat"), summary.Items[0].propTopic.AsTopic);
     }
