@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace JalveLia.DotNetHelpers
 {
@@ -59,6 +60,34 @@ namespace JalveLia.DotNetHelpers
         {
             int i = fileName.LastIndexOfAny(new[] { '\\', '/', ':' });
             return i < 0 ? "" : fileName.Substring(0, i + 1);
+        }
+
+        /// <summary>
+        /// Delphi Format: each %[width][.precision]d|e|f|g|n|m|s|x takes the next argument; %% is a percent sign.
+        /// </summary>
+        public static string Format(string format, double[] args)
+        {
+            int next = 0;
+            return Regex.Replace(format ?? "", @"%(-?)(\d*)(?:\.(\d+))?([defgnmsx%])", m =>
+            {
+                char kind = char.ToLowerInvariant(m.Groups[4].Value[0]);
+                if (kind == '%')
+                    return "%";
+                double x = next < args.Length ? args[next++] : 0;
+                string prec = m.Groups[3].Value;
+                string s = kind switch
+                {
+                    'd' => System.Math.Round(x).ToString("F0", CultureInfo.CurrentCulture),
+                    'x' => ((long)System.Math.Round(x)).ToString("X", CultureInfo.CurrentCulture),
+                    'e' => x.ToString("E" + (prec.Length > 0 ? prec : "15"), CultureInfo.CurrentCulture),
+                    'f' => x.ToString("F" + (prec.Length > 0 ? prec : "2"), CultureInfo.CurrentCulture),
+                    'n' => x.ToString("N" + (prec.Length > 0 ? prec : "2"), CultureInfo.CurrentCulture),
+                    'm' => x.ToString("C" + prec, CultureInfo.CurrentCulture),
+                    _ => x.ToString(CultureInfo.CurrentCulture)
+                };
+                int width = m.Groups[2].Value.Length > 0 ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
+                return m.Groups[1].Value == "-" ? s.PadRight(width) : s.PadLeft(width);
+            });
         }
 
         public static bool FileExists(string fileName)

@@ -189,6 +189,14 @@ namespace NetWeaver2.Engine
         }
 
         /// <summary>
+        /// The topics whose data bear on this one.
+        /// </summary>
+        public void CollectAntecedentImpact(DBossNodeList list)
+        {
+            CollectAntecedents(list);
+        }
+
+        /// <summary>
         /// Collects the topics this one rests on, down to maxDepth levels when limited.
         /// </summary>
         public void CollectAntecedents(DBossNodeList list, int maxDepth, bool limited)

@@ -129,6 +129,17 @@ namespace NetWeaver2.Engine
         }
 
         /// <summary>
+        /// What answering this input can still add to the topic: the topic's missing data share when the input
+        /// is one of its antecedents, MaxValue when it bears no relation to the topic.
+        /// </summary>
+        public double GetImpact(DBossNode topic)
+        {
+            DBossNodeList antecedents = new DBossNodeList();
+            topic.CollectAntecedents(antecedents);
+            return antecedents.Includes(this) ? System.Math.Max(topic.DataDissatisfaction(), 0) : double.MaxValue;
+        }
+
+        /// <summary>
         /// Drops repeated choices.
         /// </summary>
         public void ReconcileArgs()

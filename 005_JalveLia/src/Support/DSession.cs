@@ -132,5 +132,26 @@ namespace NetWeaver2.Engine
         public static NWEng_ActionController ActiveController { get; set; }
 
         public abstract void CloseDbTableMonitor(TDbTableInfo aTable);
+
+        public virtual void OpenTopic(DBossNode topic, object context)
+        {
+        }
+
+        public virtual void OpenHyperLink(string url)
+        {
+        }
+
+        public virtual void OpenDocs(DDocumentObject owner, string docKey, string anchor, int flags)
+        {
+        }
+
+        public virtual string GetDataExportFilename()
+        {
+            return "";
+        }
+
+        public virtual void OpenDbMonitor(DKnowledgeBase kb, TDbTableInfo table)
+        {
+        }
     }
 }

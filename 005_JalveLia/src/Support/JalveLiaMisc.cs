@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -78,6 +79,21 @@ namespace JalveLia.DbUtils
                 result = s.Substring(0, System.Math.Min(s.Length, maxLen - suffix.Length)) + suffix;
             }
             return result;
+        }
+
+        public static bool IsNumericField(DataColumn field)
+        {
+            if (field == null)
+                return false;
+            switch (Type.GetTypeCode(field.DataType))
+            {
+                case TypeCode.Byte: case TypeCode.SByte: case TypeCode.Int16: case TypeCode.UInt16:
+                case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64: case TypeCode.UInt64:
+                case TypeCode.Single: case TypeCode.Double: case TypeCode.Decimal:
+                    return true;
+                default:
+                    return false;
+            }
         }
     }
 }

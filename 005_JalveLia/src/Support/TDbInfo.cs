@@ -98,6 +98,17 @@ namespace NetWeaver2.Engine
         {
             fJoins.Remove(aJoin);
         }
+
+        /// <summary>
+        /// Replaces this table's rows by copies of the source table's rows.
+        /// </summary>
+        public void CopyFrom(TDbTableInfo source)
+        {
+            dataset.Rows.Clear();
+            foreach (DataRow row in source.dataset.Rows)
+                dataset.ImportRow(row);
+            Dirty = true;
+        }
     }
 
     /// <summary>
