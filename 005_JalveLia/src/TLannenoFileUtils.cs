@@ -162,7 +162,7 @@ public static class TLannenoFileUtils
 
     public static string GetLocalAppDataPath()
     {
-        return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        return JalveLia.DotNetHelpers.SysUtils.IncludeTrailingPathDelimiter(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
     }
 
     public static SortedDictionary<string, object> GetLostAndFoundFilePaths()

@@ -1,4 +1,9 @@
+using System.Data;
+using System.Net;
+using System.Net.Sockets;
+using JalveLia.RuntimeDatabase;
 using NetWeaver2.Engine;
+using NWEng_dotNET_core.JalveLia.Stream;
 using Xunit;
 
 namespace JalveLiaTests;
@@ -22,6 +27,22 @@ public class RuntimeModuleTests
 
     private static string[] TopicNames(TNwRuntimeSection section) =>
         section.Items.Select(i => i.propTopic.AsTopic.GetName()).OrderBy(n => n).ToArray();
+
+    // Text tags as a module file holds them: their count, each one's name, hint and text; then no language overrides.
+    private static void LoadTextTags(TLannenoTagDatabase tags, params (string Name, string Text)[] entries)
+    {
+        var ms = new MemoryStream();
+        ms.WriteInt(entries.Length);
+        foreach (var (name, text) in entries)
+        {
+            ms.WriteString(name);
+            ms.WriteString("");
+            ms.WriteString(text);
+        }
+        ms.WriteInt(0);
+        ms.Position = 0;
+        tags.LoadFromStream(ms);
+    }
 
     [Fact]
     public void SaveToFileAndLoadFromFileKeepTheKbPropertiesAndSections()
@@ -151,5 +172,133 @@ public class RuntimeModuleTests
         Assert.Contains("<h2>Habitat: 0.25 (50% data)</h2>", text);
         Assert.Contains("<li>Canopy: 60</li>", text);
         Assert.Contains("<li>Slope: </li>", text);
+    }
+
+    [Fact]
+    public void ATopicRemovedFromTheKbLeavesTheSectionsThatShowedIt()
+    {
+        var (module, summary) = BuildModule();
+        summary.NewItem().propTopic.AsTopic = module.itsKB.GetNamedObject("Forage");
+        module.itsKB.RemoveTopic(module.itsKB.GetNamedObject("Habitat"));
+
+        Assert.True(module.HandleKbChanges(true));
+        Assert.Equal("Forage", summary.Items.Single().propTopic.AsTopic.GetName());
+        Assert.Equal(new[] { "Cover" }, TopicNames(module.GetSection(0)));
+    }
+
+    [Fact]
+    public void ThePageTemplateTagsExpandToTheCurrentTopicAndTheKb()
+    {
+        var (module, _) = BuildModule();
+        KnowledgeBaseTests.SetData(module.itsKB, "60", "null", "null");
+        LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"));
+        module.GetSection(0).propPageTemplate.AsWideString = "page";
+        module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
+
+        Assert.Equal("Canopy=120" + Environment.NewLine + " in Habitat model", module.CurrentPage());
+    }
+
+    [Fact]
+    public void AnImageTagKeepsItsImageBytes()
+    {
+        var (module, _) = BuildModule();
+        var png = new byte[] { 137, 80, 78, 71 };
+        var ms = new MemoryStream();
+        ms.WriteInt(1);
+        ms.WriteString("logo");
+        ms.WriteString("");
+        ms.WriteString("meta");
+        foreach (var n in new[] { -1, 0, 0, png.Length }) ms.WriteInt(n); // version 1 stream: version 0, format 0, size
+        ms.Write(png);
+        ms.WriteInt(0);
+        ms.Position = 0;
+        module.imageTags.LoadFromStream(ms);
+
+        Assert.Equal("data:image/png;base64," + Convert.ToBase64String(png), module.GetImageTag("logo").AsBase64String);
+    }
+
+    [Fact]
+    public void PageStatusShowsAnsweredSkippedAndCurrentPagesUntilTheSkipsAreReset()
+    {
+        var (module, _) = BuildModule();
+        KnowledgeBaseTests.SetData(module.itsKB, "60", "null", "null");
+        module.MoveToTopic(module.itsKB.GetNamedObject("Slope"));
+        Assert.True(module.ProcessFormPost(new SortedDictionary<string, object> { ["action"] = "skip", ["action_all"] = "", ["skip_cmd"] = "" }));
+
+        var data = module.GetSection(0);
+        int StatusOf(string name) => module.status[data.Items.FindIndex(i => i.propTopic.AsTopic.GetName() == name)];
+        Assert.True(module.HasSkips());
+        Assert.Equal(2, module.UpdateStatus());
+        Assert.Equal((5, 107), (StatusOf("Canopy"), StatusOf("Slope")));
+        module.ResetSkips();
+        module.UpdateStatus();
+        Assert.False(module.HasSkips());
+        Assert.Equal(104, StatusOf("Slope"));
+    }
+
+    [Fact]
+    public void ScriptCommandsPickEachOfTheirParameters()
+    {
+        var (module, _) = BuildModule();
+        LoadTextTags(module.textTags, ("yes", "picked = math(+,1)"), ("no", "picked = math(+,2)"));
+        var plots = new DataTable();
+        plots.Columns.Add("cover");
+        plots.Rows.Add("conifer");
+        module.itsKB.AddDbTable(null, "plots", plots);
+        var file = "rt_vars_" + Guid.NewGuid().ToString("N") + ".ini";
+
+        module.RunScript(string.Join(Environment.NewLine, "sum = math(+,1,2,3)", "product = math(*,2,3,4)", "difference = math(-,10,4)",
+            "quotient = math(/,9,3)", "if(1,yes,no)", "text = Format(%.2f,2.5)", "MoveToDbRecord(plots,0)", "DbSetFieldValue(plots,cover,meadow)",
+            "SaveSessionVariable(" + file + ",sum,product)"));
+        double[] Values(params string[] names) => names.Select(module.GetSessionVariableAsFloat).ToArray();
+
+        Assert.Equal(new[] { 6.0, 24, 6, 3, 1 }, Values("sum", "product", "difference", "quotient", "picked"));
+        Assert.Equal("2.50", module.GetSessionVariableAsString("text"));
+        Assert.Equal("meadow", plots.Rows[0]["cover"]);
+        module.ClearSessionVariables();
+        module.RunScript("LoadSessionVariable(" + file + ",sum,product)");
+        var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), file);
+        Assert.True(File.Exists(saved));
+        File.Delete(saved);
+        Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
+        Assert.True(module.IsScriptActionNavigationAction("GotoPage(Results)"));
+        Assert.False(module.IsScriptActionNavigationAction("CopyDbTable(a,b)"));
+    }
+
+    [Fact]
+    public void PhoneHomePostsTheAnsweredDataToTheModulesUrl()
+    {
+        var (module, _) = BuildModule();
+        var moduleFn = Path.GetTempFileName();
+        module.SaveToFile(moduleFn);
+        var loaded = new TNwRuntimeModule(moduleFn); // a module read from its file keeps a running session
+        File.Delete(moduleFn);
+        KnowledgeBaseTests.SetData(loaded.itsKB, "60", "null", "null");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var posted = Task.Run(() =>
+        {
+            var context = listener.GetContext();
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.OutputStream.Write("success"u8);
+            context.Response.Close();
+            return System.Web.HttpUtility.ParseQueryString(body);
+        });
+        loaded.propPhoneHomeUrl.AsWideString = $"http://127.0.0.1:{port}";
+
+        Assert.True(loaded.PhoneHome(true));
+        Assert.True(posted.Wait(TimeSpan.FromSeconds(10)));
+        DeleteRunningSession(loaded);
+        var session = posted.Result["SESSION"];
+        Assert.Equal(loaded.propProjectGuid.AsWideString, posted.Result["PROJECT_GUID"]);
+        Assert.Contains("project_guid=" + loaded.propProjectGuid.AsWideString, session);
+        Assert.Contains("[Canopy]", session);
+        Assert.DoesNotContain("[Slope]", session);
+        Assert.Contains("value , 60", loaded.GetDebugData());
     }
 }

@@ -81,7 +81,7 @@ namespace JalveLia.RuntimeDatabase
           throw new InvalidDataException("Image size exceeds the remaining stream length.");
         zImageData = new byte[i];
         MemoryStream ms = new MemoryStream();
-        ms.Read(zImageData, 0, i);
+        stream.Read(zImageData, 0, i);
         stream = ms;
       }
     }

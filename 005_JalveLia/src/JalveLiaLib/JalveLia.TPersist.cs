@@ -151,7 +151,7 @@ namespace JalveLia.RuntimeDatabase
         protected static TLannenoTagInfo GetTagFromList(string tag, SortedDictionary<string, Object> tagList)
         {
             TLannenoTagInfo t = null;
-
+            if (tagList != null && tagList.TryGetValue(tag, out Object o)) t = o as TLannenoTagInfo;
             return t;
         }
 

@@ -1424,6 +1424,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                     {
                                         break;
                                     }
+
+                                    diff++;
                                 }
 
                                 RunScript(ProcessPageTag(ParameterAsString(section_name, ref testValues)));
@@ -1454,6 +1456,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                     {
                                         break;
                                     }
+
+                                    iPtr++;
                                 }
 
                                 value *= ParameterAsFloat(section_name2, ref testValues);
@@ -1474,6 +1478,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                     {
                                         break;
                                     }
+
+                                    iPtr++;
                                 }
 
                                 value += ParameterAsFloat(section_name2, ref testValues);
@@ -1493,6 +1499,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                     section_name3 = kvPair;
                                     break;
                                 }
+
+                                diff++;
                             }
 
                             value = ParameterAsFloat(section_name2, ref testValues) - ParameterAsFloat(section_name3, ref testValues);
@@ -1511,6 +1519,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                 {
                                     break;
                                 }
+
+                                diff++;
                             }
 
                             value = ParameterAsFloat(section_name2, ref testValues) / ParameterAsFloat(section_name3, ref testValues);
@@ -1518,6 +1528,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             break;
                     }
 
+                    if (!string.IsNullOrEmpty(command)) SetSessionVariableAsFloat(command, value);
                     break;
                 // CopyDbTable(mytable,newtable)
                 case 16:
@@ -1590,6 +1601,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         {
                             break;
                         }
+
+                        diff++;
                     }
 
                     var field = table.dataset.Columns[ParameterAsString(section_name, ref testValues)];
@@ -1620,6 +1633,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                 {
                                     s4 = kvPair;
                                     if (iPtr == diff) break;
+                                    iPtr++;
                                 }
 
                                 iniFile.WriteString("SESSION_VARIABLES", ParameterAsString(s4, ref testValues),
@@ -1676,10 +1690,12 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             foreach (string kvPair in testValues.Keys)
                             {
                                 section_name = kvPair;
-                                if (iPtr == 1)
+                                if (iPtr == diff)
                                 {
                                     break;
                                 }
+
+                                iPtr++;
                             }
 
                             SetSessionVariableAsString(ParameterAsString(section_name, ref testValues), iniFile.ReadString("SESSION_VARIABLES",
@@ -1802,6 +1818,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             {
                                 break;
                             }
+
+                            diff++;
                         }
 
                         SetSessionVariableAsString(
@@ -1967,7 +1985,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 {
                     var kvp = properties.ElementAt(ix);
 
-                    var strBuffer = kvp.Value.ToString().Trim();
+                    var strBuffer = (kvp.Key + "=" + kvp.Value).Trim();
                     if (!string.IsNullOrEmpty(strBuffer) && strBuffer.Contains('=') && !strBuffer.Contains("session_history_"))
                         sb.AppendLine(strBuffer);
                 }
@@ -1978,7 +1996,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
                     string section;
 
-                    section = kvp.Value.ToString();
+                    section = kvp.Key;
                     if (section != ".")
                     {
                         properties.Clear();
@@ -2100,6 +2118,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             if (aTag.Contains(' '))
             {
                 pos = aTag.IndexOf(' ');
+                foreach (var param in aTag[(pos + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries)) if (TLannenoStringUtils.SplitKeyValuePair(param, out var key, out var val, false)) testValues[key] = val;
                 aTag = aTag[..pos];
                 for (cnt = testValues.Count - 1; cnt >= 0; cnt--)
                 {
@@ -2114,12 +2133,10 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 var aTopic = cTopic ?? cItem.propTopic.AsTopic;
                 if (aTopic != null)
                 {
-                    var funcIndex = 0;
+                    var funcIndex = -1;
                     foreach (var func in itemFunctions)
                     {
-                        if (func.Key.ToLower() == aTag) break;
-
-                        funcIndex++;
+                        if (func.Key.ToLower() == aTag) { funcIndex = (int)func.Value; break; }
                     }
 
                     switch (funcIndex)
@@ -2169,19 +2186,18 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             if (!ok && cSection != null)
             {
                 if (sectionFunctions.ContainsKey(aTag))
+                {
                     buf = BuildSectionInputList(cSection);
-                else
                     ok = true;
+                }
             }
 
             if (!ok)
             {
-                var funcIndex = 0;
+                var funcIndex = -1;
                 foreach (var func in appFunctions)
                 {
-                    if (func.Key.ToLower() == aTag.ToLower()) break;
-
-                    funcIndex++;
+                    if (func.Key.ToLower() == aTag.ToLower()) { funcIndex = (int)func.Value; break; }
                 }
 
                 switch (funcIndex)
@@ -2272,7 +2288,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
                 if (aSection.Items == null) continue;
 
-                foreach (var anItem in aSection.Items)
+                foreach (var anItem in aSection.Items.ToList())
                 {
                     var aTopic = anItem.propTopic?.AsTopic;
                     if ((aTopic != null) && !itsKB.Includes(aTopic))
@@ -2534,6 +2550,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         for (iVar = 0; iVar <= scriptCommands.Count - 1; iVar++)
             if (scriptCommands.ElementAt(iVar).Key.ToLower() == s.ToLower())
                 break;
+        iVar = iVar < scriptCommands.Count ? (int)scriptCommands.ElementAt(iVar).Value : -1;
 
         return (iVar is >= 0 and <= 3) || iVar == 4;
     }
