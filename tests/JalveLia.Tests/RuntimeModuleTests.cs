@@ -257,10 +257,13 @@ public class RuntimeModuleTests
         Assert.Equal("meadow", plots.Rows[0]["cover"]);
         module.ClearSessionVariables();
         module.RunScript("LoadSessionVariable(" + file + ",sum,product)");
-        var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), file);
-        Assert.True(File.Exists(saved));
-        File.Delete(saved);
         Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
+        module.RunScript("_pin = math(+,7)" + Environment.NewLine + "SaveSessionVariable(" + file + ")"); // all but the private ones
+        var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), file);
+        var text = File.ReadAllText(saved);
+        File.Delete(saved);
+        Assert.Contains("sum=6", text);
+        Assert.DoesNotContain("_pin", text);
         Assert.True(module.IsScriptActionNavigationAction("GotoPage(Results)"));
         Assert.False(module.IsScriptActionNavigationAction("CopyDbTable(a,b)"));
     }

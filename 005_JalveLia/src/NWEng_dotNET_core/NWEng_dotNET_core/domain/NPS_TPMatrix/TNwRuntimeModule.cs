@@ -1619,7 +1619,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         if (testValues.Count <= 1)
                         {
                             foreach (var kvPair in fSessionVariables)
-                                if (!kvPair.Value.ToString().StartsWith("_"))
+                                if (!kvPair.Key.StartsWith("_"))
                                     iniFile.WriteString("SESSION_VARIABLES", kvPair.Key, GetSessionVariableAsString(kvPair.Key));
                         }
                         else
