@@ -67,9 +67,9 @@ public class EvaluationRuleTests
         kb.AddTopic(depth);
         var curve = new DFuzzyCurveNode();
         curve.AddChild(new DVarHolderNode(depth));
-        curve.AddPoint(0, -1);
-        curve.AddPoint(10, 1);
-        curve.AddPoint(20, 0);
+        curve.AddChild(new DCoordinatePairNode(0, -1));
+        curve.AddChild(new DCoordinatePairNode(10, 1));
+        curve.AddChild(new DCoordinatePairNode(20, 0));
 
         Assert.Equal(0, curve.Evaluate());                  // no data: undetermined
         foreach (var (x, truth) in new[] { (-5.0, -1.0), (2.5, -0.5), (15, 0.5), (99, 0) })

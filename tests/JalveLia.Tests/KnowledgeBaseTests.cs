@@ -44,8 +44,8 @@ public class KnowledgeBaseTests
     {
         var curve = new DFuzzyCurveNode();
         curve.AddChild(new DVarHolderNode(input));
-        curve.AddPoint(x1, y1);
-        curve.AddPoint(x2, y2);
+        curve.AddChild(new DCoordinatePairNode(x1, y1));
+        curve.AddChild(new DCoordinatePairNode(x2, y2));
         return curve;
     }
 

@@ -16,8 +16,6 @@ namespace NetWeaver2.Engine
      */
     internal static class DLegacyIO
     {
-        private static readonly string[] fDocKeys = { "definition", "explanation", "citation", "assumptions" };
-
         public static void ReadNode(DNode node, DLegacyStream stream)
         {
             if (node is DNoteNode note)

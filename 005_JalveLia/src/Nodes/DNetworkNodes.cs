@@ -195,11 +195,6 @@ namespace NetWeaver2.Engine
             return fChildren.Count > 0 && fChildren[0].Excluded();
         }
 
-        public DCoordinatePairNode AddPoint(double x, double y)
-        {
-            return (DCoordinatePairNode)AddChild(new DCoordinatePairNode(x, y));
-        }
-
         public override double Evaluate()
         {
             DNode input = fChildren.FirstOrDefault(c => !(c is DCoordinatePairNode));

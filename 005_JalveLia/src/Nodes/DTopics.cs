@@ -32,13 +32,10 @@ namespace NetWeaver2.Engine
 
         public DGoalGroupNode(DKnowledgeBase kb, string aName, DBossNodeList someGoals, bool aDiscreteness) : base(kb, aName)
         {
-            Discrete = aDiscreteness;
             if (someGoals != null)
                 foreach (DBossNode goal in someGoals)
                     AddChild(goal);
         }
-
-        public bool Discrete { get; set; }
 
         public override NW_NodeCodes ClassID()
         {

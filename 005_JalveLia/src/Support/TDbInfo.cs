@@ -17,12 +17,10 @@ namespace NetWeaver2.Engine
         public TDbInfo(string fileName, bool suppressLogin)
         {
             FileName = fileName ?? "";
-            SuppressLogin = suppressLogin;
             Dirty = true;
         }
 
         public string FileName { get; }
-        public bool SuppressLogin { get; }
         public bool Dirty { get; set; }
 
         public bool IsSameDB(string fileName)
@@ -107,8 +105,6 @@ namespace NetWeaver2.Engine
     {
         public string masterTableName;
         public string slaveTableName;
-        public string masterField;
-        public string slaveField;
         public TDbTableInfo masterTable;
         public TDbTableInfo slaveTable;
 
