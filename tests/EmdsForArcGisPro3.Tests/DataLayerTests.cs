@@ -77,30 +77,24 @@ public class DataLayerTests : IDisposable
         Assert.Equal("watersheds_results", storedTask.ResultsTables);
     }
 
+    // The view keeps its tree as JSON in the app settings (UpdateProjectTree) and reads it back on start (RetrieveAppSettings); opening a project reads its overlay.
     [Fact]
     public async Task ReadProjectTreeBack()
     {
         var (processor, projectId, _) = await NewProjectAsync();
         var now = DateTime.Now;
-        var assessment = await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
+        await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
             "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
-        var assessmentId = Guid.Parse((string)assessment["SpatialReferenceID"]);
-        var taskPath = await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, string.Empty, string.Empty,
-            string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds",
-            string.Empty, string.Empty, string.Empty, string.Empty, "Netweaver");
-        var parentId = Guid.Parse((string)taskPath["WorkflowTaskID"]);
-        await processor.SaveNewTask(projectId, assessmentId, Guid.Parse((string)taskPath["ProvenanceID"]), "Scenario A", "tester", now, "tester", now, string.Empty,
-            string.Empty, string.Empty, string.Empty, now, now, string.Empty, "watersheds", string.Empty, string.Empty, "r2", string.Empty, string.Empty, string.Empty,
-            string.Empty, string.Empty, "Netweaver", parentId);
+        var tree = "[{\"ID\":1,\"ParentID\":0,\"Name\":\"EMDS Projects\"},{\"ID\":7,\"ParentID\":1,\"Name\":\"Trout Creek\"}]";
 
+        var saved = await new EmdsDataProcessor().UpdateProjectTree(tree);
+        var settings = await new EmdsDataProcessor().RetrieveAppSettingsAsync(null);
         var opened = await new EmdsDataProcessor().OpenProjectAsync(projectId, null);
-        var tree = await new EmdsDataProcessor().RetrieveListOfTasksAndParentsPerAssessmentAsync(projectId.ToString(), assessmentId.ToString());
 
+        Assert.False(saved.ContainsKey("ErrorMsg"));
+        Assert.Equal(tree, settings["EmdsProjectTree"]);
+        Assert.Equal("Trout Creek", opened["ProjectName"]);
         Assert.Equal("watersheds", opened["OverlayLayerName"]);
-        var lines = ((string)tree["data"]).Split(',');
-        Assert.Equal(2, lines.Length);
-        Assert.Contains(parentId + "------Condition------" + assessmentId + "------Watershed", lines);
-        Assert.Contains(lines, l => l.EndsWith("------Scenario A------" + parentId + "------Condition"));
     }
 
     [Fact]

@@ -294,9 +294,10 @@ namespace EmdsForArcGisPro3
             SelectOutputDirectory selectOutputDirectory = new SelectOutputDirectory();
             if (selectOutputDirectory.ShowDialog() != true || string.IsNullOrEmpty(selectOutputDirectory.TxtDirectory.Text))
                 return;
-            string fileName = node.Name.Replace(" ", "_") + ".zip";
+            // ExportProjectAsync adds ".zip" to the name it is given and returns the file it wrote.
+            string fileName = node.Name.Replace(" ", "_");
             Dictionary<string, object> response = Services.ExportProject(TagGuid(node, "projectOid"), selectOutputDirectory.TxtDirectory.Text, fileName, true, true);
-            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + Path.Combine(selectOutputDirectory.TxtDirectory.Text, fileName));
+            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + response["OutputFile"]);
         }
 
         // The assessment's overlay: the table its task paths start from.

@@ -480,6 +480,8 @@ namespace EmdsForArcGisPro3
             project.ModificationDate = DateTime.Now;
             project.BaseLayerNames = string.Join(",", vectorLayerNames);
             project.EMDSDatabaseName = MasterGeodatabaseFileName;
+            // ExportProjectAsync finds the project's directory from it (the directory of emds.gdb).
+            project.GeoDatabaseName = MasterGeodatabaseFileName.Replace("geodatabase", "gdb");
             project.GeoDatabaseConnectionString = MasterGeodatabaseFileName;
             project.MapDocumentName = ProjectPath;
             dbContext.Projects.Add(project);

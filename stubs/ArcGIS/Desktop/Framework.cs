@@ -1,6 +1,6 @@
 // Stands in for ArcGIS.Desktop.Framework (ArcGIS Pro SDK): the add-in's Module, DockPane and Button base classes,
 // FrameworkApplication (modules named in Config.daml, the dock pane manager, map panes) and Dialogs.MessageBox.
-// Pro creates the module, dock panes and buttons from Config.daml; here they are created by whoever asks for them.
+// Pro creates the module, dock panes and buttons from Config.daml and finds them by id; nothing registers them here, so none is found.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +12,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
 {
     public abstract class PlugIn
     {
-        public string ID { get; internal set; }
-
         public string Caption { get; set; }
     }
 
@@ -22,10 +20,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
         protected virtual bool Initialize() => true;
 
         protected virtual bool CanUnload() => true;
-
-        internal bool Load() => Initialize();
-
-        internal bool Unload() => CanUnload();
     }
 
     public abstract class DockPane : PlugIn
@@ -35,31 +29,13 @@ namespace ArcGIS.Desktop.Framework.Contracts
         public void Activate(bool focus = false)
         {
             IsVisible = true;
-            OnShow(true);
-        }
-
-        public void Hide()
-        {
-            IsVisible = false;
-            OnShow(false);
-        }
-
-        protected virtual void OnShow(bool isVisible)
-        {
         }
     }
 
     public abstract class Button : PlugIn
     {
-        public bool Enabled { get; set; } = true;
-
         protected virtual void OnClick()
         {
-        }
-
-        internal void Click()
-        {
-            if (Enabled) OnClick();
         }
     }
 }
@@ -71,12 +47,6 @@ namespace ArcGIS.Desktop.Framework
         private readonly Dictionary<string, DockPane> _panes = new Dictionary<string, DockPane>();
 
         public IEnumerable<DockPane> DockPanes => _panes.Values;
-
-        public void Register(string id, DockPane pane)
-        {
-            pane.ID = id;
-            _panes[id] = pane;
-        }
 
         public DockPane Find(string id) => _panes.TryGetValue(id, out DockPane pane) ? pane : null;
     }
@@ -97,13 +67,6 @@ namespace ArcGIS.Desktop.Framework
         public static DockPaneManager DockPaneManager { get; } = new DockPaneManager();
 
         public static PaneCollection Panes { get; } = new PaneCollection();
-
-        public static void RegisterModule(string id, Module module)
-        {
-            module.ID = id;
-            Modules[id] = module;
-            module.Load();
-        }
 
         public static Module FindModule(string id) => Modules.TryGetValue(id, out Module module) ? module : null;
     }

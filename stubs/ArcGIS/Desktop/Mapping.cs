@@ -58,8 +58,6 @@ namespace ArcGIS.Desktop.Mapping
 
         public override CIMDataConnection GetDataConnection() => _featureClass.GetDataConnection();
 
-        public CIMRenderer GetRenderer() => _renderer;
-
         public void SetRenderer(CIMRenderer renderer) => _renderer = renderer;
 
         /// <summary>The extent of the layer's shapes.</summary>
@@ -146,10 +144,6 @@ namespace ArcGIS.Desktop.Mapping
 
     public class Camera
     {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Scale { get; set; }
-        public double Heading { get; set; }
     }
 
     public class MapProjectItem : Item

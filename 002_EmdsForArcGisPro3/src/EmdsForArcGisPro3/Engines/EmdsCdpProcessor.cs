@@ -1,7 +1,7 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Core.Geoprocessing;
-
 using ArcGIS.Desktop.Framework.Threading.Tasks;
+
 using System;
 using System.Collections.Generic;
 using System.Data;

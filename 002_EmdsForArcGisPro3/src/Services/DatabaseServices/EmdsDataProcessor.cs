@@ -8,8 +8,8 @@ using System.Text;
 using System.Threading.Tasks;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using Microsoft.Data.SqlClient;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
+using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 

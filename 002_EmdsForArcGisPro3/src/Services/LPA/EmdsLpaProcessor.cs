@@ -12,8 +12,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
 using ArcGIS.Core.Data;
-using EmdsForArcGisPro3.DatabaseServices;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
+using EmdsForArcGisPro3.DatabaseServices;
 using Newtonsoft.Json;
 
 namespace EmdsForArcGisPro3.Services.Lpa;
