@@ -134,7 +134,14 @@ public partial class EmdsDataProcessor
                 }
 
 
-                var layerFields = RetrieveDataTableAdvAsync(DatabaseName, layerName, false, false, true, false, progress).Result;
+                // The layer's columns (name, type, pk), as the loop below reads them.
+                var layerFields = new DataTable();
+                using (var connection = new SqliteConnection(SqliteSupportServices.ProtoConnectionString.Replace("%INFORMATION%", DatabaseName)))
+                {
+                    connection.Open();
+                    using var command = new SqliteCommand("pragma table_info('" + EscapeSingleQuotes(layerName) + "')", connection);
+                    layerFields.Load(command.ExecuteReader());
+                }
                 if (progress != null) UpdateInformation("Processing the data table for the layers --- 80");
                 foreach (DataRow row in layerFields.Rows)
                 {

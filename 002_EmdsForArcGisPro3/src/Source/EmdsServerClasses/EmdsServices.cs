@@ -268,6 +268,7 @@ namespace EmdsForArcGisPro3.Engines
             try
             {
                 Reporter reporter = new Progress<string>();
+                response = DataProcessor.GenerateAssessmentAsync(projectId, databaseName.GetPath().LocalPath, layerNames, layerOperations, overlayName, reporter).Result;
             }
             catch (Exception ex)
             {
