@@ -88,7 +88,8 @@ namespace EmdsForArcGisPro3
                 MessageBox.Show("Please open a project and select it before creating an assessment.");
                 return;
             }
-            List<string> layerNames = JsonSerializer.Deserialize<List<string>>(node.Tag["baseLayers"]);
+            // The layers as copied into the project's geodatabase (the node's baseLayers are their names in the source map).
+            List<string> layerNames = (CurrentProject?.BaseLayerNames ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             if (layerNames.Count == 0)
             {
                 MessageBox.Show("The project has no base layers.");
