@@ -1,4 +1,3 @@
-using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Contracts;
 using EmdsForArcGisPro3.Engines;
 
@@ -9,10 +8,6 @@ namespace EmdsForArcGisPro3
     /// </summary>
     internal class EmdsModule : Module
     {
-        private static EmdsModule _this;
-
-        public static EmdsModule Current => _this ??= (EmdsModule)FrameworkApplication.FindModule("EmdsForArcGisPro3_Module");
-
         // The EMDS database (projects, settings, the project tree) is made on the first start.
         protected override bool Initialize()
         {

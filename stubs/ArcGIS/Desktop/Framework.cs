@@ -1,5 +1,5 @@
 // Stands in for ArcGIS.Desktop.Framework (ArcGIS Pro SDK): the add-in's Module, DockPane and Button base classes,
-// FrameworkApplication (modules named in Config.daml, the dock pane manager, map panes) and Dialogs.MessageBox.
+// FrameworkApplication (the dock pane manager, map panes) and Dialogs.MessageBox.
 // Pro creates the module, dock panes and buttons from Config.daml and finds them by id; nothing registers them here, so none is found.
 using System;
 using System.Collections.Generic;
@@ -62,13 +62,9 @@ namespace ArcGIS.Desktop.Framework
 
     public static class FrameworkApplication
     {
-        private static readonly Dictionary<string, Module> Modules = new Dictionary<string, Module>();
-
         public static DockPaneManager DockPaneManager { get; } = new DockPaneManager();
 
         public static PaneCollection Panes { get; } = new PaneCollection();
-
-        public static Module FindModule(string id) => Modules.TryGetValue(id, out Module module) ? module : null;
     }
 }
 
