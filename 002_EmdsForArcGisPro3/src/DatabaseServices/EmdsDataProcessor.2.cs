@@ -14,7 +14,6 @@ namespace EmdsForArcGisPro3.DatabaseServices
     using System.Linq;
     using System.Text;
     using System.Threading.Tasks;
-    using static EmdsForArcGisPro3.DatabaseServices.SqliteSupportServices;
 
     public partial class EmdsDataProcessor
     {

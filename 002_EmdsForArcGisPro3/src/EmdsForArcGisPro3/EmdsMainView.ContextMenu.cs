@@ -14,7 +14,6 @@ using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using DevExpress.Xpf.Bars;
 using EmdsForArcGisPro3.DatabaseServices;
-using EmdsForArcGisPro3.Engines;
 using EmdsForArcGisPro3.InformationForms;
 using EmdsForArcGisPro3.Models;
 using EmdsForArcGisPro3.ResultsForm;

@@ -3,7 +3,6 @@
 // class; a renderer or symbol is kept as given, for Pro would draw it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;

@@ -1,5 +1,4 @@
 // Stands in for ArcGIS.Core.Geometry.Envelope (ArcGIS Pro SDK): the bounding box of the coordinates of one or more geometries' well-known text.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
