@@ -14,7 +14,6 @@ using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using DevExpress.Xpf.Bars;
 using EmdsForArcGisPro3.DatabaseServices;
-using EmdsForArcGisPro3.Engines;
 using EmdsForArcGisPro3.InformationForms;
 using EmdsForArcGisPro3.Models;
 using EmdsForArcGisPro3.ResultsForm;
@@ -88,7 +87,8 @@ namespace EmdsForArcGisPro3
                 MessageBox.Show("Please open a project and select it before creating an assessment.");
                 return;
             }
-            List<string> layerNames = JsonSerializer.Deserialize<List<string>>(node.Tag["baseLayers"]);
+            // The layers as copied into the project's geodatabase (the node's baseLayers are their names in the source map).
+            List<string> layerNames = (CurrentProject?.BaseLayerNames ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             if (layerNames.Count == 0)
             {
                 MessageBox.Show("The project has no base layers.");
@@ -294,9 +294,10 @@ namespace EmdsForArcGisPro3
             SelectOutputDirectory selectOutputDirectory = new SelectOutputDirectory();
             if (selectOutputDirectory.ShowDialog() != true || string.IsNullOrEmpty(selectOutputDirectory.TxtDirectory.Text))
                 return;
-            string fileName = node.Name.Replace(" ", "_") + ".zip";
+            // ExportProjectAsync adds ".zip" to the name it is given and returns the file it wrote.
+            string fileName = node.Name.Replace(" ", "_");
             Dictionary<string, object> response = Services.ExportProject(TagGuid(node, "projectOid"), selectOutputDirectory.TxtDirectory.Text, fileName, true, true);
-            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + Path.Combine(selectOutputDirectory.TxtDirectory.Text, fileName));
+            MessageBox.Show(response.ContainsKey("ErrorMsg") ? "Error exporting project: " + response["ErrorMsg"] : "Project exported to " + response["OutputFile"]);
         }
 
         // The assessment's overlay: the table its task paths start from.

@@ -3,7 +3,6 @@
 // class; a renderer or symbol is kept as given, for Pro would draw it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
@@ -57,8 +56,6 @@ namespace ArcGIS.Desktop.Mapping
         public Table GetTable() => _featureClass;
 
         public override CIMDataConnection GetDataConnection() => _featureClass.GetDataConnection();
-
-        public CIMRenderer GetRenderer() => _renderer;
 
         public void SetRenderer(CIMRenderer renderer) => _renderer = renderer;
 
@@ -146,10 +143,6 @@ namespace ArcGIS.Desktop.Mapping
 
     public class Camera
     {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Scale { get; set; }
-        public double Heading { get; set; }
     }
 
     public class MapProjectItem : Item
