@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using EmdsForArcGisPro3.DatabaseServices;
 using EmdsForArcGisPro3.Engines;
 using Microsoft.Win32;
 
@@ -85,6 +87,12 @@ namespace EmdsForArcGisPro3.Wizards
             OutputTable = $"{(AssessmentName ?? "Default").Replace(" ", "_")}_{TxtAnalysisName.Text.Replace(" ", "_")}__results";
             BtnFinish.IsEnabled = false;
             Progress<string> progress = new Progress<string>(s => LblStatus.Text = s);
+            // Each input variable of the chosen topics reads the overlay field of its name (spaces as _); one without such a field stays unmapped.
+            DataTable overlay = await SqliteSupportServices.RetrieveSchemaAsync(EmdsMainView.MasterGeodatabaseFileName, OverlayName ?? string.Empty, progress);
+            StringBuilder aliasBuilder = new StringBuilder();
+            foreach (string variable in await EmdsNwProcessor.RetrieveVarsAsync(TxtNetWeaverFileName.Text, TopicNames, progress))
+                aliasBuilder.Append($"{variable}---{overlay.Columns[variable.Replace(' ', '_')]?.ColumnName ?? "********"}----");
+            AliasString = aliasBuilder.ToString();
             Dictionary<string, object> response = await nwServices.CalculateNetweaverAsync(AliasString, TxtNetWeaverFileName.Text, TxtNetWeaverFileName.Text,
                 ProjectOid, TxtAnalysisName.Text, AssessmentName ?? string.Empty, new DataTable(), OverlayName ?? string.Empty,
                 EmdsMainView.MasterGeodatabaseFileName, string.Join("---", TopicNames), LevelId, string.Empty, null, OutputTable, EmdsMainView.IsAssessmentRaster, progress);
