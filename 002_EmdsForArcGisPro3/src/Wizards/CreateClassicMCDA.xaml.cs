@@ -782,7 +782,7 @@ public partial class CreateClassicMCDA : Window
                 EmdsMainView.ProjectOid,
                 TxtAssessmentName.Text,
                 AssessmentName ?? "",
-                new DataTable(),
+                await SqliteSupportServices.RetrieveSqliteDataTableAsync((MasterDatabaseName ?? "").Replace(".gdb", ".sqlite"), OverlayName ?? "", progress, false),
                 OverlayName ?? "",
                 (MasterDatabaseName ?? "").Replace(".gdb", ".sqlite"),
                 utopics,

@@ -88,13 +88,13 @@ namespace EmdsForArcGisPro3.Wizards
             BtnFinish.IsEnabled = false;
             Progress<string> progress = new Progress<string>(s => LblStatus.Text = s);
             // Each input variable of the chosen topics reads the overlay field of its name (spaces as _); one without such a field stays unmapped.
-            DataTable overlay = await SqliteSupportServices.RetrieveSchemaAsync(EmdsMainView.MasterGeodatabaseFileName, OverlayName ?? string.Empty, progress);
+            DataTable overlay = await SqliteSupportServices.RetrieveSqliteDataTableAsync(EmdsMainView.MasterGeodatabaseFileName, OverlayName ?? string.Empty, progress, false);
             StringBuilder aliasBuilder = new StringBuilder();
             foreach (string variable in await EmdsNwProcessor.RetrieveVarsAsync(TxtNetWeaverFileName.Text, TopicNames, progress))
                 aliasBuilder.Append($"{variable}---{overlay.Columns[variable.Replace(' ', '_')]?.ColumnName ?? "********"}----");
             AliasString = aliasBuilder.ToString();
             Dictionary<string, object> response = await nwServices.CalculateNetweaverAsync(AliasString, TxtNetWeaverFileName.Text, TxtNetWeaverFileName.Text,
-                ProjectOid, TxtAnalysisName.Text, AssessmentName ?? string.Empty, new DataTable(), OverlayName ?? string.Empty,
+                ProjectOid, TxtAnalysisName.Text, AssessmentName ?? string.Empty, overlay, OverlayName ?? string.Empty,
                 EmdsMainView.MasterGeodatabaseFileName, string.Join("---", TopicNames), LevelId, string.Empty, null, OutputTable, EmdsMainView.IsAssessmentRaster, progress);
             BtnFinish.IsEnabled = true;
             if (response.ContainsKey("ErrorMsg"))
