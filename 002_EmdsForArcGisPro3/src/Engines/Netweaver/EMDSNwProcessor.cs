@@ -809,6 +809,16 @@ namespace EmdsForArcGisPro3.Engines
                     dsOutput = await CalculateForNetweaverAsync(modelFileName, inputTable, levelId, uniqueTopics, actualNewColumnNames,
                         spltArgs2, finalTally, dsOutput, primaryKey, progress, inputTable, "", IsRaster).ConfigureAwait(false);
 
+                    // The evaluated rows (in the input's order) join the copy of the input and are written as the output table.
+                    foreach (DataColumn dc in dsOutput.Tables[0].Columns)
+                        if (!dtTemp.Columns.Contains(dc.ColumnName))
+                            dtTemp.Columns.Add(dc.ColumnName, dc.DataType);
+                    for (var i = 0; i < dsOutput.Tables[0].Rows.Count; i++)
+                        foreach (DataColumn dc in dsOutput.Tables[0].Columns)
+                            if (dc.ColumnName != primaryKey)
+                                dtTemp.Rows[i][dc.ColumnName] = dsOutput.Tables[0].Rows[i][dc];
+                    await SqliteSupportServices.CopyDataTableToSqliteDbAsync(ProjectPath, outputTable, dtTemp, progress).ConfigureAwait(false);
+
                     AppendToLog("EMDSNwProcessor: CalculateNetweaverAsync - netweaver calcs finished at " + DateTime.Now.ToString());
                     string actualViewName = outputTable;
                     responses.Add("tableNames", outputTable + ";;;;;;" + outputTable);
