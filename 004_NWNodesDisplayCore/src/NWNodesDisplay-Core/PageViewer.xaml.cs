@@ -692,10 +692,7 @@ public partial class NodeViewer : System.Windows.Controls.UserControl
 		for (int i = 0; i < kb.VarCount(); i++)
 		{
 			var field = LookupDBField(kb.GetVar(i).GetName());
-			var value = data.Table.Columns.Contains(field) ? data[field] : DBNull.Value;
-			if (value == DBNull.Value) kb.GetVar(i).ClearValue();
-			else kb.GetVar(i).SetValue(value is string text ? new DChoiceItem(text, "", "", false, NW_ArgumentOperators.EQ, false)
-				: new DChoiceItem(Convert.ToDouble(value), "", "", NW_ArgumentOperators.EQ));
+			TDbLinkInfo.SetNodeValue(kb.GetVar(i), data.Table.Columns.Contains(field) ? data[field] : null);
 		}
 	}
 

@@ -127,7 +127,7 @@ namespace NetWeaver2.Engine
                 p.modelTopicID = topic.ID;
                 p.modelTopicType = topic.GetType().Name;
                 if (p.IsInput && p.Value != null)
-                    SetTopicValue(topic, p.Value);
+                    TDbLinkInfo.SetNodeValue(topic, p.Value);
             }
         }
 
@@ -173,11 +173,7 @@ namespace NetWeaver2.Engine
             Dictionary<TopicBinding, double> quality = new Dictionary<TopicBinding, double>();
             foreach (TopicBinding input in fInputs)
             {
-                object value = GetCell(inRow, input.ColumnName);
-                if (value == null)
-                    input.Topic.ClearValue();
-                else
-                    SetTopicValue(input.Topic, value);
+                TDbLinkInfo.SetNodeValue(input.Topic, GetCell(inRow, input.ColumnName));
 
                 object dq = GetCell(dqRow, input.ColumnName);
                 quality[input] = dq == null ? dataQuality : Convert.ToDouble(dq, CultureInfo.InvariantCulture);
@@ -196,16 +192,6 @@ namespace NetWeaver2.Engine
             DBossNodeList antecedents = new DBossNodeList();
             topic.CollectAntecedents(antecedents);
             return antecedents;
-        }
-
-        private static void SetTopicValue(DBossNode topic, object value)
-        {
-            if (!(topic is DVarNode))
-                topic.ForceValue(Convert.ToDouble(value, CultureInfo.InvariantCulture));
-            else if (value is string s)
-                (topic as DVarNode).SetValue(new DChoiceItem(s, "", "", false, NW_ArgumentOperators.EQ, false));
-            else
-                (topic as DVarNode).SetValue(new DChoiceItem(Convert.ToDouble(value, CultureInfo.InvariantCulture), "", "", NW_ArgumentOperators.EQ));
         }
 
         private static DataColumn FindColumn(DataRow row, string columnName)

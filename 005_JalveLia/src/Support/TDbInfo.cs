@@ -160,11 +160,18 @@ namespace NetWeaver2.Engine
         public void ApplyValue()
         {
             DataRow row = table?.CurrentRow;
-            object v = row == null || field == null ? DBNull.Value : row[field];
-            if (v == DBNull.Value)
-                fOwner.ClearValue();
-            else if (!(fOwner is DVarNode var))
-                fOwner.ForceValue(Convert.ToDouble(v, CultureInfo.InvariantCulture));
+            SetNodeValue(fOwner, row == null || field == null ? null : row[field]);
+        }
+
+        /// <summary>
+        /// Sets a topic's data from a database value: missing (null or DBNull) clears it, a text is a choice, else a number.
+        /// </summary>
+        public static void SetNodeValue(DBossNode node, object v)
+        {
+            if (v == null || v == DBNull.Value)
+                node.ClearValue();
+            else if (!(node is DVarNode var))
+                node.ForceValue(Convert.ToDouble(v, CultureInfo.InvariantCulture));
             else if (v is string s)
                 var.SetValue(new DChoiceItem(s, "", "", false, NW_ArgumentOperators.EQ, false));
             else
