@@ -48,9 +48,8 @@ else
     };
     foreach (DataRow criterion in cdp.RetrieveLowestCriteria().Rows)
     {
-        string name = criterion["Name"].ToString();
-        string column = header.FirstOrDefault(h => h.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name;
-        parameters.Add(new EMDSParameter_CDP(parameters.Count, column, name, (int)criterion["HBlockID"], false, false, 0));
+        string name = criterion["Name"].ToString(); // the engine finds its column in any case
+        parameters.Add(new EMDSParameter_CDP(parameters.Count, name, name, (int)criterion["HBlockID"], false, false, 0));
     }
 
     cdp.UpdateEmdsParameters(parameters);
