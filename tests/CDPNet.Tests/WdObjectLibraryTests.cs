@@ -28,8 +28,8 @@ namespace CDPNet.Tests
             return doc;
         }
 
-        internal static Dictionary<string, double> Scores(DataTable results, string nameColumn = "Name") =>
-            results.Rows.Cast<DataRow>().ToDictionary(r => r[nameColumn].ToString(), r => Convert.ToDouble(r["DecisionScore"]));
+        internal static Dictionary<string, double> Scores(DataTable results) =>
+            results.Rows.Cast<DataRow>().ToDictionary(r => r["Name"].ToString(), r => Convert.ToDouble(r["DecisionScore"]));
 
         // key field "fid", display field "site", one column per lowest criterion
         internal static List<EMDSParameter_CDP> SiteParameters() => new List<EMDSParameter_CDP>
