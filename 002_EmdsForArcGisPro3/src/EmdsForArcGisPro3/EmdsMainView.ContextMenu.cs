@@ -218,18 +218,24 @@ namespace EmdsForArcGisPro3
             return Task.CompletedTask;
         }
 
-        private void btnAssessmentComments_ItemClick(object sender, ItemClickEventArgs e)
+        // The node's comments (as retrieved) in the editor; save gets them back when the user saves.
+        private static void EditComments(EmdsTreeViewItem node, Dictionary<string, object> comments, Action<string> save)
         {
-            EmdsTreeViewItem node = SelectedNode;
-            Guid assessmentOid = TagGuid(node, "assessmentOid");
-            Dictionary<string, object> comments = Services.RetrieveAssessmentComments(ProjectOid, assessmentOid, false);
             CommentsEditor commentsEditor = new CommentsEditor
             {
                 Title = "Comments for " + node.Name,
                 RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
             };
             if (commentsEditor.ShowDialog() == true)
-                Services.SaveAssessmentComments(ProjectOid, assessmentOid, commentsEditor.RtfString);
+                save(commentsEditor.RtfString);
+        }
+
+        private void btnAssessmentComments_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            EmdsTreeViewItem node = SelectedNode;
+            Guid assessmentOid = TagGuid(node, "assessmentOid");
+            EditComments(node, Services.RetrieveAssessmentComments(ProjectOid, assessmentOid, false),
+                rtf => Services.SaveAssessmentComments(ProjectOid, assessmentOid, rtf));
         }
 
         private void btnTaskWorkflowComments_ItemClick(object sender, ItemClickEventArgs e)
@@ -238,14 +244,8 @@ namespace EmdsForArcGisPro3
             Guid assessmentOid = TagGuid(node, "assessmentOid");
             Guid analysisOid = TagGuid(node, "analysisOid");
             Guid taskOid = TagGuid(node, "workflowTaskOid");
-            Dictionary<string, object> comments = Services.RetrieveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, false);
-            CommentsEditor commentsEditor = new CommentsEditor
-            {
-                Title = "Comments for " + node.Name,
-                RtfString = comments.TryGetValue("Comments", out object text) ? Convert.ToString(text) : string.Empty
-            };
-            if (commentsEditor.ShowDialog() == true)
-                Services.SaveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, commentsEditor.RtfString);
+            EditComments(node, Services.RetrieveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, false),
+                rtf => Services.SaveTaskComments(ProjectOid, assessmentOid, analysisOid, taskOid, rtf));
         }
 
         private void RemoveNodeAndChildren(EmdsTreeViewItem node)
