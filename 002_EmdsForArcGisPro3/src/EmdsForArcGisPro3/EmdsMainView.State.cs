@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using ArcGIS.Core.Data;
 using EmdsForArcGisPro3.Engines;
 using EmdsForArcGisPro3.Models;
+using Serilog;
 
 namespace EmdsForArcGisPro3
 {
@@ -47,6 +48,10 @@ namespace EmdsForArcGisPro3
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Emds9_Projects") + Path.DirectorySeparatorChar;
         public static string TempDirectory { get; set; } = Path.GetTempPath();
         public static string LogDirectory { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\Emds9_Projects\logs\";
+        // Written where ViewLogsButton reads the logs (declared after LogDirectory, whose value it takes).
+        public static ILogger Log { get; } = new LoggerConfiguration()
+            .WriteTo.File(LogDirectory + "trackingAPro.txt", rollingInterval: RollingInterval.Day)
+            .CreateLogger();
 
         private string _masterEmdsDataName = string.Empty;
         private List<EmdsTreeViewItem> projectItems = new List<EmdsTreeViewItem>();
