@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using NetWeaver2.Engine;
 using WDObjNet;
 
@@ -18,12 +17,14 @@ namespace NetWeaverExample
                 return 2;
             }
 
-            NetWeaverEngine engine = new NetWeaverEngine();
+            NetWeaverEngine engine;
             if (Path.GetExtension(args[0]).Equals(".nw", StringComparison.OrdinalIgnoreCase))
+            {
+                engine = new NetWeaverEngine();
                 engine.KB.Read(new DLegacyStream(File.ReadAllText(args[0])));
+            }
             else
-                using (Stream stream = new InflaterInputStream(File.OpenRead(args[0])))
-                    engine.KB.LoadKbFromStream(stream, args[0]);
+                engine = new NetWeaverEngine(args[0]);
 
             engine.KB.CurrentDataAsJSON = File.ReadAllText(args[1]);
 
