@@ -271,53 +271,38 @@ namespace NetWeaver2.Engine
         }
     }
 
-    public class DBossNodeList : TLannenoObjectList<DBossNode>
+    /// <summary>
+    /// A list of topics of one kind, sortable on their names.
+    /// </summary>
+    public class DTopicList<T> : TLannenoObjectList<T> where T : DBossNode
     {
-        internal static int CompareNames(DBossNode a, DBossNode b)
-        {
-            return string.Compare(a.GetName(), b.GetName(), System.StringComparison.CurrentCultureIgnoreCase);
-        }
-
         public void SortOnNameAscending()
         {
-            Sort(CompareNames);
+            Sort((a, b) => string.Compare(a.GetName(), b.GetName(), System.StringComparison.CurrentCultureIgnoreCase));
         }
+    }
 
+    public class DBossNodeList : DTopicList<DBossNode>
+    {
         public void SortOnValueAscending()
         {
             Sort((a, b) => a.Evaluate().CompareTo(b.Evaluate()));
         }
     }
 
-    public class DGoalNodeList : TLannenoObjectList<DGoalNode>
+    public class DGoalNodeList : DTopicList<DGoalNode>
     {
-        public void SortOnNameAscending()
-        {
-            Sort(DBossNodeList.CompareNames);
-        }
     }
 
-    public class DGoalGroupNodeList : TLannenoObjectList<DGoalGroupNode>
+    public class DGoalGroupNodeList : DTopicList<DGoalGroupNode>
     {
-        public void SortOnNameAscending()
-        {
-            Sort(DBossNodeList.CompareNames);
-        }
     }
 
-    public class DCalcedVarNodeList : TLannenoObjectList<DCalcedVarNode>
+    public class DCalcedVarNodeList : DTopicList<DCalcedVarNode>
     {
-        public void SortOnNameAscending()
-        {
-            Sort(DBossNodeList.CompareNames);
-        }
     }
 
-    public class DSimpleVarNodeList : TLannenoObjectList<DSimpleVarNode>
+    public class DSimpleVarNodeList : DTopicList<DSimpleVarNode>
     {
-        public void SortOnNameAscending()
-        {
-            Sort(DBossNodeList.CompareNames);
-        }
     }
 }
