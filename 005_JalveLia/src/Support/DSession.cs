@@ -10,8 +10,6 @@ namespace NetWeaver2.Engine
     /// </summary>
     public static class DSession
     {
-        private static readonly List<WeakReference<DKnowledgeBase>> fKBs = new List<WeakReference<DKnowledgeBase>>();
-        private static readonly Dictionary<Stream, int> fStreamVersions = new Dictionary<Stream, int>();
         private static readonly HashSet<NW_ChangeType> fPendingChanges = new HashSet<NW_ChangeType>();
 
         [ThreadStatic]
@@ -47,25 +45,18 @@ namespace NetWeaver2.Engine
 
         public static List<INetWeaverChangeListener> Listeners { get; } = new List<INetWeaverChangeListener>();
 
+        // The knowledge bases made and the file version of each stream being read are announced here,
+        // but nothing asks after them, so nothing is kept.
         public static void AddKB(DKnowledgeBase kb)
         {
-            lock (fKBs)
-            {
-                fKBs.RemoveAll(w => !w.TryGetTarget(out _));
-                fKBs.Add(new WeakReference<DKnowledgeBase>(kb));
-            }
         }
 
         public static void AddStream(Stream stream, int version)
         {
-            lock (fStreamVersions)
-                fStreamVersions[stream] = version;
         }
 
         public static void RemoveStream(Stream stream)
         {
-            lock (fStreamVersions)
-                fStreamVersions.Remove(stream);
         }
 
         public static void TrackChange(NW_ChangeType typeChange, object obj)
