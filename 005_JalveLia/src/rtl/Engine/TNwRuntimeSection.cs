@@ -19,7 +19,6 @@ namespace NetWeaver2.Engine
 
         protected TNwRuntimeSection(TNwRuntimeModule AOwner)
         {
-            itsModule = AOwner;
             fModule = AOwner;
             fItems = new TNwRuntimeItemList();
             fItems.OwnsObjects = true;
@@ -31,7 +30,7 @@ namespace NetWeaver2.Engine
             fProperties.Add(propOnCloseScript);
         }
 
-        public TNwRuntimeModule itsModule { get; }
+        public TNwRuntimeModule itsModule => fModule;
 
         public TNwRuntimeItemList Items => fItems;
 
