@@ -94,9 +94,9 @@ public class TLannenoMemIniFile
             {
                 sl.Add("[" + lItem.Key + "]");
 
-                for (int j = 0, _index__ = lSection.Count - 1; j <= _index__; j++)
+                foreach (var lValue in lSection)
                 {
-                    sl.Add(lSection.ElementAt(j).Key + "=" + lSection.ElementAt(j).Value);
+                    sl.Add(lValue.Key + "=" + lValue.Value);
                 }
             }
         }
