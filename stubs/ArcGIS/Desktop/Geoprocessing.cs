@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
+using ArcGIS.Core.Data;
 
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
@@ -59,11 +59,8 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         private static (string Database, string Table) SplitPath(string path)
         {
             int cut = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
-            string table = path.Substring(cut + 1);
-            return (path.Substring(0, cut), table.StartsWith("main.", StringComparison.OrdinalIgnoreCase) ? table.Substring(5) : table);
+            return (path.Substring(0, cut), Geodatabase.Unqualify(path.Substring(cut + 1)));
         }
-
-        private static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
         public static Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values, IEnumerable<KeyValuePair<string, string>> environments = null,
             CancellationToken? cancellationToken = null, GPToolExecuteEventHandler callback = null, GPExecuteToolFlags flags = GPExecuteToolFlags.Default)
@@ -78,21 +75,20 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         var input = SplitPath(args[0]);
                         database = input.Database;
                         output = args[2];
-                        sql = "CREATE TABLE " + Quote(output) + " AS SELECT * FROM " + Quote(input.Table);
+                        sql = "CREATE TABLE " + Geodatabase.Quote(output) + " AS SELECT * FROM " + Geodatabase.Quote(input.Table);
                         output = args[1] + "\\" + output;
                         break;
                     case "AddField_management":
                         var target = SplitPath(args[0]);
                         database = target.Database;
                         string type = args[2] switch { "Double" or "Float" => "REAL", "Long Integer" or "Short Integer" or "LONG" or "SHORT" => "INTEGER", _ => "TEXT" };
-                        sql = "ALTER TABLE " + Quote(target.Table) + " ADD COLUMN " + Quote(args[1]) + " " + type;
+                        sql = "ALTER TABLE " + Geodatabase.Quote(target.Table) + " ADD COLUMN " + Geodatabase.Quote(args[1]) + " " + type;
                         output = args[0];
                         break;
                     default:
                         return Task.FromResult<IGPResult>(new Result { IsFailed = true, Messages = new[] { new Message { Text = toolPath + " needs ArcGIS Pro." } } });
                 }
-                using var connection = new SqliteConnection("Data Source=" + database);
-                connection.Open();
+                using var connection = Geodatabase.Open(database);
                 using var command = connection.CreateCommand();
                 command.CommandText = sql;
                 command.ExecuteNonQuery();

@@ -36,19 +36,25 @@ namespace ArcGIS.Core.Data
 
         public Uri GetPath() => _path;
 
-        internal SqliteConnection Open()
+        internal SqliteConnection Open() => Open(_path.LocalPath);
+
+        /// <summary>An open connection to the SQLite file (also used by the Geoprocessing stand-in's tools).</summary>
+        internal static SqliteConnection Open(string file)
         {
-            var connection = new SqliteConnection("Data Source=" + _path.LocalPath);
+            var connection = new SqliteConnection("Data Source=" + file);
             connection.Open();
             return connection;
         }
+
+        /// <summary>A table or column name as a quoted SQLite identifier.</summary>
+        internal static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
         internal List<Field> ReadFields(string tableName)
         {
             var fields = new List<Field>();
             using var connection = Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "PRAGMA table_info(\"" + Unqualify(tableName).Replace("\"", "\"\"") + "\")";
+            command.CommandText = "PRAGMA table_info(" + Quote(Unqualify(tableName)) + ")";
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {

@@ -110,8 +110,8 @@ namespace ArcGIS.Core.Data
             var columns = values.Keys.Where(k => !k.Equals(oid, StringComparison.OrdinalIgnoreCase) && !(values[k] is ArcGIS.Core.Geometry.Geometry)).ToList();
             using var connection = _geodatabase.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "UPDATE \"" + _name.Replace("\"", "\"\"") + "\" SET " +
-                string.Join(", ", columns.Select((c, i) => "\"" + c.Replace("\"", "\"\"") + "\" = $p" + i)) + " WHERE \"" + oid + "\" = $oid";
+            command.CommandText = "UPDATE " + Geodatabase.Quote(_name) + " SET " +
+                string.Join(", ", columns.Select((c, i) => Geodatabase.Quote(c) + " = $p" + i)) + " WHERE " + Geodatabase.Quote(oid) + " = $oid";
             for (int i = 0; i < columns.Count; i++)
                 command.Parameters.AddWithValue("$p" + i, values[columns[i]] ?? DBNull.Value);
             command.Parameters.AddWithValue("$oid", values[oid]);
@@ -121,7 +121,7 @@ namespace ArcGIS.Core.Data
         public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true)
         {
             string columns = string.IsNullOrEmpty(queryFilter?.SubFields) || queryFilter.SubFields == "*" ? "*" : queryFilter.SubFields;
-            string sql = "SELECT " + (queryFilter?.PrefixClause ?? string.Empty) + " " + columns + " FROM \"" + _name.Replace("\"", "\"\"") + "\"";
+            string sql = "SELECT " + (queryFilter?.PrefixClause ?? string.Empty) + " " + columns + " FROM " + Geodatabase.Quote(_name);
             if (!string.IsNullOrEmpty(queryFilter?.WhereClause)) sql += " WHERE " + queryFilter.WhereClause;
             var rows = new List<Row>();
             using (var connection = _geodatabase.Open())
