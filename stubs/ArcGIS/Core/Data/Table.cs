@@ -91,7 +91,7 @@ namespace ArcGIS.Core.Data
     {
         private readonly Geodatabase _geodatabase;
         private readonly string _name;
-        private readonly List<Field> _fields;
+        private protected readonly List<Field> _fields;
 
         internal Table(Geodatabase geodatabase, string name, List<Field> fields)
         {
@@ -150,12 +150,9 @@ namespace ArcGIS.Core.Data
     {
         internal FeatureClass(Geodatabase geodatabase, string name, List<Field> fields) : base(geodatabase, name, fields)
         {
-            Fields = fields;
         }
 
-        private List<Field> Fields { get; }
-
-        public new FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(GetName(), Fields) { Owner = this };
+        public new FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(GetName(), _fields) { Owner = this };
     }
 
     public class Row : IDisposable
