@@ -60,16 +60,7 @@ namespace ArcGIS.Desktop.Mapping
         public void SetRenderer(CIMRenderer renderer) => _renderer = renderer;
 
         /// <summary>The extent of the layer's shapes.</summary>
-        public Envelope QueryExtent(bool bSelectionOnly = false)
-        {
-            string shapeField = _featureClass.GetDefinition().GetShapeField();
-            var shapes = new List<ArcGIS.Core.Geometry.Geometry>();
-            using (RowCursor cursor = _featureClass.Search(null, false))
-                while (cursor.MoveNext())
-                    if (cursor.Current[shapeField] is ArcGIS.Core.Geometry.Geometry shape)
-                        shapes.Add(shape);
-            return Envelope.Of(shapes);
-        }
+        public Envelope QueryExtent(bool bSelectionOnly = false) => Envelope.Of(_featureClass.Shapes());
     }
 
     public class RasterLayer : Layer

@@ -50,11 +50,7 @@ namespace ArcGIS.Core.Data
         {
             string shapeField = GetShapeField();
             if (Owner == null || shapeField == null) return GeometryType.Unknown;
-            using (RowCursor cursor = Owner.Search(null, false))
-                while (cursor.MoveNext())
-                    if (cursor.Current[shapeField] is ArcGIS.Core.Geometry.Geometry geometry)
-                        return geometry.GeometryType;
-            return GeometryType.Unknown;
+            return Owner.Shapes().FirstOrDefault()?.GeometryType ?? GeometryType.Unknown;
         }
 
         /// <summary>The SQLite file keeps no spatial reference that this stand-in reads: null (unknown).</summary>

@@ -153,6 +153,16 @@ namespace ArcGIS.Core.Data
         }
 
         public new FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(GetName(), _fields) { Owner = this };
+
+        /// <summary>The shapes in the shape field, row by row (the definition's shape type and the layer's extent read them).</summary>
+        internal IEnumerable<ArcGIS.Core.Geometry.Geometry> Shapes()
+        {
+            string shapeField = GetDefinition().GetShapeField();
+            using RowCursor cursor = Search(null, false);
+            while (cursor.MoveNext())
+                if (cursor.Current[shapeField] is ArcGIS.Core.Geometry.Geometry shape)
+                    yield return shape;
+        }
     }
 
     public class Row : IDisposable
