@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DevExpress.Data;
 using DevExpress.Xpf.Charts;
 
 namespace DevExpress.Charts.Designer;
@@ -34,7 +35,7 @@ public class ChartDesigner
             if (argument.SelectedItem is not string argumentField || value.SelectedItem is not string valueField) return;
             var series = new BarSideBySideSeries2D { DisplayName = valueField };
             foreach (var row in ChartData.Rows(_chart.DataSource))
-                series.Points.Add(new SeriesPoint(Convert.ToString(ChartData.Field(row, argumentField)), Convert.ToDouble(ChartData.Field(row, valueField))));
+                series.Points.Add(new SeriesPoint(Convert.ToString(DataRows.Field(row, argumentField)), Convert.ToDouble(DataRows.Field(row, valueField))));
             _chart.Diagram ??= new XYDiagram2D();
             _chart.Diagram.Series.Add(series);
         };

@@ -2,6 +2,7 @@
 // given as points or as the rows of a data source (one bar per distinct ArgumentDataMember value, as high as its row count).
 using System.Collections.Generic;
 using System.Linq;
+using DevExpress.Data;
 
 namespace DevExpress.Xpf.Charts;
 
@@ -22,7 +23,7 @@ public class BarSideBySideSeries2D
         var source = DataSource ?? ChartDataSource;
         if (Points.Count > 0 || source == null || ArgumentDataMember == null) return Points;
         return ChartData.Rows(source)
-            .GroupBy(row => System.Convert.ToString(ChartData.Field(row, ArgumentDataMember)))
+            .GroupBy(row => System.Convert.ToString(DataRows.Field(row, ArgumentDataMember)))
             .Select(g => new SeriesPoint(g.Key, g.Count()));
     }
 }

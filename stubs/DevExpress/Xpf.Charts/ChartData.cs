@@ -1,9 +1,9 @@
-// Part of the DevExpress charts stand-in: the rows of a chart data source (DataTable, DataView, DataRowCollection or list) and their fields.
-using System.Collections;
+// Part of the DevExpress charts stand-in: the rows of a chart data source (DataTable, DataView, DataRowCollection or list) and their field names.
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Collections.Generic;
+using DevExpress.Data;
 
 namespace DevExpress.Xpf.Charts;
 
@@ -11,7 +11,7 @@ internal static class ChartData
 {
     internal static IEnumerable<object> Rows(object source)
     {
-        return source is IListSource list ? list.GetList().Cast<object>() : ((IEnumerable)source).Cast<object>();
+        return DataRows.Of(source).Cast<object>();
     }
 
     internal static IEnumerable<string> Fields(object source)
@@ -19,10 +19,5 @@ internal static class ChartData
         var first = Rows(source).FirstOrDefault();
         return first is DataRow row ? row.Table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)
             : first == null ? [] : TypeDescriptor.GetProperties(first).Cast<PropertyDescriptor>().Select(p => p.Name);
-    }
-
-    internal static object Field(object row, string name)
-    {
-        return row is DataRow dataRow ? dataRow[name] : TypeDescriptor.GetProperties(row)[name]?.GetValue(row);
     }
 }

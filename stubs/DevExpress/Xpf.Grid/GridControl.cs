@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Windows.Controls;
+using DevExpress.Data;
 
 namespace DevExpress.Xpf.Grid;
 
@@ -58,7 +59,7 @@ public class GridControl : ContentControl
 
     public int VisibleRowCount => _view.Items.Count;
 
-    private IEnumerable Rows => _itemsSource is IListSource source ? source.GetList() : _itemsSource as IEnumerable;
+    private IEnumerable Rows => DataRows.Of(_itemsSource);
 
     public int GetRowHandleByVisibleIndex(int visibleIndex)
     {
@@ -72,12 +73,12 @@ public class GridControl : ContentControl
 
     public object GetCellValue(int rowHandle, GridColumn column)
     {
-        return GetValue(GetRow(rowHandle), column.FieldName);
+        return DataRows.Field(GetRow(rowHandle), column.FieldName);
     }
 
     public object GetFocusedRowCellValue(string fieldName)
     {
-        return GetValue(GetRow(_view.FocusedRowHandle), fieldName);
+        return DataRows.Field(GetRow(_view.FocusedRowHandle), fieldName);
     }
 
     public void SetFocusedRowCellValue(string fieldName, object value)
@@ -94,13 +95,6 @@ public class GridControl : ContentControl
         var dialog = new PrintDialog();
         if (dialog.ShowDialog() == true)
             dialog.PrintVisual(_view, Name);
-    }
-
-    internal static object GetValue(object row, string fieldName)
-    {
-        if (row is DataRowView dataRow)
-            return dataRow.Row.Table.Columns.Contains(fieldName) ? dataRow[fieldName] : null;
-        return row == null ? null : TypeDescriptor.GetProperties(row)[fieldName]?.GetValue(row);
     }
 
     // AddNew: a column for each field of the rows that no column shows yet.

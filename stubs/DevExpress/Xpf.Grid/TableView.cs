@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
+using DevExpress.Data;
 
 namespace DevExpress.Xpf.Grid;
 
@@ -57,7 +58,7 @@ public class TableView : DataGrid
             ? new XElement(main + "c", new XElement(main + "v", System.Convert.ToString(value, CultureInfo.InvariantCulture)))
             : new XElement(main + "c", new XAttribute("t", "inlineStr"), new XElement(main + "is", new XElement(main + "t", System.Convert.ToString(value, CultureInfo.InvariantCulture))));
         var rows = new List<XElement> { new XElement(main + "row", columns.Select(c => Cell(c.Header))) };
-        rows.AddRange(Items.Cast<object>().Select(item => new XElement(main + "row", columns.Select(c => Cell(GridControl.GetValue(item, c.SortMemberPath))))));
+        rows.AddRange(Items.Cast<object>().Select(item => new XElement(main + "row", columns.Select(c => Cell(DataRows.Field(item, c.SortMemberPath))))));
 
         const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         XNamespace pkg = "http://schemas.openxmlformats.org/package/2006/relationships";

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using DevExpress.Data;
 using DevExpress.Xpf.Grid.TreeList;
 
 namespace DevExpress.Xpf.Grid;
@@ -132,5 +133,5 @@ public class TreeViewControl : TreeView
     }
 
     private static object Value(object row, string property) =>
-        string.IsNullOrEmpty(property) ? null : row?.GetType().GetProperty(property)?.GetValue(row);
+        string.IsNullOrEmpty(property) ? null : DataRows.Field(row, property);
 }
