@@ -36,8 +36,6 @@ namespace ArcGIS.Desktop.Mapping
 
         public bool IsVisible { get; set; } = true;
 
-        public ILayerContainer Parent { get; internal set; }
-
         public virtual CIMDataConnection GetDataConnection() => null;
     }
 
@@ -111,6 +109,8 @@ namespace ArcGIS.Desktop.Mapping
 
     public class MapView
     {
+        private Envelope _extent;
+
         internal MapView(Map map)
         {
             Map = map;
@@ -123,12 +123,10 @@ namespace ArcGIS.Desktop.Mapping
 
         public bool DrawingPaused { get; set; }
 
-        public Envelope Extent { get; private set; }
-
         public bool ZoomTo(Layer layer, TimeSpan? duration = null)
         {
-            Extent = (layer as FeatureLayer)?.QueryExtent() ?? Extent;
-            return Extent != null;
+            _extent = (layer as FeatureLayer)?.QueryExtent() ?? _extent;
+            return _extent != null;
         }
     }
 
@@ -240,7 +238,6 @@ namespace ArcGIS.Desktop.Mapping
         {
             List<Layer> children = container is Map map ? map.Children : ((GroupLayer)container).Children;
             children.Insert(Math.Min(index, children.Count), layer);
-            layer.Parent = container;
         }
     }
 

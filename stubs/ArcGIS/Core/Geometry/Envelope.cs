@@ -11,16 +11,7 @@ namespace ArcGIS.Core.Geometry
         public Envelope(double xMin, double yMin, double xMax, double yMax, SpatialReference spatialReference = null)
             : base(string.Format(CultureInfo.InvariantCulture, "POLYGON(({0} {1}, {2} {1}, {2} {3}, {0} {3}, {0} {1}))", xMin, yMin, xMax, yMax), spatialReference)
         {
-            XMin = xMin;
-            YMin = yMin;
-            XMax = xMax;
-            YMax = yMax;
         }
-
-        public double XMin { get; }
-        public double YMin { get; }
-        public double XMax { get; }
-        public double YMax { get; }
 
         internal static Envelope Of(IEnumerable<Geometry> geometries)
         {
