@@ -1,4 +1,4 @@
-// Stands in for more of ArcGIS.Core.Data (ArcGIS Pro SDK): a table's count, definition, datastore and data connection;
+// Stands in for more of ArcGIS.Core.Data (ArcGIS Pro SDK): a table's count, definition and data connection;
 // a feature class definition's shape and object-id fields and shape type; Geodatabase.GetDefinition; RasterDataset and Raster.
 // All read from the SQLite file of the Geodatabase stand-in.
 using System;
@@ -31,8 +31,6 @@ namespace ArcGIS.Core.Data
 
         public TableDefinition GetDefinition() => new TableDefinition(_name, _fields);
 
-        public Geodatabase GetDatastore() => _geodatabase;
-
         public CIMDataConnection GetDataConnection() =>
             new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + _geodatabase.GetPath().LocalPath, Dataset = _name };
     }
@@ -59,20 +57,9 @@ namespace ArcGIS.Core.Data
 
     public class RasterDataset : Dataset
     {
-        private readonly Geodatabase _geodatabase;
-        private readonly string _name;
-
-        internal RasterDataset(Geodatabase geodatabase, string name)
+        internal RasterDataset(Geodatabase geodatabase, string name) : base(geodatabase, name)
         {
-            _geodatabase = geodatabase;
-            _name = name;
         }
-
-        public string GetName() => _name;
-
-        public Uri GetPath() => new Uri(_geodatabase.GetPath().AbsoluteUri + "/" + _name);
-
-        public Geodatabase GetDatastore() => _geodatabase;
     }
 
     public class Raster

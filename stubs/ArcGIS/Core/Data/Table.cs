@@ -82,6 +82,21 @@ namespace ArcGIS.Core.Data
 
     public abstract class Dataset : IDisposable
     {
+        private protected readonly Geodatabase _geodatabase;
+        private protected readonly string _name;
+
+        private protected Dataset(Geodatabase geodatabase, string name)
+        {
+            _geodatabase = geodatabase;
+            _name = name;
+        }
+
+        public string GetName() => _name;
+
+        public Uri GetPath() => new Uri(_geodatabase.GetPath().AbsoluteUri + "/" + _name);
+
+        public Geodatabase GetDatastore() => _geodatabase;
+
         public void Dispose()
         {
         }
@@ -89,20 +104,12 @@ namespace ArcGIS.Core.Data
 
     public partial class Table : Dataset
     {
-        private readonly Geodatabase _geodatabase;
-        private readonly string _name;
         private protected readonly List<Field> _fields;
 
-        internal Table(Geodatabase geodatabase, string name, List<Field> fields)
+        internal Table(Geodatabase geodatabase, string name, List<Field> fields) : base(geodatabase, name)
         {
-            _geodatabase = geodatabase;
-            _name = name;
             _fields = fields;
         }
-
-        public Uri GetPath() => new Uri(_geodatabase.GetPath().AbsoluteUri + "/" + _name);
-
-        public string GetName() => _name;
 
         internal void Store(Dictionary<string, object> values)
         {
