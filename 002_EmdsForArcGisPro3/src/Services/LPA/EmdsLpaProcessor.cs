@@ -333,7 +333,7 @@ public class EmdsLpaProcessor
                     var row = dataTable.NewRow();
 
                     //Go over each column for the given Feature
-                    foreach (var field in fields) row[field.Name] = rowCursor.Current[field.Name];
+                    foreach (DataColumn column in dataTable.Columns) row[column] = rowCursor.Current[column.ColumnName];
 
                     dataTable.Rows.Add(row);
                 }
