@@ -76,6 +76,7 @@ public class KnowledgeBaseTests
         var kb = BuildKb();
         SetData(kb, "50", "10", "\"conifer\"");
         kb.GetNamedObject("Slope").PersistentIgnore = true;
+        kb.GetNamedObject("Forage").Weight = 3;
 
         var loaded = new DKnowledgeBase();
         loaded.LoadKbFromStream(new InflaterInputStream(SaveZipped(kb)), "habitat.nw2");

@@ -47,6 +47,7 @@ public class LegacyScriptTests
     {
         var kb = KnowledgeBaseTests.BuildKb();
         kb.GetNamedObject("Slope").ConditionalIgnore = true;
+        kb.GetNamedObject("Forage").Weight = 3;
         ((DVarNode)kb.GetNamedObject("Cover")).AddChoice(new DChoiceItem("conifer", "", "", false, NW_ArgumentOperators.EQ, false));
         var nw = WriteNw(kb);
 

@@ -217,7 +217,7 @@ namespace NetWeaver2.Engine
         public override void ReadBin(Stream stream)
         {
             base.ReadBin(stream);
-            stream.ReadVersion(1, "DBossNode.ReadBin");
+            int version = stream.ReadVersion(2, "DBossNode.ReadBin");
             int flags = stream.ReadInt();
             base.Ignore = (flags & 1) != 0;
             fPersistentIgnore = (flags & 2) != 0;
@@ -225,6 +225,8 @@ namespace NetWeaver2.Engine
             Required = (flags & 8) != 0;
             fForced = (flags & 16) != 0;
             fForcedValue = stream.ReadDouble();
+            if (version > 1)
+                Weight = stream.ReadDouble();
             DbLink.alias = stream.ReadString();
             ReadTopicData(stream);
 
@@ -236,9 +238,10 @@ namespace NetWeaver2.Engine
         public override void WriteBin(ref Stream stream)
         {
             base.WriteBin(ref stream);
-            stream.WriteInt(1);
+            stream.WriteInt(2);
             stream.WriteInt((base.Ignore ? 1 : 0) | (fPersistentIgnore ? 2 : 0) | (fConditionalIgnore ? 4 : 0) | (Required ? 8 : 0) | (fForced ? 16 : 0));
             stream.WriteDouble(fForcedValue);
+            stream.WriteDouble(Weight);
             stream.WriteString(DbLink.alias);
             WriteTopicData(stream);
 

@@ -68,8 +68,14 @@ namespace NetWeaver2.Engine
                         ((DVarNode)topic).SetValue(Datum(stream));
                         break;
                     case NW_LegacyCodes._LINK when topic is DGoalGroupNode:
-                        topic.AddChild(DLegacyStream.currKnowledgeBase.GetNamedObject(atom) ?? throw new FormatException("Unknown goal '" + atom + "' at line " + stream.LineNumber));
-                        break;
+                        DNode goal = topic.AddChild(DLegacyStream.currKnowledgeBase.GetNamedObject(atom) ?? throw new FormatException("Unknown goal '" + atom + "' at line " + stream.LineNumber));
+                        while ((code = stream.FindKeyWord()) != NW_LegacyCodes._END)
+                        {
+                            if (code == NW_LegacyCodes._WEIGHT)
+                                goal.Weight = Number(stream.ReadBuffer, stream);
+                            stream.SkipToEnd();
+                        }
+                        continue;
                     case NW_LegacyCodes._CLASS:
                     case NW_LegacyCodes._CREATED:
                     case NW_LegacyCodes._MODIFIED:
