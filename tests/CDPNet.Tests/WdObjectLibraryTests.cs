@@ -69,6 +69,7 @@ namespace CDPNet.Tests
                 Assert.True(lib.IsModelLoaded, lib.Error.ErrorDescription);
                 Assert.Equal("Sample site selection", lib.HierarchyName);
                 Assert.Equal(2, lib.RetrieveAlternatives().Rows.Count);
+                Assert.Empty(lib.RetrieveModelParameters());
             }
         }
 

@@ -91,6 +91,7 @@ namespace CDPNet
         public WdObjectLibrary(Stream stream, List<EMDSParameter_CDP> emdsParameters)
         {
             EmdsParameters = emdsParameters;
+            Engine.Parameters = new List<EMDSParameter_CDP>();
             try
             {
                 MemoryStream buffer = new MemoryStream();
