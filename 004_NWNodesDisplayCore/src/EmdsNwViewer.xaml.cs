@@ -35,6 +35,7 @@ namespace NetWeaverNodeDisplay
         public DataTable DbMapping { get; set; }
         public event EventHandler<NodeSelectionEventArgs>? NodeSelected;
         public event EventHandler<NodePaneEventArgs>? NodePaneSelected;
+        private int lastViewerId;
         public EmdsNwViewer()
         {
             InitializeComponent();
@@ -57,21 +58,7 @@ namespace NetWeaverNodeDisplay
                 foreach (string nodeName in NodeLoadedList)
                 {
                     
-                    NodeViewer nodeDisplay = new NodeViewer();
-
-                    nodeDisplay.StartNodeName = nodeName;
-                    nodeDisplay.NwEngine = NwEngine;
-                    nodeDisplay.ModelName = ModelName;
-                    nodeDisplay.DbMapping = DbMapping;
-                    nodeDisplay.MinWidth = 450;
-                    nodeDisplay.InitViewer();
-                    nodeDisplay.NodeViewerName = nodeName;
-                    nodeDisplay.NodeTitle.Content = nodeName;
-                    nodeDisplay.NodeTitle.Tag = nodeDisplay.NodeViewerId.ToString();
-                    nodeDisplay.NodeSelected += NodeDisplay_NodeSelected;
-                    nodeDisplay.NodePaneSelected += NodeDisplay_NodePaneSelected;
-                    
-                    NwViewerList.Children.Add(nodeDisplay);
+                    NwViewerList.Children.Add(NewPane(nodeName));
                     
 
                     Dispatcher.Invoke(() =>
@@ -84,6 +71,27 @@ namespace NetWeaverNodeDisplay
 
                 }
             }
+        }
+
+        // A pane drawing the network of nodeName, with its id, title and handlers.
+        private NodeViewer NewPane(string nodeName)
+        {
+            NodeViewer nodeDisplay = new NodeViewer();
+
+            nodeDisplay.StartNodeName = nodeName;
+            nodeDisplay.NwEngine = NwEngine;
+            nodeDisplay.ModelName = ModelName;
+            nodeDisplay.DbMapping = DbMapping;
+            nodeDisplay.MinWidth = 450;
+            nodeDisplay.NodeViewerId = ++lastViewerId;
+            nodeDisplay.InitViewer();
+            nodeDisplay.NodeViewerName = nodeName;
+            nodeDisplay.NodeTitle.Content = nodeName;
+            nodeDisplay.NodeTitle.Tag = nodeDisplay.NodeViewerId.ToString();
+            nodeDisplay.NodeSelected += NodeDisplay_NodeSelected;
+            nodeDisplay.NodePaneSelected += NodeDisplay_NodePaneSelected;
+            nodeDisplay.CloseClick += NodeViewer1_CloseClick;
+            return nodeDisplay;
         }
 
         public void ClearViewer()
@@ -152,12 +160,11 @@ namespace NetWeaverNodeDisplay
                 var nodeViewer = new NodeViewer();
                 try
                 {
-                    NwViewerList.Orientation = Orientation.Vertical;
                     nodeViewer.NwEngine = NwEngine;
                     nodeViewer.DbMapping = DbMapping;
                     nodeViewer.data = data;
                     nodeViewer.ModelName = ModelName;
-                    nodeViewer.NodeViewerId = NwViewerList.Children.Count + 1;
+                    nodeViewer.NodeViewerId = ++lastViewerId;
                     nodeViewer.dgControl.Name = "dgControl" + Convert.ToString(DateTime.Now.Millisecond + DateTime.Now.Second);
 
 
@@ -165,7 +172,12 @@ namespace NetWeaverNodeDisplay
                     nodeViewer.NodeViewerName = e.Name;
                     nodeViewer.NodeTitle.Content = e.Name;
                     nodeViewer.NodeTitle.Tag = nodeViewer.NodeViewerId.ToString();
-                    nodeViewer.DisplayItems(e.Name, false);
+                    if (!nodeViewer.DisplayItems(e.Name, false) || nodeViewer.dgControl.Items.Count == 0)
+                    {
+                        NodeSelected?.Invoke(this, e);
+                        return;
+                    }
+                    NwViewerList.Orientation = Orientation.Vertical;
                     nodeViewer.NodePaneSelected += NodeViewer_NodePaneSelected;
                     nodeViewer.CloseClick += NodeViewer1_CloseClick;
                     nodeViewer.NodeSelected += NodeDisplay_NodeSelected;
@@ -280,6 +292,13 @@ namespace NetWeaverNodeDisplay
                 }
             }
             NwViewerList.Children.Remove(removedItem);
+            NodeLoadedList.Remove(removedItem.StartNodeName);
+            if (NwViewerList.Children.Count > 0 && !NwViewerList.Children.OfType<NodeViewer>().Any(v => v.IsSelected))
+            {
+                NodeViewer shown = (NodeViewer)NwViewerList.Children[NwViewerList.Children.Count - 1];
+                shown.SetSelection(true);
+                shown.RefreshViewer();
+            }
         }
 
         public bool AddNode(string nodeName)
@@ -288,13 +307,8 @@ namespace NetWeaverNodeDisplay
             if (!NodeLoadedList.Contains(nodeName))
             {
                 NodeLoadedList.Add(nodeName);
-                NodeViewer nodeDisplay = new NodeViewer();
-
-                nodeDisplay.StartNodeName = nodeName;
-                nodeDisplay.NwEngine = NwEngine;
-                nodeDisplay.DbMapping = DbMapping;
+                NodeViewer nodeDisplay = NewPane(nodeName);
                 nodeDisplay.NodeNameDisplayed = nodeName;
-                nodeDisplay.InitViewer();
 
                 NwViewerList.Children.Add(nodeDisplay);
 
