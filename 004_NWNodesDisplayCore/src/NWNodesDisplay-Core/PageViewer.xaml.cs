@@ -691,15 +691,15 @@ public partial class NodeViewer : System.Windows.Controls.UserControl
 	{
 		for (int i = 0; i < kb.VarCount(); i++)
 		{
-			var field = LookupDBField(kb.GetVar(i).GetName());
+			var field = LookupDBField(DbMapping, kb.GetVar(i).GetName());
 			TDbLinkInfo.SetNodeValue(kb.GetVar(i), data.Table.Columns.Contains(field) ? data[field] : null);
 		}
 	}
 
-	private string LookupDBField(string v)
+	internal static string LookupDBField(DataTable dbMapping, string v)
 	{
 		var returnName = v;
-		foreach (DataRow row in DbMapping.Rows)
+		foreach (DataRow row in dbMapping.Rows)
 		{
 			if (Convert.ToString(row["KnowledgeBaseName"]).ToLower().Replace(' ', '_') == v.ToLower().Replace(' ', '_'))
 			{
