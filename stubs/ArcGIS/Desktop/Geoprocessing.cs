@@ -1,9 +1,11 @@
-// Stands in for ArcGIS.Desktop.Core.Geoprocessing (ArcGIS Pro SDK). Of the tools, the two that 002 runs on a
-// mobile geodatabase are done on its SQLite file: FeatureClassToFeatureClass_conversion (copies a table) and
-// AddField_management (adds a column); any other tool fails with a message.
+// Stands in for ArcGIS.Desktop.Core.Geoprocessing (ArcGIS Pro SDK). Of the tools, the three that 002 runs on a
+// mobile geodatabase are done on its SQLite file: FeatureClassToFeatureClass_conversion (copies a table),
+// management.Copy (copies a table with its schema, OBJECTID key included) and AddField_management (adds a column);
+// any other tool fails with a message. MakeValueArray gives a dataset as its path, as Pro does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using ArcGIS.Core.Data;
@@ -53,13 +55,25 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         }
 
         public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
-            arguments.Select(a => Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            arguments.Select(a => a is Dataset dataset ? dataset.GetPath().LocalPath : Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture)).ToList();
 
         // "C:\x\project.geodatabase\main.table" -> (database file, table name)
         private static (string Database, string Table) SplitPath(string path)
         {
             int cut = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
             return (path.Substring(0, cut), Geodatabase.Unqualify(path.Substring(cut + 1)));
+        }
+
+        // The source table's own CREATE statement under the target's name, then its rows.
+        private static string CopySql(string database, string source, string target)
+        {
+            using var connection = Geodatabase.Open(database);
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $name";
+            command.Parameters.AddWithValue("$name", source);
+            string create = (string)command.ExecuteScalar() ?? throw new InvalidOperationException("No table named " + source + " in " + database);
+            return Regex.Replace(create, @"^CREATE TABLE\s+(""[^""]*""|[^\s(]+)", "CREATE TABLE " + Geodatabase.Quote(target).Replace("$", "$$")) +
+                "; INSERT INTO " + Geodatabase.Quote(target) + " SELECT * FROM " + Geodatabase.Quote(source);
         }
 
         public static Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values, IEnumerable<KeyValuePair<string, string>> environments = null,
@@ -77,6 +91,12 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         output = args[2];
                         sql = "CREATE TABLE " + Geodatabase.Quote(output) + " AS SELECT * FROM " + Geodatabase.Quote(input.Table);
                         output = args[1] + "\\" + output;
+                        break;
+                    case "management.Copy":
+                        var source = SplitPath(args[0]);
+                        database = source.Database;
+                        output = args[1];
+                        sql = CopySql(database, source.Table, SplitPath(output).Table);
                         break;
                     case "AddField_management":
                         var target = SplitPath(args[0]);
