@@ -59,6 +59,10 @@ public partial class CreateNewPortfolio
     public Guid ScenarioId { get; set; }
 
     public EmdsServices Services = new();
+    public CreateNewPortfolio()
+    {
+        InitializeComponent();
+    }
     public void InitMe()
     {
         CmbFundingCategory.SelectedIndexChanged += cmbFundingCategory_SelectedIndexChanged;
@@ -766,6 +770,7 @@ public partial class CreateNewPortfolio
                 {
                     response2a = EmdsServices.LpaProcessPortfolio1(InputTable, CmbUniqueFieldName.Text, CmbBenefitsField.Text, testme, CmbCostsField.Text, string.IsNullOrEmpty(CmbPrioritizationField.Text) ? "_" : CmbPrioritizationField.Text, System.Convert.ToDouble(TxtBudgetLevel.Text.Replace("$", "").Replace(",", "").Trim(), System.Globalization.CultureInfo.InvariantCulture), ProjectId, AssessmentId, AnalysisId, ScenarioId, TxtAnalysisName.Text.Replace(" ", "_"), TxtComments.RtfText,
                    (string.IsNullOrEmpty(TxtBenefitUnits.Text) ? TxtPrioritizationUnits.Text : TxtBenefitUnits.Text), TxtCostsUnits.Text, Convert.ToBoolean(Cost.IsChecked), Convert.ToBoolean(Benefit.IsChecked), Convert.ToBoolean(BenefitCostRatio.IsChecked), Convert.ToBoolean(Prioritization.IsChecked), Convert.ToBoolean(PrioritizationCostRatio.IsChecked), Convert.ToBoolean(Ascending.IsChecked));
+                    response = response2a.ToDictionary(x => x.Key, x => Convert.ToString(x.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
 
                 }
                 catch (Exception ex)
@@ -860,7 +865,7 @@ public partial class CreateNewPortfolio
                                                 Row item = rowCursor.Current;
                                                 try
                                                 {
-                                                    item["InPortfolioSort"] = results.Rows[offset]["InPortfolioSort"];
+                                                    item["InPortfolioSort"] = results.Rows[offset]["Selected"];
                                                 }
                                                 catch (Exception ex)
                                                 {

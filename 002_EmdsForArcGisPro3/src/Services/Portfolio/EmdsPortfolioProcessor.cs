@@ -91,6 +91,7 @@ public class EmdsPortfolioProcessor
 
         double spent = 0;
         var spentByCategory = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        var added = new Dictionary<DataRow, object[]>();
         int rank = 0;
         foreach (var row in ordered)
         {
@@ -109,10 +110,12 @@ public class EmdsPortfolioProcessor
                 spentByCategory[category] = categorySpent + cost;
             }
 
-            var newRow = output.NewRow();
-            newRow.ItemArray = row.ItemArray.Concat(new object[] { ++rank, spent, fits ? 1 : 0 }).ToArray();
-            output.Rows.Add(newRow);
+            added[row] = new object[] { ++rank, spent, fits ? 1 : 0 };
         }
+
+        // In the input's row order: the wizard writes row i's selection to the i-th feature of the copied feature class.
+        foreach (DataRow row in inputTable.Rows)
+            output.Rows.Add(row.ItemArray.Concat(added[row]).ToArray());
 
         if (!string.IsNullOrEmpty(uniqueFieldName) && output.Columns.Contains(uniqueFieldName))
             output.PrimaryKey = new[] { output.Columns[uniqueFieldName] };
@@ -123,6 +126,9 @@ public class EmdsPortfolioProcessor
         {
             { "outputTable", writer.ToString() },
             { "ViewName", output.TableName },
+            // CreateNewPortfolio reads the table (results) before it writes it under the view's name (LayerName).
+            { "results", writer.ToString() },
+            { "LayerName", output.TableName },
             { "tableGeometries", string.Empty },
             { "serverDatabaseName", string.Empty },
             { "TotalCost", spent }
