@@ -434,7 +434,7 @@ namespace EmdsForArcGisPro3
         private async void btnCompareDifferences_ItemClick(object sender, ItemClickEventArgs e)
         {
             EmdsTreeViewItem node = SelectedNode;
-            List<EmdsTreeViewItem> taskNodes = projectItems.Where(x => x.Tag.ContainsKey("workflowTaskOid") && x.Tag.ContainsKey("tableName")).ToList();
+            List<EmdsTreeViewItem> taskNodes = projectItems.Where(x => x.Tag.ContainsKey("workflowTaskOid") && x.Tag.ContainsKey("tableName") && TagGuid(x, "parentOid") == TagGuid(node, "parentOid")).ToList();
             Dictionary<string, string> fields = new Dictionary<string, string>();
             foreach (EmdsTreeViewItem taskNode in taskNodes)
                 fields[taskNode.Name] = string.Join(",", (await RetrieveFieldList(taskNode.Tag["tableName"]).ConfigureAwait(true))

@@ -81,6 +81,7 @@ public partial class RunCriticalDifferences : Window
 		var fields = FeatureFieldsDictionary[CmbSelectedTable.SelectedValue.ToString()];
 		var fieldsArray = fields.Split(',');
 		CmbSelectedField.SelectionChanged -= CmbSelectedField_OnSelectionChanged;
+		CmbSelectedField.Items.Clear();
 		foreach (var field in fieldsArray)
 		{ Fields.Add(field); CmbSelectedField.Items.Add(field); }
 		CmbSelectedField.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
@@ -155,7 +156,7 @@ public partial class RunCriticalDifferences : Window
 
 			dt = EmdsServices.ReturnDifferenceTable(MasterWorkspace, resultOrig,
 				ListSelectedCombo.Items[0].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[1],
-				 ListSelectedCombo.Items[1].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[0],
+				resultChg,
 				ListSelectedCombo.Items[1].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[1], false);
 		}
 		catch (Exception ex)
@@ -257,7 +258,7 @@ public partial class RunCriticalDifferences : Window
 		}
 		else
 		{
-			DtOutput1 = await GenereateDifferenceTableAsync(DatabaseName, FieldsList[0].LayerTableName, FieldsList[0].FieldName, FieldsList[1].LayerTableName, FieldsList[1].FieldName);
+			DtOutput1 = GenereateDifferenceTable(DatabaseName);
 		}
 	}
 
@@ -282,7 +283,6 @@ public partial class RunCriticalDifferences : Window
 				provenanceIDOrig = item.ProvenanceOid;
 				assessmentIDOrig = item.AssessmentOid;
 
-				provenanceIDOrig = analysisOid;
 				assessmentOid = assessmentIDOrig;
 			}
 
@@ -293,7 +293,6 @@ public partial class RunCriticalDifferences : Window
 				provenanceIDChg = item.ProvenanceOid;
 				assessmentIDChg = item.AssessmentOid;
 
-				provenanceIDChg = analysisOid;
 				assessmentOid = assessmentIDChg;
 			}
 		}
@@ -308,17 +307,17 @@ public partial class RunCriticalDifferences : Window
 		if (areTablesSame)
 		{
 			var response = new Dictionary<string, object>();
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input1 = response["TableData"] as DataTable;
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input2 = response["TableData"] as DataTable;
 		}
 		else
 		{
 			var response = new Dictionary<string, object>();
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input1 = response["TableData"] as DataTable;
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input2 = response["TableData"] as DataTable;
 		}
 
