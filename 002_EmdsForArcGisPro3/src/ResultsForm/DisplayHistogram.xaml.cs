@@ -28,11 +28,7 @@ public partial class DisplayHistogram
 
     public void InitData(int NumOfYears, bool ShowOverall)
     {
-        YearCompareOneToTwo.Clear();
-        YearCompareTwoToThree.Clear();
-        YearCompareThreeToFour.Clear();
-        YearCompareFourToFive.Clear();
-        YearCompareOverall.Clear();
+        FirstHistogramSeries.DataSource = YearCompareOneToTwo;
 
         if (NumOfYears > 2)
         {

@@ -422,8 +422,10 @@ public partial class RunCriticalDifferences : Window
 		CmbSelectedField.SelectionChanged += CmbSelectedField_OnSelectionChanged;
 	}
 
-	private void btnDisplayHistogram_ItemClick(object sender, ItemClickEventArgs e)
+	private async void btnDisplayHistogram_ItemClick(object sender, ItemClickEventArgs e)
 	{
+		if (IsDirty && ListSelectedCombo.Items.Count > 1)
+			await BuildOutputTable();
 		//Check for null or empty table
 		if (DtOutput1 == null || DtOutput1.Rows.Count == 0)
 		{
@@ -461,7 +463,7 @@ public partial class RunCriticalDifferences : Window
 
 			default:
 				{
-					for (var indx = 2; indx < len; indx++)
+					for (var indx = 1; indx < len; indx++)
 					{
 						var yr = new List<DifferenceItem>();
 						foreach (DataRow row in DtOutput1.Rows)
@@ -469,13 +471,17 @@ public partial class RunCriticalDifferences : Window
 							var dataDifference = new DifferenceItem
 							{
 								ObjectId = Convert.ToInt32(row["ObjectID"]),
-								Difference = Convert.ToDouble(row["Difference_" + Convert.ToString(indx - 1)].ToString())
+								Difference = Convert.ToDouble(row["Difference_" + Convert.ToString(indx)].ToString())
 							};
 							yr.Add(dataDifference);
 						}
 
 						switch (indx)
 						{
+							case 1:
+								histogram.YearCompareOneToTwo = yr;
+								break;
+
 							case 2:
 								histogram.YearCompareTwoToThree = yr;
 								break;
