@@ -81,6 +81,7 @@ public partial class RunCriticalDifferences : Window
 		var fields = FeatureFieldsDictionary[CmbSelectedTable.SelectedValue.ToString()];
 		var fieldsArray = fields.Split(',');
 		CmbSelectedField.SelectionChanged -= CmbSelectedField_OnSelectionChanged;
+		CmbSelectedField.Items.Clear();
 		foreach (var field in fieldsArray)
 		{ Fields.Add(field); CmbSelectedField.Items.Add(field); }
 		CmbSelectedField.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
@@ -155,7 +156,7 @@ public partial class RunCriticalDifferences : Window
 
 			dt = EmdsServices.ReturnDifferenceTable(MasterWorkspace, resultOrig,
 				ListSelectedCombo.Items[0].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[1],
-				 ListSelectedCombo.Items[1].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[0],
+				resultChg,
 				ListSelectedCombo.Items[1].ToString().Split(delimiters, StringSplitOptions.RemoveEmptyEntries)[1], false);
 		}
 		catch (Exception ex)
@@ -257,7 +258,7 @@ public partial class RunCriticalDifferences : Window
 		}
 		else
 		{
-			DtOutput1 = await GenereateDifferenceTableAsync(DatabaseName, FieldsList[0].LayerTableName, FieldsList[0].FieldName, FieldsList[1].LayerTableName, FieldsList[1].FieldName);
+			DtOutput1 = GenereateDifferenceTable(DatabaseName);
 		}
 	}
 
@@ -282,7 +283,6 @@ public partial class RunCriticalDifferences : Window
 				provenanceIDOrig = item.ProvenanceOid;
 				assessmentIDOrig = item.AssessmentOid;
 
-				provenanceIDOrig = analysisOid;
 				assessmentOid = assessmentIDOrig;
 			}
 
@@ -293,7 +293,6 @@ public partial class RunCriticalDifferences : Window
 				provenanceIDChg = item.ProvenanceOid;
 				assessmentIDChg = item.AssessmentOid;
 
-				provenanceIDChg = analysisOid;
 				assessmentOid = assessmentIDChg;
 			}
 		}
@@ -308,17 +307,17 @@ public partial class RunCriticalDifferences : Window
 		if (areTablesSame)
 		{
 			var response = new Dictionary<string, object>();
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input1 = response["TableData"] as DataTable;
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input2 = response["TableData"] as DataTable;
 		}
 		else
 		{
 			var response = new Dictionary<string, object>();
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDOrig, provenanceIDOrig, workflowTaskIDOrig, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input1 = response["TableData"] as DataTable;
-			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, OrigOid, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
+			await QueuedTask.Run(() => response = Service.RetrieveTableByNumbers(MasterWorkspace.GetPath().AbsolutePath, projectId, assessmentIDChg, provenanceIDChg, workflowTaskIDChg, String.Empty, String.Empty, false, false, false, this.MasterWorkspace));
 			input2 = response["TableData"] as DataTable;
 		}
 
@@ -423,8 +422,10 @@ public partial class RunCriticalDifferences : Window
 		CmbSelectedField.SelectionChanged += CmbSelectedField_OnSelectionChanged;
 	}
 
-	private void btnDisplayHistogram_ItemClick(object sender, ItemClickEventArgs e)
+	private async void btnDisplayHistogram_ItemClick(object sender, ItemClickEventArgs e)
 	{
+		if (IsDirty && ListSelectedCombo.Items.Count > 1)
+			await BuildOutputTable();
 		//Check for null or empty table
 		if (DtOutput1 == null || DtOutput1.Rows.Count == 0)
 		{
@@ -462,7 +463,7 @@ public partial class RunCriticalDifferences : Window
 
 			default:
 				{
-					for (var indx = 2; indx < len; indx++)
+					for (var indx = 1; indx < len; indx++)
 					{
 						var yr = new List<DifferenceItem>();
 						foreach (DataRow row in DtOutput1.Rows)
@@ -470,13 +471,17 @@ public partial class RunCriticalDifferences : Window
 							var dataDifference = new DifferenceItem
 							{
 								ObjectId = Convert.ToInt32(row["ObjectID"]),
-								Difference = Convert.ToDouble(row["Difference_" + Convert.ToString(indx - 1)].ToString())
+								Difference = Convert.ToDouble(row["Difference_" + Convert.ToString(indx)].ToString())
 							};
 							yr.Add(dataDifference);
 						}
 
 						switch (indx)
 						{
+							case 1:
+								histogram.YearCompareOneToTwo = yr;
+								break;
+
 							case 2:
 								histogram.YearCompareTwoToThree = yr;
 								break;
