@@ -76,6 +76,15 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         database = input.Database;
                         output = args[2];
                         sql = "CREATE TABLE " + Geodatabase.Quote(output) + " AS SELECT * FROM " + Geodatabase.Quote(input.Table);
+                        // as in Pro, the copy has an object-id field: a table's copy keeps its columns' declarations (CREATE TABLE AS drops the primary key)
+                        using (var schema = Geodatabase.Open(database))
+                        using (var read = schema.CreateCommand())
+                        {
+                            read.CommandText = "SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $name";
+                            read.Parameters.AddWithValue("$name", input.Table);
+                            if (read.ExecuteScalar() is string create)
+                                sql = "CREATE TABLE " + Geodatabase.Quote(output) + " " + create.Substring(create.IndexOf('(')) + "; INSERT INTO " + Geodatabase.Quote(output) + " SELECT * FROM " + Geodatabase.Quote(input.Table);
+                        }
                         output = args[1] + "\\" + output;
                         break;
                     case "AddField_management":
