@@ -631,6 +631,8 @@ public partial class EmdsCdpProcessor
                     WhereClause = "1=1"
                 };
 
+                // a dataset's definition is read when it is opened: open it again to see the fields AddField added
+                outputFC = MasterWorkspace.OpenDataset<FeatureClass>(outputFC.GetName());
                 FeatureClassDefinition defn = outputFC.GetDefinition();
                 IReadOnlyList<Field> newTableColumnsList = defn.GetFields();
                 var oidList = new List<long>();
