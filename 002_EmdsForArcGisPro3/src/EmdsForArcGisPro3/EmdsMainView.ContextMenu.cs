@@ -404,6 +404,9 @@ namespace EmdsForArcGisPro3
             Guid taskOid = TagGuid(node, "workflowTaskOid");
             Dictionary<string, object> input = Services.RetrieveTableByNumbers(MasterGeodatabaseFileName, ProjectOid, assessmentOid, analysisOid, taskOid,
                 string.Empty, string.Empty, true, false, false, MasterWorkspace);
+            // the task's results table holds its priority scores; its aliases name the key, display and criteria fields
+            DataTable results = RetrieveResultsTable(node);
+            string aliases = Services.RetrieveAliasTableByNumbers(ProjectOid, assessmentOid, analysisOid, taskOid, true)["TableData"];
             PaIndividualDisplay display = new PaIndividualDisplay
             {
                 ProjectOid = ProjectOid,
@@ -415,8 +418,14 @@ namespace EmdsForArcGisPro3
                 CdpModelFileName = node.Tag["modelFileName"],
                 InputTableName = node.Tag["inputTableName"],
                 InputDataTable = input["TableData"] as DataTable,
-                ResultsTable = RetrieveResultsTable(node),
-                AliasTableString = Services.RetrieveAliasTableByNumbers(ProjectOid, assessmentOid, analysisOid, taskOid, true)["TableData"],
+                InputTable = input["TableData"] as DataTable,
+                ResultsTable = results,
+                CdpOutput = results,
+                PriorityScoresDataTable = results,
+                AliasTableString = aliases,
+                AliasTable = AliasTableOf(aliases),
+                DisplayColumnName = Convert.ToString(Engines.EmdsServices.RetrieveCdpMetadataByNumbers(ProjectOid, assessmentOid, analysisOid, taskOid,
+                    node.Tag["modelFileName"]).GetValueOrDefault("DisplayFieldName")),
                 EmdsDatabaseName = MasterGeodatabaseFileName
             };
             if (!display.InitItems())
@@ -428,6 +437,22 @@ namespace EmdsForArcGisPro3
                 display.HierarchyViewer.LoadFile(display.CdpModelFileName);
             }
             display.ShowDialog();
+        }
+
+        // A task's stored aliases (model field---database field---is display field---is key field---...) as the rows PaIndividualDisplay reads.
+        private static DataTable AliasTableOf(string aliases)
+        {
+            DataTable table = new DataTable("Aliases");
+            foreach (string column in new[] { "KnowledgeBaseName", "DatabaseFieldName", "KnowledgeBaseAliasName", "CDPCriteria", "LinkTableField" })
+                table.Columns.Add(column, typeof(string));
+            table.Columns.Add("IsDisplayNameField", typeof(bool));
+            table.Columns.Add("IsKeyField", typeof(bool));
+            foreach (string line in aliases.Split("----", StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = line.Split("---");
+                table.Rows.Add(parts[0], parts[1], parts[0], parts[0], parts[1], Convert.ToBoolean(parts[2]), Convert.ToBoolean(parts[3]));
+            }
+            return table;
         }
 
         // The tasks of the project that hold results, each with the fields of its results table, to compare two or more of them.
