@@ -1,0 +1,63 @@
+using System.Data;
+using System.Runtime.CompilerServices;
+using ArcGIS.Core.Data;
+using EmdsForArcGisPro3.Engines;
+using EmdsForArcGisPro3.Services.Lpa;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace EmdsForArcGisPro3.Tests;
+
+public class CdpPrioritizationTests : IDisposable
+{
+    private readonly string _directory = Path.Combine(Path.GetTempPath(), "cdp" + Guid.NewGuid().ToString("N"));
+    private readonly string _link;
+
+    public CdpPrioritizationTests()
+    {
+        Directory.CreateDirectory(_directory);
+        // EmdsCdpProcessor gives AddField the geodatabase's path with Windows separators, which Linux reads as a file name in the current directory.
+        _link = Path.Combine(Directory.GetCurrentDirectory(), Path.Combine(_directory, "emds.geodatabase").Replace('/', '\\'));
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        File.Delete(_link);
+        Directory.Delete(_directory, true);
+    }
+
+    private static string Model([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "../../examples/CdpExample/sample-model.xml");
+
+    // New Task -> CDP prioritization: the overlay's rows as NewPrioritization hands them to the wizard, then CalculateCdp with the wizard's mapping string.
+    [Fact]
+    public async Task PrioritizationWritesTheEnginesScoresToItsResultsTable()
+    {
+        string file = Path.Combine(_directory, "emds.geodatabase");
+        using (var connection = new SqliteConnection("Data Source=" + file))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
+                                  "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', 'Old quarry', 20, 60, 10);";
+            command.ExecuteNonQuery();
+        }
+        File.CreateSymbolicLink(_link, file);
+        var geodatabase = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
+        DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
+
+        var response = await new EmdsCdpProcessor().CalculateCdpAsync(geodatabase, Guid.NewGuid(), "Best sites", Model(), "overlay", input, 1,
+            "Habitat---Habitat---points---1---input----Access---Access---points---2---input----Cost---Cost---kUSD---3---input----site----OBJECTID",
+            Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), false, false, null);
+
+        Assert.Equal(3, input.Rows.Count);
+        Assert.Equal("Best_sites__results", response["tableNames"]);
+        var engine = ((DataTable)response["outputDataTable"]).Rows.Cast<DataRow>().Select(r => Convert.ToDouble(r["PriorityScores"])).ToArray();
+        Assert.Equal(new[] { 0.53, 0.59, 0.46 }, engine);
+        using var results = geodatabase.OpenDataset<FeatureClass>("main.Best_sites__results").Search(new QueryFilter { WhereClause = "1=1 ORDER BY OBJECTID" }, false);
+        var stored = new List<double>();
+        while (results.MoveNext())
+            stored.Add(Convert.ToDouble(results.Current["PriorityScores"]));
+        Assert.Equal(engine, stored);
+    }
+}
