@@ -191,11 +191,20 @@ public class RuntimeModuleTests
     {
         var (module, _) = BuildModule();
         KnowledgeBaseTests.SetData(module.itsKB, "60", "null", "null");
-        LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"));
+        LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"),
+            ("current_topic_input_list_item", "<$current_topic_name$>"));
         module.GetSection(0).propPageTemplate.AsWideString = "page";
         module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
 
         Assert.Equal("Canopy=120" + Environment.NewLine + " in Habitat model", module.CurrentPage());
+        var nl = Environment.NewLine; // attributes left out read as empty
+        Assert.Equal("60" + nl + "|other|Canopy" + nl + "Slope" + nl,
+            module.ParsePage("<$current_topic_value$>|<$topic_value_case topic_name=Canopy case1=70 result1=seventy else=other$>|<$current_section_input_list$>"));
+        Assert.Contains("goalbar|fuzzystoplight|0.25|", module.ParsePage("<$topic_bar topic_name=Habitat$>"));
+        Assert.Equal("Canopy", module.cItem.propTopic.AsTopic.GetName());
+        module.IncFontSize();
+        module.DecFontSize();
+        Assert.Equal("80", module.ParsePage("<$session_font_size_percent$>"));
     }
 
     [Fact]

@@ -255,9 +255,9 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
     {
         string? buf;
 
-        var tableName = attributes["table"].ToString();
-        var fieldname = attributes["field"].ToString();
-        var strDefault = attributes["default"].ToString();
+        var tableName = attributes.GetValueOrDefault("table", "").ToString();
+        var fieldname = attributes.GetValueOrDefault("field", "").ToString();
+        var strDefault = attributes.GetValueOrDefault("default", "").ToString();
 
         var sb = new StringBuilder();
         try
@@ -273,7 +273,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             }
 
             if (sb.Length == 0)
-                if (string.IsNullOrEmpty(Convert.ToString(attributes["default"])))
+                if (string.IsNullOrEmpty(Convert.ToString(attributes.GetValueOrDefault("default", ""))))
                     sb.AppendLine("Could Not Connect To Db: " + tableName);
                 else
                     sb.AppendLine(strDefault);
@@ -293,8 +293,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         string buf;
         int recIndex;
 
-        var tableName = attributes["table"].ToString();
-        var fieldName = attributes["field"].ToString();
+        var tableName = attributes.GetValueOrDefault("table", "").ToString();
+        var fieldName = attributes.GetValueOrDefault("field", "").ToString();
 
         var sb = new StringBuilder();
         try
@@ -552,6 +552,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         string content;
 
         var sb = new StringBuilder();
+        var keepItem = cItem;
         try
         {
             content = string.Empty;
@@ -560,6 +561,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 cItem = aSection.Items[ix];
                 sb.AppendLine(ProcessPageTag("current_topic_input_list_item"));
             }
+
+            cItem = keepItem;
 
             content = sb.ToString();
         }
@@ -583,7 +586,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         double valueMin = 0;
         double valueMax = 0;
 
-        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes["topic_name"].ToString());
+        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes.GetValueOrDefault("topic_name", "").ToString());
 
         var sb = new StringBuilder();
         try
@@ -597,21 +600,21 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 if (dataDiss < 0) dataDiss = 0;
                 var dissatisfaction = SysUtils.FloatToStr(dataDiss);
                 string imgAltValue = TLannenoStringUtils.LannenoStr(100 * (1 - dataDiss), 3) + "% " + "Data";
-                var style = attributes["style"].ToString();
+                var style = attributes.GetValueOrDefault("style", "").ToString();
                 if (string.IsNullOrEmpty(style)) style = "fuzzystoplight";
                 string color;
-                string valueMinStr = attributes["value_min"].ToString();
-                string valueMaxStr = attributes["value_max"].ToString();
+                string valueMinStr = attributes.GetValueOrDefault("value_min", "").ToString();
+                string valueMaxStr = attributes.GetValueOrDefault("value_max", "").ToString();
                 sb.AppendLine("<a href=\"OpenTopic(" + aTopic.GetName() + ")\">");
                 if (style == "custom")
                 {
-                    if (!TLannenoMathUtils.LannenoVal(attributes["width"].ToString(), ref width)) width = 200;
-                    if (!TLannenoMathUtils.LannenoVal(attributes["height"].ToString(), ref height)) height = 16;
+                    if (!TLannenoMathUtils.LannenoVal(attributes.GetValueOrDefault("width", "").ToString(), ref width)) width = 200;
+                    if (!TLannenoMathUtils.LannenoVal(attributes.GetValueOrDefault("height", "").ToString(), ref height)) height = 16;
 
-                    color = attributes["color_foreground"].ToString();
+                    color = attributes.GetValueOrDefault("color_foreground", "").ToString();
 
-                    var colorBackground = attributes["color_background"].ToString();
-                    var colorBorder = attributes["color_border"].ToString();
+                    var colorBackground = attributes.GetValueOrDefault("color_background", "").ToString();
+                    var colorBorder = attributes.GetValueOrDefault("color_border", "").ToString();
                     if (string.IsNullOrEmpty(colorBackground)) colorBackground = "#FFFFFF";
 
                     if (string.IsNullOrEmpty(colorBorder)) colorBorder = "#000000";
@@ -620,10 +623,10 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     {
                         if (string.IsNullOrEmpty(color))
                         {
-                            colorMin = attributes["color_min"].ToString();
+                            colorMin = attributes.GetValueOrDefault("color_min", "").ToString();
                             if (string.IsNullOrEmpty(colorMin)) colorMin = "#FFFFFF";
 
-                            colorMax = attributes["color_max"].ToString();
+                            colorMax = attributes.GetValueOrDefault("color_max", "").ToString();
                             if (string.IsNullOrEmpty(colorMax)) colorMax = "#0000FF";
                         }
                         else
@@ -651,9 +654,9 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     {
                         if (string.IsNullOrEmpty(color))
                         {
-                            string colorTrue = attributes["color_true"].ToString();
-                            string colorUndetermined = attributes["color_undetermined"].ToString();
-                            string colorFalse = attributes["color_false"].ToString();
+                            string colorTrue = attributes.GetValueOrDefault("color_true", "").ToString();
+                            string colorUndetermined = attributes.GetValueOrDefault("color_undetermined", "").ToString();
+                            string colorFalse = attributes.GetValueOrDefault("color_false", "").ToString();
 
                             if (string.IsNullOrEmpty(colorUndetermined) && string.IsNullOrEmpty(colorTrue) && string.IsNullOrEmpty(colorFalse))
                                 colorUndetermined = "#FFFF00";
@@ -720,8 +723,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
     {
         string content;
 
-        var sortMethod = attributes["sort"].ToString();
-        var templateTag = attributes["template"].ToString();
+        var sortMethod = attributes.GetValueOrDefault("sort", "").ToString();
+        var templateTag = attributes.GetValueOrDefault("template", "").ToString();
 
         var doSortAlpha = sortMethod.Contains("alpha");
         var doSortValues = sortMethod.Contains("value");
@@ -912,7 +915,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
         double factorValue = 0;
 
-        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes["topic_name"].ToString());
+        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes.GetValueOrDefault("topic_name", "").ToString());
 
         var sb = new StringBuilder();
         try
@@ -923,9 +926,9 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 if (value != double.MaxValue)
                 {
                     // this dude needs to be factorable
-                    if (TLannenoMathUtils.LannenoVal(attributes["factor"].ToString(), ref factorValue)) value *= factorValue;
+                    if (TLannenoMathUtils.LannenoVal(attributes.GetValueOrDefault("factor", "").ToString(), ref factorValue)) value *= factorValue;
 
-                    string format = attributes["format"].ToString();
+                    string format = attributes.GetValueOrDefault("format", "").ToString();
                     if (!string.IsNullOrEmpty(format))
                         sb.AppendLine(SysUtils.Format(format, new double[] { value }));
                     else
@@ -1019,7 +1022,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
         var caseStr = string.Empty;
 
-        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes["topic_name"].ToString());
+        if (aTopic == null) aTopic = itsKB.GetNamedObject(attributes.GetValueOrDefault("topic_name", "").ToString());
 
         if (aTopic != null)
         {
@@ -1027,16 +1030,16 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             do
             {
                 caseNdx++;
-                caseStr = attributes["case" + Convert.ToString(caseNdx)].ToString();
+                caseStr = attributes.GetValueOrDefault("case" + Convert.ToString(caseNdx), "").ToString();
                 if (caseStr.Length == 0)
                 {
-                    strPage = attributes["else"].ToString();
+                    strPage = attributes.GetValueOrDefault("else", "").ToString();
                 }
                 else
                 {
                     if (IsTrue(caseStr, ref aTopic))
                     {
-                        strPage = attributes["result" + caseNdx].ToString();
+                        strPage = attributes.GetValueOrDefault("result" + caseNdx, "").ToString();
                         break;
                     }
                 }
@@ -1093,7 +1096,11 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
     public void DecFontSize()
     {
-        if (CanDecFontSize()) fFontSizePercent -= 10;
+        if (CanDecFontSize())
+        {
+            fFontSizePercent -= 10;
+            SetSessionVariableAsFloat("session_font_size_percent", fFontSizePercent);
+        }
     }
 
     public bool DevMode() => !ownsKB;
