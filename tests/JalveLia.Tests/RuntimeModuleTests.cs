@@ -137,10 +137,12 @@ public class RuntimeModuleTests
             var form = new SortedDictionary<string, object> { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "" };
             form["topic_choice"] = topic.GetName() == "Canopy" ? "60" : "10";
             Assert.True(module.ProcessFormPost(form));
+            Assert.True(module.CanMoveNext());
             module.MoveNext();
         }
 
         Assert.Same(summary, module.cSection);
+        Assert.False(module.CanMoveNext());
         Assert.Equal(1, module.itsKB.GetNamedObject("Habitat").Evaluate());
         Assert.True(module.MovePrev());
         Assert.Equal("Slope", module.cItem.propTopic.AsTopic.GetName());
@@ -151,11 +153,29 @@ public class RuntimeModuleTests
     {
         var (module, summary) = BuildModule();
         KnowledgeBaseTests.SetData(module.itsKB, "50", "10", "\"conifer\"");
+        LoadTextTags(module.textTags, ("leave", "left = math(+,1)"));
+        summary.propOnCloseScript.AsWideString = "leave";
+        module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
 
         module.RunScript("score = TopicValue(Habitat)" + Environment.NewLine + "GotoPage(Results)");
 
         Assert.Equal(0.6875, module.GetSessionVariableAsFloat("score"), 10);
         Assert.Same(summary, module.cSection);
+        Assert.Equal(0, module.GetSessionVariableAsFloat("left")); // the close script runs on leaving only
+        var host = new DocsHost();
+        NWEng_ActionController.ActiveController = host;
+        module.RunScript("GotoPrevPage" + Environment.NewLine + "OpenTopicDoc");
+        NWEng_ActionController.ActiveController = null;
+        Assert.Same(module.GetSection(0), module.cSection);
+        Assert.Same(module.itsKB.GetNamedObject("Canopy"), host.Owner);
+        Assert.Equal(1, module.GetSessionVariableAsFloat("left"));
+    }
+
+    private class DocsHost : NWEng_ActionController
+    {
+        public DDocumentObject Owner;
+        public override void CloseDbTableMonitor(TDbTableInfo aTable) { }
+        public override void OpenDocs(DDocumentObject owner, string docKey, string anchor, int flags) => Owner = owner;
     }
 
     [Fact]
@@ -278,14 +298,13 @@ public class RuntimeModuleTests
     }
 
     [Fact]
-    public void PhoneHomePostsTheAnsweredDataToTheModulesUrl()
+    public void AFinishedInterviewIsPhonedHomeToTheModulesUrlAndReopensOnItsLastPage()
     {
         var (module, _) = BuildModule();
+        module.propPhoneHomeAction.AsInteger = 2; // always
         var moduleFn = Path.GetTempFileName();
         module.SaveToFile(moduleFn);
         var loaded = new TNwRuntimeModule(moduleFn); // a module read from its file keeps a running session
-        File.Delete(moduleFn);
-        KnowledgeBaseTests.SetData(loaded.itsKB, "60", "null", "null");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -302,15 +321,29 @@ public class RuntimeModuleTests
             return System.Web.HttpUtility.ParseQueryString(body);
         });
         loaded.propPhoneHomeUrl.AsWideString = $"http://127.0.0.1:{port}";
+        loaded.MoveHome();
+        for (int i = 0; i < 2; i++)
+        {
+            var answer = loaded.cItem.propTopic.AsTopic.GetName() == "Canopy" ? "60" : "10";
+            loaded.ProcessFormPost(new SortedDictionary<string, object> { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "", ["topic_choice"] = answer });
+            loaded.MoveNext();
+        }
 
-        Assert.True(loaded.PhoneHome(true));
+        loaded.MaybePhoneHome();
         Assert.True(posted.Wait(TimeSpan.FromSeconds(10)));
+        var sessionFn = Path.GetTempFileName();
+        loaded.SaveSessionToFile(sessionFn);
+        var reopened = new TNwRuntimeModule(moduleFn);
+        reopened.LoadSessionFromFile(sessionFn);
+        File.Delete(moduleFn);
+        File.Delete(sessionFn);
         DeleteRunningSession(loaded);
         var session = posted.Result["SESSION"];
         Assert.Equal(loaded.propProjectGuid.AsWideString, posted.Result["PROJECT_GUID"]);
         Assert.Contains("project_guid=" + loaded.propProjectGuid.AsWideString, session);
         Assert.Contains("[Canopy]", session);
-        Assert.DoesNotContain("[Slope]", session);
+        Assert.DoesNotContain("[Cover]", session);
         Assert.Contains("value , 60", loaded.GetDebugData());
+        Assert.IsType<TNwRuntimeSummarySection>(reopened.cSection);
     }
 }

@@ -1059,9 +1059,9 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         var denied = nSection == null && nItem == null;
         if (denied)
             if (cItem is TNwRuntimeDataItem)
-                denied = (cItem as TNwRuntimeDataItem).Accepted;
+                denied = !(cItem as TNwRuntimeDataItem).Accepted;
 
-        return denied;
+        return !denied;
     }
 
     public bool CanMovePrev() => fHistory.Count > 1;
@@ -1261,7 +1261,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         if (section != null)
                         {
                             cSection = section;
-                            if (item != null) cItem = item;
+                            cItem = item;
 
                             UpdateHistory();
                             Changed();
@@ -1300,7 +1300,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
                 // OpenTopicDoc
                 case 7:
-                    NWEng_ActionController.ActiveController.OpenDocs(cTopic, parameters, "", 1);
+                    NWEng_ActionController.ActiveController.OpenDocs(cItem?.propTopic?.AsTopic, parameters, "", 1);
                     break;
 
                 // OpenKbDoc
@@ -2917,7 +2917,6 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         TNwRuntimeSection? keepSection;
 
         var wasNowhere = false;
-        var wasOnHome = cSection == null && cItem == null;
 
         PlanFuture();
 
@@ -2936,15 +2935,13 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 wasNowhere = nSection == null && nItem == null;
                 cItem = keepItem;
                 cSection = keepSection;
-                nItem = keepItem; // store dupe in case new structural and user hits continue
-                nSection = keepSection; // store dupe in case new structural and user hits continue
             }
 
             Changed();
         }
 
         // on last question keep track of completion for remote data
-        if (wasOnHome && fSession != null)
+        if (fSession != null)
         {
             fSession.WriteBool(".", "session_completed", wasNowhere);
             fSession.WriteString(".", "session_onpage", PageToString(cSection, cItem));
@@ -3866,11 +3863,6 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         }
 
         fCurrSection = aSection;
-        if (fCurrSection != null)
-        {
-            line = fCurrSection.propOnCloseScript.AsWideString;
-            if (line?.Length > 0) RunScript(ProcessPageTag(line));
-        }
     }
 
     public override void SetDirty()
