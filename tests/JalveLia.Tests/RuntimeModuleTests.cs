@@ -273,6 +273,7 @@ public class RuntimeModuleTests
         var plots = new DataTable();
         plots.Columns.Add("cover");
         plots.Rows.Add("conifer");
+        plots.Rows.Add("west");
         module.itsKB.AddDbTable(null, "plots", plots);
         var file = "rt_vars_" + Guid.NewGuid().ToString("N") + ".ini";
 
@@ -284,13 +285,21 @@ public class RuntimeModuleTests
         Assert.Equal(new[] { 6.0, 24, 6, 3, 1 }, Values("sum", "product", "difference", "quotient", "picked"));
         Assert.Equal("2.50", module.GetSessionVariableAsString("text"));
         Assert.Equal("meadow", plots.Rows[0]["cover"]);
+        Assert.Contains("<option SELECTED value=\"0_meadow\">", module.ParsePage("<$db_pickrecord table=plots field=cover$>"));
+        module.ProcessFormPost(new SortedDictionary<string, object>
+            { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "MoveToDbRecord(plots,$table_recordno_choice)", ["table_recordno_choice"] = "1_west" });
+        module.RunScript("got = DbGetFieldValue(plots,cover)");
+        Assert.Equal("west", module.GetSessionVariableAsString("got"));
         module.ClearSessionVariables();
         module.RunScript("LoadSessionVariable(" + file + ",sum,product)");
         Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
         module.RunScript("_pin = math(+,7)" + Environment.NewLine + "SaveSessionVariable(" + file + ")"); // all but the private ones
         var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), file);
         var text = File.ReadAllText(saved);
+        module.ClearSessionVariables();
+        module.RunScript("LoadSessionVariable(" + file + ")"); // every variable of the file
         File.Delete(saved);
+        Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
         Assert.Contains("sum=6", text);
         Assert.DoesNotContain("_pin", text);
         Assert.True(module.IsScriptActionNavigationAction("GotoPage(Results)"));

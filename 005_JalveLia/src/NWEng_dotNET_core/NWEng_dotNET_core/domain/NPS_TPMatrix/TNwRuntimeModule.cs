@@ -313,7 +313,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     sb.AppendLine("<option value=\"-1\"></option>");
                     string s;
 
-                    var ix = 0;
+                    var ix = -1;
                     var rows = tbl.dataset.Rows;
 
                     if (rows != null)
@@ -1586,8 +1586,9 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     table = itsKB.GetDbTable(ParameterAsString(testValues.Keys.First(), ref testValues));
                     if (table == null) throw new Exception("Db Table Not Found_dotNet: " + ParameterAsString(testValues.Keys.First(), ref testValues));
 
-                    var field1 = table.dataset.Columns[ParameterAsString(testValues.Keys.First(), ref testValues)];
-                    TDbUtils.IsNumericField(field1);
+                    var field1 = table.dataset.Columns[ParameterAsString(testValues.Keys.ElementAt(1), ref testValues)];
+                    if (TDbUtils.IsNumericField(field1)) SetSessionVariableAsFloat(command, Convert.ToDouble(table.CurrentRow[field1]));
+                    else SetSessionVariableAsString(command, table.CurrentRow[field1].ToString());
 
                     break;
                 // DbSetFieldValue(tablename,fieldname,value)
@@ -1670,16 +1671,18 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             {
                                 section_name = string.Empty;
                                 var iPtr = 0;
-                                foreach (string kvPair in testValues.Keys)
+                                foreach (string kvPair in values.Keys)
                                 {
                                     section_name = kvPair;
                                     if (iPtr == diff)
                                     {
                                         break;
                                     }
+
+                                    iPtr++;
                                 }
 
-                                SetSection(diff, values[section_name] as TNwRuntimeSection);
+                                SetSessionVariableAsString(section_name, values[section_name].ToString());
                             }
                         }
                         finally
@@ -1724,6 +1727,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         {
                             break;
                         }
+
+                        diff++;
                     }
 
                     filename = ParameterAsString(section_name, ref testValues);
@@ -1733,6 +1738,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                     if (f1)
                     {
                         string section_name4 = string.Empty;
+                        diff = 0;
                         foreach (string kvPair in testValues.Keys)
                         {
                             if (diff == 2) section_name4 = kvPair;
@@ -1740,6 +1746,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             {
                                 break;
                             }
+
+                            diff++;
                         }
 
                         if (path?.Length > 0)
@@ -3502,6 +3510,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         var buttonScr = formKeyValues[formKeyValues["action"] + "_cmd"].ToString();
         if (buttonScr != "")
         {
+            foreach (var appVar in formKeyValues) SetSessionVariableAsString(appVar.Key, appVar.Value.ToString());
             DoScriptAction(buttonScr);
             return skipped;
         }
