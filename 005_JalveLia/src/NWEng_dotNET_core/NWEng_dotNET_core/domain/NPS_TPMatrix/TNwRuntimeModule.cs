@@ -3317,7 +3317,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
             StringBuilder sessionSB = new();
             try
             {
-                var fn = TLannenoFileUtils.GetDesktopPath() + TLannenoApplicationAccess.AppTitle() + "_" + "Data ToEmail" + ".txt";
+                var fn = TLannenoFileUtils.CombinePath(TLannenoFileUtils.GetDesktopPath(), TLannenoApplicationAccess.AppTitle() + "_" + "Data ToEmail" + ".txt");
                 sessionSB.AppendLine("strEmailDocumentTo" + " " + propPhoneHomeEmail.AsWideString);
                 sessionSB.AppendLine("");
                 sessionSB.AppendLine("strManuallyPostFollowingData" + "\r\n\r\n");
