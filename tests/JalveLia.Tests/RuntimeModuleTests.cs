@@ -137,10 +137,12 @@ public class RuntimeModuleTests
             var form = new SortedDictionary<string, object> { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "" };
             form["topic_choice"] = topic.GetName() == "Canopy" ? "60" : "10";
             Assert.True(module.ProcessFormPost(form));
+            Assert.True(module.CanMoveNext());
             module.MoveNext();
         }
 
         Assert.Same(summary, module.cSection);
+        Assert.False(module.CanMoveNext());
         Assert.Equal(1, module.itsKB.GetNamedObject("Habitat").Evaluate());
         Assert.True(module.MovePrev());
         Assert.Equal("Slope", module.cItem.propTopic.AsTopic.GetName());
@@ -151,11 +153,29 @@ public class RuntimeModuleTests
     {
         var (module, summary) = BuildModule();
         KnowledgeBaseTests.SetData(module.itsKB, "50", "10", "\"conifer\"");
+        LoadTextTags(module.textTags, ("leave", "left = math(+,1)"));
+        summary.propOnCloseScript.AsWideString = "leave";
+        module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
 
         module.RunScript("score = TopicValue(Habitat)" + Environment.NewLine + "GotoPage(Results)");
 
         Assert.Equal(0.6875, module.GetSessionVariableAsFloat("score"), 10);
         Assert.Same(summary, module.cSection);
+        Assert.Equal(0, module.GetSessionVariableAsFloat("left")); // the close script runs on leaving only
+        var host = new DocsHost();
+        NWEng_ActionController.ActiveController = host;
+        module.RunScript("GotoPrevPage" + Environment.NewLine + "OpenTopicDoc");
+        NWEng_ActionController.ActiveController = null;
+        Assert.Same(module.GetSection(0), module.cSection);
+        Assert.Same(module.itsKB.GetNamedObject("Canopy"), host.Owner);
+        Assert.Equal(1, module.GetSessionVariableAsFloat("left"));
+    }
+
+    private class DocsHost : NWEng_ActionController
+    {
+        public DDocumentObject Owner;
+        public override void CloseDbTableMonitor(TDbTableInfo aTable) { }
+        public override void OpenDocs(DDocumentObject owner, string docKey, string anchor, int flags) => Owner = owner;
     }
 
     [Fact]
@@ -191,11 +211,20 @@ public class RuntimeModuleTests
     {
         var (module, _) = BuildModule();
         KnowledgeBaseTests.SetData(module.itsKB, "60", "null", "null");
-        LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"));
+        LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"),
+            ("current_topic_input_list_item", "<$current_topic_name$>"));
         module.GetSection(0).propPageTemplate.AsWideString = "page";
         module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
 
         Assert.Equal("Canopy=120" + Environment.NewLine + " in Habitat model", module.CurrentPage());
+        var nl = Environment.NewLine; // attributes left out read as empty
+        Assert.Equal("60" + nl + "|other|Canopy" + nl + "Slope" + nl,
+            module.ParsePage("<$current_topic_value$>|<$topic_value_case topic_name=Canopy case1=70 result1=seventy else=other$>|<$current_section_input_list$>"));
+        Assert.Contains("goalbar|fuzzystoplight|0.25|", module.ParsePage("<$topic_bar topic_name=Habitat$>"));
+        Assert.Equal("Canopy", module.cItem.propTopic.AsTopic.GetName());
+        module.IncFontSize();
+        module.DecFontSize();
+        Assert.Equal("80", module.ParsePage("<$session_font_size_percent$>"));
     }
 
     [Fact]
@@ -244,6 +273,7 @@ public class RuntimeModuleTests
         var plots = new DataTable();
         plots.Columns.Add("cover");
         plots.Rows.Add("conifer");
+        plots.Rows.Add("west");
         module.itsKB.AddDbTable(null, "plots", plots);
         var file = "rt_vars_" + Guid.NewGuid().ToString("N") + ".ini";
 
@@ -255,13 +285,21 @@ public class RuntimeModuleTests
         Assert.Equal(new[] { 6.0, 24, 6, 3, 1 }, Values("sum", "product", "difference", "quotient", "picked"));
         Assert.Equal("2.50", module.GetSessionVariableAsString("text"));
         Assert.Equal("meadow", plots.Rows[0]["cover"]);
+        Assert.Contains("<option SELECTED value=\"0_meadow\">", module.ParsePage("<$db_pickrecord table=plots field=cover$>"));
+        module.ProcessFormPost(new SortedDictionary<string, object>
+            { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "MoveToDbRecord(plots,$table_recordno_choice)", ["table_recordno_choice"] = "1_west" });
+        module.RunScript("got = DbGetFieldValue(plots,cover)");
+        Assert.Equal("west", module.GetSessionVariableAsString("got"));
         module.ClearSessionVariables();
         module.RunScript("LoadSessionVariable(" + file + ",sum,product)");
         Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
         module.RunScript("_pin = math(+,7)" + Environment.NewLine + "SaveSessionVariable(" + file + ")"); // all but the private ones
         var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), file);
         var text = File.ReadAllText(saved);
+        module.ClearSessionVariables();
+        module.RunScript("LoadSessionVariable(" + file + ")"); // every variable of the file
         File.Delete(saved);
+        Assert.Equal(new[] { 6.0, 24 }, Values("sum", "product"));
         Assert.Contains("sum=6", text);
         Assert.DoesNotContain("_pin", text);
         Assert.True(module.IsScriptActionNavigationAction("GotoPage(Results)"));
@@ -269,14 +307,13 @@ public class RuntimeModuleTests
     }
 
     [Fact]
-    public void PhoneHomePostsTheAnsweredDataToTheModulesUrl()
+    public void AFinishedInterviewIsPhonedHomeToTheModulesUrlAndReopensOnItsLastPage()
     {
         var (module, _) = BuildModule();
+        module.propPhoneHomeAction.AsInteger = 2; // always
         var moduleFn = Path.GetTempFileName();
         module.SaveToFile(moduleFn);
         var loaded = new TNwRuntimeModule(moduleFn); // a module read from its file keeps a running session
-        File.Delete(moduleFn);
-        KnowledgeBaseTests.SetData(loaded.itsKB, "60", "null", "null");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -293,15 +330,29 @@ public class RuntimeModuleTests
             return System.Web.HttpUtility.ParseQueryString(body);
         });
         loaded.propPhoneHomeUrl.AsWideString = $"http://127.0.0.1:{port}";
+        loaded.MoveHome();
+        for (int i = 0; i < 2; i++)
+        {
+            var answer = loaded.cItem.propTopic.AsTopic.GetName() == "Canopy" ? "60" : "10";
+            loaded.ProcessFormPost(new SortedDictionary<string, object> { ["action"] = "ok", ["action_all"] = "", ["ok_cmd"] = "", ["topic_choice"] = answer });
+            loaded.MoveNext();
+        }
 
-        Assert.True(loaded.PhoneHome(true));
+        loaded.MaybePhoneHome();
         Assert.True(posted.Wait(TimeSpan.FromSeconds(10)));
+        var sessionFn = Path.GetTempFileName();
+        loaded.SaveSessionToFile(sessionFn);
+        var reopened = new TNwRuntimeModule(moduleFn);
+        reopened.LoadSessionFromFile(sessionFn);
+        File.Delete(moduleFn);
+        File.Delete(sessionFn);
         DeleteRunningSession(loaded);
         var session = posted.Result["SESSION"];
         Assert.Equal(loaded.propProjectGuid.AsWideString, posted.Result["PROJECT_GUID"]);
         Assert.Contains("project_guid=" + loaded.propProjectGuid.AsWideString, session);
         Assert.Contains("[Canopy]", session);
-        Assert.DoesNotContain("[Slope]", session);
+        Assert.DoesNotContain("[Cover]", session);
         Assert.Contains("value , 60", loaded.GetDebugData());
+        Assert.IsType<TNwRuntimeSummarySection>(reopened.cSection);
     }
 }
