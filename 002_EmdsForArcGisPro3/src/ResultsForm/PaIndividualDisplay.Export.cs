@@ -35,7 +35,8 @@ public partial class PaIndividualDisplay
         string targetLevel = "0";
         if (!string.IsNullOrEmpty(TargetInformation.SelectedItem?.ToString()))
             targetLevel = TargetInformation.SelectedItem.ToString().Split(':')[0].Replace('L', ' ').Trim();
-        string sourceLevel = Convert.ToString(Math.Max(SourceInformation.SelectedIndex, 0));
+        // with no level chosen, the level the tab shows first (DisplayContributions: source level 1)
+        string sourceLevel = Convert.ToString(SourceInformation.SelectedIndex < 0 ? 1 : SourceInformation.SelectedIndex);
         ReportExport(EmdsServices.ExportCDPContributions(ProjectOid, Convert.ToString(AssessmentOid), Convert.ToString(ProvenanceOid), Convert.ToString(TaskOid),
             sourceLevel, targetLevel, fileName, true, true));
     }

@@ -58,10 +58,21 @@ public partial class EmdsCdpProcessor
     {
         var sources = SplitIds(sourceLevels);
         var targets = SplitIds(destLevels);
+        var assessments = SplitIds(spatialReferenceIds).Select(Guid.Parse).ToArray();
+        var provenances = SplitIds(provenanceIds).Select(Guid.Parse).ToArray();
+        var tasks = SplitIds(workflowTaskDetailIds).Select(Guid.Parse).ToArray();
         return ExportCdpTablesAsync(projectId, spatialReferenceIds, provenanceIds, workflowTaskDetailIds, saveFileName, singleFile,
-            (modelFileName, i) => RetrieveContributionsAsync(projectId, Guid.Empty, Guid.Empty, Guid.Empty, modelFileName,
-                int.Parse(targets[Math.Min(i, targets.Length - 1)], CultureInfo.InvariantCulture),
-                int.Parse(sources[Math.Min(i, sources.Length - 1)], CultureInfo.InvariantCulture), progress));
+            async (modelFileName, i) =>
+            {
+                // the task's input and field mapping as the hotlink viewer reads them, run through the model as its Contributions tab does
+                var input = await DataProcessor.RetrieveTableByNumbersAsync(EmdsMainView.MasterGeodatabaseFileName, projectId, assessments[i], provenances[i], tasks[i],
+                    string.Empty, string.Empty, true, false, false, progress, EmdsMainView.MasterWorkspace).ConfigureAwait(false);
+                var aliases = await DataProcessor.RetrieveAliasTableByNumbers(projectId, assessments[i], provenances[i], tasks[i], true).ConfigureAwait(false);
+                var contributions = await RecalculateCdp2Async(Convert.ToString(tasks[i]), modelFileName, (DataTable)input["TableData"], 0, aliases["TableData"], projectId,
+                    assessments[i], provenances[i], tasks[i], int.Parse(targets[Math.Min(i, targets.Length - 1)], CultureInfo.InvariantCulture),
+                    int.Parse(sources[Math.Min(i, sources.Length - 1)], CultureInfo.InvariantCulture), progress).ConfigureAwait(false);
+                return (DataTable)contributions["TableData"];
+            });
     }
 
     public Task<Dictionary<string, object>> ExportCDPTradeoffsAsync(Guid projectId, string spatialReferenceIds, string provenanceIds,
