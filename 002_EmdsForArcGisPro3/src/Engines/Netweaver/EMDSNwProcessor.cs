@@ -838,6 +838,7 @@ namespace EmdsForArcGisPro3.Engines
             {
                 Exception ex = e;
                 AppendToErrorLog("EMDSNwProcessor:   - error in CalculateNetweaverAsync -" + ex.Message);
+                responses.Add("ErrorMsg", ex.Message);
             }
 
             if (progress != null)
@@ -1137,6 +1138,7 @@ namespace EmdsForArcGisPro3.Engines
             {
                 Exception ex = e;
                 Debug.WriteLine(ex.Message);
+                throw;
             }
             GC.Collect();
 
