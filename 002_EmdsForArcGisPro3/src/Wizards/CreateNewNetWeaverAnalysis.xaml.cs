@@ -53,9 +53,9 @@ namespace EmdsForArcGisPro3.Wizards
             AvailableTopics.Items.Clear();
             SelectedTopics.Items.Clear();
             Progress<string> progress = new Progress<string>(s => LblStatus.Text = s);
-            Dictionary<string, string> response = await nwServices.LoadNetWeaverTopicsAsync(ofd.FileName, false, progress);
+            Dictionary<string, object> response = await EmdsNwProcessor.RetrieveTopicsAsync(ofd.FileName, true, progress);
             if (response.ContainsKey("topics"))
-                foreach (string topic in response["topics"].Split(new[] { "---" }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string topic in Convert.ToString(response["topics"]).Split(new[] { "---" }, StringSplitOptions.RemoveEmptyEntries))
                     AvailableTopics.Items.Add(topic);
         }
 
