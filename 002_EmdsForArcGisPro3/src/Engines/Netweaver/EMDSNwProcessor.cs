@@ -1781,6 +1781,15 @@ namespace EmdsForArcGisPro3.Engines
 
             DBossNodeList nodeList = new DBossNodeList();
 
+            // A model without goal groups: its goals make the one group (RetrieveVars and RetrieveTopicsAsync start from them too).
+            if (kbi.Kb.KB.GroupCount() == 0 && kbi.Kb.KB.GoalCount() > 0)
+            {
+                DBossNodeList goals = new DBossNodeList();
+                for (int i = 0; i < kbi.Kb.KB.GoalCount(); i++)
+                    goals.Add(kbi.Kb.KB.GetGoal(i));
+                kbi.Kb.KB.CreateGroup("All_Goals", goals);
+            }
+
             if (kbi.Kb.KB.GroupCount() > 0)
             {
                 for (int i = 0; i < kbi.Kb.KB.GroupCount(); i++)
@@ -1803,8 +1812,8 @@ namespace EmdsForArcGisPro3.Engines
                         {
                             // ignored
                         }
+                        xmlRoot.AppendChild(xmGroup);
                     }
-                    xmlRoot.AppendChild(xmGroup);
 
                     XmlNodeList LLivelihood = xmlRoot.SelectNodes("//NetWeaver2.Engine.DSimpleVarNode");
                     foreach (XmlNode xn in LLivelihood)
