@@ -257,7 +257,7 @@ public partial class EmdsCdpProcessor
 
         try
         {
-            var results = this.BuildClassicOutputDataSetAsync(gdb, projectId, prioritizationName, cdpModelFileName, inputTableName, inputTable, levelId, fieldMappingString, FieldGroupNames, CategoryNames, OtherFields, spatialReferenceId, provenanceId, workflowTaskId, IsClassical, progress);
+            var results = await this.BuildClassicOutputDataSetAsync(gdb, projectId, prioritizationName, cdpModelFileName, inputTableName, inputTable, levelId, fieldMappingString, FieldGroupNames, CategoryNames, OtherFields, spatialReferenceId, provenanceId, workflowTaskId, IsClassical, progress).ConfigureAwait(false);
             AppendToLog("Finished Build Classic Ouptut DataSet with results.Count = " + results.Count);
 
             foreach (var item in results)
@@ -363,7 +363,7 @@ public partial class EmdsCdpProcessor
     }
 
 
-    public Dictionary<string, object> BuildClassicOutputDataSetAsync(Geodatabase gdb, Guid projectId, string prioritizationName, string cdpModelFileName, string inputTableName, DataTable inputTable, int levelId, string fieldMappingString, string FieldNames, string CategoryName, string OtherFieldnames, Guid spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId, bool IsClassical, IProgress<string> progress)
+    public async Task<Dictionary<string, object>> BuildClassicOutputDataSetAsync(Geodatabase gdb, Guid projectId, string prioritizationName, string cdpModelFileName, string inputTableName, DataTable inputTable, int levelId, string fieldMappingString, string FieldNames, string CategoryName, string OtherFieldnames, Guid spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId, bool IsClassical, IProgress<string> progress)
     {
         AppendToLog("EMDSCdpProcessor : Starting BuildClassicOutputDataSetAsync");
         var selectedItem = new CdpCache()
@@ -390,7 +390,8 @@ public partial class EmdsCdpProcessor
         if (progress != null)
             UpdateInformation("Done --- 100"); ;
 
-        var response = new Dictionary<string, object>();
+        // The input table (the NetWeaver results) is scored and written as its twin does for a prioritization.
+        var response = await BuildOutputDataSetAsync(gdb, projectId, prioritizationName, cdpModelFileName, inputTableName, inputTable, levelId, fieldMappingString, spatialReferenceId, provenanceId, workflowTaskId, IsClassical, false, progress).ConfigureAwait(false);
 
         System.GC.Collect();
         Thread.Sleep(1000);
