@@ -355,10 +355,10 @@ public partial class CreateClassicMCDA : Window
         {
             var progress = new Progress<string>(s => LblNodeStatus.Text = s);
             var response = await nwServices.LoadNetWeaverTopicsAsync(
-                NetWeaverModelFileName, true, progress);
-
-            var response2 = await nwServices.LoadNetWeaverTopicsAsync(
                 NetWeaverModelFileName, false, progress);
+
+            var response2 = await EmdsNwProcessor.RetrieveTopicsAsync(
+                NetWeaverModelFileName, true, progress);
 
             var results = response["Topics"];
             string[] splitStringArgs = { "---" };
@@ -370,7 +370,7 @@ public partial class CreateClassicMCDA : Window
 
             if (response2.ContainsKey("topics"))
             {
-                var topicItems = response2["topics"].Split(splitStringArgs, StringSplitOptions.RemoveEmptyEntries);
+                var topicItems = Convert.ToString(response2["topics"]).Split(splitStringArgs, StringSplitOptions.RemoveEmptyEntries);
                 var items = new List<string>(topicItems);
                 foreach (var s in items)
                 {
@@ -814,7 +814,7 @@ public partial class CreateClassicMCDA : Window
                 false, false, true, false,
                 progress);
 
-            ImpactTable = ConvertXmlStringToDataTable(Convert.ToString(returnTableDict["TableData"]));
+            ImpactTable = (DataTable)returnTableDict["TableData"];
             GrdImpactTables.ItemsSource = ImpactTable.DefaultView;
 
             LblStatusInfo.Text = "Finished";
@@ -938,8 +938,7 @@ public partial class CreateClassicMCDA : Window
                 TxtCDPModelFileName.Text,
                 progress);
 
-            var stringDataTable = Convert.ToString(response["TableData"]);
-            var criteriaValues = ConvertXmlStringToDataTable(stringDataTable);
+            var criteriaValues = (DataTable)response["TableData"];
 
             FillOutDatabaseMappingFields(true, criteriaValues);
 
@@ -1145,7 +1144,8 @@ public partial class CreateClassicMCDA : Window
                     uniqueOnes.Add(currentValue);
             }
 
-            uniqueItemsCount = uniqueOnes.Count;
+            // The mapping below is built once at least: a model whose topics are not split into parts has no field names.
+            uniqueItemsCount = Math.Max(uniqueOnes.Count, 1);
 
             var fieldMappingString = string.Empty;
             var currentAssessmentId = Guid.NewGuid();
@@ -1184,10 +1184,9 @@ public partial class CreateClassicMCDA : Window
                     TxtCDPModelFileName.Text,
                     progress);
 
-                var stringDataTable = Convert.ToString(response["TableData"]);
                 LblStatusSummary.Text = "Retrieved levels";
 
-                var dtLevels = ConvertXmlStringToDataTable(stringDataTable);
+                var dtLevels = (DataTable)response["TableData"];
                 var lowestLevelId = 1;
                 if (Convert.ToString(dtLevels.Rows[^1][0]).ToLower() == "alternatives"
                     || Convert.ToString(dtLevels.Rows[^1][0]).ToLower() == "features")
@@ -1209,12 +1208,12 @@ public partial class CreateClassicMCDA : Window
 
             var progressFinal = new Progress<string>(s => LblStatusSummary.Text = s);
             Dictionary<string, object> results = await cdpServices.CalculateClassicCdpAsync(
-                CurrentGeoDatabase,
+                MasterWorkspace,
                 EmdsMainView.ProjectOid,
                 "cdp" + TxtAssessmentName.Text,
                 TxtCDPModelFileName.Text,
                 OverlayName ?? "",
-                new DataTable(),
+                ImpactTable,
                 1,
                 fieldMappingString,
                 string.Join("----", FirstPart),
@@ -1236,6 +1235,13 @@ public partial class CreateClassicMCDA : Window
                     FeatureClassName = Responses["tableNames"];
                 else
                     FeatureClassName = $"{AssessmentName ?? "Default"}_cdp{TxtAssessmentName.Text}__results";
+            }
+
+            if (Responses.ContainsKey("ErrorMsg"))
+            {
+                MessageBox.Show($"Error calculating CDP: {Responses["ErrorMsg"]}", "Error", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
             }
 
             LblStatusSummary.Text = "Finished";
