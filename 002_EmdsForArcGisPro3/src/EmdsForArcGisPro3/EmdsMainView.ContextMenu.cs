@@ -175,7 +175,8 @@ namespace EmdsForArcGisPro3
                 { "NetWeaver Analysis", () => RunNewNetWeaverWizard(false, assessmentOffset, analysisOffset, scenarioOffset, assessment, node, levelId) },
                 { "Classic MCDA", () => RunWizard(new CreateClassicMCDA { ProjectName = ProjectName, AssessmentName = assessment.Name, LevelId = Convert.ToString(levelId),
                     MasterWorkspace = MasterWorkspace, MasterDatabaseName = MasterGeodatabaseFileName, OverlayName = assessment.Tag["overlayName"],
-                    CurrentSymbology = CurrentSymbology, IsSpatialLite = IsSpatialLite, IsNew = true }) },
+                    CurrentSymbology = CurrentSymbology, IsSpatialLite = IsSpatialLite, IsNew = true },
+                    wizard => SaveClassicMcdaTask((CreateClassicMCDA)wizard, assessmentOffset, analysisOffset, scenarioOffset, node, levelId)) },
                 { "Tactical Actions", () => RunWizard(new CreateTacticalActions { ProjectOid = ProjectOid, AssessmentOid = assessmentOffset, AnalysisOid = analysisOffset, TaskDetailOid = scenarioOffset,
                     ProjectName = ProjectName, AssessmentName = assessment.Name, OverlayName = assessment.Tag["overlayName"], MasterWorkspace = MasterWorkspace,
                     MasterDatabaseName = MasterGeodatabaseFileName, CurrentSymbology = CurrentSymbology, IsNew = true, treeProjectInfo = PathAsWinFormsTree(node) }) },
@@ -212,10 +213,25 @@ namespace EmdsForArcGisPro3
             return tree;
         }
 
-        private static Task RunWizard(Window wizard)
+        private static Task RunWizard(Window wizard, Action<Window> saveTask = null)
         {
-            wizard.ShowDialog();
+            if (wizard.ShowDialog() == true)
+                saveTask?.Invoke(wizard);
             return Task.CompletedTask;
+        }
+
+        // A classic MCDA task, saved as the CDP and NetWeaver tasks are: its results table (the CDP scores of the overlay) as the task of the
+        // task path, and its node under the task path in the tree.
+        private void SaveClassicMcdaTask(CreateClassicMCDA classic, Guid assessmentOffset, Guid analysisOffset, Guid scenarioOffset, EmdsTreeViewItem node, int levelId)
+        {
+            string taskName = classic.TxtAssessmentName.Text;
+            Dictionary<string, object> info = SaveNewTaskMetadata(ProjectOid, assessmentOffset, analysisOffset, scenarioOffset, taskName, WindowsIdentity.GetCurrent(),
+                classic.TxtCDPModelFileName.Text, classic.FeatureClassName, classic.FeatureClassName, classic.FeatureClassName, classic.OverlayName, classic.OverlayName,
+                classic.OverlayName, classic.OverlayName, classic.OverlayName, "cdpModel", DateTime.Now, DateTime.Now, _masterEmdsDataName, classic.OverlayName,
+                classic.FeatureClassName, string.Empty, classic.RtfCommentString ?? string.Empty, "ran classic mcda", "Classic MCDA", new Dictionary<string, object>());
+            AddTaskToNodeTree(false, assessmentOffset, node.ID, taskName, levelId, info, "classic", classic.FeatureClassName, Convert.ToString(info["AliasName"]),
+                string.Empty, classic.UniqueSelectedTopics ?? new List<string>());
+            SaveProjectTree();
         }
 
         // The node's comments (as retrieved) in the editor; save gets them back when the user saves.
