@@ -11,19 +11,12 @@ namespace EmdsForArcGisPro3.Tests;
 public class CdpPrioritizationTests : IDisposable
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "cdp" + Guid.NewGuid().ToString("N"));
-    private readonly string _link;
 
-    public CdpPrioritizationTests()
-    {
-        Directory.CreateDirectory(_directory);
-        // EmdsCdpProcessor gives AddField the geodatabase's path with Windows separators, which Linux reads as a file name in the current directory.
-        _link = Path.Combine(Directory.GetCurrentDirectory(), Path.Combine(_directory, "emds.geodatabase").Replace('/', '\\'));
-    }
+    public CdpPrioritizationTests() => Directory.CreateDirectory(_directory);
 
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        File.Delete(_link);
         Directory.Delete(_directory, true);
     }
 
@@ -42,7 +35,6 @@ public class CdpPrioritizationTests : IDisposable
                                   "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', 'Old quarry', 20, 60, 10);";
             command.ExecuteNonQuery();
         }
-        File.CreateSymbolicLink(_link, file);
         var geodatabase = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
         DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
 

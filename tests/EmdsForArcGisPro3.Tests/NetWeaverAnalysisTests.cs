@@ -39,8 +39,6 @@ public class NetWeaverAnalysisTests : IDisposable
     {
         SqliteConnection.ClearAllPools();
         Directory.Delete(_directory, true);
-        // the CDP results write gives AddField the geodatabase with '\' separators: on Linux a file of that name in the current directory
-        File.Delete(_gdb.Replace('/', '\\'));
     }
 
     // CreateNewNetWeaverAnalysis: Browse lists the model's topics; Finish maps each input variable to the overlay field of its name and writes the output table.
@@ -99,6 +97,7 @@ public class NetWeaverAnalysisTests : IDisposable
         Assert.Equal(new[] { "Cool water", "Shaded banks", "Spawning gravel" }, fishHabitat.Elements().Select(e => (string)e.Attribute("Name")));
         Assert.Equal("cdpClassic_1__results", response["tableNames"]);
         // 0.5, 0.3 and 0.2 of each criterion's place between -1 and 1
-        Assert.Equal(new[] { 0.79, 0.16, 1 }, ((DataTable)response["outputDataTable"]).Rows.Cast<DataRow>().Select(r => Math.Round((double)r["PriorityScores"], 3)));
+        var written = await SqliteSupportServices.RetrieveSqliteDataTableAsync(_gdb, "cdpClassic_1__results", null, false);
+        Assert.Equal(new[] { 0.79, 0.16, 1 }, written.Rows.Cast<DataRow>().Select(r => Math.Round(Convert.ToDouble(r["PriorityScores"]), 3)));
     }
 }

@@ -61,7 +61,8 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         private static (string Database, string Table) SplitPath(string path)
         {
             int cut = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
-            return (path.Substring(0, cut), Geodatabase.Unqualify(path.Substring(cut + 1)));
+            // the add-in names the geodatabase with Windows separators: on Linux its file is read with '/'
+            return (path.Substring(0, cut).Replace('\\', System.IO.Path.DirectorySeparatorChar), Geodatabase.Unqualify(path.Substring(cut + 1)));
         }
 
         // The source table's own CREATE statement under the target's name, then its rows.
@@ -89,16 +90,8 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         var input = SplitPath(args[0]);
                         database = input.Database;
                         output = args[2];
-                        sql = "CREATE TABLE " + Geodatabase.Quote(output) + " AS SELECT * FROM " + Geodatabase.Quote(input.Table);
-                        // as in Pro, the copy has an object-id field: a table's copy keeps its columns' declarations (CREATE TABLE AS drops the primary key)
-                        using (var schema = Geodatabase.Open(database))
-                        using (var read = schema.CreateCommand())
-                        {
-                            read.CommandText = "SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $name";
-                            read.Parameters.AddWithValue("$name", input.Table);
-                            if (read.ExecuteScalar() is string create)
-                                sql = "CREATE TABLE " + Geodatabase.Quote(output) + " " + create.Substring(create.IndexOf('(')) + "; INSERT INTO " + Geodatabase.Quote(output) + " SELECT * FROM " + Geodatabase.Quote(input.Table);
-                        }
+                        // as in Pro, the copy has an object-id field: it keeps its columns' declarations
+                        sql = CopySql(database, input.Table, output);
                         output = args[1] + "\\" + output;
                         break;
                     case "management.Copy":
