@@ -112,7 +112,7 @@ namespace EmdsForArcGisPro3
                         try
                         {
                             Log.Information("Copying selected layers.");
-                            foreach (var s in createProject.ChkCurrentMapLayers.Items.Cast<CheckBoxItem>().Where(s=>s.IsChecked))
+                            foreach (var s in createProject.ChkCurrentMapLayers.SelectedItems.Cast<CheckBoxItem>())
                             {
                                 layerNames.Add(s.Name);
                                 Log.Information("Copying layer: {LayerName}.", s);

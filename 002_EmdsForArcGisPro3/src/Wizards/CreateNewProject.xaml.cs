@@ -113,14 +113,15 @@ namespace EmdsForArcGisPro3.Wizards
                 return;
             }
 
-            // check that directory doesn't exist already
+            // check that directory doesn't exist already (named as NewProjectButton_OnClick makes it)
+            string projectDirectory = EmdsMainView.EmdsProjectsDirectory + TxtProjectName.Text.Replace(" ", "_").Trim();
             try
             {
-                if (Directory.Exists(EmdsMainView.EmdsProjectsDirectory + TxtProjectName.Text))
+                if (Directory.Exists(projectDirectory))
                 {
                     if (System.Windows.MessageBox.Show($"There is a project directory with that name, do you wish to overwrite?", "Overwrite Existing Directory", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                     {
-                        Directory.Delete(EmdsMainView.EmdsProjectsDirectory + TxtProjectName.Text, true);
+                        Directory.Delete(projectDirectory, true);
                     }
                     else
                     {

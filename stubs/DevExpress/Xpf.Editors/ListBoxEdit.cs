@@ -1,4 +1,5 @@
-// Stand-in for DevExpress.Xpf.Editors.ListBoxEdit: a WPF ListBox; with CheckedListBoxEditStyleSettings each item carries a check box that selects it.
+// Stand-in for DevExpress.Xpf.Editors.ListBoxEdit: a WPF ListBox; with CheckedListBoxEditStyleSettings each item carries a check box that selects it,
+// showing the item's DisplayMember (set before the style settings, as XAML sets attributes before property elements).
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -8,6 +9,8 @@ namespace DevExpress.Xpf.Editors;
 public class ListBoxEdit : ListBox
 {
     private CheckedListBoxEditStyleSettings _styleSettings;
+
+    public string DisplayMember { get; set; }
 
     public CheckedListBoxEditStyleSettings StyleSettings
     {
@@ -21,7 +24,7 @@ public class ListBoxEdit : ListBox
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ListBoxItem), 1)
             });
-            check.SetBinding(ContentControl.ContentProperty, new Binding());
+            check.SetBinding(ContentControl.ContentProperty, string.IsNullOrEmpty(DisplayMember) ? new Binding() : new Binding(DisplayMember));
             ItemTemplate = new DataTemplate { VisualTree = check };
         }
     }
