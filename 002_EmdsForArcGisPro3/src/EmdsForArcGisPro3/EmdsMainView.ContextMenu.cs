@@ -79,7 +79,7 @@ namespace EmdsForArcGisPro3
             EmdsHelpText.Text = "Project " + ProjectName + " is open. Right-click it to create an assessment.";
         }
 
-        private void CreateNewAssessmentButton_Click(object sender, RoutedEventArgs e)
+        private async void CreateNewAssessmentButton_Click(object sender, RoutedEventArgs e)
         {
             EmdsTreeViewItem node = SelectedNode;
             if (node == null || node.NodeType != "project" || ProjectOid != TagGuid(node, "projectOid") || MasterWorkspace == null)
@@ -104,6 +104,10 @@ namespace EmdsForArcGisPro3
                 MessageBox.Show("Error creating assessment: " + generated["ErrorMsg"]);
                 return;
             }
+            // The overlay as a layer of the map, where GetFeatureOrRasterLayerAsync and the results renderers find it by its name.
+            await QueuedTask.Run(() => ArcGIS.Desktop.Mapping.LayerFactory.Instance.CreateLayer<ArcGIS.Desktop.Mapping.FeatureLayer>(
+                new ArcGIS.Desktop.Mapping.FeatureLayerCreationParams(MasterWorkspace.OpenDataset<FeatureClass>(overlayName)) { Name = overlayName, IsVisible = true },
+                ArcGIS.Desktop.Mapping.MapView.Active.Map)).ConfigureAwait(true);
             Dictionary<string, object> saved = Services.SaveNewAssessment(ProjectOid, assessmentName, userName, DateTime.Now, userName, DateTime.Now, overlayName,
                 string.Join(",", layerNames), string.Join(",", layerNames), MasterGeodatabaseFileName, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
             int nodeId = Random.Next();

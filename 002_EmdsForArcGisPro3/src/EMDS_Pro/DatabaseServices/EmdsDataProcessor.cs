@@ -214,26 +214,31 @@ public partial class EmdsDataProcessor
         }
 
         if (progress != null) UpdateInformation("Generating layers --- 80");
+        bool generated;
         if (selectedLayers.Count == 1)
         {
-            GenerateSingleLayerTableAsync(newTablesL, DatabaseName, selectedLayers[0], OverlayName, shapeName,
-                shapeType, dbSRID, primaryKeyName, progress);
-            returnResults.Add("Success", "Finished this section with one layer");
+            generated = GenerateSingleLayerTableAsync(newTablesL, DatabaseName, selectedLayers[0], OverlayName, shapeName,
+                shapeType, dbSRID, primaryKeyName, progress).Result;
         }
         else
         {
             switch (selectedLayers.Count)
             {
                 case 2:
-                    GenerateTwoLayerTableAsync(newTablesL, DatabaseName, selectedLayers, OverlayName, shapeType,
-                        shapeName, dbSRID, primaryKeyName, progress);
+                    generated = GenerateTwoLayerTableAsync(newTablesL, DatabaseName, selectedLayers, OverlayName, shapeType,
+                        shapeName, dbSRID, primaryKeyName, progress).Result;
                     break;
                 default:
-                    GenerateMultipleLayerTableAsync(newTablesL, DatabaseName, selectedLayers, OverlayName, shapeType,
-                        shapeName, dbSRID, primaryKeyName, progress);
+                    generated = GenerateMultipleLayerTableAsync(newTablesL, DatabaseName, selectedLayers, OverlayName, shapeType,
+                        shapeName, dbSRID, primaryKeyName, progress).Result;
                     break;
             }
         }
+        // The overlay's create and insert (their SQL errors are in the error log).
+        if (generated)
+            returnResults.Add("Success", "Finished this section with " + selectedLayers.Count + " layer(s)");
+        else
+            returnResults.Add("ErrorMsg", "The overlay " + OverlayName + " could not be made from " + string.Join(", ", selectedLayers));
 
         if (progress != null) UpdateInformation("Done --- 100");
         return Task.FromResult(returnResults);
@@ -329,7 +334,7 @@ public partial class EmdsDataProcessor
                         if (dr.TableName == layer2)
                             cmdStr3.Append($"'{EscapeSingleQuotes(dr.TableName)}'.'{EscapeSingleQuotes(dr.FieldName)}' as '{EscapeSingleQuotes(dr4)}',");
                         else
-                            cmdStr3.Append($"'{EscapeSingleQuotes(layer1)}'.'{EscapeSingleQuotes(dr.FieldName)}' as '{EscapeSingleQuotes(dr4)}',");
+                            cmdStr3.Append($"'{EscapeSingleQuotes(layer1)}'.'{EscapeSingleQuotes(dr4)}' as '{EscapeSingleQuotes(dr4)}',");
 
             var str33 = cmdStr3.ToString();
             cmdStr.Append(str33.Remove(str33.Length - 1));
@@ -402,7 +407,7 @@ public partial class EmdsDataProcessor
             else
             {
                 if (dr.TableName.Trim() != layer2.Trim())
-                    cmdStr3.Append($"'{EscapeSingleQuotes(layer1)}'.'{EscapeSingleQuotes(dr.FieldName)}' AS '{EscapeSingleQuotes(dr.DestinationFieldName)}',");
+                    cmdStr3.Append($"'{EscapeSingleQuotes(layer1)}'.'{EscapeSingleQuotes(dr.DestinationFieldName)}' AS '{EscapeSingleQuotes(dr.DestinationFieldName)}',");
             }
 
         var cName1 = SqliteSupportServices.ShapeNameAsync(databaseName, layer1, progress).Result;
@@ -443,7 +448,7 @@ public partial class EmdsDataProcessor
             System.Diagnostics.Debug.WriteLine(exceptionThrown.Message);
         }
 
-        return Task.FromResult(true);
+        return Task.FromResult(res3 && res4);
     }
 
 
@@ -460,7 +465,7 @@ public partial class EmdsDataProcessor
 
         var cmdText = cmdStr.ToString();
         cmdText = cmdText.Remove(cmdText.Length - 1) + ")";
-        dynamic res = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
+        bool created = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
         cmdStr = new System.Text.StringBuilder();
         var cmdStr2 = new System.Text.StringBuilder();
@@ -508,9 +513,9 @@ public partial class EmdsDataProcessor
 
         cmdText = cmdStr.ToString();
         cmdText = cmdText.Remove(cmdText.Length - 1) + ")";
-        res = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
+        bool inserted = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
-        res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
+        dynamic res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
             $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','{EscapeSingleQuotes(shapeName)}',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
 
         //Spatial and Attribute Indexes
@@ -526,7 +531,7 @@ public partial class EmdsDataProcessor
             System.Diagnostics.Debug.WriteLine(exceptionThrown.Message);
         }
 
-        return Task.FromResult(true);
+        return Task.FromResult(created && inserted);
     }
 
 
@@ -596,7 +601,7 @@ public partial class EmdsDataProcessor
             System.Diagnostics.Debug.WriteLine(exceptionThrown.Message);
         }
 
-        return Task.FromResult(true);
+        return Task.FromResult((bool)res && result2);
     }
 
     #endregion
