@@ -465,7 +465,6 @@ namespace EmdsForArcGisPro3.Engines
             {
                 IProgress<string> reporter = new Progress<string>();
                 response = await DataProcessor.UpdateTaskStatusAsync(projectId, spatialReferenceId, provenanceOffset, workflowDetailOffset, isDeleted, reporter).ConfigureAwait(false);
-                response.Add("Status", "success");
             }
             catch (Exception ex)
             {

@@ -29,7 +29,12 @@ namespace EmdsForArcGisPro3.Wizards
                 return;
             if (MessageBox.Show("Delete project " + project.Value + "?", "Confirmation", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
-            _services.DeleteProject(Guid.Parse(project.Key));
+            System.Collections.Generic.Dictionary<string, object> answer = _services.DeleteProject(Guid.Parse(project.Key));
+            if (answer.TryGetValue("ErrorMsg", out object error) || !Convert.ToBoolean(answer["Status"]))
+            {
+                MessageBox.Show("Project " + project.Value + " was not deleted. " + error);
+                return;
+            }
             EmdsMainView.OnProjectDeleted(Guid.Parse(project.Key));
             LoadProjects();
         }

@@ -644,7 +644,8 @@ public partial class EmdsDataProcessor
                                     task.IsDeleted = SetToDelete;
                                     try
                                     {
-                                        if (SetToDelete)
+                                        // A task path's own task has the assessment's overlay as its input and results: the overlay stays.
+                                        if (SetToDelete && task.ResultsTables != task.InputTables)
                                         {
                                             // Tag the appropriate results tables with the delete tag
                                             var oldTableName = task.ResultsTables;
@@ -664,7 +665,7 @@ public partial class EmdsDataProcessor
                                             }
                                             task.ResultsTables = newTableName;
                                         }
-                                        else
+                                        else if (!SetToDelete)
                                         {
                                             // De-Tag the stored results table name
                                             int i1 = task.ResultsTables.IndexOf("____", StringComparison.OrdinalIgnoreCase);
