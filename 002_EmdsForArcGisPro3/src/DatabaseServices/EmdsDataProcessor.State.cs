@@ -72,6 +72,8 @@ public partial class EmdsDataProcessor
         var metadataFile = Directory.GetFiles(projectDirectory, "*metadata.txt", SearchOption.AllDirectories).First();
         var project = JsonConvert.DeserializeObject<Project>(await File.ReadAllTextAsync(metadataFile).ConfigureAwait(false));
         project.GeoDatabaseName = Path.Combine(projectDirectory, Path.GetFileName(project.GeoDatabaseName.Replace('\\', '/')));
+        // metadata.txt holds each provenance under its spatial reference and again under the project: one instance of each for EF Core
+        project.Provenances = project.SpatialReferences.SelectMany(sr => sr.Provenances).ToList();
 
         if (progress != null) UpdateInformation("Registering project --- 60");
         Context ??= new EMDSDataContext();

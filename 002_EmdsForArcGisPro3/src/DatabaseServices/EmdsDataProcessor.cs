@@ -163,7 +163,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
             if (!destinationPath.EndsWith("\\"))
                 destinationPath = destinationPath + "\\";
 
-            foreach (var task in workflowtasks)
+            // a task path's own task has no model
+            foreach (var task in workflowtasks.Where(t => !string.IsNullOrEmpty(t.ModelFilename)))
             {
                 var fileInformation = new System.IO.FileInfo(task.ModelFilename);
                 ExportModel(task.Model, destinationPath + fileInformation.Name);
@@ -321,7 +322,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 UpdateInformation("Compressing metadata and map --- 60");
             File.WriteAllText(Path.Combine(destinationPath + "data", "metadata.txt"), info);
 
-            var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.sqlite";
+            var emdsAdminDB = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "\\Emds9_Projects\\emdsInfo.Sqlite";
 
             foreach (var sr in EMDSProject.SpatialReferences)
             {
@@ -338,48 +339,48 @@ namespace EmdsForArcGisPro3.DatabaseServices
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                         dt2.TableName = task.TaskDetailName.Replace(" ", "_") + "__OutputAliases";
                         dt2.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___outputaliases.xml", XmlWriteMode.WriteSchema);
-                        var dt31 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "Layers", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                        var dt31 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tblEMDS_ProjectLayer", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                         dt31.TableName = task.TaskDetailName.Replace(" ", "_") + "__Layers";
                         dt31.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___layers.xml", XmlWriteMode.WriteSchema);
                         if (task.EngineType == "Netweaver")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataNws", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_NW", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataNws";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadatanws.xml", XmlWriteMode.WriteSchema);
                         }
                         else if (task.EngineType == "CDP")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataCdps", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_CDP", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataCdps";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadatacdps.xml", XmlWriteMode.WriteSchema);
                         }
                         else if (task.EngineType == "BayesFusion")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataBayesFusions", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_BayesFusion", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataBayesFusions";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadataBayesFusions.xml", XmlWriteMode.WriteSchema);
                         }
                         else if (task.EngineType == "LPA")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "Metadatalpas", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_LPA", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__Metadatalpas";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadatalpas.xml", XmlWriteMode.WriteSchema);
                         }
                         else if (task.EngineType is "ArcPy" or "ArcToolBox" or "Python" or "CScript" or "R")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataScripts", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_Script", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataScripts";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadataScripts.xml", XmlWriteMode.WriteSchema);
                         }
                         else if (task.EngineType == "Generic")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataNws", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_NW", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataNws";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadatanws.xml", XmlWriteMode.WriteSchema);
@@ -387,14 +388,14 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                         else if (task.EngineType == "Workflow")
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataWorkflows", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataWorkflows", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataWorkflows";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadataWorkflows.xml", XmlWriteMode.WriteSchema);
                         }
                         else
                         {
-                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "MetadataGenerics", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
+                            var dt3 = await RetrieveDataTableBySqlStringAsync(emdsAdminDB, "tbl_EMDS_MetadataAnalysis_Generic", "Select * from ", false, false, true, false, progress, "", "", @".\", -1, 0, false,
             false, "", "where TaskDetailId = '" + idToLookup + "'").ConfigureAwait(false);
                             dt3.TableName = task.TaskDetailName.Replace(" ", "_") + "__MetadataGenerics";
                             dt3.WriteXml($@"{destinationPath}data\{sr.SpatialReferenceName.Replace(" ", "_")}__{prv.ProvenanceName.Replace(" ", "_")}__{task.TaskDetailName.Replace(" ", "_")}___metadataGenerics.xml", XmlWriteMode.WriteSchema);
