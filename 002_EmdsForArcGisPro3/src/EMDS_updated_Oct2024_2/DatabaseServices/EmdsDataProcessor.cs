@@ -405,6 +405,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 if (text.EndsWith("..")) text = text.Remove(text.Length - 1);
                 if (!text.EndsWith(".")) text += ".";
+                EmdsMainView.Log.Information(text);
         }
         catch (Exception ex)
             {
@@ -419,6 +420,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 if (text.EndsWith("..")) text = text.Remove(text.Length - 1);
                 if (!text.EndsWith(".")) text += ".";
+                EmdsMainView.Log.Error(text);
         }
         catch (Exception ex)
             {

@@ -235,6 +235,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     text += ".";
                 }
+
+                EmdsMainView.Log.Error(text);
             }
             catch (Exception ee)
             {
@@ -261,6 +263,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     text += ".";
                 }
+
+                EmdsMainView.Log.Information(text);
             }
             catch (Exception ee )
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -48,11 +49,14 @@ namespace EmdsForArcGisPro3.InformationForms
             // Combine them into the desired output:
             string formattedDate = year + month + day +".txt";
             string filePath = LogDirectory+@"trackingAPro" + formattedDate;
-            string[] logLines = File.ReadAllLines(filePath);
+            // the add-in's logger holds today's file open for writing: read it sharing that
+            using FileStream logStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            string[] logLines = new StreamReader(logStream).ReadToEnd().Split(Environment.NewLine);
 
             foreach (string line in logLines)
             {
-                if (line.Length == 0)
+                // an entry starts with its date: a message's own further lines (and an exception's) are not entries
+                if (!DateTime.TryParseExact(line.Split(' ')[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                     continue;
 
                 // Example: parse fields
@@ -112,11 +116,12 @@ namespace EmdsForArcGisPro3.InformationForms
                 // Combine them into the desired output:
                 string formattedDate = year + month + day +".txt";
                 string filePath = LogDirectory+@"trackingAPro" + formattedDate;
-                string[] logLines = File.ReadAllLines(filePath);
+                using FileStream logStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                string[] logLines = new StreamReader(logStream).ReadToEnd().Split(Environment.NewLine);
 
                 foreach (string line in logLines)
                 {
-                    if (line.Length == 0)
+                    if (!DateTime.TryParseExact(line.Split(' ')[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                         continue;
 
                     // Example: parse fields
