@@ -6,7 +6,8 @@ using Xunit;
 
 namespace EmdsForArcGisPro3.Tests;
 
-// The EMDS database sits under My Documents (HOME/Documents here): each test gets a HOME of its own.
+// The EMDS database sits under My Documents (HOME/Documents here): each test gets a HOME of its own (one class of the collection at a time, as HOME is the process's).
+[Collection("HOME")]
 public class DataLayerTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "emds" + Guid.NewGuid().ToString("N"));
@@ -103,8 +104,16 @@ public class DataLayerTests : IDisposable
         var (processor, projectId, projectDirectory) = await NewProjectAsync();
         File.WriteAllText(Path.Combine(projectDirectory, "emds.sqlite"), "project data");
         var exportDirectory = Path.Combine(_home, "export");
+        // a task path, as CreateNewTaskPathButton_Click saves it (its own task has no model)
+        var now = DateTime.Now;
+        var assessmentId = Guid.Parse((string)(await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
+            "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty))["SpatialReferenceID"]);
+        await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, "watersheds", string.Empty, string.Empty, string.Empty,
+            "watersheds", string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds", "watersheds", string.Empty, string.Empty,
+            "created task path", "TaskPath");
 
-        var exported = await processor.ExportProjectAsync(projectId, exportDirectory, "trout", false, false, null);
+        // btnExportProjects_ItemClick exports templates and models
+        var exported = await processor.ExportProjectAsync(projectId, exportDirectory, "trout", true, true, null);
         var zip = (string)exported["OutputFile"];
 
         // import on another machine: another HOME with an EMDS database of its own
@@ -120,6 +129,9 @@ public class DataLayerTests : IDisposable
         var info = await new EmdsDataProcessor().OpenProjectForInfoAsync(projectId, true, null);
         Assert.Equal("Trout Creek", info["ProjectName"]);
         Assert.Equal(database, info["GeoDatabaseName"]);
+        var reopened = new EmdsDataProcessor();
+        reopened.RetrieveProject(projectId);
+        Assert.Equal("Condition", reopened.EMDSProject.SpatialReferences.Single().Provenances.Single().ProvenanceName);
     }
 
     [Fact]

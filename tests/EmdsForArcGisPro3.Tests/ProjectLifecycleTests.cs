@@ -1,0 +1,92 @@
+using EmdsForArcGisPro3.DatabaseServices;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace EmdsForArcGisPro3.Tests;
+
+// A project whose geodatabase holds a base layer, as the view saves it (GeoDatabaseConnectionString: the geodatabase), under a HOME of its own.
+[Collection("HOME")]
+public class ProjectLifecycleTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "emds" + Guid.NewGuid().ToString("N"));
+    private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
+    private readonly string _geodatabase;
+
+    public ProjectLifecycleTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_home, "Documents"));
+        Environment.SetEnvironmentVariable("HOME", _home);
+        _geodatabase = Path.Combine(_home, "emds.geodatabase");
+        Sql("CREATE TABLE streams (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, reach TEXT, Habitat REAL); CREATE TABLE roads (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, kind TEXT);" +
+            "INSERT INTO streams VALUES (1, 'POLYGON ((0 0, 1 0, 1 1, 0 0))', 'upper', 40), (2, 'POLYGON ((1 0, 2 0, 2 1, 1 0))', 'lower', 80);");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _oldHome);
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_home, true);
+    }
+
+    // A connection of its own: the data layer's pooled ones carry SpatiaLite.
+    private object Sql(string sql)
+    {
+        using var connection = new SqliteConnection("Data Source=" + _geodatabase + ";Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return command.ExecuteScalar();
+    }
+
+    private async Task<Guid> NewProjectAsync()
+    {
+        await new EmdsDataProcessor().InitDb(string.Empty, "existing", Path.Combine(_home, "emds9_projects"));
+        var now = DateTime.Now;
+        var created = await new EmdsDataProcessor().NewEmdsProject("Trout Creek", "tester", now, "tester", now, _home, "streams,roads", _geodatabase.Replace("geodatabase", "gdb"),
+            _geodatabase, "Sqlite", string.Empty, "emds.geodatabase", string.Empty, string.Empty, string.Empty, string.Empty, "9.0", string.Empty, string.Empty, string.Empty,
+            string.Empty, null);
+        return Guid.Parse((string)created["ProjectID"]);
+    }
+
+    // CreateNewAssessmentButton_Click: the base layers, the first as target; an overlay that cannot be made (its name taken) is an error, not "Success".
+    [Fact]
+    public async Task NewAssessmentMakesItsOverlay()
+    {
+        var projectId = await NewProjectAsync();
+        string[] layers = { "streams", "roads" }, operations = { "include layer as target", "include layer along with map" };
+
+        var made = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, layers, operations, "Assessment_1__Overlay", new Progress<string>());
+        var again = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, layers, operations, "Assessment_1__Overlay", new Progress<string>());
+
+        Assert.True(made.ContainsKey("Success"));
+        Assert.Equal("lower", Sql("SELECT reach FROM Assessment_1__Overlay WHERE Habitat = 80"));
+        Assert.True(again.ContainsKey("ErrorMsg"));
+    }
+
+    // btnDeleteTaskWorkflow_ItemClick marks the task path's own task (input and results: the overlay) and each of its tasks.
+    [Fact]
+    public async Task DeleteTaskPathKeepsTheOverlay()
+    {
+        var projectId = await NewProjectAsync();
+        var processor = new EmdsDataProcessor();
+        var now = DateTime.Now;
+        const string overlay = "Assessment_1__Overlay";
+        Sql($"CREATE TABLE {overlay} AS SELECT * FROM streams; CREATE TABLE Task_1_results (OBJECTID INTEGER PRIMARY KEY, PriorityScores REAL);");
+        var assessmentId = Guid.Parse((string)(await processor.SaveNewAssessment(projectId, "Assessment 1", "tester", now, "tester", now, overlay, "streams,roads", "streams,roads",
+            _geodatabase, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty))["SpatialReferenceID"]);
+        var path = await processor.SaveNewAnalysis(projectId, assessmentId, "Task Path 1", "tester", now, "tester", now, string.Empty, overlay, string.Empty, string.Empty,
+            string.Empty, overlay, string.Empty, string.Empty, overlay, string.Empty, string.Empty, now, now, _geodatabase, overlay, overlay, string.Empty, string.Empty,
+            "created task path", "TaskPath");
+        Guid analysisId = Guid.Parse(Convert.ToString(path["ProvenanceID"])), pathTaskId = Guid.Parse(Convert.ToString(path["WorkflowTaskID"]));
+        var task = await processor.SaveNewTask(projectId, assessmentId, analysisId, "Task 1", "tester", now, "tester", now, string.Empty, "Task_1_results", "Task_1_results",
+            string.Empty, now, now, _geodatabase, overlay, string.Empty, string.Empty, "Task_1_results", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty,
+            "CDP", pathTaskId);
+
+        foreach (var taskId in new[] { pathTaskId, Guid.Parse(Convert.ToString(task["WorkflowTaskID"])) })
+            Assert.Equal("success", (await new EmdsDataProcessor().UpdateTaskStatusAsync(projectId, assessmentId, analysisId, taskId, true, new Progress<string>()))["Status"]);
+
+        Assert.Equal(1L, Sql($"SELECT count(*) FROM sqlite_master WHERE name = '{overlay}'"));
+        Assert.Equal(0L, Sql("SELECT count(*) FROM sqlite_master WHERE name = 'Task_1_results'"));
+        Assert.Equal(1L, Sql("SELECT count(*) FROM sqlite_master WHERE name LIKE 'deleted%\\_\\_\\_\\_Task_1_results' ESCAPE '\\'"));
+    }
+}
