@@ -354,5 +354,7 @@ public class RuntimeModuleTests
         Assert.DoesNotContain("[Cover]", session);
         Assert.Contains("value , 60", loaded.GetDebugData());
         Assert.IsType<TNwRuntimeSummarySection>(reopened.cSection);
+        reopened.RunScript("GotoPrevPage"); // its history walks back through the data pages
+        Assert.Equal("Slope", reopened.cItem.propTopic.AsTopic.GetName());
     }
 }

@@ -2969,7 +2969,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 else
                 {
                     keepItem = anItem as TNwRuntimeItem;
-                    keepSection = keepItem.itsSection;
+                    keepSection = keepItem.itsSection ?? fSections.Find(aSection => aSection.ItemIndex(keepItem) > -1);
                 }
 
                 fSession.WriteString(".", "session_history_" + SysUtils.IntToStr(ix), PageToString(keepSection, keepItem));
