@@ -214,6 +214,8 @@ public class RuntimeModuleTests
         LoadTextTags(module.textTags, ("page", "<$current_topic_name$>=<$current_topic_value format=%.0f factor=2 style=plain$> in <$kb_name$>"),
             ("current_topic_input_list_item", "<$current_topic_name$>"));
         module.GetSection(0).propPageTemplate.AsWideString = "page";
+        module.MoveToTopic(module.itsKB.GetNamedObject("Slope"));
+        module.RunScript("OpenTopicHyperlink"); // the next page's tags show that page's topic
         module.MoveToTopic(module.itsKB.GetNamedObject("Canopy"));
 
         Assert.Equal("Canopy=120" + Environment.NewLine + " in Habitat model", module.CurrentPage());

@@ -1292,8 +1292,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                 case 6:
                     if (cItem != null)
                     {
-                        cTopic = cItem.propTopic.AsTopic;
-                        if (cTopic?.HasHyperLink() ?? false) NWEng_ActionController.ActiveController.OpenHyperLink(cTopic.GetHyperLink());
+                        aTopic = cItem.propTopic.AsTopic;
+                        if (aTopic?.HasHyperLink() ?? false) NWEng_ActionController.ActiveController.OpenHyperLink(aTopic.GetHyperLink());
                     }
 
                     break;
