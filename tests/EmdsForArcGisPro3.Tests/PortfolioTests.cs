@@ -45,10 +45,12 @@ public class PortfolioTests
     [Fact]
     public async Task FundingCategoryBudgetsLimitTheirOwnRows()
     {
+        // As CreateNewPortfolio sends them: Budget1-3 for the category field's values in row order (state, federal).
         var budgets = new DataTable();
-        budgets.Columns.Add("category", typeof(string));
-        budgets.Columns.Add("budget", typeof(string));
-        budgets.Rows.Add("state", "$6");
+        budgets.Columns.Add("Budget1", typeof(double));
+        budgets.Columns.Add("Budget2", typeof(double));
+        budgets.Columns.Add("Budget3", typeof(double));
+        budgets.Rows.Add(6.0, 94.0, 0.0);
 
         var response = await new EmdsPortfolioProcessor().LpaProcessPortfolioWithPortfolio(Projects(), "id", "benefit", "fund", "cost", 100.0,
             Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, "plan", string.Empty, "acres", "$", false, true, false, false, string.Empty,

@@ -39,7 +39,8 @@ public class EmdsPortfolioProcessor
     }
 
     /// <param name="funding">JSON table of the funding categories.</param>
-    /// <param name="silos">JSON table of budgets: funding category in the first column, its budget in the second.</param>
+    /// <param name="silos">JSON table of budgets as CreateNewPortfolio sends it: one row, Budget1-3 the budgets of the funding category field's
+    /// first three values in the input's row order (the values its budget boxes are labelled with).</param>
     public Task<Dictionary<string, object>> LpaProcessPortfolioWithPortfolio(DataTable inputTable, string uniqueFieldName, string benefitsFieldName,
         string fundingCategoryFieldName, string costFieldName, double overallBudgetLimit, Guid projectId, Guid spatialReferenceId,
         Guid provenanceId, Guid workflowTaskId, string portfolioName, string portfolioDescription, string benefitsUnits, string costUnits,
@@ -47,11 +48,12 @@ public class EmdsPortfolioProcessor
     {
         var categoryBudgets = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         var budgetTable = string.IsNullOrEmpty(silos) ? null : JsonConvert.DeserializeObject<DataTable>(silos);
-        if (budgetTable != null && budgetTable.Columns.Count > 1)
-            foreach (DataRow row in budgetTable.Rows)
-                if (double.TryParse(Convert.ToString(row[1], CultureInfo.InvariantCulture)?.Replace("$", "").Replace(",", ""),
+        var categories = inputTable.Rows.Cast<DataRow>().Select(r => Convert.ToString(r[fundingCategoryFieldName], CultureInfo.InvariantCulture)).Distinct().ToList();
+        if (budgetTable != null && budgetTable.Rows.Count > 0)
+            for (int i = 0; i < Math.Min(budgetTable.Columns.Count, categories.Count); i++)
+                if (double.TryParse(Convert.ToString(budgetTable.Rows[0][i], CultureInfo.InvariantCulture)?.Replace("$", "").Replace(",", ""),
                         NumberStyles.Float, CultureInfo.InvariantCulture, out var budget))
-                    categoryBudgets[Convert.ToString(row[0], CultureInfo.InvariantCulture) ?? string.Empty] = budget;
+                    categoryBudgets[categories[i]] = budget;
 
         return Task.FromResult(BuildPortfolio(inputTable, uniqueFieldName, benefitsFieldName, fundingCategoryFieldName, costFieldName,
             null, overallBudgetLimit, portfolioName, isCost, isBenefit, isCostBenefit, false, false, isAscending, categoryBudgets));
