@@ -43,7 +43,7 @@ public partial class CreateNewPortfolio
     public string? InputTableName { get; set; }
     private DataTable? _dtBudgetTable;
     public DataTable? InputTable { get; set; }
-    private readonly DataTable _dtFundingTable;
+    private readonly DataTable _dtFundingTable = new();
     public DataTable? OutputTable { get; set; }
     public string? MasterGeoDatabaseFileName { get; set; }
     public FeatureClass selectedFeatureClass { get; set; }
@@ -52,7 +52,7 @@ public partial class CreateNewPortfolio
     public Guid ProjectId { get; set; }
     public Envelope initialExtent { get; set; }
     public DataTable dtInputTable;
-    private readonly DataTable _dtFundingGridTable;
+    private readonly DataTable _dtFundingGridTable = new() { Columns = { "FundingCategory" } };
     public string ResultTableName { get; set; }
     public string OutputTableName { get; set; }
     public string ReportText { get; set; }
@@ -548,6 +548,7 @@ public partial class CreateNewPortfolio
 
                 response2a = EmdsServices.LpaProcessPortfolioWithPortfolio(InputTable, CmbUniqueFieldName.Text, CmbBenefitsField.Text, CmbFundingCategory.Text, CmbCostsField.Text, Convert.ToDouble(TxtBudgetLevel.Text.Replace("$", "").Replace(",", "").Trim(), System.Globalization.CultureInfo.InvariantCulture), ProjectId, AssessmentId, AnalysisId,
                     ScenarioId, TxtAnalysisName.Text.Replace(" ", "_"), ReportText, TxtBenefitUnits.Text, TxtCostsUnits.Text, Convert.ToBoolean(Cost.IsChecked), Convert.ToBoolean(Benefit.IsChecked), Convert.ToBoolean(BenefitCostRatio.IsChecked), Convert.ToBoolean(Ascending.IsChecked), dtFunding, dtBudget);
+                response = response2a.ToDictionary(x => x.Key, x => Convert.ToString(x.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
                 System.Diagnostics.Debug.WriteLine("Inside LPAProcessPortfolioWithPortfolio.");
 
                 if (response.Count < 3)
@@ -757,7 +758,8 @@ public partial class CreateNewPortfolio
 
             }
         }
-        else
+        // without a funding category, or with the category route's answer (response): the table is written below
+        if (SpFundingCategory.VisibleRowCount == 0 || response.Count > 0)
         {
             if (string.IsNullOrEmpty(string.Empty))
             {
@@ -768,6 +770,7 @@ public partial class CreateNewPortfolio
 
                 try
                 {
+                    if (response.Count == 0)
                     response2a = EmdsServices.LpaProcessPortfolio1(InputTable, CmbUniqueFieldName.Text, CmbBenefitsField.Text, testme, CmbCostsField.Text, string.IsNullOrEmpty(CmbPrioritizationField.Text) ? "_" : CmbPrioritizationField.Text, System.Convert.ToDouble(TxtBudgetLevel.Text.Replace("$", "").Replace(",", "").Trim(), System.Globalization.CultureInfo.InvariantCulture), ProjectId, AssessmentId, AnalysisId, ScenarioId, TxtAnalysisName.Text.Replace(" ", "_"), TxtComments.RtfText,
                    (string.IsNullOrEmpty(TxtBenefitUnits.Text) ? TxtPrioritizationUnits.Text : TxtBenefitUnits.Text), TxtCostsUnits.Text, Convert.ToBoolean(Cost.IsChecked), Convert.ToBoolean(Benefit.IsChecked), Convert.ToBoolean(BenefitCostRatio.IsChecked), Convert.ToBoolean(Prioritization.IsChecked), Convert.ToBoolean(PrioritizationCostRatio.IsChecked), Convert.ToBoolean(Ascending.IsChecked));
                     response = response2a.ToDictionary(x => x.Key, x => Convert.ToString(x.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
