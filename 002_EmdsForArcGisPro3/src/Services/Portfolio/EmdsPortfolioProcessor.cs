@@ -124,12 +124,13 @@ public class EmdsPortfolioProcessor
 
         var writer = new StringWriter();
         output.WriteXml(writer, XmlWriteMode.WriteSchema);
+        var xml = writer.ToString();
         return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
-            { "outputTable", writer.ToString() },
+            { "outputTable", xml },
             { "ViewName", output.TableName },
             // CreateNewPortfolio reads the table (results) before it writes it under the view's name (LayerName).
-            { "results", writer.ToString() },
+            { "results", xml },
             { "LayerName", output.TableName },
             { "tableGeometries", string.Empty },
             { "serverDatabaseName", string.Empty },
