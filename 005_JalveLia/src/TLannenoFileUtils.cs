@@ -105,6 +105,7 @@ public static class TLannenoFileUtils
             TryThisPath(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()),
                              ref found, ref tDir);
 
+        canReturn = found; oldDir = tDir;
 
         if (canReturn)
             dir = oldDir;
@@ -138,7 +139,7 @@ public static class TLannenoFileUtils
                 TryThisPath2(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(siblingFn) + JalveLia.DotNetHelpers.SysUtils.ExtractFileName(fn),
                               ref tFn, ref found);
             else
-                TryThisPath2(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(siblingFn) + tFn, ref tFn, ref found);
+                TryThisPath2(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(siblingFn) + fn, ref tFn, ref found);
 
         }
 
@@ -148,6 +149,8 @@ public static class TLannenoFileUtils
         else
             TryThisPath2(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()) + fn,
                              ref tFn, ref found);
+
+        canReturn = found; oldFn = tFn;
 
         if (canReturn)
             fn = oldFn;

@@ -306,6 +306,19 @@ public class RuntimeModuleTests
         Assert.DoesNotContain("_pin", text);
         Assert.True(module.IsScriptActionNavigationAction("GotoPage(Results)"));
         Assert.False(module.IsScriptActionNavigationAction("CopyDbTable(a,b)"));
+
+        // ShellExecute starts a file found beside the module file; one that is nowhere is not handed on (Process.Start would throw)
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        module.filename = Path.Combine(dir, "habitat.nwr");
+        File.WriteAllText(module.filename, "");
+        var script = Path.Combine(dir, "started.sh");
+        File.WriteAllText(script, "#!/bin/sh\necho started > \"$(dirname \"$0\")/started.txt\"\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        module.RunScript("ShellExecute(open,started.sh,,,1)" + Environment.NewLine + "ShellExecute(open,missing.sh,,,1)");
+        var started = Path.Combine(dir, "started.txt");
+        for (var i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(50);
+        Assert.True(File.Exists(started));
+        Directory.Delete(dir, true);
     }
 
     [Fact]

@@ -1760,6 +1760,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                 Arguments = ParameterAsString(section_name4, ref testValues),
                                 FileName = filename,
                                 Verb = ParameterAsString(testValues.Keys.First(), ref testValues),
+                                UseShellExecute = true,
                                 CreateNoWindow = !Convert.ToBoolean(ParameterAsFloat(section_name5, ref testValues))
                             };
                             Process.Start(startInfo);
