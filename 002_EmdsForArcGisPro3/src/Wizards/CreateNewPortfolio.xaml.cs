@@ -146,10 +146,11 @@ public partial class CreateNewPortfolio
         else
         {
             LblShowFundingCategroies.Visibility = Visibility.Visible;
-            LblBudget3.Visibility = Visibility.Visible;
+            LblBudget1.Visibility = Visibility.Visible;
             LblBudget2.Visibility = Visibility.Hidden;
-            LblBudget1.Visibility = Visibility.Hidden;
+            LblBudget3.Visibility = Visibility.Hidden;
             LblShowFundingCategroies.Visibility = Visibility.Visible;
+            TxtBudget1.Visibility = Visibility.Visible;
             TxtBudget2.Visibility = Visibility.Hidden;
             TxtBudget3.Visibility = Visibility.Hidden;
             _dtFundingGridTable.Rows.Clear();
@@ -162,10 +163,10 @@ public partial class CreateNewPortfolio
                 {
                     DataRow dr = _dtFundingGridTable.NewRow();
                     dr[0] = uniques[0];
-                    LblBudget3.Content = uniques[0];
+                    LblBudget1.Content = uniques[0];
                     _dtFundingGridTable.Rows.Add(dr);
 
-                    if (cnt == 2)
+                    if (cnt >= 2)
                     {
                         LblBudget2.Visibility = Visibility.Visible;
                         LblBudget2.Content = uniques[1];
@@ -177,9 +178,9 @@ public partial class CreateNewPortfolio
 
                     if (cnt > 2)
                     {
-                        LblBudget1.Visibility = Visibility.Visible;
+                        LblBudget3.Visibility = Visibility.Visible;
                         TxtBudget3.Visibility = Visibility.Visible;
-                        LblBudget1.Content = uniques[2];
+                        LblBudget3.Content = uniques[2];
                         dr = _dtFundingGridTable.NewRow();
                         dr[0] = uniques[2];
                         _dtFundingGridTable.Rows.Add(dr);
@@ -530,7 +531,7 @@ public partial class CreateNewPortfolio
                     }
                     try
                     {
-                        if (LblBudget1.IsVisible)
+                        if (LblBudget3.IsVisible)
                             dtBudgeting[2] = Convert.ToDouble(TxtBudget3.Text, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch (Exception ex)
