@@ -174,7 +174,7 @@ public partial class RunCriticalDifferences : Window
 			DtOutput1 = new DataTable();
 			DtOutput1.Columns.Add("OBJECTID", typeof(int));
 			foreach (var item in FieldsList)
-				DtOutput1.Columns.Add(item.FieldName, typeof(double));
+				DtOutput1.Columns.Add(item.LayerTableName + " - " + item.FieldName, typeof(double));
 
 			for (int i = 1; i < FieldsList.Count; i++)
 			{
@@ -185,9 +185,9 @@ public partial class RunCriticalDifferences : Window
 					var objectid = row["OBJECTID"];
 					var difference = row["Difference"];
 
-					var origfieldname = FieldsList[i - 1].FieldName;
+					var origfieldname = FieldsList[i - 1].LayerTableName + " - " + FieldsList[i - 1].FieldName;
 					var origfieldvalue = row[origfieldname];
-					var fieldname = FieldsList[i].FieldName;
+					var fieldname = FieldsList[i].LayerTableName + " - " + FieldsList[i].FieldName;
 					var fieldvalue = row[fieldname];
 
 					string DifferenceColumnName = "Difference_" + i.ToString();
@@ -226,9 +226,9 @@ public partial class RunCriticalDifferences : Window
 					var objectid = row["OBJECTID"];
 					var difference = row["Difference"];
 
-					var origfieldname = FieldsList[0].FieldName;
+					var origfieldname = FieldsList[0].LayerTableName + " - " + FieldsList[0].FieldName;
 					var origfieldvalue = row[origfieldname];
-					var fieldname = FieldsList[FieldsList.Count - 1].FieldName;
+					var fieldname = FieldsList[FieldsList.Count - 1].LayerTableName + " - " + FieldsList[FieldsList.Count - 1].FieldName;
 					var fieldvalue = row[fieldname];
 
 					string DifferenceColumnName = "OverallDifference";
@@ -324,8 +324,8 @@ public partial class RunCriticalDifferences : Window
 		// Create the output DataTable.
 		var outputDt = new DataTable();
 		outputDt.Columns.Add("OBJECTID", typeof(int)); // The OID
-		outputDt.Columns.Add(OrigFieldName, typeof(double)); // OrigField values.
-		outputDt.Columns.Add(ChangedFieldName, typeof(double)); // Changed field values.
+		outputDt.Columns.Add(OrigTableName + " - " + OrigFieldName, typeof(double)); // OrigField values.
+		outputDt.Columns.Add(ChangedTableName + " - " + ChangedFieldName, typeof(double)); // Changed field values.
 		outputDt.Columns.Add("Difference", typeof(double)); // Difference calculation.
 
 		// Join the two DataTables on OBJECTID and create the new table.
