@@ -62,4 +62,30 @@ public class PortfolioTests
         Assert.Equal(0, rows[4].Selected);
         Assert.Equal(0, rows[3].Selected);
     }
+
+    [Fact]
+    public async Task ThreeFundingCategoriesEachSpendWithinTheirOwnBudget()
+    {
+        // A, B and C with the budgets CreateNewPortfolio sends from the boxes labelled A, B and C (its "budget" table and empty funding table).
+        var stands = new DataTable("stands");
+        stands.Columns.Add("id", typeof(int));
+        stands.Columns.Add("benefit", typeof(double));
+        stands.Columns.Add("cost", typeof(double));
+        stands.Columns.Add("fund", typeof(string));
+        foreach (var row in new object[][] { new object[] { 1, 10.0, 4.0, "A" }, new object[] { 2, 8.0, 3.0, "B" }, new object[] { 3, 9.0, 5.0, "C" },
+                     new object[] { 4, 6.0, 2.0, "A" }, new object[] { 5, 7.0, 4.0, "B" }, new object[] { 6, 5.0, 1.0, "C" }, new object[] { 7, 3.0, 3.0, "A" } })
+            stands.Rows.Add(row);
+        var budgets = new DataTable("budget");
+        budgets.Columns.Add("Budget1", typeof(double));
+        budgets.Columns.Add("Budget2", typeof(double));
+        budgets.Columns.Add("Budget3", typeof(double));
+        budgets.Rows.Add(6.0, 4.0, 5.0);
+
+        var response = await new EmdsPortfolioProcessor().LpaProcessPortfolioWithPortfolio(stands, "id", "benefit", "fund", "cost", 15.0, Guid.Empty, Guid.Empty,
+            Guid.Empty, Guid.Empty, "plan", string.Empty, "acres", "$", false, false, true, false, JsonConvert.SerializeObject(new DataTable("funding")),
+            JsonConvert.SerializeObject(budgets), null);
+
+        var rows = Read(response);
+        Assert.Equal(new[] { 1, 1, 0, 1, 0, 1, 0 }, Enumerable.Range(1, 7).Select(id => rows[id].Selected));
+    }
 }
