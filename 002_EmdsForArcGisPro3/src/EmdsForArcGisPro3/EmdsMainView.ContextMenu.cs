@@ -94,9 +94,14 @@ namespace EmdsForArcGisPro3
                 MessageBox.Show("The project has no base layers.");
                 return;
             }
-            string assessmentName = "Assessment " + (projectItems.Count(x => x.ParentID == node.ID) + 1);
+            // The first number whose assessment name and overlay are not in use (a deleted assessment's overlay stays in the geodatabase).
+            int number = 1;
+            while (projectItems.Any(x => x.ParentID == node.ID && x.Name == "Assessment " + number) ||
+                   Convert.ToString(Services.TableExists(MasterGeodatabaseFileName, "Assessment_" + number + "__Overlay").GetValueOrDefault("TableExists")) == "true")
+                number++;
+            string assessmentName = "Assessment " + number;
             string overlayName = assessmentName.Replace(" ", "_") + "__Overlay";
-            string[] operations = layerNames.Select((x, i) => i == 0 ? "include layer as target" : "include layer along with map").ToArray();
+            string[] operations = layerNames.Select((x, i) => i == 0 ? "include layer as target" : "include layer").ToArray();
             string userName = WindowsIdentity.GetCurrent().Name;
             Dictionary<string, object> generated = Services.GenerateAssessment(ProjectOid, MasterWorkspace, layerNames.ToArray(), operations, overlayName);
             if (generated.ContainsKey("ErrorMsg"))
