@@ -45,7 +45,7 @@ namespace EmdsForArcGisPro3.Wizards
         {
             OpenFileDialog ofd = new OpenFileDialog
             {
-                Filter = "Netweaver 2 Files (*.nw2)|*.nw2|Netweaver 1 Files (*.nw)|*.nw"
+                Filter = "Netweaver 2 Files (*.nw2)|*.nw2"
             };
             if (ofd.ShowDialog() != true)
                 return;
