@@ -359,17 +359,57 @@ namespace EmdsForArcGisPro3
             {
                 if (projectItems.Any(x => x.Tag.TryGetValue("projectOid", out string oid) && oid.Equals(project.Key, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                int nodeId = Random.Next();
-                projectItems.Add(new EmdsTreeViewItem(nodeId, 1, project.Value, new Dictionary<string, string>
+                EmdsTreeViewItem projectNode = AddImportedNode(1, project.Value, "project", new Dictionary<string, string>
                 {
                     { "projectName", project.Value },
                     { "projectOid", project.Key },
-                    { "treeId", Convert.ToString(nodeId) },
-                    { "nodeType", "project" },
                     { "baseLayers", "[]" }
-                }, "project"));
+                });
+                // Its assessments, task paths (their own task has no parent task) and tasks, with the tags that creating them gives, from the project's metadata.
+                EmdsDataProcessor metadata = new EmdsDataProcessor();
+                metadata.RetrieveProject(Guid.Parse(project.Key));
+                foreach (SpatialReference assessment in metadata.EMDSProject.SpatialReferences.Where(x => !x.IsDeleted))
+                {
+                    EmdsTreeViewItem assessmentNode = AddImportedNode(projectNode.ID, assessment.SpatialReferenceName, "assessment", new Dictionary<string, string>
+                    {
+                        { "assessmentName", assessment.SpatialReferenceName },
+                        { "assessmentOid", Convert.ToString(assessment.Id) },
+                        { "parentOid", project.Key },
+                        { "overlayName", assessment.OverlayLayerName }
+                    });
+                    foreach (Provenance taskPath in assessment.Provenances.Where(x => !x.IsDeleted))
+                        foreach (TaskDetails pathTask in taskPath.TaskDetails.Where(x => !x.IsDeleted && x.ParentTaskID == Guid.Empty))
+                        {
+                            EmdsTreeViewItem pathNode = AddImportedNode(assessmentNode.ID, taskPath.ProvenanceName, "analysis", new Dictionary<string, string>(assessmentNode.Tag)
+                            {
+                                ["analysisName"] = taskPath.ProvenanceName,
+                                ["analysisOid"] = Convert.ToString(taskPath.Id),
+                                ["workflowTaskOid"] = Convert.ToString(pathTask.Id)
+                            });
+                            foreach (TaskDetails task in taskPath.TaskDetails.Where(x => !x.IsDeleted && x.ParentTaskID == pathTask.Id))
+                                AddImportedNode(pathNode.ID, task.TaskDetailName, "results", new Dictionary<string, string>(pathNode.Tag)
+                                {
+                                    ["taskName"] = task.TaskDetailName,
+                                    ["engine"] = task.EngineType,
+                                    ["workflowTaskOid"] = Convert.ToString(task.Id),
+                                    ["modelFileName"] = task.ModelFilename,
+                                    ["inputTableName"] = task.InputTables,
+                                    ["tableName"] = task.ResultsTables
+                                });
+                        }
+                }
             }
             SaveProjectTree();
+        }
+
+        private EmdsTreeViewItem AddImportedNode(int parentId, string name, string nodeType, Dictionary<string, string> tag)
+        {
+            int nodeId = Random.Next();
+            tag["treeId"] = Convert.ToString(nodeId);
+            tag["nodeType"] = nodeType;
+            EmdsTreeViewItem node = new EmdsTreeViewItem(nodeId, parentId, name, tag, nodeType);
+            projectItems.Add(node);
+            return node;
         }
 
         private void BtnPublishtoEMDS_ItemClick(object sender, ItemClickEventArgs e)
