@@ -108,9 +108,13 @@ public class DataLayerTests : IDisposable
         var now = DateTime.Now;
         var assessmentId = Guid.Parse((string)(await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
             "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty))["SpatialReferenceID"]);
-        await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, "watersheds", string.Empty, string.Empty, string.Empty,
+        var path = await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, "watersheds", string.Empty, string.Empty, string.Empty,
             "watersheds", string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds", "watersheds", string.Empty, string.Empty,
             "created task path", "TaskPath");
+        // and a task under it, as SaveNewTaskMetadata saves it (its parent: the task path's own task)
+        await processor.SaveNewTask(projectId, assessmentId, Guid.Parse(Convert.ToString(path["ProvenanceID"])), "Best sites", "tester", now, "tester", now, string.Empty,
+            "Best_sites__results", "Best_sites__results", "cdpModel", now, now, string.Empty, "watersheds", string.Empty, string.Empty, "Best_sites__results", string.Empty,
+            string.Empty, string.Empty, string.Empty, "ran cdp", "CDP", Guid.Parse(Convert.ToString(path["WorkflowTaskID"])));
 
         // btnExportProjects_ItemClick exports templates and models
         var exported = await processor.ExportProjectAsync(projectId, exportDirectory, "trout", true, true, null);
@@ -129,9 +133,14 @@ public class DataLayerTests : IDisposable
         var info = await new EmdsDataProcessor().OpenProjectForInfoAsync(projectId, true, null);
         Assert.Equal("Trout Creek", info["ProjectName"]);
         Assert.Equal(database, info["GeoDatabaseName"]);
+        // btnImportProjects_ItemClick's nodes: the assessment, its task path (the task without a parent task) and the task under it
         var reopened = new EmdsDataProcessor();
         reopened.RetrieveProject(projectId);
-        Assert.Equal("Condition", reopened.EMDSProject.SpatialReferences.Single().Provenances.Single().ProvenanceName);
+        var taskPath = reopened.EMDSProject.SpatialReferences.Single(x => !x.IsDeleted).Provenances.Single(x => !x.IsDeleted);
+        Assert.Equal("Condition", taskPath.ProvenanceName);
+        var pathTask = taskPath.TaskDetails.Single(x => x.ParentTaskID == Guid.Empty);
+        var task = taskPath.TaskDetails.Single(x => x.ParentTaskID == pathTask.Id);
+        Assert.Equal(("Best sites", "CDP", "Best_sites__results", "watersheds"), (task.TaskDetailName, task.EngineType, task.ResultsTables, task.InputTables));
     }
 
     [Fact]

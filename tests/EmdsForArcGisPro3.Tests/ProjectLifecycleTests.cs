@@ -17,8 +17,12 @@ public class ProjectLifecycleTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", _home);
         _geodatabase = Path.Combine(_home, "emds.geodatabase");
-        Sql("CREATE TABLE streams (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, reach TEXT, Habitat REAL); CREATE TABLE roads (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, kind TEXT);" +
-            "INSERT INTO streams VALUES (1, 'POLYGON ((0 0, 1 0, 1 1, 0 0))', 'upper', 40), (2, 'POLYGON ((1 0, 2 0, 2 1, 1 0))', 'lower', 80);");
+        // SpatiaLite polygons: the overlay of two or more layers is their intersection.
+        Sql("SELECT InitSpatialMetadata(1)");
+        Sql("CREATE TABLE streams (OBJECTID INTEGER PRIMARY KEY, reach TEXT, Habitat REAL); SELECT AddGeometryColumn('streams', 'SHAPE', 4326, 'POLYGON', 'XY');" +
+            "CREATE TABLE roads (OBJECTID INTEGER PRIMARY KEY, kind TEXT); SELECT AddGeometryColumn('roads', 'SHAPE', 4326, 'POLYGON', 'XY');" +
+            "INSERT INTO streams VALUES (1, 'upper', 40, GeomFromText('POLYGON ((0 0, 2 0, 2 2, 0 2, 0 0))', 4326)), (2, 'lower', 80, GeomFromText('POLYGON ((2 0, 4 0, 4 2, 2 2, 2 0))', 4326));" +
+            "INSERT INTO roads VALUES (1, 'highway', GeomFromText('POLYGON ((3 0, 5 0, 5 1, 3 1, 3 0))', 4326));");
     }
 
     public void Dispose()
@@ -33,6 +37,8 @@ public class ProjectLifecycleTests : IDisposable
     {
         using var connection = new SqliteConnection("Data Source=" + _geodatabase + ";Pooling=False");
         connection.Open();
+        connection.EnableExtensions(true);
+        connection.LoadExtension("mod_spatialite");
         using var command = connection.CreateCommand();
         command.CommandText = sql;
         return command.ExecuteScalar();
@@ -48,19 +54,23 @@ public class ProjectLifecycleTests : IDisposable
         return Guid.Parse((string)created["ProjectID"]);
     }
 
-    // CreateNewAssessmentButton_Click: the base layers, the first as target; an overlay that cannot be made (its name taken) is an error, not "Success".
+    // CreateNewAssessmentButton_Click: the base layers, the first as target, joined with each layer's fields; an overlay that cannot be made (its name taken) is an error, not "Success",
+    // so the name skips a number whose overlay Services.TableExists finds.
     [Fact]
     public async Task NewAssessmentMakesItsOverlay()
     {
         var projectId = await NewProjectAsync();
-        string[] layers = { "streams", "roads" }, operations = { "include layer as target", "include layer along with map" };
+        string[] layers = { "streams", "roads" }, operations = { "include layer as target", "include layer" };
 
         var made = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, layers, operations, "Assessment_1__Overlay", new Progress<string>());
+        var joined = Sql("SELECT group_concat(reach || '|' || kind) FROM Assessment_1__Overlay");
         var again = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, layers, operations, "Assessment_1__Overlay", new Progress<string>());
 
         Assert.True(made.ContainsKey("Success"));
-        Assert.Equal("lower", Sql("SELECT reach FROM Assessment_1__Overlay WHERE Habitat = 80"));
+        Assert.Equal("lower|highway", joined);
         Assert.True(again.ContainsKey("ErrorMsg"));
+        Assert.True(new EmdsDataProcessor().TableExists(_geodatabase, "Assessment_1__Overlay"));
+        Assert.False(new EmdsDataProcessor().TableExists(_geodatabase, "Assessment_2__Overlay"));
     }
 
     // btnDeleteTaskWorkflow_ItemClick marks the task path's own task (input and results: the overlay) and each of its tasks.
