@@ -174,7 +174,7 @@ public partial class RunCriticalDifferences : Window
 			DtOutput1 = new DataTable();
 			DtOutput1.Columns.Add("OBJECTID", typeof(int));
 			foreach (var item in FieldsList)
-				DtOutput1.Columns.Add(item.LayerTableName + " - " + item.FieldName, typeof(double));
+				DtOutput1.Columns.Add(item.Label, typeof(double));
 
 			for (int i = 1; i < FieldsList.Count; i++)
 			{
@@ -185,9 +185,9 @@ public partial class RunCriticalDifferences : Window
 					var objectid = row["OBJECTID"];
 					var difference = row["Difference"];
 
-					var origfieldname = FieldsList[i - 1].LayerTableName + " - " + FieldsList[i - 1].FieldName;
+					var origfieldname = FieldsList[i - 1].Label;
 					var origfieldvalue = row[origfieldname];
-					var fieldname = FieldsList[i].LayerTableName + " - " + FieldsList[i].FieldName;
+					var fieldname = FieldsList[i].Label;
 					var fieldvalue = row[fieldname];
 
 					string DifferenceColumnName = "Difference_" + i.ToString();
@@ -226,9 +226,9 @@ public partial class RunCriticalDifferences : Window
 					var objectid = row["OBJECTID"];
 					var difference = row["Difference"];
 
-					var origfieldname = FieldsList[0].LayerTableName + " - " + FieldsList[0].FieldName;
+					var origfieldname = FieldsList[0].Label;
 					var origfieldvalue = row[origfieldname];
-					var fieldname = FieldsList[FieldsList.Count - 1].LayerTableName + " - " + FieldsList[FieldsList.Count - 1].FieldName;
+					var fieldname = FieldsList[FieldsList.Count - 1].Label;
 					var fieldvalue = row[fieldname];
 
 					string DifferenceColumnName = "OverallDifference";
@@ -377,7 +377,7 @@ public partial class RunCriticalDifferences : Window
 		if (!FieldsList.Any(f => f.LayerTableName == newModel.LayerTableName && f.FieldName == newModel.FieldName))
 		{
 			FieldsList.Add(newModel);
-			ListSelectedCombo.Items.Add(newModel.LayerTableName + " - " + newModel.FieldName);
+			ListSelectedCombo.Items.Add(newModel.Label);
 		}
 
 		IsDirty = true;
