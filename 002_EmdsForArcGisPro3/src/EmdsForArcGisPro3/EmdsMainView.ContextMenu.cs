@@ -115,17 +115,13 @@ namespace EmdsForArcGisPro3
                 ArcGIS.Desktop.Mapping.MapView.Active.Map)).ConfigureAwait(true);
             Dictionary<string, object> saved = Services.SaveNewAssessment(ProjectOid, assessmentName, userName, DateTime.Now, userName, DateTime.Now, overlayName,
                 string.Join(",", layerNames), string.Join(",", layerNames), MasterGeodatabaseFileName, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
-            int nodeId = Random.Next();
-            EmdsTreeViewItem assessment = new EmdsTreeViewItem(nodeId, node.ID, assessmentName, new Dictionary<string, string>
+            EmdsTreeViewItem assessment = AddTreeNode(node.ID, assessmentName, "assessment", new Dictionary<string, string>
             {
                 { "assessmentName", assessmentName },
                 { "assessmentOid", Convert.ToString(saved["SpatialReferenceID"]) },
                 { "parentOid", Convert.ToString(ProjectOid) },
-                { "overlayName", overlayName },
-                { "treeId", Convert.ToString(nodeId) },
-                { "nodeType", "assessment" }
-            }, "assessment");
-            projectItems.Add(assessment);
+                { "overlayName", overlayName }
+            });
             CurrentAssessment = assessmentName;
             CurrentAssessmentTag = assessment.Tag;
             MasterOverlayName = overlayName;
@@ -147,16 +143,12 @@ namespace EmdsForArcGisPro3
             Dictionary<string, object> saved = Services.SaveNewAnalysis(ProjectOid, TagGuid(node, "assessmentOid"), taskPathName, userName, DateTime.Now, userName, DateTime.Now,
                 string.Empty, overlayName, string.Empty, string.Empty, string.Empty, overlayName, string.Empty, string.Empty, overlayName, string.Empty, string.Empty,
                 DateTime.Now, DateTime.Now, MasterGeodatabaseFileName, overlayName, overlayName, string.Empty, string.Empty, "created task path", "TaskPath");
-            int nodeId = Random.Next();
-            Dictionary<string, string> tag = new Dictionary<string, string>(node.Tag)
+            AddTreeNode(node.ID, taskPathName, "analysis", new Dictionary<string, string>(node.Tag)
             {
                 ["analysisName"] = taskPathName,
                 ["analysisOid"] = Convert.ToString(saved["ProvenanceID"]),
-                ["workflowTaskOid"] = Convert.ToString(saved["WorkflowTaskID"]),
-                ["treeId"] = Convert.ToString(nodeId),
-                ["nodeType"] = "analysis"
-            };
-            projectItems.Add(new EmdsTreeViewItem(nodeId, node.ID, taskPathName, tag, "analysis"));
+                ["workflowTaskOid"] = Convert.ToString(saved["WorkflowTaskID"])
+            });
             SaveProjectTree();
             EmdsHelpText.Text = "Task path created. Right-click it to create a task.";
         }
@@ -359,7 +351,7 @@ namespace EmdsForArcGisPro3
             {
                 if (projectItems.Any(x => x.Tag.TryGetValue("projectOid", out string oid) && oid.Equals(project.Key, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                EmdsTreeViewItem projectNode = AddImportedNode(1, project.Value, "project", new Dictionary<string, string>
+                EmdsTreeViewItem projectNode = AddTreeNode(1, project.Value, "project", new Dictionary<string, string>
                 {
                     { "projectName", project.Value },
                     { "projectOid", project.Key },
@@ -370,7 +362,7 @@ namespace EmdsForArcGisPro3
                 metadata.RetrieveProject(Guid.Parse(project.Key));
                 foreach (SpatialReference assessment in metadata.EMDSProject.SpatialReferences.Where(x => !x.IsDeleted))
                 {
-                    EmdsTreeViewItem assessmentNode = AddImportedNode(projectNode.ID, assessment.SpatialReferenceName, "assessment", new Dictionary<string, string>
+                    EmdsTreeViewItem assessmentNode = AddTreeNode(projectNode.ID, assessment.SpatialReferenceName, "assessment", new Dictionary<string, string>
                     {
                         { "assessmentName", assessment.SpatialReferenceName },
                         { "assessmentOid", Convert.ToString(assessment.Id) },
@@ -380,14 +372,14 @@ namespace EmdsForArcGisPro3
                     foreach (Provenance taskPath in assessment.Provenances.Where(x => !x.IsDeleted))
                         foreach (TaskDetails pathTask in taskPath.TaskDetails.Where(x => !x.IsDeleted && x.ParentTaskID == Guid.Empty))
                         {
-                            EmdsTreeViewItem pathNode = AddImportedNode(assessmentNode.ID, taskPath.ProvenanceName, "analysis", new Dictionary<string, string>(assessmentNode.Tag)
+                            EmdsTreeViewItem pathNode = AddTreeNode(assessmentNode.ID, taskPath.ProvenanceName, "analysis", new Dictionary<string, string>(assessmentNode.Tag)
                             {
                                 ["analysisName"] = taskPath.ProvenanceName,
                                 ["analysisOid"] = Convert.ToString(taskPath.Id),
                                 ["workflowTaskOid"] = Convert.ToString(pathTask.Id)
                             });
                             foreach (TaskDetails task in taskPath.TaskDetails.Where(x => !x.IsDeleted && x.ParentTaskID == pathTask.Id))
-                                AddImportedNode(pathNode.ID, task.TaskDetailName, "results", new Dictionary<string, string>(pathNode.Tag)
+                                AddTreeNode(pathNode.ID, task.TaskDetailName, "results", new Dictionary<string, string>(pathNode.Tag)
                                 {
                                     ["taskName"] = task.TaskDetailName,
                                     ["engine"] = task.EngineType,
@@ -402,7 +394,7 @@ namespace EmdsForArcGisPro3
             SaveProjectTree();
         }
 
-        private EmdsTreeViewItem AddImportedNode(int parentId, string name, string nodeType, Dictionary<string, string> tag)
+        private EmdsTreeViewItem AddTreeNode(int parentId, string name, string nodeType, Dictionary<string, string> tag)
         {
             int nodeId = Random.Next();
             tag["treeId"] = Convert.ToString(nodeId);

@@ -241,8 +241,7 @@ namespace EmdsForArcGisPro3
             string tableName, string aliasName, string layers, List<string> topics)
         {
             EmdsTreeViewItem parent = projectItems.First(x => x.ID == parentId);
-            int nodeId = Random.Next();
-            Dictionary<string, string> tag = new Dictionary<string, string>(parent.Tag)
+            AddTreeNode(parentId, taskName, "results", new Dictionary<string, string>(parent.Tag)
             {
                 ["taskName"] = taskName,
                 ["engine"] = engine,
@@ -256,11 +255,8 @@ namespace EmdsForArcGisPro3
                 ["layers"] = layers,
                 ["topics"] = string.Join("---", topics),
                 ["levelId"] = Convert.ToString(levelId),
-                ["isAnalysis"] = Convert.ToString(isAnalysis),
-                ["treeId"] = Convert.ToString(nodeId),
-                ["nodeType"] = "results"
-            };
-            projectItems.Add(new EmdsTreeViewItem(nodeId, parentId, taskName, tag, "results"));
+                ["isAnalysis"] = Convert.ToString(isAnalysis)
+            });
             ProjectTree.ItemsSource = projectItems;
             ProjectTree.RefreshData();
         }
