@@ -67,11 +67,8 @@ public class PortfolioTests
     public async Task ThreeFundingCategoriesEachSpendWithinTheirOwnBudget()
     {
         // A, B and C with the budgets CreateNewPortfolio sends from the boxes labelled A, B and C (its "budget" table and empty funding table).
-        var stands = new DataTable("stands");
-        stands.Columns.Add("id", typeof(int));
-        stands.Columns.Add("benefit", typeof(double));
-        stands.Columns.Add("cost", typeof(double));
-        stands.Columns.Add("fund", typeof(string));
+        var stands = Projects();
+        stands.Rows.Clear();
         foreach (var row in new object[][] { new object[] { 1, 10.0, 4.0, "A" }, new object[] { 2, 8.0, 3.0, "B" }, new object[] { 3, 9.0, 5.0, "C" },
                      new object[] { 4, 6.0, 2.0, "A" }, new object[] { 5, 7.0, 4.0, "B" }, new object[] { 6, 5.0, 1.0, "C" }, new object[] { 7, 3.0, 3.0, "A" } })
             stands.Rows.Add(row);
