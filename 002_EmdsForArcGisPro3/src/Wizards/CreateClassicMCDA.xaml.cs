@@ -33,6 +33,8 @@ using TreeView = System.Windows.Controls.TreeView;
 using TableView = DevExpress.Xpf.Grid.TableView;
 using Path = System.IO.Path;
 using Microsoft.Win32.SafeHandles;
+using NetWeaver2.Engine;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Formatting = System.Xml.Formatting;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
@@ -272,10 +274,19 @@ public partial class CreateClassicMCDA : Window
         if (ofd.ShowDialog() == true)
         {
             if (Path.GetExtension(ofd.FileName) == ".nw")
+            {
                 if (MessageBox.Show(
                         "We must convert this to a netweaver 2 version file, this is a one way conversion, do you wish to continue?",
                         "Convert", MessageBoxButton.YesNo) == MessageBoxResult.No)
                     return;
+
+                var nwEngine = new NetWeaverEngine();
+                nwEngine.KB.Read(new DLegacyStream(File.ReadAllText(ofd.FileName)));
+                ofd.FileName = Path.ChangeExtension(ofd.FileName, ".nw2");
+                Stream nw2Stream = new DeflaterOutputStream(File.Create(ofd.FileName));
+                nwEngine.KB.SaveKbToStream(ref nw2Stream);
+                nw2Stream.Close();
+            }
 
             NetWeaverModel = File.ReadAllBytes(ofd.FileName);
             NetWeaverModelFileName = ofd.FileName;
