@@ -211,6 +211,7 @@ namespace CDPNet
                 {
                     Error = Engine.error;
                     Debug.WriteLine("An handled error occurred updating parameters: " + Engine.error.ErrorDescription);
+                    return false;
                 }
             }
             catch (Exception e)
