@@ -398,7 +398,7 @@ public partial class EmdsDataProcessor
                     conn.Close();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
-                    return Task.FromResult(viewName);
+                    return Task.FromResult(string.Empty);
                 }
 
                 conn.Close();
@@ -417,7 +417,7 @@ public partial class EmdsDataProcessor
                 FileInfo fi = new FileInfo(DatabaseName);
                 string dbLocalName = fi.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                 connectionString =
-                    $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{dbLocalName}'';Integrated Security=True;Connect Timeout=30";
+                    $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{dbLocalName}';Integrated Security=True;Connect Timeout=30";
                 bool isAttached = false;
                 try
                 {
@@ -433,20 +433,20 @@ public partial class EmdsDataProcessor
 
                 if (!isAttached)
                     connectionString =
-                        $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';Integrated Security=True;Connect Timeout=30";
+                        $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';Integrated Security=True;Connect Timeout=30";
             }
             else if (IsSqlExpress)
             {
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                 connectionString = string.IsNullOrEmpty(UserName)
-                    ? $"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true"
-                    : $"Server={ServerName}EMDSSql; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                    ? $"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true"
+                    : $"Server={ServerName}EMDSSql; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
             }
             else
             {
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                 connectionString = string.IsNullOrEmpty(UserName)
-                    ? $"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true"
+                    ? $"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true"
                     : $"Server = {ServerName}; Database = {DatabaseName} ; User Id = {UserName};Password = {Password};";
             }
 
@@ -531,7 +531,7 @@ public partial class EmdsDataProcessor
                 bool passed = true;
                 try
                 {
-                    string comparing = string.Empty;
+                    string comparing = ViewName;
                     if (comparing.ToLower(CultureInfo.CurrentCulture) == ViewName &&
                         ViewName.StartsWith("tbl", StringComparison.OrdinalIgnoreCase))
                     {
