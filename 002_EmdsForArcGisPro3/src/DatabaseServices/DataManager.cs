@@ -255,9 +255,9 @@ public partial class EmdsDataProcessor
             {
                 if (EMDSProject.SpatialReferences.Count == 0)
                 {
-                    ParamValue = $"ProjectTree;;;nothing;;;;{EMDSProject.MapDocumentName};;;;" +
-                                 $"{EMDSProject.EMDSDatabaseName};;;;{EMDSProject.ProjectName};;;;" +
-                                 $"{Convert.ToString(EMDSProject.Id, CultureInfo.CurrentCulture)}";
+                    ParamValue = $"ProjectTree;;;nothing;;;;MapDocumentName;;;{EMDSProject.MapDocumentName};;;;" +
+                                 $"EMDSDatabaseName;;;{EMDSProject.EMDSDatabaseName};;;;ProjectName;;;{EMDSProject.ProjectName};;;;" +
+                                 $"ProjectID;;;{Convert.ToString(EMDSProject.Id, CultureInfo.CurrentCulture)}";
                 }
                 else
                 {
@@ -608,7 +608,7 @@ public partial class EmdsDataProcessor
         saveResponse.Add("WorkflowTaskID", Convert.ToString(project.Id, CultureInfo.CurrentCulture));
         saveResponse.Add("WorkflowName", project.TaskDetailName);
         saveResponse.Add("ParentID", "-1");
-        saveResponse.Add("AliasName", FixNames(ResultsTable));
+        saveResponse.Add("AliasName", project.ResultsAliasTables);
         saveResponse.Add("TableName", ResultsTable);
 
 
