@@ -146,6 +146,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
+                if (IsSqlLocalDB)
+                    DatabaseName = new FileInfo(DatabaseName).Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                 string sql = string.Empty;
                 if (return1Row)
                 {
@@ -184,7 +186,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     var pkField = RetrieveTablePrimaryKeyAsync(DatabaseName, TableName, progress).Result;
                     var pkName = pkField[0];
                     fieldNames = fieldNames.Remove(fieldNames.Length - 1);
-                    sql = $"Select {fieldNames} from (Select {fieldNames}, ROW_NUMBER() OVER (Order By {pkName}) as row from [{TableName.Replace("]", "]]")}]) a where row between 1 and 2";
+                    sql = $"Select {fieldNames} from (Select {fieldNames}, ROW_NUMBER() OVER (Order By {pkName}) as row from [{TableName.Replace("]", "]]")}] {CustomWhereClause}) a where row between 1 and 2";
                     System.Diagnostics.Debug.WriteLine(sql);
 
                     adapte2.Dispose();
@@ -300,7 +302,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         var pkName = pkField[0];
                         fieldNames = fieldNames.Remove(fieldNames.Length - 1);
 
-                        sql = $"Select {fieldNames} from (Select {fieldNames}, ROW_NUMBER() OVER (Order By {pkName} ) as row from [{TableName.Replace("]", "]]")}]) a where row between {startRow} and {endRow}";
+                        sql = $"Select {fieldNames} from (Select {fieldNames}, ROW_NUMBER() OVER (Order By {pkName} ) as row from [{TableName.Replace("]", "]]")}] {CustomWhereClause}) a where row between {startRow} and {endRow}";
                         System.Diagnostics.Debug.WriteLine(sql);
 
                         adapte2.Dispose();
@@ -319,11 +321,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     }
                 }
 
+                if (!string.IsNullOrEmpty(CustomWhereClause) && startRow == -1 && !return1Row)
+                    sql += " " + CustomWhereClause;
+
                 if (sort)
                     sql = sql +  " Order By " + sortBy;
-
-                if (!string.IsNullOrEmpty(CustomWhereClause))
-                    sql += " " + CustomWhereClause;
 
                 if (TableName == "tmpCDPTable")
                     sql = "Select Top 1000 * from tmpCDPTable Order By PriorityScores DESC";
@@ -612,6 +614,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 catch (Exception ex)
                 {
                     Debug.WriteLine(ex.Message);
+                    return false;
                 }
 
                 return true;
@@ -697,6 +700,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message);
+                dbConnection.Close();
+                throw;
             }
 
             dbConnection.Close();
@@ -754,7 +759,10 @@ namespace EmdsForArcGisPro3.DatabaseServices
             try
             {
                 DataTable results = JsonConvert.DeserializeObject<DataTable>(resultTable);
-                PrimaryKey = results.PrimaryKey[0].ColumnName;
+                if (results.PrimaryKey.Length > 0)
+                    PrimaryKey = results.PrimaryKey[0].ColumnName;
+                else
+                    results.PrimaryKey = new[] { results.Columns[PrimaryKey] };
                 await SaveDataSetAsync(DatabaseName, ResultTableName, results, IsNetweaver, IsCDP, IsLPA, false, false, false, true, progress, string.Empty, string.Empty, @".\", PrimaryKey, IsBig).ConfigureAwait(false);
 
                 result.Add("success", "true");
