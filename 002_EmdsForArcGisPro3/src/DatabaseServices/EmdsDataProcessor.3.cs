@@ -61,6 +61,7 @@ public partial class EmdsDataProcessor
                 {
                     var templateTable = SqliteSupportServices.RetrieveSqliteDataTableAsync(DatabaseFileName, OriginalTableName, progress,
                         $"Select * from {OriginalTableName} where rowid = 1").Result;
+                    columnNameToFind = templateTable.Columns[0].ColumnName;
                     
                     try
                     {
@@ -847,6 +848,7 @@ public partial class EmdsDataProcessor
                             catch (Exception e)
                             {
                                 Debug.WriteLine(e.Message);
+                                success = false;
                                 AppendToErrorLog($@"Error running sql script, with statement : {sqlScript}, and parameters: {parameters} with error message of {e.Message}");
                                 try
                                 {
