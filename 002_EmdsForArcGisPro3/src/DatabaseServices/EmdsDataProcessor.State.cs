@@ -67,6 +67,14 @@ public partial class EmdsDataProcessor
     {
         if (progress != null) UpdateInformation("Extracting project --- 20");
         var projectDirectory = Path.Combine(projectRootDirectory, Path.GetFileNameWithoutExtension(inputFile));
+        Context ??= new EMDSDataContext();
+        using (var archive = ZipFile.OpenRead(inputFile))
+        using (var reader = new StreamReader(archive.Entries.First(e => e.Name.EndsWith("metadata.txt", StringComparison.OrdinalIgnoreCase)).Open()))
+        {
+            var archived = JsonConvert.DeserializeObject<Project>(await reader.ReadToEndAsync().ConfigureAwait(false));
+            if (Context.Projects.Any(p => p.Id == archived.Id))
+                throw new InvalidOperationException("The project " + archived.ProjectName + " is already in the EMDS database.");
+        }
         ZipFile.ExtractToDirectory(inputFile, projectDirectory, true);
 
         var metadataFile = Directory.GetFiles(projectDirectory, "*metadata.txt", SearchOption.AllDirectories).First();
