@@ -42,6 +42,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         dc.ColumnName.ToLower(CultureInfo.CurrentCulture).Replace(" ", "_", StringComparison.OrdinalIgnoreCase))
                     {
                         dcInfo = dc;
+                        columnName = dc.ColumnName;
                         break;
                     }
                     colIndex++;
@@ -79,13 +80,13 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     if (operation == "greater than")
                     {
                         var comparisionValue = Convert.ToDouble(comparevalue, CultureInfo.InvariantCulture);
-                        if (comparisionValue > actualValue)
+                        if (actualValue > comparisionValue)
                             skipIt = false;
                     }
                     if (operation == "less than")
                     {
                         var comparisionValue = Convert.ToDouble(comparevalue, CultureInfo.InvariantCulture);
-                        if (comparisionValue < actualValue)
+                        if (actualValue < comparisionValue)
                             skipIt = false;
                     }
                     if (!skipIt)
@@ -405,10 +406,16 @@ namespace EmdsForArcGisPro3.DatabaseServices
             }
 
             await CopyFolderAsync(projectDirectory, destinationPath + "data", progress);
-            ZipFile.CreateFromDirectory(destinationPath + "data", destinationPath + exportFileName + ".zip", CompressionLevel.Optimal, false);
+            try
+            {
+                ZipFile.CreateFromDirectory(destinationPath + "data", destinationPath + exportFileName + ".zip", CompressionLevel.Optimal, false);
+            }
+            finally
+            {
+                Directory.Delete(destinationPath + "data", true);
+            }
             if (progress != null)
                 UpdateInformation("Done --- 100");
-            Directory.Delete(destinationPath + "data", true);
             return destinationPath + exportFileName + ".zip";
         }
 
