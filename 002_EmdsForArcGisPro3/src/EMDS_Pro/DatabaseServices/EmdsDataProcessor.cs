@@ -115,7 +115,8 @@ public partial class EmdsDataProcessor
         {
             if (layerOperations[cntr1].ToLower(CultureInfo.CurrentCulture).Contains("include", StringComparison.OrdinalIgnoreCase) &&
                 layerOperations[cntr1].ToLower(CultureInfo.CurrentCulture) != "include layer along with map" &&
-                layerOperations[cntr1].ToLower(CultureInfo.CurrentCulture) != "include layer along with map")
+                layerOperations[cntr1].ToLower(CultureInfo.CurrentCulture) != "include layer along with map" &&
+                layerOperations[cntr1].ToLower(CultureInfo.CurrentCulture) != "include layer as spatial marker")
             {
                 try
                 {
@@ -193,7 +194,7 @@ public partial class EmdsDataProcessor
             var parts = cleanString.Split(',');
             if (flag)
             {
-                if (parts[0].Trim().ToLower(CultureInfo.CurrentCulture) == primaryKeyName)
+                if (string.Equals(parts[0].Trim().Remove(0, 1).Trim(), primaryKeyName, StringComparison.OrdinalIgnoreCase))
                 {
                     parts[2] = primaryKeyName + count;
                     flag = false;
@@ -433,7 +434,10 @@ public partial class EmdsDataProcessor
         var res4 = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
         var value = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','{EscapeSingleQuotes(shapeName)}',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
+            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
+        if (value == "0")
+            value = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
+                $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'MULTI{EscapeSingleQuotes(shapeType)}','XY')").Result;
 
         //Spatial and Attribute Indexes
         try
