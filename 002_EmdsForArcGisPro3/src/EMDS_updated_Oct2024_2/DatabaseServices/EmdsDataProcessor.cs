@@ -33,6 +33,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             }
 
             bool hasNew = false;
+            bool saved = true;
             try
             {
 
@@ -71,6 +72,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 MyAppSetting.Misc = misc;
                 MyAppSetting.EmdsProjectTree = ProjectTree;
                 if (hasNew) Context.AppSettings.Add(MyAppSetting);
+                else Context.AppSettings.Update(MyAppSetting);
                 Context.SaveChanges();
 
                 if (progress != null)
@@ -83,6 +85,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message);
+                saved = false;
             }
 
             try
@@ -96,7 +99,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             Dictionary<string, object> results = new Dictionary<string, object>()
             {
-                { "success", "true" }
+                { "success", saved ? "true" : "false" }
             };
             
             if (progress != null)
