@@ -240,7 +240,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                     connectionString =
                         "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + test +
-                        "'';Integrated Security=True;Connect Timeout=30";
+                        "';Integrated Security=True;Connect Timeout=30";
                     bool success = false;
                     try
                     {
@@ -256,7 +256,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                     if (!success)
                         connectionString = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" +
-                                           databaseName + "'';Integrated Security=True;Connect Timeout=30";
+                                           databaseName + "';Integrated Security=True;Connect Timeout=30";
                 }
                 else if (IsSqlExpress)
                 {
@@ -269,7 +269,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     databaseName = databaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                     connectionString = string.IsNullOrEmpty(UserName)
-            ? $"Server={ServerName};Database=''{databaseName}''; Connect Timeout=120;Integrated Security=true"
+            ? $"Server={ServerName};Database='{databaseName}'; Connect Timeout=120;Integrated Security=true"
             : $@"Server = {ServerName}; Database = {databaseName} ; User Id = {UserName};Password = {Password};";
                 }
 
@@ -316,7 +316,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     bool works = true;
                     try
                     {
-                        string newViewName = string.Empty;
+                        string newViewName = viewName;
                         if (newViewName.ToLower(CultureInfo.CurrentCulture) == viewName &&
                                    viewName.StartsWith(@"tbl", StringComparison.OrdinalIgnoreCase))
                         {
@@ -337,7 +337,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                 {
                                     SqlCommand comm2 =
                                         new SqlCommand(
-                                            "Drop VIEW " + viewName, conn);
+                                            "Drop VIEW [tempView1]", conn);
                                     comm2.ExecuteNonQuery();
                                 }
                                 // ReSharper disable once EmptyGeneralCatchClause
@@ -408,6 +408,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                 catch (Exception ex)
                                 {
                                     Debug.WriteLine("There is in error in create view, tell jordan : " + ex.Message);
+                                    works = false;
                                 }
                             }
                             else
@@ -452,6 +453,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
 
 
@@ -502,7 +504,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                             ids.Add(Guid.Parse(dr1[0].ToString()));
                         string idBuilder = string.Empty;
                         foreach (Guid g in ids)
-                            idBuilder = idBuilder + Convert.ToString(g, CultureInfo.CurrentCulture) + ",";
+                            idBuilder = idBuilder + "'" + Convert.ToString(g, CultureInfo.CurrentCulture) + "',";
                         idBuilder = idBuilder.Remove(idBuilder.Length - 1);
                         comm.CommandText = "Select * from [Provenances] where [SpatialReferenceId] in (" + idBuilder + ")";
                         dt3 = SqliteSupportServices.RetrieveSqliteDataTableAsync(EMDSAdminDirectory + "emdsInfo.Sqlite", "Provenances", progress,
@@ -513,7 +515,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                             ids.Add(Guid.Parse(dr1[0].ToString()));
                         idBuilder = string.Empty;
                         foreach (Guid g in ids)
-                            idBuilder = idBuilder + Convert.ToString(g, CultureInfo.CurrentCulture) + ",";
+                            idBuilder = idBuilder + "'" + Convert.ToString(g, CultureInfo.CurrentCulture) + "',";
                         idBuilder = idBuilder.Remove(idBuilder.Length - 1);
                         comm.CommandText = "Select * from [TaskDetails] where [ProvenanceId] in (" + idBuilder + ")";
                         dt4 = SqliteSupportServices.RetrieveSqliteDataTableAsync(EMDSAdminDirectory + "emdsInfo.Sqlite", "TaskDetails", progress,
@@ -575,8 +577,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     ids.Add(Guid.Parse(dr1[0].ToString()));
                 string idBuilder = string.Empty;
                 foreach (Guid g in ids)
-                    idBuilder = idBuilder + Convert.ToString(g, CultureInfo.CurrentCulture) + ",";
-                idBuilder = idBuilder.Remove(idBuilder.Length - 1);
+                    idBuilder = idBuilder + "'" + Convert.ToString(g, CultureInfo.CurrentCulture) + "',";
+                idBuilder = idBuilder.Length > 0 ? idBuilder.Remove(idBuilder.Length - 1) : "NULL";
                 comm = new SqlCommand("Select * from [Provenances] where [SpatialReferenceId] in (" + idBuilder + ")",
                                       conn);
                 adapter = new SqlDataAdapter(comm);
@@ -587,8 +589,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     ids.Add(Guid.Parse(dr1[0].ToString()));
                 idBuilder = string.Empty;
                 foreach (Guid g in ids)
-                    idBuilder = idBuilder + Convert.ToString(g, CultureInfo.CurrentCulture) + ",";
-                idBuilder = idBuilder.Remove(idBuilder.Length - 1);
+                    idBuilder = idBuilder + "'" + Convert.ToString(g, CultureInfo.CurrentCulture) + "',";
+                idBuilder = idBuilder.Length > 0 ? idBuilder.Remove(idBuilder.Length - 1) : "NULL";
                 comm = new SqlCommand("Select * from [TaskDetails] where [ProvenanceId] in (" + idBuilder + ")", conn);
                 adapter = new SqlDataAdapter(comm);
                 adapter.Fill(dt4);
