@@ -84,6 +84,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 }
             }
 
+            conn.Close();
+
             var itemsToUpdate = await RetrieveDataTableAdvAsync(databaseName.Replace(".gdb", ".sqlite"),
            tableNameWithInfoToRemove, false, false, true, false,
            progress, "", "", ".\\").ConfigureAwait(false);
