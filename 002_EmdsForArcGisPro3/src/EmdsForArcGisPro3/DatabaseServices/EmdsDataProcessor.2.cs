@@ -64,6 +64,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             List<string> dbTypes = new(DbType.Split(columnSplitDelimiters, StringSplitOptions.RemoveEmptyEntries));
 
             int j = 0;
+            Exception firstError = null;
             foreach (string c in columns)
             {
                 CheckContext(ProjectID, false);
@@ -89,7 +90,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                         DatabaseTypes = dbTypes[j],
                                         ModelFieldName = split[0],
                                         DataSourceFieldNames = split[1],
-                                        OutputAliasName = split[2],
+                                        OutputAliasName = S,
                                         TaskDetail = EMDSProject.SpatialReferences[specrefloc].Provenances[provloc].TaskDetails[taskloc]
                                     };
 
@@ -150,8 +151,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                     j++;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Debug.WriteLine(e.Message);
+                    firstError ??= e;
+                    j++;
                 }
             }
 
@@ -163,6 +167,9 @@ namespace EmdsForArcGisPro3.DatabaseServices
             catch (Exception ei)
             {
             }
+
+            if (firstError != null)
+                throw firstError;
         }
 
         public async Task<Dictionary<string, object>> DeleteTablesBasedOnListAsync(string databaseName, string baseTablesNamesToDelete, IProgress<string> progress)
@@ -668,7 +675,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             double dataMax = dataArray.Max();
             double dataMin = dataArray.Min();
             double range = dataMax - dataMin;
-            return Task.FromResult(dataArray.Select((d) => (d - dataMin) / range).Select((n) => ((1 - n) * min) + (n * max)).ToArray());
+            return Task.FromResult(dataArray.Select((d) => range == 0 ? 0 : (d - dataMin) / range).Select((n) => ((1 - n) * min) + (n * max)).ToArray());
         }
 
    
@@ -730,7 +737,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                             {
                                                 DirectorySecurity security = new DirectorySecurity();
                                                 IdentityReference everyone =
-                                                    new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                                                    WindowsIdentity.GetCurrent().User;
                                                 FileSystemAccessRule rule = new FileSystemAccessRule(everyone,
                                                     FileSystemRights.FullControl,
                                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -817,7 +824,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                             {
                                                 DirectorySecurity security = new DirectorySecurity();
                                                 IdentityReference everyone =
-                                                    new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                                                    WindowsIdentity.GetCurrent().User;
                                                 FileSystemAccessRule rule = new FileSystemAccessRule(everyone,
                                                     FileSystemRights.FullControl,
                                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
