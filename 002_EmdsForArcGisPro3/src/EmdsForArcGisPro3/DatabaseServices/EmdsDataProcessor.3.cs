@@ -36,7 +36,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             try
             {
-                var tempConnection = new SqliteConnection($"Data Source={DatabaseName.GetPath().LocalPath}");
+                using var tempConnection = new SqliteConnection($"Data Source={DatabaseName.GetPath().LocalPath}");
                 tempConnection.Open();
                 tempConnection.EnableExtensions(true);
                 tempConnection.LoadExtension("mod_spatialite");
@@ -44,8 +44,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                 var strSql = string.Empty;
                 strSql = $"Select f1.OBJECTID, f1.{QuoteSqliteIdentifier(SrcField)} as \"original\" , f2.{QuoteSqliteIdentifier(DestField)} as \"secondary\", (f1.{QuoteSqliteIdentifier(SrcField)} - f2.{QuoteSqliteIdentifier(DestField)}) as \"difference\" from {QuoteSqliteIdentifier(SrcTable)} f1 join {QuoteSqliteIdentifier(DestTable)} f2 on f1.OBJECTID = f2.OBJECTID";
-                var tempcmd = new SqliteCommand(strSql, tempConnection);
-                var dr = tempcmd.ExecuteReader();
+                using var tempcmd = new SqliteCommand(strSql, tempConnection);
+                using var dr = tempcmd.ExecuteReader();
                 while (dr.Read())
                 {
                     var row = tempTable.NewRow();
@@ -160,6 +160,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                     catch (Exception ex)
                                     {
                                         Debug.WriteLine(ex.Message);
+                                        successful = false;
                                         transaction.Rollback();
                                         Thread.Sleep(250);
                                         transaction.Dispose();
@@ -351,13 +352,18 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     process.Start();
                     process.EnableRaisingEvents = true;
 
+                    var tempOutput = new StringBuilder();
                     process.OutputDataReceived += Process_OutputDataReceived;
                     process.ErrorDataReceived += Proc_ErrorDataReceived;
+                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (tempOutput) tempOutput.AppendLine(e.Data); };
+                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (tempOutput) tempOutput.AppendLine(e.Data); };
 
                     process.BeginErrorReadLine();
                     process.BeginOutputReadLine();
 
                     process.WaitForExit();
+
+                    lock (tempOutput) tempMsg = tempOutput.ToString();
 
                     if (String.IsNullOrEmpty(tempMsg))
                         tempMsg = "made it";
@@ -489,7 +495,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                     if (tempList.Count > 0)
                     {
-                        tempProcessor = tempList.Contains(@"C:\Program Files\ArcGIS\Pro\bin\Python\envs\arcgispro-py3\")  ? 
+                        tempProcessor = tempList.Contains(@"C:\Program Files\ArcGIS\Pro\bin\Python\envs\arcgispro-py3\python.exe")  ? 
                             @"C:\Program Files\ArcGIS\Pro\bin\Python\envs\arcgispro-py3\python.exe" : tempList[0];
                     }
                     else
@@ -537,12 +543,14 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     process.Start();
                     var stdOutput = process.StandardOutput;
                     var stdError = process.StandardError;
+                    var outputTask = stdOutput.ReadToEndAsync();
+                    var errorTask = stdError.ReadToEndAsync();
                   
                     // Wait until process have finished running.
                     process.WaitForExit();
 
-                    tempMsg = stdOutput.ReadToEnd();
-                    var error2 = stdError.ReadToEnd();
+                    tempMsg = outputTask.Result;
+                    var error2 = errorTask.Result;
 
                     if (String.IsNullOrEmpty(tempMsg))
                         tempMsg = error2;
@@ -583,9 +591,13 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 var tempCommand = new SqliteCommand { Connection = tempConnection };
                 try
                 {
-                    tempCommand = new SqliteCommand(sqlScript[0].Replace("go ", " "), tempConnection);
-                    tempCommand.ExecuteNonQuery();
-                    tempCommand.Dispose();
+                    foreach (var tempLine in sqlScript)
+                    {
+                        tempCommand = new SqliteCommand(tempLine.Replace("go ", " "), tempConnection);
+                        tempCommand.ExecuteNonQuery();
+                        tempCommand.Dispose();
+                    }
+                    successful = true;
                 }
                 catch (Exception ex)
                 {
