@@ -115,6 +115,11 @@ namespace EmdsForArcGisPro3
                 ArcGIS.Desktop.Mapping.MapView.Active.Map)).ConfigureAwait(true);
             Dictionary<string, object> saved = Services.SaveNewAssessment(ProjectOid, assessmentName, userName, DateTime.Now, userName, DateTime.Now, overlayName,
                 string.Join(",", layerNames), string.Join(",", layerNames), MasterGeodatabaseFileName, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+            if (saved.ContainsKey("ErrorMsg"))
+            {
+                MessageBox.Show("Error saving assessment: " + saved["ErrorMsg"]);
+                return;
+            }
             EmdsTreeViewItem assessment = AddTreeNode(node.ID, assessmentName, "assessment", new Dictionary<string, string>
             {
                 { "assessmentName", assessmentName },

@@ -83,7 +83,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
     public async Task<string> ExecuteSqlAgainstSqliteScalarAsync(string DatabaseName, string SqlCommandString, IProgress<string> progress)
     {
       string connString = ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
-      SqliteConnection conn = new(connString);
+      using SqliteConnection conn = new(connString);
       string myValue = string.Empty;
 
       try
@@ -168,7 +168,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
     private async Task<Dictionary<string, object>> RetrieveUniqueColumnValues(string DatabaseName, string SqlCommandString, IProgress<string> progress)
     {
       string connString = ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
-      SqliteConnection conn = new(connString);
+      using SqliteConnection conn = new(connString);
 
       Dictionary<string, object> results = new Dictionary<string, object>();
 
@@ -273,7 +273,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
     public async Task<bool> ExecuteSqlAgainstSqliteAsync(string DatabaseName, string SqlCommandString, IProgress<string> progress)
     {
       string connString = ProtoConnectionString.Replace("%INFORMATION%", DatabaseName);
-      SqliteConnection conn = new(connString);
+      using SqliteConnection conn = new(connString);
 
       if (progress != null) UpdateInformation("Opening connection --- 10");
 
@@ -330,6 +330,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 DateTime.Now.ToString(CultureInfo.CurrentCulture) + " because " + ex.Message);
 
             AppendToErrorLog("Error in committing transaction in ExecuteSqlAgainstSqlite at because " + ex.Message);
+            return false;
           }
         }
         catch (Exception ex)
@@ -358,6 +359,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
       {
         Debug.WriteLine("Error in opening a connection in ExecuteSqlAgainstSqlite at " +
            DateTime.Now.ToString(CultureInfo.CurrentCulture) + " because " + ex.Message);
+        return false;
       }
 
       if (progress != null) UpdateInformation("Done --- 100");
@@ -466,6 +468,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
         ProjectId = EMDSProject.Id
       };
 
+      string saveError = null;
       try
       {
         Context.SpatialReferences.Add(spatialReference);
@@ -475,13 +478,15 @@ namespace EmdsForArcGisPro3.DatabaseServices
       catch (Exception e)
       {
         AppendToErrorLog("Server Side: error in saving: " + e.Message);
+        saveError = e.Message;
       }
 
       Dictionary<string, object> returnInformation = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
       try
       {
-        returnInformation.Add("SpatialReferenceID", Convert.ToString(spatialReference.Id));
-        returnInformation.Add("AssessmentName", spatialReference.SpatialReferenceName);
+        if (saveError != null) returnInformation.Add("ErrorMsg", saveError);
+        else returnInformation.Add("SpatialReferenceID", Convert.ToString(spatialReference.Id));
+        if (saveError == null) returnInformation.Add("AssessmentName", spatialReference.SpatialReferenceName);
         try
         {
           Context.Database.CloseConnection();
