@@ -110,9 +110,11 @@ namespace EmdsForArcGisPro3
                 return;
             }
             // The overlay as a layer of the map, where GetFeatureOrRasterLayerAsync and the results renderers find it by its name.
-            await QueuedTask.Run(() => ArcGIS.Desktop.Mapping.LayerFactory.Instance.CreateLayer<ArcGIS.Desktop.Mapping.FeatureLayer>(
-                new ArcGIS.Desktop.Mapping.FeatureLayerCreationParams(MasterWorkspace.OpenDataset<FeatureClass>(overlayName)) { Name = overlayName, IsVisible = true },
-                ArcGIS.Desktop.Mapping.MapView.Active.Map)).ConfigureAwait(true);
+            ArcGIS.Desktop.Mapping.Map activeMap = ArcGIS.Desktop.Mapping.MapView.Active?.Map;
+            if (activeMap != null)
+                await QueuedTask.Run(() => ArcGIS.Desktop.Mapping.LayerFactory.Instance.CreateLayer<ArcGIS.Desktop.Mapping.FeatureLayer>(
+                    new ArcGIS.Desktop.Mapping.FeatureLayerCreationParams(MasterWorkspace.OpenDataset<FeatureClass>(overlayName)) { Name = overlayName, IsVisible = true },
+                    activeMap)).ConfigureAwait(true);
             Dictionary<string, object> saved = Services.SaveNewAssessment(ProjectOid, assessmentName, userName, DateTime.Now, userName, DateTime.Now, overlayName,
                 string.Join(",", layerNames), string.Join(",", layerNames), MasterGeodatabaseFileName, "SQLite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
             if (saved.ContainsKey("ErrorMsg"))
