@@ -63,6 +63,7 @@ namespace EmdsForArcGisPro3
                 });
             manager.Show(null, WindowStartupLocation.CenterScreen, false, InputBlockMode.None, 700);
 
+            var oldMasterGeodatabaseWorkspacePath = MasterGeodatabaseWorkspacePath;
             try
             {
                 var layersAdded = InitCreateNewProject(
@@ -86,7 +87,7 @@ namespace EmdsForArcGisPro3
                 var project = await DetermineLayerTypesForCreateProject(featuresList1, createProject)
                     .ConfigureAwait(true);
 
-                var oldMasterGeodatabaseWorkspacePath = MasterGeodatabaseWorkspacePath;
+                oldMasterGeodatabaseWorkspacePath = MasterGeodatabaseWorkspacePath;
                 MasterGeodatabaseWorkspacePath = EmdsProjectsDirectory;
                 createProject.DefaultLocalWorkspacePath = MasterGeodatabaseWorkspacePath;
                 Log.Information("Database path = " + MasterGeodatabaseWorkspacePath);
@@ -301,6 +302,14 @@ namespace EmdsForArcGisPro3
                             Services.UpdateProjectTree(JsonSerializer.Serialize(projectItems));
                         }
                     }
+                    else
+                    {
+                        MasterGeodatabaseWorkspacePath = oldMasterGeodatabaseWorkspacePath;
+                        if (manager.State == SplashScreenState.Shown)
+                            manager.Close();
+                        MessageBox.Show("There were no layers selected or no project name, so canceling create new project");
+                        return;
+                    }
 
                     // Ensure the dock pane exists/activates, then refresh UI on the UI thread
                     var catalogPane = FrameworkApplication.DockPaneManager.DockPanes
@@ -330,6 +339,11 @@ namespace EmdsForArcGisPro3
             catch (Exception ex)
             {
                 Log.Error("Error in create new project wizard: " + ex.Message);
+                MasterGeodatabaseWorkspacePath = oldMasterGeodatabaseWorkspacePath;
+                if (manager.State == SplashScreenState.Shown)
+                    manager.Close();
+                MessageBox.Show("Error creating new project: " + ex.Message);
+                return;
             }
             if (manager.State == SplashScreenState.Shown)
                 manager.Close();
