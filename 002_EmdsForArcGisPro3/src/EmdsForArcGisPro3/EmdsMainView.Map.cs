@@ -413,7 +413,7 @@ namespace EmdsForArcGisPro3
 
         private static async Task CopyRasterLayer(List<string> rasterLayerNames, LayerInfo li)
         {
-            string name = li.DataSetName.Replace(" ", "_");
+            string name = li.DataSetName.Replace(" ", "_").Replace(".", "_");
             IReadOnlyList<string> parameters = Geoprocessing.MakeValueArray(li.DataSetPath.Replace("raster***", string.Empty), Path.Combine(MasterWorkspace.GetPath().LocalPath, name));
             IGPResult result = await Geoprocessing.ExecuteToolAsync("CopyRaster_management", parameters, null, null, null, GPExecuteToolFlags.AddToHistory).ConfigureAwait(true);
             if (!result.IsFailed)
