@@ -697,7 +697,7 @@ public partial class EmdsServices
             EmdsMainView.Log.Error("EMDSServerService:   Error occurred : " + e.Message);
         }
 
-        return results;
+        return response;
 
 
     }
