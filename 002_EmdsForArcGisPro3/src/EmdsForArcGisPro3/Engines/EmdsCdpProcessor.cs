@@ -555,6 +555,7 @@ public partial class EmdsCdpProcessor
 
         string newMergedTableName = prefix + prioritizationName.Replace(' ', '_') + "__results";
         FeatureClass outputFC = null;
+        bool writeFailed = false;
         try
         {
             // retrieve the parts of the original data set.
@@ -576,7 +577,7 @@ public partial class EmdsCdpProcessor
             string sr = await QueuedTask.Run(async () =>
             {
                 var progDlg = new ArcGIS.Desktop.Framework.Threading.Tasks.ProgressDialog("feature Class to Feature Class...", "Cancel", 100, true);
-                var myResult = await Geoprocessing.ExecuteToolAsync("FeatureClassToFeatureClass_conversion", parts, null, null, null, GPExecuteToolFlags.GPThread).ConfigureAwait(false);
+                var myResult = await Geoprocessing.ExecuteToolAsync("FeatureClassToFeatureClass_conversion", parts, null, null, null, GPExecuteToolFlags.GPThread);
                 Console.WriteLine(myResult.ReturnValue);
 
                 var fcd = MasterWorkspace.GetDefinitions<FeatureClassDefinition>();
@@ -608,17 +609,17 @@ public partial class EmdsCdpProcessor
                         if (results.Columns[idc].DataType == typeof(double))
                         {
                             var props = Geoprocessing.MakeValueArray(outputFC.GetPath().AbsolutePath.Replace(@"/", @"\").Replace(@"%20", " "), results.Columns[idc].ColumnName.Length > 30 ? results.Columns[idc].ColumnName.Remove(30) : results.Columns[idc].ColumnName, "Double", 12, 5, 17, results.Columns[idc].ColumnName, true);
-                            var myResults2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory).ConfigureAwait(false);
+                            var myResults2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory);
                         }
                         if (results.Columns[idc].DataType == typeof(string))
                         {
                             var props = Geoprocessing.MakeValueArray(outputFC.GetPath().AbsolutePath.Replace(@"/", @"\").Replace(@"%20", " "), results.Columns[idc].ColumnName, "Text", 255, 255, 255, results.Columns[idc].ColumnName, true);
-                            var myResult2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory).ConfigureAwait(false);
+                            var myResult2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory);
                         }
                         if (results.Columns[idc].DataType == typeof(int))
                         {
                             var props = Geoprocessing.MakeValueArray(outputFC.GetPath().AbsolutePath.Replace(@"/", @"\").Replace(@"%20", " "), results.Columns[idc].ColumnName, "Long Integer", 0, 0, 0, results.Columns[idc].ColumnName, true);
-                            var myResult2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory).ConfigureAwait(false);
+                            var myResult2 = await Geoprocessing.ExecuteToolAsync("AddField_management", props, null, null, null, GPExecuteToolFlags.AddOutputsToMap | GPExecuteToolFlags.AddToHistory);
                         }
                     }
                     catch (Exception ex)
@@ -694,6 +695,8 @@ public partial class EmdsCdpProcessor
         catch (Exception ex)
         {
             Debug.WriteLine(ex.Message);
+            writeFailed = true;
+            AppendToErrorLog("EMDSCdpProcessor - Error writing output dataset: " + ex.Message);
         }
 
         if (progress != null)
@@ -704,7 +707,7 @@ public partial class EmdsCdpProcessor
         AppendToLog("EMDSCdpProcessor : retrieving shape types");
 
         var response = new Dictionary<string, object>();
-        if (results.Rows.Count > 0)
+        if (results.Rows.Count > 0 && !writeFailed)
         {
             response.Add("ShapeType", newShapeType);
             response.Add("tableNames", newMergedTableName);
