@@ -80,6 +80,8 @@ namespace EmdsForArcGisPro3.Engines
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message);
+                response.Add("ErrorMsg", ex.Message);
+                EmdsMainView.Log.Error("EMDSServerService:   Error occurred : " + ex.Message);
             }
 
             return response;
@@ -636,6 +638,8 @@ namespace EmdsForArcGisPro3.Engines
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message);
+                response.Add("ErrorMsg", ex.Message);
+                EmdsMainView.Log.Error("EMDSServerService:   Error occurred : " + ex.Message);
             }
 
             return response;
