@@ -294,7 +294,7 @@ public partial class EmdsServices
         DataProcessor = new EmdsDataProcessor();
         try
         {
-            response = await DataProcessor.AddLayerInformation(layerToAdd, projectId, spatialReferenceId, projectId, workflowTaskId).ConfigureAwait(false);
+            response = await DataProcessor.AddLayerInformation(layerToAdd, projectId, spatialReferenceId, provenanceId, workflowTaskId).ConfigureAwait(false);
             response.TryAdd("Status", "success");
         }
         catch (Exception ex)
