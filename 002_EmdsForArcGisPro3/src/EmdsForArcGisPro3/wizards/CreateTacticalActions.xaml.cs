@@ -303,8 +303,12 @@ namespace EmdsForArcGisPro3.Wizards
                     this.CheckUseBorders =
                         Convert.ToBoolean(cpw.ChkDrawBorders.IsChecked);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Error reading the analysis settings : " + ex.Message);
+                    this.DialogResult = false;
+                    this.Close();
+                    return;
                 }
                 this.DialogResult = true;
                 this.Close();
@@ -475,7 +479,7 @@ namespace EmdsForArcGisPro3.Wizards
                     else
                         LoadElements(childElement, treeNode);
                 }
-                else
+                else if (childElement.FirstAttribute != null)
                     treeNode.Nodes.Add(childElement.FirstAttribute.Value);
             }
         }
