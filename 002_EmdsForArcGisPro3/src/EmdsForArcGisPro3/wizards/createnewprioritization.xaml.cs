@@ -438,6 +438,10 @@ namespace EmdsForArcGisPro3.Wizards
                 {
                     object regObj = rKey.GetValue(null);
                     regValue = Convert.ToString(regObj);
+                    if (regValue.StartsWith("\""))
+                        regValue = regValue.Substring(1, regValue.IndexOf('"', 1) - 1);
+                    else if (regValue.Contains(" %"))
+                        regValue = regValue.Substring(0, regValue.IndexOf(" %"));
                     regFound = true;
                 }
             }
@@ -701,6 +705,7 @@ namespace EmdsForArcGisPro3.Wizards
             {
                 response = EmdsServices.RetrieveCdpLowestCriteria(ProjectOid, TxtCdpName.Text);
                 DataTable criteriaValues = response["TableData"] as DataTable;
+                DtFieldMappings = new DataTable("DataMapping");
                 DtFieldMappings.Columns.Add(new DataColumn("ModelWeight", Type.GetType("System.Double")));
                 DtFieldMappings.Columns.Add(new DataColumn("ModelFieldName", Type.GetType("System.String")));
                 DtFieldMappings.Columns.Add(new DataColumn("DatabaseFieldName", Type.GetType("System.String")));
@@ -735,7 +740,7 @@ namespace EmdsForArcGisPro3.Wizards
                     }
 
                     DecisionModelMapping.ItemsSource = DtFieldMappings;
-                    await Dispatcher.BeginInvoke(new Action(() => { AvailableDatabaseFields.Items.Clear(); }));
+                    await Dispatcher.BeginInvoke(new Action(() => { AvailableDatabaseFields.Items.Clear(); DbFieldNameAsDisplayField.Items.Clear(); }));
                     await Dispatcher.BeginInvoke(new Action(() =>
                     {
                         foreach (DataColumn col in InputDataSet.Columns)
