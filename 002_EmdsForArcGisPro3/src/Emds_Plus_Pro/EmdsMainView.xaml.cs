@@ -115,6 +115,7 @@ namespace EmdsForArcGisPro3
                 Dispatcher.Invoke(() => { }, DispatcherPriority.Render);
 
                 List<string> featuresAddedToMap = new List<string>();
+                string wizardError = null;
                 try
                 {
                     string topicInformation = SaveToXml(newStrategicAnalysis.SelectedTopics);
@@ -370,9 +371,12 @@ namespace EmdsForArcGisPro3
                 }
                 catch (Exception ex)
                 {
-                    Debug.WriteLine(ex.Message);
+                    Log.Error("Error running NetWeaver Wizard: " + ex.Message);
+                    wizardError = ex.Message;
+                    finishedOK = false;
                 }
 
+                if (wizardError == null)
                 try
                 {
                     await Dispatcher.BeginInvoke(new Action(() => Project.Current.SaveAsync()));
@@ -385,7 +389,7 @@ namespace EmdsForArcGisPro3
                 MapView.Active.DrawingPaused = false;
                 Cursor = Cursors.Arrow;
                 manager.Close(false);
-                await Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("Finished running NetWeaver Wizard")));
+                await Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(wizardError == null ? "Finished running NetWeaver Wizard" : "NetWeaver Wizard failed: " + wizardError)));
             }
             return finishedOK;
 
