@@ -32,7 +32,7 @@ public class EmdsSmileProcessor
 
     public bool EnableError { get; set; }
 
-    public Task<Dictionary<string, object>> ExecuteSMILE(string filename, string dataTable, string mappingTable, string taskName, IProgress<string> progress)
+    public async Task<Dictionary<string, object>> ExecuteSMILE(string filename, string dataTable, string mappingTable, string taskName, IProgress<string> progress)
     {
         var engine = new Engine(filename);
         var rasterFilename = string.Empty;
@@ -187,17 +187,20 @@ public class EmdsSmileProcessor
                 catch (Exception error)
                 {
                     Debug.WriteLine(error.Message);
+                    executeErrorMessages.Add("Error item " + localTable.Rows.IndexOf(dataRow) + " :  : " + error.Message);
+                    dataSet.Tables.Add(new DataTable());
                 }
             }
 
-            if (dataSet.Tables.Count > 0)
+            var firstResults = dataSet.Tables.Cast<DataTable>().FirstOrDefault(t => t.Rows.Count > 0);
+            if (firstResults != null)
             {
                 resultsList.Add("success", "true");
 
                 var outputTable = new DataTable(taskName.Replace(' ', '_'));
                 foreach (DataColumn inputColumn in inputTable.Columns) outputTable.Columns.Add(new DataColumn(inputColumn.ColumnName, inputColumn.DataType));
 
-                foreach (DataRow dataRowResults in dataSet.Tables[0].Rows)
+                foreach (DataRow dataRowResults in firstResults.Rows)
                     outputTable.Columns.Add(new DataColumn(Convert.ToString(dataRowResults["Node"], CultureInfo.CurrentCulture) + "__" + Convert.ToString(dataRowResults["Outcome"], CultureInfo.CurrentCulture), Type.GetType("System" +
                         ".Double")));
 
@@ -229,16 +232,24 @@ public class EmdsSmileProcessor
                         }
 
                     outputTable.Rows.Add(dataRow);
+                    temporary++;
                 }
 
                 var tableJson = JsonConvert.SerializeObject(outputTable);
 
                 var finalJson = tableJson;
-                DataProcessor.SaveDataSetAsync(filename, "tmp" + taskName.Replace(' ', '_'), finalJson, false, false, false, progress,
+                var saved = await DataProcessor.SaveDataSetAsync(filename, "tmp" + taskName.Replace(' ', '_'), finalJson, false, false, false, progress,
                     primaryKeyColumn, true);
 
-                resultsList.Add("Success", "true");
-                resultsList.Add("ResultsTableName", "tmp" + taskName.Replace(' ', '_'));
+                if (saved.ContainsKey("ErrorMsg"))
+                {
+                    resultsList.Add("ErrorMsg", Convert.ToString(saved["ErrorMsg"]));
+                }
+                else
+                {
+                    resultsList.Add("Success", "true");
+                    resultsList.Add("ResultsTableName", "tmp" + taskName.Replace(' ', '_'));
+                }
             }
             else
             {
@@ -249,7 +260,7 @@ public class EmdsSmileProcessor
 
         foreach (var keyVal in resultsList) returnValue.Add(keyVal.Key, keyVal.Value);
 
-        return Task.FromResult(returnValue);
+        return returnValue;
     }
 
     public static async Task<Dictionary<string, string>> RetrieveSmileModelParameters(string filename, IProgress<string> progress)
