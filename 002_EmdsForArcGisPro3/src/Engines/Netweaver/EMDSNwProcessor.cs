@@ -440,17 +440,17 @@ namespace EmdsForArcGisPro3.Engines
                 else
                 {
                     var tstr = kbi.Kb.KB.GetGoal(0).GetName();
-                    var tstr1 = kbi.Kb.KB.GetGoal(1).GetName();
+                    var tstr1 = kbi.Kb.KB.GetGoal(kbi.Kb.KB.GoalCount() > 1 ? 1 : 0).GetName();
 
                     DBossNode fltTopic = kbi.Kb.KB.GetNamedObject(tstr);
                     EMDSParameter_NWTopic params1 = new EMDSParameter_NWTopic(fltTopic);
                     EMDSParameters paramsAnt = kbi.Kb.RetrieveParameters(1008, params1.AsXElement);
-                    var tCurrentGoal = paramsAnt[paramsAnt.Count - 1].modelTopicName;
+                    var tCurrentGoal = paramsAnt.Count > 0 ? paramsAnt[paramsAnt.Count - 1].modelTopicName : tstr;
 
                     fltTopic = kbi.Kb.KB.GetNamedObject(tstr1);
                     params1 = new EMDSParameter_NWTopic(fltTopic);
                     paramsAnt = kbi.Kb.RetrieveParameters(1008, params1.AsXElement);
-                    var tCurrentGoal2 = paramsAnt[paramsAnt.Count - 1].modelTopicName;
+                    var tCurrentGoal2 = paramsAnt.Count > 0 ? paramsAnt[paramsAnt.Count - 1].modelTopicName : tstr1;
 
                     if (tCurrentGoal == tCurrentGoal2)
                     {
@@ -1191,7 +1191,7 @@ namespace EmdsForArcGisPro3.Engines
 
             foreach (var column in actualNewColumnNames)
             {
-                var columnName = column.Trim().ToLower();
+                var columnName = column.Trim().Replace(' ', '_').ToLower();
                 results.Tables[0].Columns.Add(new DataColumn(columnName, Type.GetType("System.Double")));
                 results.Tables[0].Columns.Add(new DataColumn(columnName + "__dd", Type.GetType("System.Double")));
                 results.Tables[0].Columns.Add(new DataColumn(columnName + "__ddD", Type.GetType("System.String")));
@@ -1714,7 +1714,7 @@ namespace EmdsForArcGisPro3.Engines
                         if (node.PersistentIgnore | node.ConditionalIgnore)
                             continue;
                         NetWeaverTreeViewItem newNode = new NetWeaverTreeViewItem();
-                        newNode.ID = Convert.ToInt32(DateTime.Now.Millisecond.ToString() + DateTime.Now.Second.ToString());
+                        newNode.ID = GenerateUniqueId();
                         newNode.ParentID = 0;
                         newNode.Name = node.GetName();
                         newNode.NodeValue = 0.0;
@@ -1819,7 +1819,7 @@ namespace EmdsForArcGisPro3.Engines
                     foreach (XmlNode xn in LLivelihood)
                         xn.ParentNode.RemoveChild(xn);
 
-                    XmlNodeList LProtection = xmlDoc.SelectNodes("//NetWeaver2.Engine.DCalcedVarNode");
+                    XmlNodeList LProtection = xmlRoot.SelectNodes("//NetWeaver2.Engine.DCalcedVarNode");
                     foreach (XmlNode xn in LProtection)
                         xn.ParentNode.RemoveChild(xn);
                 }
