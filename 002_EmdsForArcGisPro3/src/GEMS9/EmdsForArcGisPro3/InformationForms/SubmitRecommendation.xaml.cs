@@ -48,7 +48,8 @@ namespace EmdsForArcGisPro3.InformationForms
                 smtpClient.EnableSsl = true;
                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-                MailMessage mailMessage = new MailMessage(email, toEmail, subject, body);
+                MailMessage mailMessage = new MailMessage("support@feedback.example", toEmail, subject, body);
+                mailMessage.ReplyToList.Add(new MailAddress(email));
                 smtpClient.Send(mailMessage);
             }
         }
