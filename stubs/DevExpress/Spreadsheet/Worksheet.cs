@@ -44,6 +44,21 @@ public class Worksheet
         Changed?.Invoke();
     }
 
+    // The cells from A1 to the last row and column that hold a value.
+    public CellRange GetUsedRange() => new CellRange(this, "A1:" + ColumnName(Math.Max(ColumnCount - 1, 0)) + Math.Max(RowCount, 1));
+
+    // Empties the range's cells: their values and their formats.
+    public void Clear(CellRange range)
+    {
+        var (top, left, bottom, right) = Bounds(range.Reference);
+        foreach (var cell in _values.Keys.Concat(_formats.Keys).Where(k => k.Row >= top && k.Row <= bottom && k.Column >= left && k.Column <= right).ToList())
+        {
+            _values.Remove(cell);
+            _formats.Remove(cell);
+        }
+        Changed?.Invoke();
+    }
+
     internal string DisplayText(int row, int column)
     {
         if (!_values.TryGetValue((row, column), out var value)) return string.Empty;
@@ -62,13 +77,19 @@ public class Worksheet
 
     internal void SetFormat(string reference, string format)
     {
-        var corners = reference.Split(':');
-        var (top, left) = ParseCell(corners[0]);
-        var (bottom, right) = ParseCell(corners[^1]);
+        var (top, left, bottom, right) = Bounds(reference);
         for (var r = top; r <= bottom; r++)
             for (var c = left; c <= right; c++)
                 _formats[(r, c)] = format;
         Changed?.Invoke();
+    }
+
+    private static (int Top, int Left, int Bottom, int Right) Bounds(string reference)
+    {
+        var corners = reference.Split(':');
+        var (top, left) = ParseCell(corners[0]);
+        var (bottom, right) = ParseCell(corners[^1]);
+        return (top, left, bottom, right);
     }
 
     // "B12" -> row 11, column 1.
@@ -95,16 +116,16 @@ public class RangeProvider
 public class CellRange
 {
     private readonly Worksheet _sheet;
-    private readonly string _reference;
-
     internal CellRange(Worksheet sheet, string reference)
     {
         _sheet = sheet;
-        _reference = reference;
+        Reference = reference;
     }
+
+    internal string Reference { get; }
 
     public string NumberFormat
     {
-        set => _sheet.SetFormat(_reference, value);
+        set => _sheet.SetFormat(Reference, value);
     }
 }

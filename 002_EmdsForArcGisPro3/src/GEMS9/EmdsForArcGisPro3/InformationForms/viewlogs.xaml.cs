@@ -148,6 +148,7 @@ namespace EmdsForArcGisPro3.InformationForms
                 }
 
                 var worksheet = ShowSpreadsheet.Document.Worksheets[0];
+                worksheet.Clear(worksheet.GetUsedRange());
                 worksheet.Import(logTable, true, 0, 0);
 
                 // Step 8a: Format the entire "Date" column as a date using the short date pattern
