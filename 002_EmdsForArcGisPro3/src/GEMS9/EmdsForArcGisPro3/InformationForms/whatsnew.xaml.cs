@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Controls;
@@ -55,8 +56,9 @@ namespace EmdsForArcGisPro3.InformationForms
                 // Access the document's Body
                 var body = wordDoc.MainDocumentPart.Document.Body;
 
-                // Return all text in the document
-                return body.InnerText;
+                // Return all text in the document, one paragraph per line
+                return string.Join(Environment.NewLine,
+                    body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
             }
         }
 
