@@ -593,9 +593,9 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 }
             }
 
+            Context.SaveChanges();
             try
             {
-                Context.SaveChanges();
                 RetrieveProject(EMDSProject.Id);
                 Context.Database.CloseConnection();
                 Context = null;
@@ -739,9 +739,9 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 DbTypeCount++;
             }
 
+            Context.SaveChanges();
             try
             {
-                Context.SaveChanges();
                 RetrieveProject(EMDSProject.Id);
                 Context.Database.CloseConnection();
                 Context = null;
@@ -985,12 +985,12 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 DbTypeCount++;
             }
 
+            //also now need to save the aliases
+            Context.OutputAliases.AddRange(GeneratedAliases);
+
+            Context.SaveChanges();
             try
             {
-                //also now need to save the aliases
-                Context.OutputAliases.AddRange(GeneratedAliases);
-
-                Context.SaveChanges();
                 Context.Database.CloseConnection();
                 Context = null;
             }
