@@ -476,7 +476,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     if (dc.ColumnName == spatialColumnName)
                     {
-                        sb.Append("ST_GeomFromText(@SHAPE0), ");
+                        sb.Append("ST_GeomFromText(@shape),");
                     }
                     else
                     {
@@ -697,7 +697,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                             try
                             {
-                                string shapeInfo = await ShapeTypeAsync(destDb, tableName, progress);
+                                string shapeInfo = await ShapeTypeAsync(destDb, destTableName, progress);
 
                                 if (!string.IsNullOrEmpty(shapeInfo))
                                 {
@@ -1158,16 +1158,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         command.Parameters.Clear();
                         foreach (DataColumn dc in dtResults.Columns)
                         {
-                            if (isUpdate)
-                            {
-                                command.Parameters["@" + pKey].Value = dr[pKey];
-                            }
-
                             try
                             {
                                 command.Parameters.Add(new SqliteParameter(
                                     "@" + dc.ColumnName.Replace(' ', '_'),
-                                    dc.DataType));
+                                    DBNull.Value));
                   
                                 
                                 if (useWellKnownText)
@@ -1218,6 +1213,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
                             }
                         }
                         
+                        if (isUpdate)
+                        {
+                            command.Parameters["@" + pKey].Value = dr[pKey];
+                        }
+
                         try
                         {
                             if (progress != null)
@@ -1227,7 +1227,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                 currentCount += 1;
                             }
 
-                            command.ExecuteNonQueryAsync();
+                            command.ExecuteNonQuery();
                         }
                         catch (Exception ee)
                         {
@@ -1818,6 +1818,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     try
                     {
+                        response = "Rolling back";
                         trans.Rollback();
                         Thread.Sleep(250);
                         AppendToLog(
