@@ -34,7 +34,7 @@ public partial class DisplayChart : Window
     private void btnChartWizard_ItemClick(object sender, ItemClickEventArgs e)
     {
         
-        ChartControl1.DataSource = dataSet11.Rows;
+        ChartControl1.DataSource = dataSet11;
         ChartControl1.UpdateData();            
         var designer = new ChartDesigner(ChartControl1);
         designer.Show(this);
