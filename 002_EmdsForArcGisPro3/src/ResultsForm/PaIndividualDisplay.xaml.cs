@@ -581,6 +581,7 @@ public partial class PaIndividualDisplay : Window
         var hideColumn1 = string.Empty;
         if (string.IsNullOrEmpty(KeyColumnName))
             KeyColumnName = _dbFieldNameAsUniqueField;
+        hideColumn1 = KeyColumnName;
         dataTable.Columns.Add(new DataColumn(hideColumn1.ToUpper(), Type.GetType("System.String")));
         if (hideColumn1.ToUpper() != DisplayColumnName.ToUpper())
             dataTable.Columns.Add(new DataColumn(DisplayColumnName.ToUpper(), Type.GetType("System.String")));
