@@ -196,7 +196,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             // get schema of table
             var connString = ProtoConnectionString.Replace(oldValue: "%INFORMATION%", DatabaseFileName);
-            var sqlConn = new SqliteConnection(connString);
+            using var sqlConn = new SqliteConnection(connString);
 
             sqlConn.Open();
 
@@ -532,6 +532,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     var sqlCmd = $@"alter table [{DataTableName.Replace("]", "]]")}] ADD  [{fieldName.Replace("]", "]]")}] {FieldType}";
                     var cmd = new SqlCommand(sqlCmd, conn);
                     cmd.ExecuteNonQuery();
+                    success = true;
                     cmd.Dispose();
                 }
                 catch (Exception)
@@ -568,6 +569,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         await using var cmd = new SqliteCommand(sqlCmd, conn);
 
                         await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+                        success = true;
 
                         cmd.Dispose();
                     }
@@ -771,7 +773,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 conn2.Open();
                 try
                 {
-                    var cmd = new SqlCommand("Select Count(*) As RowTotals from " + DataTableName, conn2);
+                    var cmd = new SqlCommand("Select Count(*) As RowTotals from [" + DataTableName.Replace("]", "]]") + "]", conn2);
                     result = Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
                     cmd.Dispose();
                 }
@@ -856,7 +858,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
             if (includeSpatial == true)
             {
-                var connString = ProtoConnectionString.Replace(oldValue: "%INFORMATION%", RootFolder + "\\" + ProjectName.Replace(oldValue: " ", newValue: "_", StringComparison.OrdinalIgnoreCase) + ".Sqlite");
+                var connString = ProtoConnectionString.Replace(oldValue: "%INFORMATION%", RootFolder + "\\" + ProjectName.Replace(".Sqlite", string.Empty).Replace(oldValue: " ", newValue: "_", StringComparison.OrdinalIgnoreCase) + ".Sqlite");
 
                 using var conn = new SqliteConnection(connString);
                 conn.Open();
