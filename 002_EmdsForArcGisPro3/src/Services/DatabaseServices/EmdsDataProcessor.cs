@@ -349,7 +349,7 @@ public partial class EmdsDataProcessor
             var test = file.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
             connectionString =
                 
-                $"Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='{test}'';Integrated Security=True;Connect Timeout=30";
+                $"Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='{test}';Integrated Security=True;Connect Timeout=30";
             var success = false;
             try
             {
@@ -367,7 +367,7 @@ public partial class EmdsDataProcessor
             //test connection
             if (!success)
                 connectionString =
-                    $"Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';" + @"Integrated Security=True;Connect Timeout=30";
+                    $"Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';" + @"Integrated Security=True;Connect Timeout=30";
         }
         else if (IsSqlExpress)
         {
@@ -375,20 +375,20 @@ public partial class EmdsDataProcessor
 
             if (string.IsNullOrEmpty(UserName))
                 connectionString =
-                    $"Server={ServerName}EMDSSql;Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; " +
+                    $"Server={ServerName}EMDSSql;Database='{DatabaseName.Replace(".mdf", string.Empty)}'; " +
                     $"Connect Timeout=120;Integrated Security = true";
             else
                 connectionString =
-                    $"Server={ServerName}EMDSSql; Database = ''{DatabaseName.Replace(".mdf", string.Empty)}'' ; User Id = {UserName};Password = {Password};";
+                    $"Server={ServerName}EMDSSql; Database = '{DatabaseName.Replace(".mdf", string.Empty)}' ; User Id = {UserName};Password = {Password};";
         }
         else
         {
             if (string.IsNullOrEmpty(UserName))
                 connectionString =
-                    $"Server={ServerName};Database=''" + DatabaseName.Replace(".mdf", string.Empty) + "\'\'; Connect Timeout=120;Integrated Security=true";
+                    $"Server={ServerName};Database='" + DatabaseName.Replace(".mdf", string.Empty) + "'; Connect Timeout=120;Integrated Security=true";
             else
                 connectionString =
-                    $"Server = {ServerName}; Database = ''{DatabaseName.Replace(".mdf", string.Empty)}'' ; User Id = {UserName};Password = {Password};";
+                    $"Server = {ServerName}; Database = '{DatabaseName.Replace(".mdf", string.Empty)}' ; User Id = {UserName};Password = {Password};";
         }
 
         var con = new SqlConnection(connectionString);
@@ -574,11 +574,11 @@ public partial class EmdsDataProcessor
         }
 
 
-        if (sort)
-            sqlCmd = sqlCmd + " Order By " + sortBy + "";
-
         if (!string.IsNullOrEmpty(CustomWhereClause))
             sqlCmd = sqlCmd + " " + CustomWhereClause;
+
+        if (sort)
+            sqlCmd = sqlCmd + " Order By " + sortBy + "";
 
         if (TableName == "tmpCDPTable")
             sqlCmd = "Select Top 1000 * from tmpCDPTable Order By PriorityScores DESC";
@@ -672,6 +672,7 @@ public partial class EmdsDataProcessor
             {
                 try
                 {
+                    i = myReader.GetOrdinal(column.ColumnName);
                     switch (column.DataType.FullName)
                     {
                         case "System.Int32":
