@@ -312,11 +312,11 @@ public class EmdsLpaProcessor
                         break;
 
                     case FieldType.GUID:
-                        dataTable.Columns.Add(field.Name, typeof(int));
+                        dataTable.Columns.Add(field.Name, typeof(Guid));
                         break;
 
                     case FieldType.GlobalID:
-                        dataTable.Columns.Add(field.Name, typeof(int));
+                        dataTable.Columns.Add(field.Name, typeof(Guid));
                         break;
 
                     case FieldType.BigInteger:
@@ -376,11 +376,16 @@ public class EmdsLpaProcessor
         processStartInfo2.ArgumentList.Add(m_modelName);
        
         var proc = new Process { StartInfo = processStartInfo2 };
+        if(File.Exists(LPADirectory + "results.txt"))
+            File.Delete(LPADirectory + "results.txt");
         proc.Start();
         while (!proc.HasExited)
         {
             Thread.Sleep(1000);
         }
+
+        if (proc.ExitCode != 0 || !File.Exists(LPADirectory + "results.txt"))
+            throw new InvalidOperationException("LPA model execution did not produce results. Exit code: " + proc.ExitCode);
 
         DataTable resultOutput = JsonConvert.DeserializeObject<DataTable>(File.ReadAllText(LPADirectory + "results.txt"));
         if(String.IsNullOrEmpty(resultOutput.TableName))
@@ -399,13 +404,19 @@ public class EmdsLpaProcessor
         processStartInfo2.ArgumentList.Add(modelFileName);
        
         var proc = new Process { StartInfo = processStartInfo2 };
+        if(File.Exists(LPADirectory + "results.txt"))
+            File.Delete(LPADirectory + "results.txt");
         proc.Start();
         
         while (!proc.HasExited)
         {
             //Seconds 1000 = 1
-            Thread.Sleep(1000);
+            await Task.Delay(1000).ConfigureAwait(false);
         }
+
+        if (proc.ExitCode != 0 || !File.Exists(LPADirectory + "results.txt"))
+            throw new InvalidOperationException("LPA question retrieval did not produce results. Exit code: " + proc.ExitCode);
+
         string[] stringSeparators = new string[] {";;;"};
         var itemsReturned = File.ReadAllText(LPADirectory + "results.txt")
             .Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries);
