@@ -611,9 +611,27 @@ public partial class EmdsDataProcessor
                                 }
                                 else
                                 {
-                                    // De-Tag the stored results table name
+                                    // De-Tag the results table name
                                     int i1 = task.ResultsTables.IndexOf("____", StringComparison.OrdinalIgnoreCase);
-                                    if (i1 > -1) EMDSProject.SpatialReferences[i].Provenances[p].TaskDetails[t].ResultsTables = EMDSProject.SpatialReferences[i].Provenances[p].TaskDetails[t].ResultsTables.Remove(0, i1 + 4);
+                                    if (i1 > -1)
+                                    {
+                                        var taggedTableName = task.ResultsTables;
+                                        var restoredTableName = taggedTableName.Remove(0, i1 + 4);
+                                        try
+                                        {
+                                            var str = $"Alter table {QuoteTableIdentifier(taggedTableName)} RENAME TO {QuoteTableIdentifier(restoredTableName)}";
+                                            var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
+                                            con.Open();
+                                            var cmd = new SqliteCommand(str, con);
+                                            cmd.ExecuteNonQuery();
+                                            con.Close();
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            Debug.WriteLine(ex.Message);
+                                        }
+                                        EMDSProject.SpatialReferences[i].Provenances[p].TaskDetails[t].ResultsTables = restoredTableName;
+                                    }
                                 }
 
                             }
@@ -667,9 +685,27 @@ public partial class EmdsDataProcessor
                                         }
                                         else if (!SetToDelete)
                                         {
-                                            // De-Tag the stored results table name
+                                            // De-Tag the results table name
                                             int i1 = task.ResultsTables.IndexOf("____", StringComparison.OrdinalIgnoreCase);
-                                            if (i1 > -1) EMDSProject.SpatialReferences[i].Provenances[j].TaskDetails[k].ResultsTables = EMDSProject.SpatialReferences[i].Provenances[j].TaskDetails[k].ResultsTables.Remove(0, i1 + 4);
+                                            if (i1 > -1)
+                                            {
+                                                var taggedTableName = task.ResultsTables;
+                                                var restoredTableName = taggedTableName.Remove(0, i1 + 4);
+                                                try
+                                                {
+                                                    var str = $"Alter table {QuoteTableIdentifier(taggedTableName)} RENAME TO {QuoteTableIdentifier(restoredTableName)}";
+                                                    var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
+                                                    con.Open();
+                                                    var cmd = new SqliteCommand(str, con);
+                                                    cmd.ExecuteNonQuery();
+                                                    con.Close();
+                                                }
+                                                catch (Exception ex)
+                                                {
+                                                    Debug.WriteLine(ex.Message);
+                                                }
+                                                EMDSProject.SpatialReferences[i].Provenances[j].TaskDetails[k].ResultsTables = restoredTableName;
+                                            }
                                         }
 
                                     }
