@@ -417,7 +417,7 @@ public partial class CreateClassicMCDA : Window
 
     private async Task<bool> BuildTree(TreeView treeView, XElement doc)
     {
-        Application.Current.Dispatcher.Invoke(async () =>
+        await Application.Current.Dispatcher.Invoke(async () =>
         {
             var treeItem = new TreeViewItem();
             treeItem.Header = "Topics";
@@ -905,7 +905,7 @@ public partial class CreateClassicMCDA : Window
         {
             var startInfo = new ProcessStartInfo
             {
-                FileName = commandString,
+                FileName = GetExecutablePath(commandString),
                 UseShellExecute = false
             };
             if (!string.IsNullOrEmpty(fileName))
@@ -921,6 +921,18 @@ public partial class CreateClassicMCDA : Window
                 Process.Start(new ProcessStartInfo
                     { FileName = "http://www.infoharvest.com/", UseShellExecute = true });
         }
+    }
+
+    private static string GetExecutablePath(string command)
+    {
+        var trimmed = command.Trim();
+        if (trimmed.StartsWith("\""))
+        {
+            var end = trimmed.IndexOf('"', 1);
+            return end > 0 ? trimmed.Substring(1, end - 1) : trimmed.Trim('"');
+        }
+
+        return trimmed.Replace("%1", string.Empty).Trim();
     }
 
     private string SearchForCDP()
@@ -975,7 +987,7 @@ public partial class CreateClassicMCDA : Window
             if (ImpactTable != null)
             {
                 var firstColumn = ImpactTable.Columns[^2].ColumnName;
-                var xi = firstColumn.IndexOf("__", 0, 10);
+                var xi = firstColumn.IndexOf("__", 0, Math.Min(10, firstColumn.Length));
                 var firstColumn2 = xi > 0 ? firstColumn.Remove(xi) : firstColumn;
 
                 for (var i = 0; i < ImpactTable.Columns.Count; i++)
