@@ -52,6 +52,7 @@ namespace EmdsForArcGisPro3.Wizards
             TxtNetWeaverFileName.Text = ofd.FileName;
             AvailableTopics.Items.Clear();
             SelectedTopics.Items.Clear();
+            TopicNames.Clear();
             Progress<string> progress = new Progress<string>(s => LblStatus.Text = s);
             Dictionary<string, object> response = await EmdsNwProcessor.RetrieveTopicsAsync(ofd.FileName, true, progress);
             if (response.ContainsKey("topics"))
