@@ -132,7 +132,7 @@ public partial class CreateNewPortfolio
 
     private void cmbFundingCategory_SelectedIndexChanged(object sender, RoutedEventArgs e)
     {
-        if (string.IsNullOrEmpty(CmbFundingCategory.EditValue.ToString()))
+        if (string.IsNullOrEmpty(CmbFundingCategory.EditValue?.ToString()))
         {
             LblShowFundingCategroies.Visibility = Visibility.Hidden;
             LblBudget1.Visibility = Visibility.Hidden;
@@ -268,6 +268,9 @@ public partial class CreateNewPortfolio
                 catch (Exception exception)
                 {
                     Log.Error("Error LPAProcessPortfolio: {Error}.", exception.Message);
+                    ProgressInformation.Content = "Status";
+                    StatusProgressBar.Visibility = Visibility.Hidden;
+                    return;
                 }
                 string geoTypes = Convert.ToString(response2a["tableGeometries"]);
                 System.Diagnostics.Debug.WriteLine(geoTypes);
@@ -290,7 +293,7 @@ public partial class CreateNewPortfolio
                         out_feature_class = Path.Combine(MasterWorkspace.GetPath().LocalPath, OutputTableName);
                      
                         Console.WriteLine(out_feature_class);
-                        IReadOnlyList<string> parts = Geoprocessing.MakeValueArray(selectedFeatureClass, MasterWorkspace.GetPath().LocalPath + OutputTableName, OutputTableName);
+                        IReadOnlyList<string> parts = Geoprocessing.MakeValueArray(selectedFeatureClass, MasterWorkspace.GetPath().LocalPath, OutputTableName);
                         return parts;
                     });
                     IReadOnlyList<string> parts2 = gpParams;
@@ -781,6 +784,9 @@ public partial class CreateNewPortfolio
                 {
 
                     Debug.WriteLine("Error in calculation: {Error}.", ex.Message);
+                    ProgressInformation.Content = "Status";
+                    StatusProgressBar.Visibility = Visibility.Hidden;
+                    return;
                 }
 
                 Debug.WriteLine("Called portfolio.");
