@@ -54,11 +54,11 @@ namespace EmdsForArcGisPro3.Wizards
 
             RichTextBox rtfBox = new RichTextBox();
             new FlowDocument();
-            FlowDocument document = rtfBox.Document;
+            FlowDocument document = TxtComments.Document;
 
             TextRange range = new TextRange(document.ContentStart, document.ContentEnd);
             bool isRTFEmpty = String.IsNullOrWhiteSpace(range.Text);
-            if (isRTFEmpty)
+            if (!isRTFEmpty)
             {
                 TextRange textRange = new TextRange(document.ContentStart, document.ContentEnd);
                 string result;
@@ -138,6 +138,10 @@ namespace EmdsForArcGisPro3.Wizards
             catch (System.Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                System.Windows.MessageBox.Show($"The existing project directory could not be removed: {ex.Message}");
+                Cursor = Cursors.Arrow;
+                BtnOk.IsEnabled = true;
+                return;
             }
 
             Cursor = Cursors.Arrow;
