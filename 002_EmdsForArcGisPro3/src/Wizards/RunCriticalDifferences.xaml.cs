@@ -424,7 +424,8 @@ public partial class RunCriticalDifferences : Window
 
 	private async void btnDisplayHistogram_ItemClick(object sender, ItemClickEventArgs e)
 	{
-		if (IsDirty && ListSelectedCombo.Items.Count > 1)
+		bool needsOverall = ListSelectedCombo.Items.Count > 2 && ChkIncludeFinalAcross.IsChecked.GetValueOrDefault() && !(DtOutput1?.Columns.Contains("OverallDifference") ?? false);
+		if ((IsDirty || needsOverall) && ListSelectedCombo.Items.Count > 1)
 			await BuildOutputTable();
 		//Check for null or empty table
 		if (DtOutput1 == null || DtOutput1.Rows.Count == 0)
