@@ -18,8 +18,11 @@ namespace JalveLia.FileStream {
 		    stream.Position = 0;
 		    var x = Encoding.UTF8.GetString(memStreamEncoded.ToArray());
 
-		    gZipStream = new GZipStream(stream, CompressionMode.Decompress);
+		    gZipStream = new GZipStream(stream, CompressionMode.Decompress, true);
 		    gZipStream.CopyTo(memStream);
+		    gZipStream.Dispose();
+		    stream.Position = 0;
+		    gZipStream = new GZipStream(stream, CompressionMode.Decompress);
 
 		    var x1 = Encoding.UTF8.GetString(memStream.ToArray());
 	    }
