@@ -10,7 +10,7 @@ namespace JalveLia.ConnectionStrings {
 
             var lowercase = connString.ToLower();
 			if (lowercase.Contains("driver={microsoft access driver (*.mdb)}")) return TDbType.dbtAccess;
-			else if (lowercase.Contains("driver={microsoft excel driver (*.xls)}")) return TDbType.dbtExcel;
+			else if (lowercase.Contains("driver={microsoft excel driver (*.xls")) return TDbType.dbtExcel;
 			else if (lowercase.Contains("driver={microsoft dbase driver (*.dbf)}")) return TDbType.dbtDBase;
 			else if (lowercase.Contains("driver={microsoft paradox driver (*.db)")) return TDbType.dbtParadox;
 			else if (lowercase.Contains(".mdb;")) return TDbType.dbtAccess;
