@@ -217,7 +217,7 @@ namespace JalveLia.Types
       else if (fValue == "false")
         return false;
       else
-        return AsFloat != 0;
+        return !IsNull() && AsFloat != 0;
     }
 
     public static bool EOS2(int idx, int len)
@@ -305,10 +305,7 @@ namespace JalveLia.Types
     {
       string s = sb.ToString();
       string result = string.Empty;
-      bool done = false;
-      for (int i = 0; i < 33; i++)
-        if (s[idx] == i) { done = true; break; }
-      while (!EOS(idx, len) & done)
+      while (!EOS(idx, len) && s[idx] > ' ' && s[idx] != ',' && s[idx] != ']' && s[idx] != '}')
       {
         result += s[idx];
         idx++;
@@ -360,8 +357,8 @@ namespace JalveLia.Types
 
       idx++;
       int startIdx = idx;
-      while (idx < len - 1 && (Convert.ToString(sb[idx]) != "\"" || Convert.ToString(sb[idx - 1]) == "\\"))
-        idx++;
+      while (idx < len - 1 && sb[idx] != '\"')
+        idx = sb[idx] == '\\' ? System.Math.Min(idx + 2, len - 1) : idx + 1;
       if (sb[idx] != '\"')
         PostBadJsonException2(idx);
       string result = sb.ToString(startIdx, idx - startIdx);
@@ -378,8 +375,8 @@ namespace JalveLia.Types
 
       idx++;
       int startIdx = idx;
-      while (idx < len - 1 && (Convert.ToString(sb[idx]) != "\"" || Convert.ToString(sb[idx - 1]) == "\\"))
-        idx++;
+      while (idx < len - 1 && sb[idx] != '\"')
+        idx = sb[idx] == '\\' ? System.Math.Min(idx + 2, len - 1) : idx + 1;
       if (sb[idx] != '\"')
         PostBadJsonException(idx);
       string result = sb.ToString(startIdx, idx - startIdx);
@@ -468,16 +465,16 @@ namespace JalveLia.Types
         case '7':
         case '8':
         case '9':
-          value.AsFloat = ParseForNumber(idx, len, ref sb);
+          value.AsFloat = ParseForNumber2(ref idx, len, ref sb);
           break;
 
         case 'f':
         case 't':
-          value.AsBoolean = ParseForBoolean(idx, len, ref sb);
+          value.AsBoolean = ParseForBoolean2(ref idx, len, ref sb);
           break;
 
         case 'n':
-          ParseForNull(idx, len, ref sb);
+          ParseForNull2(ref idx, len, ref sb);
           break;
 
         case '\"':
@@ -556,6 +553,7 @@ namespace JalveLia.Types
       while (!EOS2(idx, len) && sb[idx] != '}')
       {
         string field = ParseForQuotedString2(ref idx, len, ref sb);
+        EatWhiteSpace2(ref idx, ref len, ref sb);
         if (sb[idx] != ':')
           PostBadJsonException2(idx);
 
@@ -592,6 +590,7 @@ namespace JalveLia.Types
       while (!EOS(idx, len) && sb[idx] != '}')
       {
         string field = ParseForQuotedString(ref idx, len, ref sb);
+        EatWhiteSpace(ref idx, ref len, ref sb);
         if (sb[idx] != ':')
           PostBadJsonException(idx);
 
