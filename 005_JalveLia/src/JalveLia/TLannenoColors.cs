@@ -30,9 +30,9 @@ namespace JalveLia.Colors
       byte r = 0, g = 0, b = 0;
       DecodeColor(c, ref r, ref g, ref b);
       return "$" +
-          SysUtils.IntToHex(r, 2) +
+          SysUtils.IntToHex(b, 2) +
           SysUtils.IntToHex(g, 2) +
-          SysUtils.IntToHex(b, 2);
+          SysUtils.IntToHex(r, 2);
     }
 
     public static Color Black()
