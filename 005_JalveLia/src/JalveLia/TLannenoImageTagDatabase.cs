@@ -46,12 +46,12 @@ namespace JalveLia.RuntimeDatabase
 
     private string GetAsBase64String()
     {
-      return "data:image/png;base64," + Convert.ToBase64String(this.zImageData);
+      return "data:image/png;base64," + Convert.ToBase64String(this.zImageData ?? new byte[0]);
     }
 
     private System.IO.Stream GetAsStream()
     {
-      return new MemoryStream(this.zImageData);
+      return new MemoryStream(this.zImageData ?? new byte[0]);
     }
 
     public override void LoadFromStream(System.IO.Stream stream)
