@@ -45,7 +45,7 @@ internal class TLannenoMathUtils
         if (string.IsNullOrEmpty(s))
             return false;
 
-        var lRes = double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out dV);
+        var lRes = double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out dV);
         if (!lRes && s.Contains(','))
             lRes = double.TryParse(s, NumberStyles.Any, fCommaFormatSettings, out dV);
         if (!lRes && s.Contains('.'))
