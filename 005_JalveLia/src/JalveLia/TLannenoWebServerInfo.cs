@@ -42,7 +42,7 @@ namespace JalveLia.HTTP
                     return reply.IsSuccessStatusCode;
                 }
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is InvalidOperationException || ex is UriFormatException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is InvalidOperationException || ex is UriFormatException || ex is OperationCanceledException || ex is IOException)
             {
                 if (Debug)
                     Trace.WriteLine(ex.Message);
