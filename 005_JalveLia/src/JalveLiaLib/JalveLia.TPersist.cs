@@ -166,10 +166,7 @@ namespace JalveLia.RuntimeDatabase
             if (string.IsNullOrEmpty(lang))
             {
                 // default language
-                SortedDictionary<string, Object> d = new SortedDictionary<string, Object>()
-                {
-                    { fOverrides.First().Key, fOverrides.First().Value }
-                };
+                SortedDictionary<string, Object> d = fOverrides.First().Value as SortedDictionary<string, Object>;
                 return d;
             }
             SortedDictionary<string, Object> t;
@@ -180,10 +177,7 @@ namespace JalveLia.RuntimeDatabase
             }
             else
             {
-                SortedDictionary<string, object> d = new SortedDictionary<string, Object>()
-                {
-                    { lang, fOverrides[lang] }
-                };
+                SortedDictionary<string, object> d = fOverrides[lang] as SortedDictionary<string, Object>;
                 t = d;
             }
             return t;
