@@ -60,7 +60,9 @@ namespace JalveLia.Lists
                 stream.WriteString(t.Key);
                 using (MemoryStream ms = new MemoryStream())
                 {
+                    ms.Write((byte[])t.Value);
                     stream.WriteInt((int)ms.Length);
+                    stream.Write(ms.ToArray());
                     ms.Close();
                 }
             }
