@@ -639,7 +639,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
                         if (!TLannenoMathUtils.LannenoVal(valueMaxStr, ref valueMax)) valueMax = 100;
 
-                        if (value != double.MaxValue)
+                        if (string.IsNullOrEmpty(color) && value != double.MaxValue)
                             color = TLannenoColors.LannenoColorToHtmlColor(
                                 TLannenoColors.GetColorOnRamp(
                                     value,
@@ -649,6 +649,11 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                                     valueMax
                                 )
                             );
+
+                        sb.AppendLine(
+                            "<span style=\"border: 1px solid " + colorBorder + ";width:" + SysUtils.IntToStr(width) + "px; height: " +
+                            SysUtils.IntToStr(height) + "px; background: " + color + ";\"></span>"
+                        );
                     }
                     else
                     {
@@ -687,11 +692,11 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
 
                         sb.AppendLine(
                             "<span style=\"border: 1px solid " + colorBorder + ";width:" + SysUtils.IntToStr(width / 2) + "px; height: " +
-                            SysUtils.IntToStr(height) + "px; backgound: " + colorBackground + ";\"></span>"
+                            SysUtils.IntToStr(height) + "px; background: " + color + ";\"></span>"
                         );
                         sb.AppendLine(
                             "<span style=\"border: 1px solid " + colorBorder + ";width:" + SysUtils.IntToStr(width / 2) + "px; height: " +
-                            SysUtils.IntToStr(height) + "px; backgound: " + colorBackground + ";\"></span>"
+                            SysUtils.IntToStr(height) + "px; background: " + colorBackground + ";\"></span>"
                         );
                     }
                 }
@@ -848,8 +853,8 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         {
             if (aTopic is DVarNode && !aTopic.Required)
             {
-                sb.AppendLine("<input type=\"checkbox\" name=\"topic_ignore_" + SysUtils.IntToStr(aTopic.ID) + "\" value=\"" +
-                              Convert.ToString(aTopic.Ignore) + "\" />");
+                sb.AppendLine("<input type=\"checkbox\" name=\"topic_ignore_" + SysUtils.IntToStr(aTopic.ID) + "\" value=\"1\"" +
+                              (aTopic.Ignore ? " checked" : "") + " />");
                 sb.AppendLine("Ignore");
             }
 
@@ -2879,6 +2884,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                             ok = completed && !reported;
                         else
                             ok = true;
+                        result = ok;
                     }
                 }
 
@@ -3741,7 +3747,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
         var varNdx = 0;
         if (fSessionVariables != null)
             foreach (var sessVar in fSessionVariables)
-                if (sessVar.Key.StartsWith("_"))
+                if (!sessVar.Key.StartsWith("_"))
                 {
                     var name = sessVar.Key;
                     ini.WriteString(section, "session_variable_name" + SysUtils.IntToStr(varNdx), name);
