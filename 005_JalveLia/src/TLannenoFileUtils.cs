@@ -100,9 +100,9 @@ public static class TLannenoFileUtils
         }
 
         if (dir.Contains(':'))
-            TryThisPath(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()), ref found, ref tDir);
+            TryThisPath(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()) + dir, ref found, ref tDir);
         else
-            TryThisPath(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()),
+            TryThisPath(JalveLia.DotNetHelpers.SysUtils.ExtractFilePath(TLannenoApplicationAccess.AppExeName()) + dir,
                              ref found, ref tDir);
 
         canReturn = found; oldDir = tDir;
