@@ -26,6 +26,8 @@ public class TLannenoMemIniFile
 
     public TLannenoMemIniFile(string fn, Encoding encoding) : this(fn)
     {        fEncoding = encoding;
+        fSections.Clear();
+        if (System.IO.File.Exists(fn)) SetLines(System.IO.File.ReadAllLines(fn, fEncoding));
     }
 
     public string AsString { get => GetAsString(); set { } }
@@ -78,6 +80,14 @@ public class TLannenoMemIniFile
     private TLannenoMemIniFileSection? GetSection(string sectionName)
     {
         TLannenoMemIniFileSection? result = null;
+
+        if (!fCaseSensitive)
+            foreach (var lKey in fSections.Keys)
+                if (string.Equals(lKey, sectionName, StringComparison.OrdinalIgnoreCase))
+                {
+                    sectionName = lKey;
+                    break;
+                }
 
         if (fSections.ContainsKey(sectionName))
            result = fSections[sectionName] as TLannenoMemIniFileSection;
