@@ -72,6 +72,7 @@ namespace WDObjNet
             try
             {
                 myHBlock = _prvListHBlocks.Find(x => x.HbLockId == hBlockId);
+                if (myHBlock is null) throw new KeyNotFoundException($"HBlock={hBlockId}");
             }
             catch (Exception e)
             {
@@ -91,6 +92,7 @@ namespace WDObjNet
                 var myHBlockT = _prvListHBlocks.Find(x => x.HbLockId == hBlockId);
                 var childHBlockIdIndex = myHBlockT.WPriorities.WeightsPriorities.Find(y => y.ChildCounter == childCounter).ChildHbIndex;
                 myHBlock = _prvListHBlocks.Find(x => x.HbLockId == childHBlockIdIndex);
+                if (myHBlock is null) throw new KeyNotFoundException($"HBlock={childHBlockIdIndex}");
             }
             catch (Exception e)
             {
@@ -197,6 +199,7 @@ namespace WDObjNet
         private bool Walk_Hierarchy_Down_Set_AWs(int hbLockId, clsHierarchy hierarchy, enPreferenceTechnique preftech, bool useMiniAWs, int rootHBlockId)
         {
             ClsHBlock hblock = GetCriterion(hbLockId);
+            if (Error.ErrorNumber != 0) return false;
             if (hbLockId == rootHBlockId)
                 if (useMiniAWs)
                     hblock.MiniAccWeight = 1;
@@ -212,10 +215,16 @@ namespace WDObjNet
 
             // we need to make sure the kids are set first
             var hblockSetOK = hblock.CalculatePVsOnly(preftech);
+            if (!hblockSetOK)
+            {
+                Error = hblock.WPriorities.Error;
+                return false;
+            }
 
             for (int i = 0; i <= hblock.ChildCount - 1; i++)
             {
                 var nextHBlock = GetSubCriterionByChildCounter(hblock.HbLockId, i);
+                if (Error.ErrorNumber != 0) return false;
 
                     if (!useMiniAWs)
                         nextHBlock.AccumulatedWeight = nextHBlock.AccumulatedWeight +
@@ -226,6 +235,7 @@ namespace WDObjNet
                 // Recursive call
 
                 var ok = Walk_Hierarchy_Down_Set_AWs(nextHBlock.HbLockId, hierarchy, preftech, useMiniAWs, rootHBlockId);
+                if (!ok) return false;
 
             }
 
