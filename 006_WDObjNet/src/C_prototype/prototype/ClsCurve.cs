@@ -77,7 +77,7 @@ namespace WDObjNet
             double intercept;
             double slope = Slope();
 
-            if (OrderedPoints.Count > 0 && slope != gCONST.PV_DEFAULT_DBL)
+            if (OrderedPoints.Count > 1)
             {
                 var pt1 = OrderedPoints[0];
                 double x1 = pt1.X;
