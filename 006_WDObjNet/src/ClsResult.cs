@@ -53,9 +53,25 @@ namespace WDObjNet
         public ClsResult(int iAltCounter, DataRow drXAlt)
         {
             //resultXml: altID, "Name", "BLockedLocked", "AltRating", "DecisionScore"
-            Name = drXAlt[TagAltName].ToString();
-            AltIndex = Convert.ToInt32(drXAlt[TagAltIndex].ToString());
+            Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
+            Name = "";
+            AltIndex = gCONST.NOT_SET_YET;
             AltCounter = iAltCounter;
+            HbLockId = gCONST.NOT_SET_YET;
+            AltXid = "";
+            DecisionScore = gCONST.DEFAULT_DBL;
+            AreAllRulesSatisfied = true;
+            try
+            {
+                Name = drXAlt[TagAltName].ToString();
+                AltIndex = Convert.ToInt32(drXAlt[TagAltIndex].ToString());
+            }
+            catch (Exception ex)
+            {
+                Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercDatastructConstructorFailEx1S
+                    , "clsResult(int iAltCounter, DataRow drXAlt) ", "clsResult"
+                    , ex.Message);
+            }
         }
 
 
