@@ -157,7 +157,7 @@ namespace WDObjNet
                 Min = Min_Default;
                 Max = Max_Default;
                 Units = Units_Default;
-                ScaleType = ScalesType.eST_Numeric;
+                ScaleType = ScalesType.eST_Verbal;
                 Slope = SlopeValues.eSV_Postive;     //default
                 PairwiseItems = new Dictionary();
             }
@@ -176,7 +176,7 @@ namespace WDObjNet
                 Min = Min_Default;
                 Max = Max_Default;
                 Units = Units_Default;
-                ScaleType = ScalesType.eST_Numeric;
+                ScaleType = ScalesType.eST_Pairwise;
                 Slope = SlopeValues.eSV_Postive;     //default
                 ScaleItems = new List();
             }
