@@ -311,6 +311,7 @@ namespace WDObjNet
                         catch (Exception e)
                         {
                             Debug.WriteLine(e.Message);
+                            throw;
                         }
                         dtRow[iChild + 2] = pv;
                     }
