@@ -12,7 +12,7 @@ namespace WDObjNet{
             get
             {
                 XElement Eparam = new XElement("param",
-                                                    new XElement("ColumnName", modelTopicName),
+                                                    new XElement("ColumnName", ColumnName),
                                                     new XElement("IsInput", IsInput.ToString()),
                                                     new XElement("IsOutput", IsOutput.ToString()),
                                                      new XElement("modelTopicAlias", modelTopicAlias),
