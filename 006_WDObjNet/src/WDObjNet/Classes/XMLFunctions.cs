@@ -10,7 +10,7 @@ namespace WDObjNet
         public static string XmlTokenizedType(string sToken, string sValue)
         {
             if (sToken.Trim().Length == 0) sToken = "missingTOKEN";
-            return "<" + sToken.Trim() + ">" + sValue.Trim() + "</" + sToken.Trim() + ">";
+            return "<" + sToken.Trim() + ">" + System.Security.SecurityElement.Escape(sValue.Trim()) + "</" + sToken.Trim() + ">";
         }
         public static string xmlGet_StringbyToken(System.Xml.XmlNode MyXMLNode, string sToken)
         {
