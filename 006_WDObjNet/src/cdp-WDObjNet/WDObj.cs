@@ -1344,6 +1344,8 @@ namespace WDObjNet
                 catch (Exception exc)
                 {
                     Debug.WriteLine(exc.Message);
+                    error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercMethodFailedEx, exc);
+                    return dt1;
                 }
 
                 g_XResults.AreResultsUpToDate = true;
