@@ -62,6 +62,20 @@ namespace CDPNet.Tests
         }
 
         [Fact]
+        public void UnreadableRatingGivesAnErrorNotTheNeighboursPriority()
+        {
+            var sites = new DataTable("sites");
+            foreach (string column in new[] { "fid", "site", "hab", "acc", "cost" }) sites.Columns.Add(column, typeof(string));
+            sites.Rows.Add("8", "River bend", "80", "n/a", "50");
+            var lib = LoadSample();
+            lib.UpdateEmdsParameters(SiteParameters());
+
+            lib.ExecuteAgainstDataTable(sites);
+
+            Assert.NotEqual(0, lib.Error.ErrorNumber);
+        }
+
+        [Fact]
         public void BrokenOrMissingModelGivesAnErrorNotAThrow()
         {
             XmlDocument danglingAlternative = SampleXml();

@@ -115,6 +115,15 @@ namespace CDPNet.Tests
         }
 
         [Fact]
+        public void UpdateWithoutAKeyFieldAnswersFalse()
+        {
+            var lib = LoadSample();
+
+            Assert.False(lib.UpdateEmdsParameters(SiteParameters().Where(p => !p.IsKeyField).ToList()));
+            Assert.NotEqual(0, lib.Error.ErrorNumber);
+        }
+
+        [Fact]
         public void ScoresTheModelsOwnAlternatives()
         {
             var lib = LoadSample();
@@ -173,6 +182,21 @@ namespace CDPNet.Tests
             Assert.Equal(0, lib.Error.ErrorNumber);
             Assert.Equal(3, sensitivity.Rows.Count);
             Assert.All(sensitivity.Rows.Cast<DataRow>(), r => Assert.Equal("Site B", r["UsurperName"]));
+        }
+
+        [Fact]
+        public void SensitivityFindsTheCrossOverOfAScoreFallingOnePerUnitOfPriority()
+        {
+            // Site B rated 0, 100, 0: its score falls from 1 by exactly 1 per unit of Habitat's priority
+            XmlDocument model = SampleXml();
+            XmlNodeList siteB = model.SelectNodes("//AltRating[AltName='Site B']/RawWeights");
+            string[] ratings = { "0", "100", "0" };
+            for (int i = 0; i < ratings.Length; i++) siteB[i].InnerText = ratings[i];
+            var lib = LoadInternal(model);
+
+            DataRow habitat = lib.RetrieveSensitivity(-1).Rows.Cast<DataRow>().Single(r => r["SubCriterion"].ToString() == "Habitat");
+
+            Assert.Equal("38.75 points", habitat["CrossOverWeight"]);
         }
 
         [Fact]
