@@ -88,7 +88,7 @@ namespace NetWeaver2.Engine
 				{   lst.Add("<input type=\"" + "text" + "\" name=\"" + "topic_choice_" + SysUtils.IntToStr(node.ID) + "\" value=\"" + choiceStr + "\" />");
 				}
 				if (!node.Required)
-				   {	lst.Add("<input type=\"" + "checkbox" + "\" name=\"" + "topic_ignore_" + SysUtils.IntToStr(node.ID) + "\" value=\"" + Convert.ToString(node.Ignore) + "\" />");
+				   {	lst.Add("<input type=\"" + "checkbox" + "\" name=\"" + "topic_ignore_" + SysUtils.IntToStr(node.ID) + "\" value=\"1\"" + (node.Ignore ? " checked" : "") + " />");
 
 					   lst.Add("Ignore");
 					}
