@@ -130,6 +130,16 @@ public class KnowledgeBaseTests
     }
 
     [Fact]
+    public void JsonDataWithSpacesBeforeColonsAnEndingBackslashAndANullFlagIsRead()
+    {
+        var kb = BuildKb();
+        kb.CurrentDataAsJSON = "{\"data\" : [{\"name\" : \"Cover\", \"value\" : \"D:\\\\plots\\\\\", \"ignore\" : null}]}";
+
+        Assert.Equal("D:\\plots\\", ((DVarNode)kb.GetNamedObject("Cover")).GetValue().AsString());
+        Assert.False(kb.GetNamedObject("Cover").Ignore);
+    }
+
+    [Fact]
     public void Job4_GoalsEvaluateTrueFalsePartlyMissingForcedAndIgnored()
     {
         var kb = BuildKb();
