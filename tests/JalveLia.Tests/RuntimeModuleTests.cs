@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using JalveLia.RuntimeDatabase;
@@ -105,6 +106,55 @@ public class RuntimeModuleTests
 
         Assert.Equal(50, ((DVarNode)restored.itsKB.GetNamedObject("Canopy")).GetValue().AsFloat());
         Assert.Equal(0.6875, restored.itsKB.GetNamedObject("Habitat").Evaluate(), 10);
+    }
+
+    [Fact]
+    public void ASavedSessionKeepsTheScriptsVariables()
+    {
+        var (module, _) = BuildModule();
+        module.RunScript("score = math(+,3)");
+        var sessionFn = Path.GetTempFileName();
+        module.SaveSessionToFile(sessionFn);
+        module.ClearSessionVariables();
+        module.LoadSessionFromFile(sessionFn);
+        File.Delete(sessionFn);
+        DeleteRunningSession(module);
+
+        Assert.Equal(3, module.GetSessionVariableAsFloat("score"));
+    }
+
+    [Fact]
+    public void ATickedIgnoreBoxIgnoresItsTopic()
+    {
+        var (module, _) = BuildModule();
+        var slope = module.itsKB.GetNamedObject("Slope");
+        module.MoveToTopic(slope);
+        var ticked = System.Text.RegularExpressions.Regex.Match(module.ParsePage("<$current_topic_input_ignore$>"), "value=\"([^\"]*)\"").Groups[1].Value;
+
+        var data = module.GetSection(0);
+        module.MakeCurrent(data);
+        var form = new SortedDictionary<string, object> { ["action"] = "", ["action_all"] = "ok", ["_cmd"] = "" };
+        foreach (var item in data.Items)
+        {
+            var topic = item.propTopic.AsTopic;
+            form["topic_choice_" + topic.ID] = "50";
+            form["topic_ignore_" + topic.ID] = topic == slope ? ticked : "0";
+        }
+        module.ProcessFormPost(form);
+
+        Assert.True(slope.Ignore);
+    }
+
+    [Fact]
+    public void ACommaDecimalAnswerKeepsItsFraction()
+    {
+        var (module, _) = BuildModule();
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        module.TopicToDataItem(module.itsKB.GetNamedObject("Canopy")).TryValue("52,5");
+        CultureInfo.CurrentCulture = culture;
+
+        Assert.Equal(52.5, ((DVarNode)module.itsKB.GetNamedObject("Canopy")).GetValue().AsFloat());
     }
 
     [Fact]
@@ -227,6 +277,17 @@ public class RuntimeModuleTests
         module.IncFontSize();
         module.DecFontSize();
         Assert.Equal("80", module.ParsePage("<$session_font_size_percent$>"));
+    }
+
+    [Fact]
+    public void ACustomTopicBarIsFilledWithItsColour()
+    {
+        var (module, _) = BuildModule();
+        KnowledgeBaseTests.SetData(module.itsKB, "50", "10", "null");
+
+        Assert.Contains("background: #FEFEFF;", module.ParsePage("<$topic_bar topic_name=CanopyShare style=custom$>")); // 0.5 on white..blue over 0..100
+        Assert.Contains("background: #00FF00;", module.ParsePage("<$topic_bar topic_name=CanopyShare style=custom color_foreground=#00FF00$>"));
+        Assert.Contains("background: #00FF00;", module.ParsePage("<$topic_bar topic_name=Habitat style=custom color_foreground=#00FF00$>"));
     }
 
     [Fact]
