@@ -65,7 +65,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                 var test = fi.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
 
-                sqlConnStr = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + test + "'';Integrated Security=True;Connect Timeout=30";
+                sqlConnStr = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + test + "';Integrated Security=True;Connect Timeout=30";
 
                 #region check to see if the database is available on the server already
 
@@ -85,7 +85,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                 if (success == false)
                 {
-                    sqlConnStr = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "'';Integrated Security=True;Connect Timeout=30";
+                    sqlConnStr = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "';Integrated Security=True;Connect Timeout=30";
                 }
                 #endregion
             }
@@ -94,14 +94,14 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty).Trim();
 
-                sqlConnStr = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true" : $@"Server={ServerName}EMDSSql; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                sqlConnStr = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true" : $@"Server={ServerName}EMDSSql; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
             }
             // sql server
             else if (IsSqlServer)
             {
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
 
-                sqlConnStr = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                sqlConnStr = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
             }
             if (IsSqlLite)
             {
@@ -484,7 +484,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     var fi = new FileInfo(DatabaseName);
 
                     var test = fi.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
-                    connectionString = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + test + "'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + test + "';Integrated Security=True;Connect Timeout=30";
 
                     var success2 = false;
 
@@ -501,7 +501,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                     if (success2 == false)
                     {
-                        connectionString = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "'';Integrated Security=True;Connect Timeout=30";
+                        connectionString = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "';Integrated Security=True;Connect Timeout=30";
                     }
                 }
                 else if (IsSqlExpress)
@@ -512,16 +512,16 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     {
                         DatabaseName = DatabaseName.Replace(".mdf", string.Empty);
 
-                        connectionString = $@"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true";
+                        connectionString = $@"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true";
                     }
                     else
                     {
-                        connectionString = $@"Server={ServerName}EMDSSql; Database=''{DatabaseName}''; User Id = {UserName};Password = {Password};";
+                        connectionString = $@"Server={ServerName}EMDSSql; Database='{DatabaseName}'; User Id = {UserName};Password = {Password};";
                     }
                 }
                 else
                 {
-                    connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database=''{DatabaseName}''; User Id = {UserName};Password = {Password};";
+                    connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database='{DatabaseName}'; User Id = {UserName};Password = {Password};";
                 }
 
                 var conn = new SqlConnection(connectionString);
@@ -728,7 +728,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     iname = "emds";
                 }
 
-                connectionString = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + iname + "'';Integrated Security=True;Connect Timeout=30";
+                connectionString = "Server=(LocalDB)\\MSSQLLocalDB;Initial Catalog='" + iname + "';Integrated Security=True;Connect Timeout=30";
 
                 #region VX8 - 1Dec2016 - check if localdb has database attached
 
@@ -748,7 +748,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
                 if (success == false)
                 {
-                    connectionString = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = "Server=(LocalDB)\\MSSQLLocalDB;AttachDbFileName='" + DatabaseName + "';Integrated Security=True;Connect Timeout=30";
                 }
 
                 #endregion
@@ -757,11 +757,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
 
-                connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName}EMDSSql;Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; Connect Timeout=120;Integrated Security = true" : $@"Server={ServerName}EMDSSql; Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; User Id = {UserName};Password = {Password};";
+                connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName}EMDSSql;Database='{DatabaseName.Replace(".mdf", string.Empty)}'; Connect Timeout=120;Integrated Security = true" : $@"Server={ServerName}EMDSSql; Database='{DatabaseName.Replace(".mdf", string.Empty)}'; User Id = {UserName};Password = {Password};";
             }
             else
             {
-                connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; User Id = {UserName};Password = {Password};";
+                connectionString = string.IsNullOrEmpty(UserName) ? $@"Server={ServerName};Database='{DatabaseName.Replace(".mdf", string.Empty)}'; Connect Timeout=120;Integrated Security=true" : $@"Server = {ServerName}; Database='{DatabaseName.Replace(".mdf", string.Empty)}'; User Id = {UserName};Password = {Password};";
             }
 
             long result = -1;
