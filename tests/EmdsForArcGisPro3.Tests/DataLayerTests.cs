@@ -164,4 +164,31 @@ public class DataLayerTests : IDisposable
         Assert.Equal(0.25, (double)first["difference"], 10);
         Assert.Equal(0.0, (double)differences.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "2")["difference"], 10);
     }
+
+    // A layer read for a grid without its geometry (returnShape false), its shape column not the last one.
+    [Fact]
+    public async Task ReadALayerWithoutItsShape()
+    {
+        var database = Path.Combine(_home, "project.sqlite");
+        using (var connection = new SqliteConnection("Data Source=" + database))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE streams (OBJECTID INTEGER PRIMARY KEY, shape POLYGON, reach TEXT, Habitat REAL); INSERT INTO streams VALUES (1, NULL, 'upper', 40);";
+            command.ExecuteNonQuery();
+        }
+
+        var table = await new EmdsDataProcessor().RetrieveDataTableAdvAsync(database, "streams", false, false, true, false, null, returnShape: false);
+
+        Assert.Equal(("upper", 40.0), ((string)table.Rows[0]["reach"], Convert.ToDouble(table.Rows[0]["Habitat"], System.Globalization.CultureInfo.InvariantCulture)));
+    }
+
+    // AlterUpdatedInputTableByNormalizationAsync rescales a column to -1..1.
+    [Fact]
+    public async Task NormalizeAColumnOfEqualValues()
+    {
+        var normalized = await EmdsDataProcessor.NormalizeDataAsync(new[] { 3.0, 3.0 }, -1, 1, null);
+
+        Assert.DoesNotContain(normalized, double.IsNaN);
+    }
 }
