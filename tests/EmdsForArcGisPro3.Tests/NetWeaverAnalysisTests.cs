@@ -3,7 +3,10 @@ using System.Xml.Linq;
 using ArcGIS.Core.Data;
 using EmdsForArcGisPro3.DatabaseServices;
 using EmdsForArcGisPro3.Engines;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Microsoft.Data.Sqlite;
+using NetWeaver2.Engine;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace EmdsForArcGisPro3.Tests;
@@ -60,6 +63,37 @@ public class NetWeaverAnalysisTests : IDisposable
         Assert.Equal(new[] { 0.4, -0.6, 1 }, Values("nw1__cool_water"));
         Assert.Equal(new[] { 0.6, -0.6, 1 }, Values("nw1__shaded_banks"));
         Assert.Equal(new[] { 1.0, -1, 1 }, Values("nw1__spawning_gravel"));
+    }
+
+    // Browse on a model without goal groups that has a single goal lists that goal (the second goal was read and threw).
+    [Fact]
+    public async Task SingleGoalModelListsItsGoal()
+    {
+        var kb = new DKnowledgeBase();
+        kb.Read(new DLegacyStream("(var \"Water temperature\")\n(goal \"Cool water\" (curve (arg \"Water temperature\") (pair 12 1) (pair 22 -1)))\n"));
+        string model = Path.Combine(_directory, "cool-water.nw2");
+        Stream raw = new MemoryStream();
+        kb.WriteBin(ref raw);
+        using (var deflater = new DeflaterOutputStream(File.Create(model)))
+            ((MemoryStream)raw).WriteTo(deflater);
+
+        var response = await EmdsNwProcessor.RetrieveTopicsAsync(model, true, null);
+
+        Assert.Equal("Cool water", response["topics"]);
+    }
+
+    // The subset calculation of a topic whose name has a space writes its values under the underscored column.
+    [Fact]
+    public async Task SubsetCalculationWritesEachRowsTopicValues()
+    {
+        var overlay = await SqliteSupportServices.RetrieveSqliteDataTableAsync(_gdb, Overlay, null, false);
+        var aliases = string.Concat((await EmdsNwProcessor.RetrieveVarsAsync(NwModel, ["Fish habitat"], null)).Select(v => $"{v}---{v.Replace(' ', '_')}----"));
+
+        var response = await new EmdsNwProcessor().CalculateSubsetNetweaverAsync(aliases, NwModel, NwModel, Guid.Empty, "NW 1", "Assessment 1",
+            JsonConvert.SerializeObject(overlay), "Fish habitat", 1, "Scenario 1", null, string.Empty, null, null);
+
+        var results = JsonConvert.DeserializeObject<DataTable>((string)response["Results"]);
+        Assert.Equal(new[] { 0.587, -1, 1 }, results.Rows.Cast<DataRow>().Select(r => Math.Round(Convert.ToDouble(r["fish_habitat"]), 3)));
     }
 
     // A topic the model lacks (the first topic list held the XML declaration) reaches the window as ErrorMsg, not as an empty success.
