@@ -97,7 +97,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     var f = new FileInfo(DatabaseName);
                     string databaseName = f.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
-                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}';Integrated Security=True;Connect Timeout=30";
 
                     bool couldConnect = false;
                     try
@@ -113,7 +113,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     }
 
                     if (!couldConnect)
-                        connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';Integrated Security=True;Connect Timeout=30";
+                        connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';Integrated Security=True;Connect Timeout=30";
                 }
                 else
                 {
@@ -122,22 +122,22 @@ namespace EmdsForArcGisPro3.DatabaseServices
                         DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
                         if (string.IsNullOrEmpty(UserName))
                         {
-                            connectionString = $@"Server={ServerName}EMDSSql;Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; Connect Timeout=120;Integrated Security = true";
+                            connectionString = $@"Server={ServerName}EMDSSql;Database='{DatabaseName.Replace(".mdf", string.Empty)}'; Connect Timeout=120;Integrated Security = true";
                         }
                         else
                         {
-                            connectionString = $"Server={ServerName}EMDSSql; Database = ''{DatabaseName.Replace(".mdf", string.Empty)}'' ; User Id = {UserName};Password = {Password};";
+                            connectionString = $"Server={ServerName}EMDSSql; Database = '{DatabaseName.Replace(".mdf", string.Empty)}' ; User Id = {UserName};Password = {Password};";
                         }
                     }
                     else
                     {
                         if (string.IsNullOrEmpty(UserName))
                         {
-                            connectionString = $@"Server={ServerName};Database=''{DatabaseName.Replace(".mdf", string.Empty)}''; Connect Timeout=120;Integrated Security=true";
+                            connectionString = $@"Server={ServerName};Database='{DatabaseName.Replace(".mdf", string.Empty)}'; Connect Timeout=120;Integrated Security=true";
                         }
                         else
                         {
-                            connectionString = $"Server = {ServerName}; Database = ''{DatabaseName.Replace(".mdf", string.Empty)}'' ; User Id = {UserName};Password = {Password};";
+                            connectionString = $"Server = {ServerName}; Database = '{DatabaseName.Replace(".mdf", string.Empty)}' ; User Id = {UserName};Password = {Password};";
                         }
                     }
                 }
@@ -392,7 +392,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 var f = new FileInfo(DatabaseName);
                 string databaseName = f.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
-                connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}'';Integrated Security=True;Connect Timeout=30";
+                connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}';Integrated Security=True;Connect Timeout=30";
                 bool couldConnect = false;
                 try
                 {
@@ -406,7 +406,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 }
 
                 if (!couldConnect)
-                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';Integrated Security=True;Connect Timeout=30";
             }
             else
             {
@@ -415,22 +415,22 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true";
+                        connectionString = $@"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true";
                     }
                     else
                     {
-                        connectionString = $"Server={ServerName}EMDSSql; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server={ServerName}EMDSSql; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true";
+                        connectionString = $@"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true";
                     }
                     else
                     {
-                        connectionString = $"Server = {ServerName}; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server = {ServerName}; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
             }
@@ -519,7 +519,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             {
                 var f = new FileInfo(DatabaseName);
                 string databaseName = f.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
-                connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}'';Integrated Security=True;Connect Timeout=30";
+                connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;Initial Catalog='{databaseName}';Integrated Security=True;Connect Timeout=30";
                 bool didConnect = false;
                 try
                 {
@@ -533,7 +533,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 }
 
                 if (!didConnect)
-                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';Integrated Security=True;Connect Timeout=30";
             }
             else
             {
@@ -542,22 +542,22 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true";
+                        connectionString = $@"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true";
                     }
                     else
                     {
-                        connectionString = $"Server={ServerName}EMDSSql; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server={ServerName}EMDSSql; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true";
+                        connectionString = $@"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true";
                     }
                     else
                     {
-                        connectionString = $"Server = {ServerName}; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server = {ServerName}; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
             }
@@ -627,7 +627,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
             if (IsSqlLocalDB)
             {
                 var f = new FileInfo(DatabaseName);
-                string databaseName = $@"Initial Catalog='{f.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty)}'';";
+                string databaseName = $@"Initial Catalog='{f.Name.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty)}';";
 
                 connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;{databaseName}Integrated Security=True;Connect Timeout=30";
                 bool couldConnect = false;
@@ -643,7 +643,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 }
 
                 if (!couldConnect)
-                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}'';Integrated Security=True;Connect Timeout=30";
+                    connectionString = $@"Server=(LocalDB)\MSSQLLocalDB;AttachDbFileName='{DatabaseName}';Integrated Security=True;Connect Timeout=30";
             }
             else
             {
@@ -652,22 +652,22 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     DatabaseName = DatabaseName.Replace(".mdf", string.Empty).Trim();
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName}EMDSSql;Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security = true";
+                        connectionString = $@"Server={ServerName}EMDSSql;Database='{DatabaseName}'; Connect Timeout=120;Integrated Security = true";
                     }
                     else
                     {
-                        connectionString = $"Server={ServerName}EMDSSql; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server={ServerName}EMDSSql; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(UserName))
                     {
-                        connectionString = $@"Server={ServerName};Database=''{DatabaseName}''; Connect Timeout=120;Integrated Security=true";
+                        connectionString = $@"Server={ServerName};Database='{DatabaseName}'; Connect Timeout=120;Integrated Security=true";
                     }
                     else
                     {
-                        connectionString = $"Server = {ServerName}; Database = ''{DatabaseName}'' ; User Id = {UserName};Password = {Password};";
+                        connectionString = $"Server = {ServerName}; Database = '{DatabaseName}' ; User Id = {UserName};Password = {Password};";
                     }
                 }
             }
