@@ -262,8 +262,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 {
                     databaseName = databaseName.Replace(".mdf", string.Empty).Replace(".gdb", string.Empty);
                     connectionString = string.IsNullOrEmpty(UserName)
-            ? $"Server={ServerName}EMDSSql;Database=''{databaseName}''; Connect Timeout=120;Integrated Security = true"
-            : $@"Server={ServerName}EMDSSql; Database = ''{databaseName}'' ; User Id = {UserName};Password = {Password};";
+            ? $"Server={ServerName}EMDSSql;Database='{databaseName}'; Connect Timeout=120;Integrated Security = true"
+            : $@"Server={ServerName}EMDSSql; Database = '{databaseName}' ; User Id = {UserName};Password = {Password};";
                 }
                 else
                 {
@@ -550,11 +550,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 else
                     connectionString = IsSqlExpress
             ? string.IsNullOrEmpty(UserName)
-                ? $"Server={ServerName}EMDSSql;Database=''emdsInfo''; Connect Timeout=120;Integrated Security = true"
-                : $@"Server={ServerName}EMDSSql; Database =''emdsInfo''; User Id = {UserName};Password = {Password};"
+                ? $"Server={ServerName}EMDSSql;Database='emdsInfo'; Connect Timeout=120;Integrated Security = true"
+                : $@"Server={ServerName}EMDSSql; Database ='emdsInfo'; User Id = {UserName};Password = {Password};"
             : string.IsNullOrEmpty(UserName)
-                ? $"Server={ServerName};Database=''emdsInfo''; Connect Timeout=120;Integrated Security=true"
-                : $@"Server = {ServerName}; Database =''emdsInfo''; User Id = {UserName};Password = {Password};";
+                ? $"Server={ServerName};Database='emdsInfo'; Connect Timeout=120;Integrated Security=true"
+                : $@"Server = {ServerName}; Database ='emdsInfo'; User Id = {UserName};Password = {Password};";
                 DataTable dt = new DataTable();
                 DataTable dt2 = new DataTable();
                 DataTable dt3 = new DataTable();
