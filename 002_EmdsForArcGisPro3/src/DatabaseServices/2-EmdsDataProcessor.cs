@@ -549,7 +549,7 @@ public partial class EmdsDataProcessor
                         {
                             try
                             {
-                                SqlCommand cmd = new SqlCommand("Drop VIEW " + QuoteSqlServerIdentifier(ViewName), conn);
+                                SqlCommand cmd = new SqlCommand("Drop VIEW [tempView1]", conn);
                                 cmd.ExecuteNonQuery();
                                 cmd.Dispose();
                             }
@@ -615,6 +615,7 @@ public partial class EmdsDataProcessor
                             catch (Exception e)
                             {
                                 Debug.WriteLine("There is in error in create view, tell alex : " + e.Message);
+                                passed = false;
                             }
                         }
                         else
@@ -660,7 +661,7 @@ public partial class EmdsDataProcessor
                 }
                 catch (Exception)
                 {
-                    // ignored
+                    throw;
                 }
 
                 conn.Close();
