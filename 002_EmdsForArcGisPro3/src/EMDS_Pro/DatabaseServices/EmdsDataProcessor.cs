@@ -520,7 +520,10 @@ public partial class EmdsDataProcessor
         bool inserted = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
         dynamic res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','{EscapeSingleQuotes(shapeName)}',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
+            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
+        if (res == "0")
+            res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
+                $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'MULTI{EscapeSingleQuotes(shapeType)}','XY')").Result;
 
         //Spatial and Attribute Indexes
         try
@@ -588,7 +591,7 @@ public partial class EmdsDataProcessor
         var result2 = ExecuteSqlAgainstSqliteAsync(DatabaseName, cmdText, progress).Result;
 
         var headValue = "recovergeometrycolumn";
-        dynamic cmdText4 = $"select {headValue}('{EscapeSingleQuotes(OverlayName)}','{EscapeSingleQuotes(ShapeColumnName)}',{SRID},'{EscapeSingleQuotes(ShapeType(DatabaseName, OverlayName).Trim())}','XY')";
+        dynamic cmdText4 = $"select {headValue}('{EscapeSingleQuotes(OverlayName)}','SHAPE',{SRID},'{EscapeSingleQuotes(ShapeType(DatabaseName, OverlayName).Trim())}','XY')";
         dynamic result = ExecuteScalarQueryAgainstSqliteAsync(DatabaseName, cmdText4).Result;
 
         //Create Spatial Index        
