@@ -143,6 +143,22 @@ public class DataLayerTests : IDisposable
         Assert.Equal(("Best sites", "CDP", "Best_sites__results", "watersheds"), (task.TaskDetailName, task.EngineType, task.ResultsTables, task.InputTables));
     }
 
+    // btnExportProjects_ItemClick names the zip after the project: a second export to the same folder fails on the zip; one after the zip is gone works.
+    [Fact]
+    public async Task ExportAgainAfterTheZipIsRemoved()
+    {
+        var (processor, projectId, _) = await NewProjectAsync();
+        var exportDirectory = Path.Combine(_home, "export");
+
+        var zip = (string)(await processor.ExportProjectAsync(projectId, exportDirectory, "Trout_Creek", true, true, null))["OutputFile"];
+        await processor.ExportProjectAsync(projectId, exportDirectory, "Trout_Creek", true, true, null);
+        File.Delete(zip);
+        var third = await processor.ExportProjectAsync(projectId, exportDirectory, "Trout_Creek", true, true, null);
+
+        Assert.False(third.ContainsKey("ErrorMsg"), third.GetValueOrDefault("ErrorMsg") as string);
+        Assert.True(File.Exists(zip));
+    }
+
     [Fact]
     public void DifferenceTableOfTwoResults()
     {
