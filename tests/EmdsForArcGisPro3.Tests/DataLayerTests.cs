@@ -159,6 +159,21 @@ public class DataLayerTests : IDisposable
         Assert.True(File.Exists(zip));
     }
 
+    // Importing the zip of a project that is registered already is refused before the project's files are touched.
+    [Fact]
+    public async Task ImportOfARegisteredProjectLeavesItsFiles()
+    {
+        var (processor, projectId, projectDirectory) = await NewProjectAsync();
+        var zip = Path.Combine(_home, "trout_creek.zip");
+        File.Move((string)(await processor.ExportProjectAsync(projectId, Path.Combine(_home, "export"), "trout_creek", true, true, null))["OutputFile"], zip);
+        File.WriteAllText(Path.Combine(projectDirectory, "emds.sqlite"), "changed since the export");
+
+        var imported = await new EmdsDataProcessor().ImportProjectAsync(zip, _home, null);
+
+        Assert.True(imported.ContainsKey("ErrorMsg"));
+        Assert.Equal("changed since the export", File.ReadAllText(Path.Combine(projectDirectory, "emds.sqlite")));
+    }
+
     [Fact]
     public void DifferenceTableOfTwoResults()
     {
