@@ -174,6 +174,27 @@ public class DataLayerTests : IDisposable
         Assert.Equal("changed since the export", File.ReadAllText(Path.Combine(projectDirectory, "emds.sqlite")));
     }
 
+    // A task's results as SMILE hands them on (a table serialized to JSON, its key named apart).
+    [Fact]
+    public async Task SaveResultsTableFromJson()
+    {
+        var database = Path.Combine(_home, "project.sqlite");
+        var table = new DataTable("results");
+        table.Columns.Add("OBJECTID", typeof(int));
+        table.Columns.Add("Habitat__Good", typeof(double));
+        table.Rows.Add(1, 0.25);
+        table.Rows.Add(2, 0.75);
+
+        var saved = await new EmdsDataProcessor().SaveDataSetAsync(database, "tmpHabitat", Newtonsoft.Json.JsonConvert.SerializeObject(table), false, false, false, null, "OBJECTID", true);
+
+        Assert.False(saved.ContainsKey("ErrorMsg"), saved.GetValueOrDefault("ErrorMsg") as string);
+        using var connection = new SqliteConnection("Data Source=" + database);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT group_concat(OBJECTID || ':' || Habitat__Good) FROM tmpHabitat";
+        Assert.Equal("1:0.25,2:0.75", command.ExecuteScalar());
+    }
+
     [Fact]
     public void DifferenceTableOfTwoResults()
     {
