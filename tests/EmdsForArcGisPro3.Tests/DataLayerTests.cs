@@ -195,6 +195,24 @@ public class DataLayerTests : IDisposable
         Assert.Equal("1:0.25,2:0.75", command.ExecuteScalar());
     }
 
+    // A NetWeaver model's AlterUpdatedInputTableByCondition: the column named with spaces, the rows whose value is greater than the compare value.
+    [Fact]
+    public async Task UpdateRowsGreaterThanAValue()
+    {
+        var database = Path.Combine(_home, "project.sqlite");
+        using var connection = new SqliteConnection("Data Source=" + database);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, Habitat_Score REAL); INSERT INTO overlay VALUES (1, 40), (2, 80);";
+        command.ExecuteNonQuery();
+
+        var updated = await new EmdsDataProcessor().AlterUpdatedInputTableByConditionAsync(database, "overlay", "Habitat Score", "100", "greater than", "50", null);
+
+        Assert.True(updated);
+        command.CommandText = "SELECT group_concat(Habitat_Score) FROM (SELECT Habitat_Score FROM overlay ORDER BY OBJECTID)";
+        Assert.Equal("40.0,100.0", command.ExecuteScalar());
+    }
+
     [Fact]
     public void DifferenceTableOfTwoResults()
     {
