@@ -213,6 +213,24 @@ public class DataLayerTests : IDisposable
         Assert.Equal("40.0,100.0", command.ExecuteScalar());
     }
 
+    // SaveNewAnalysis shortens a long results table name for its alias; the alias it answers is the one it stored.
+    [Fact]
+    public async Task LongResultsTableAliasIsTheStoredOne()
+    {
+        var (processor, projectId, _) = await NewProjectAsync();
+        var now = DateTime.Now;
+        var assessmentId = Guid.Parse((string)(await processor.SaveNewAssessment(projectId, "Watershed", "tester", now, "tester", now, "watersheds", "streams",
+            "streams", string.Empty, "Sqlite", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty))["SpatialReferenceID"]);
+
+        var path = await processor.SaveNewAnalysis(projectId, assessmentId, "Condition", "tester", now, "tester", now, string.Empty, string.Empty, string.Empty,
+            string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, "watersheds", string.Empty, string.Empty, now, now, string.Empty, "watersheds",
+            "Stream_condition_of_the_upper_watershed_results", string.Empty, string.Empty, string.Empty, "Netweaver");
+
+        var stored = new EmdsDataProcessor();
+        stored.RetrieveProject(projectId);
+        Assert.Equal(stored.EMDSProject.SpatialReferences.Single().Provenances.Single().TaskDetails.Single().ResultsAliasTables, path["AliasName"]);
+    }
+
     [Fact]
     public void DifferenceTableOfTwoResults()
     {
