@@ -73,6 +73,20 @@ public class ProjectLifecycleTests : IDisposable
         Assert.False(new EmdsDataProcessor().TableExists(_geodatabase, "Assessment_2__Overlay"));
     }
 
+    // A layer included as a spatial marker only: the overlay is made of the other layers, without its fields.
+    [Fact]
+    public async Task SpatialMarkerLayerStaysOutOfTheOverlay()
+    {
+        var projectId = await NewProjectAsync();
+
+        var made = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, new[] { "streams", "roads" },
+            new[] { "include layer as target", "include layer as spatial marker" }, "Assessment_1__Overlay", new Progress<string>());
+
+        Assert.True(made.ContainsKey("Success"), made.GetValueOrDefault("ErrorMsg") as string);
+        Assert.Equal("upper,lower", Sql("SELECT group_concat(reach) FROM Assessment_1__Overlay"));
+        Assert.Equal(0L, Sql("SELECT count(*) FROM pragma_table_info('Assessment_1__Overlay') WHERE name = 'kind'"));
+    }
+
     // btnDeleteTaskWorkflow_ItemClick marks the task path's own task (input and results: the overlay) and each of its tasks.
     [Fact]
     public async Task DeleteTaskPathKeepsTheOverlay()
