@@ -87,6 +87,22 @@ public class ProjectLifecycleTests : IDisposable
         Assert.Equal(0L, Sql("SELECT count(*) FROM pragma_table_info('Assessment_1__Overlay') WHERE name = 'kind'"));
     }
 
+    // The overlay's intersections are multipolygons in its SHAPE column, registered as its geometry: of two layers, and of three overlaid in steps.
+    [Fact]
+    public async Task OverlayIsASpatialTable()
+    {
+        var projectId = await NewProjectAsync();
+        Sql("CREATE TABLE parcels (OBJECTID INTEGER PRIMARY KEY, owner TEXT); SELECT AddGeometryColumn('parcels', 'SHAPE', 4326, 'POLYGON', 'XY');" +
+            "INSERT INTO parcels VALUES (1, 'forest service', GeomFromText('POLYGON ((0 0, 5 0, 5 5, 0 5, 0 0))', 4326));");
+
+        foreach (var (overlay, layers) in new[] { ("Assessment_1__Overlay", new[] { "streams", "roads" }), ("Assessment_2__Overlay", new[] { "streams", "roads", "parcels" }) })
+            Assert.True((await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, layers,
+                layers.Select((_, i) => i == 0 ? "include layer as target" : "include layer").ToArray(), overlay, new Progress<string>())).ContainsKey("Success"));
+
+        Assert.Equal("lower|highway|forest service", Sql("SELECT group_concat(reach || '|' || kind || '|' || owner) FROM Assessment_2__Overlay"));
+        Assert.Equal(2L, Sql("SELECT count(*) FROM geometry_columns WHERE f_table_name IN ('assessment_1__overlay', 'assessment_2__overlay') AND f_geometry_column = 'shape' AND geometry_type = 6"));
+    }
+
     // btnDeleteTaskWorkflow_ItemClick marks the task path's own task (input and results: the overlay) and each of its tasks.
     [Fact]
     public async Task DeleteTaskPathKeepsTheOverlay()
