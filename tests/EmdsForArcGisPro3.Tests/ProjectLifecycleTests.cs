@@ -103,6 +103,21 @@ public class ProjectLifecycleTests : IDisposable
         Assert.Equal(2L, Sql("SELECT count(*) FROM geometry_columns WHERE f_table_name IN ('assessment_1__overlay', 'assessment_2__overlay') AND f_geometry_column = 'shape' AND geometry_type = 6"));
     }
 
+    // A layer keyed on fid that keeps an OBJECTID field (the overlay's key, taken from the last layer): the field gets a column of its own.
+    [Fact]
+    public async Task FieldNamedLikeTheKeyGetsAColumnOfItsOwn()
+    {
+        var projectId = await NewProjectAsync();
+        Sql("CREATE TABLE parcels (fid INTEGER PRIMARY KEY, OBJECTID INTEGER, owner TEXT); SELECT AddGeometryColumn('parcels', 'SHAPE', 4326, 'POLYGON', 'XY');" +
+            "INSERT INTO parcels VALUES (1, 17, 'forest service', GeomFromText('POLYGON ((0 0, 5 0, 5 5, 0 5, 0 0))', 4326));");
+
+        var made = await new EmdsDataProcessor().GenerateAssessmentAsync(projectId, _geodatabase, new[] { "parcels", "streams" },
+            new[] { "include layer as target", "include layer" }, "Assessment_1__Overlay", new Progress<string>());
+
+        Assert.True(made.ContainsKey("Success"), made.GetValueOrDefault("ErrorMsg") as string);
+        Assert.Equal("forest service|upper,forest service|lower", Sql("SELECT group_concat(owner || '|' || reach) FROM Assessment_1__Overlay"));
+    }
+
     // btnDeleteTaskWorkflow_ItemClick marks the task path's own task (input and results: the overlay) and each of its tasks.
     [Fact]
     public async Task DeleteTaskPathKeepsTheOverlay()
