@@ -264,7 +264,7 @@ public partial class EmdsDataProcessor
         retVal.Add("WorkflowName", taskDetails.TaskDetailName);
         retVal.Add("ParentID", taskDetails.ParentTaskID.ToString());
         retVal.Add("TableName", resultsTables);
-        retVal.Add("AliasName", FixNames(resultsTables).Replace(" ", "_").Replace(".", "_"));
+        retVal.Add("AliasName", taskDetails.ResultsAliasTables.Replace(" ", "_").Replace(".", "_"));
         try
         {
             Context.Database.CloseConnection();
