@@ -471,8 +471,7 @@ namespace WDObjNet
                 {
                     foreach (clsScaleOrdinal so in PrimaryScale.ScaleItems)
                         sScaleDescription = sScaleDescription + so.Item + "|";
-                    string s2 = sScaleDescription;
-                    sScaleDescription = s2.Substring(0, s2.Length - 1);
+                    sScaleDescription = sScaleDescription.Substring(0, sScaleDescription.Length - 1);
                 }
 
                 firstRow["ModelWeights"] = HBlock.AccumulatedWeight;
@@ -566,8 +565,7 @@ namespace WDObjNet
                             {
                                 foreach (clsScaleOrdinal so in PrimaryScale.ScaleItems)
                                     sScaleDescription = sScaleDescription + so.Item + "|";
-                                string s2 = sScaleDescription;
-                                sScaleDescription = s2.Substring(0, s2.Length - 1);
+                                sScaleDescription = sScaleDescription.Substring(0, sScaleDescription.Length - 1);
                             }
                         }
 
@@ -851,8 +849,7 @@ namespace WDObjNet
                     {
                         foreach (clsScaleOrdinal so in PrimaryScale.ScaleItems)
                             sScaleDescription = sScaleDescription + so.Item + "|";
-                        string s2 = sScaleDescription;
-                        sScaleDescription = s2.Substring(0, s2.Length - 1);
+                        sScaleDescription = sScaleDescription.Substring(0, sScaleDescription.Length - 1);
                     }
 
                     row["ScaleDetails"] = sScaleDescription;
@@ -1061,9 +1058,7 @@ namespace WDObjNet
 
         public bool SetValue(string ModelDataLinkName, object InputValue)
         {
-            bool bSuccess = false;
-
-            return bSuccess;
+            return false;
         }
 
         public EMDSErrorInfo Execute(bool UseExternalDataTable = false)
@@ -1381,9 +1376,7 @@ namespace WDObjNet
                     }
                 }
 
-                DataTable DTClone = g_XResults.DtPVs.Copy();
-                DataTable orderedDT2 = g_XResults.CleanForOutputToEmds(DTClone, "priority values table");
-                return orderedDT2;
+                return g_XResults.CleanForOutputToEmds(g_XResults.DtPVs.Copy(), "priority values table");
             }
             catch (Exception exc)
             {
@@ -1549,9 +1542,7 @@ namespace WDObjNet
                         }
                 }
 
-                DataTable DTClone = g_XResults.DtPVs.Copy();
-                DataTable orderedDT2 = g_XResults.CleanForOutputToEmds(DTClone, "priority values table");
-                return orderedDT2;
+                return g_XResults.CleanForOutputToEmds(g_XResults.DtPVs.Copy(), "priority values table");
             }
             catch (Exception exc)
             {
@@ -1619,9 +1610,8 @@ namespace WDObjNet
 
                 if (g_CalParamaters.UseExternalAlternatives)
                 {
-                    DataTable cleaned = g_XResults.CleanForOutputToEmds(dtResults,
+                    return g_XResults.CleanForOutputToEmds(dtResults,
                         "Contributions Table");
-                    return cleaned;
                 }
                 else
                 {
@@ -1793,16 +1783,14 @@ namespace WDObjNet
                     }
                     else
                     {
-                        ClsResult ADStemp23 = cResults.GetResult_ByAltCounter(iCounter);
-                        dr[s1] = ADStemp23.DecisionScore;
+                        dr[s1] = cResults.GetResult_ByAltCounter(iCounter).DecisionScore;
                     }
                 }
 
                 if (g_CalParamaters.UseExternalAlternatives)
                 {
-                    DataTable cleaned = g_XResults.CleanForOutputToEmds(dtContributions,
+                    return g_XResults.CleanForOutputToEmds(dtContributions,
                         "Contributions Table");
-                    return cleaned;
                 }
 
                 return dtContributions;
