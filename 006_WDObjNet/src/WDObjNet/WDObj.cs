@@ -449,9 +449,9 @@ namespace WDObjNet
                 firstRow["RatingsType"] = HBlock.RatingsType.ToString();
                 ScalesType iScaleType = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleType;
                 firstRow["PrimaryScaleType"] = iScaleType;
-                int FixeShadedScaleID = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleIndex;
+                int primaryScaleIndex = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleIndex;
                 string scaleName = string.Empty;
-                clsScale PrimaryScale = g_Scales.GetScale(iScaleType, FixeShadedScaleID);
+                clsScale PrimaryScale = g_Scales.GetScale(iScaleType, primaryScaleIndex);
                 if (g_Scales.error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
                 {
                     scaleName = "Not Found";
@@ -537,7 +537,7 @@ namespace WDObjNet
                         firstRow["RatingsType"] = HBlock.RatingsType.ToString();
                         ScalesType iScaleType = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleType;
                         firstRow["PrimaryScaleType"] = iScaleType;
-                        int FixeShadedScaleID = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleIndex;
+                        int primaryScaleIndex = HBlock.RatingsViewsCollection().PrimaryRatingsView(HBlock.RatingsType).ScaleIndex;
                         string scaleName = string.Empty;
                         string sScaleDescription = string.Empty;
                         if (iScaleType == ScalesType.eST_Pairwise)
@@ -546,7 +546,7 @@ namespace WDObjNet
                         }
                         else
                         {
-                            clsScale PrimaryScale = g_Scales.GetScale(iScaleType, FixeShadedScaleID);
+                            clsScale PrimaryScale = g_Scales.GetScale(iScaleType, primaryScaleIndex);
                             if (g_Scales.error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
                             {
                                 scaleName = "Not Found";
@@ -827,10 +827,10 @@ namespace WDObjNet
 
                     ScalesType iScaleType = lowestCriterion.RatingsViewsCollection().PrimaryRatingsView(lowestCriterion.RatingsType).ScaleType;
                     row["PrimaryScaleType"] = iScaleType;
-                    int FixeShadedScaleID = lowestCriterion.RatingsViewsCollection().PrimaryRatingsView(lowestCriterion.RatingsType).ScaleIndex;
+                    int primaryScaleIndex = lowestCriterion.RatingsViewsCollection().PrimaryRatingsView(lowestCriterion.RatingsType).ScaleIndex;
 
                     string scaleName = string.Empty;
-                    clsScale PrimaryScale = g_Scales.GetScale(iScaleType, FixeShadedScaleID);
+                    clsScale PrimaryScale = g_Scales.GetScale(iScaleType, primaryScaleIndex);
                     if (g_Scales.error.ErrorNumber != (int)EnCdpErrCodes.CercNoError)
                     {
                         scaleName = "Not Found";
@@ -1448,12 +1448,12 @@ namespace WDObjNet
                                 if (bIsDataSummaryDisplayFieldName)
                                     altName = InputRow[myInColumnName].ToString();
 
-                                bool bIsKeyFself = dr[clsMappingTable.TagIsKeyField] != DBNull.Value && Convert.ToBoolean(dr[clsMappingTable.TagIsKeyField]);
-                                if (bIsKeyFself)
+                                bool bIsKeyField = dr[clsMappingTable.TagIsKeyField] != DBNull.Value && Convert.ToBoolean(dr[clsMappingTable.TagIsKeyField]);
+                                if (bIsKeyField)
                                     xid = InputRow[myInColumnName].ToString();
 
                                 // then just skip the display and key fields
-                                if (bIsDataSummaryDisplayFieldName | bIsKeyFself)
+                                if (bIsDataSummaryDisplayFieldName | bIsKeyField)
                                     continue;
 
                                 // find the sCol in the dtPVsInput
