@@ -76,13 +76,13 @@ namespace WDObjNet
 
         public EMDSErrorInfo errorDescribe(ErrorType et)
         {
-            switch (Convert.ToInt32(et, CultureInfo.InvariantCulture))
+            switch (et)
             {
-                case (int)ErrorType.eeNoError:
+                case ErrorType.eeNoError:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
-                case (int)ErrorType.eeGeneralException:
+                case ErrorType.eeGeneralException:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercUnknownError);
-                case (int)ErrorType.eeModelNotLoaded:
+                case ErrorType.eeModelNotLoaded:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercModelNotloadedS1);
                 default:
                     return CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercErrorCdpErrCodeUnkownS1);
@@ -1175,7 +1175,7 @@ namespace WDObjNet
                 {
                     bool bModelFieldFound = false;
 
-                    string sModelLCName = g_HBlocks.GetCriterion(Convert.ToInt32(modelLookupField.Value, CultureInfo.InvariantCulture)).Name;
+                    string sModelLCName = g_HBlocks.GetCriterion(modelLookupField.Value).Name;
                     string sDataFieldName = modelLookupField.Key;
                     foreach (DataColumn dtcol in InputDataTable.Columns)
                     {
