@@ -821,10 +821,7 @@ namespace WDObjNet
                             if (myPoint.IsEverywhere) distance = 0;
                             distance = myPoint.IsAtInfinity ? Math.Abs(gCONST.DEFAULT_DBL) : Math.Abs(priorityValue - myPoint.X);
                             differences.Add(j, distance);
-                            var temp3 = this.LstResults[j];
-                            int temp4 = temp3.AltCounter;
-                            string temp5 = temp3.Name.Trim();
-                            Console.WriteLine($" Criticality for ialt={j} (iAltCounter :{temp4}, Name: {temp5} ) = {distance:0.000}");
+                            Console.WriteLine($" Criticality for ialt={j} (iAltCounter :{this.LstResults[j].AltCounter}, Name: {this.LstResults[j].Name.Trim()} ) = {distance:0.000}");
                         }
                         var myList = differences.ToList();
                         myList.Sort((x, y) => x.Value.CompareTo(y.Value));
@@ -872,8 +869,7 @@ namespace WDObjNet
 
                 DataView dv = dtSensitivity.DefaultView;
                 dv.Sort = "Criticality%";
-                DataTable sortedDT = dv.ToTable();
-                return sortedDT;
+                return dv.ToTable();
 
             }
             catch (Exception ex)
