@@ -829,8 +829,8 @@ namespace WDObjNet
                         if (iAltUsurper == iAltIndex) iAltUsurper = myList[1].Key;
                         var dr = lstResults.FindAll(x => x.AltCounter == iAltUsurper);
                         var dr2 = dr[0];
-                        string altOID = dr2.Name;
-                        string altName = dr2.AltXid;
+                        string altName = dr2.Name;
+                        string altOID = dr2.AltXid;
                         if (differences[iAltUsurper] == Math.Abs(gCONST.DEFAULT_DBL))
                         {
                             dataRow["Criticality%"] = Math.Round(gCONST.PV_MAX, calcParms.ResultsDecimalPlaces);
@@ -843,8 +843,8 @@ namespace WDObjNet
                         {
                             dataRow["Criticality%"] = Math.Round(100 * differences[iAltUsurper], calcParms.ResultsDecimalPlaces);
                             dataRow["UsurperAltID"] = iAltUsurper;
-                            dataRow["UsurperOID"] = altName ;
-                            dataRow["UsurperName"] =  altOID ;
+                            dataRow["UsurperOID"] = altOID ;
+                            dataRow["UsurperName"] =  altName ;
                             double crossOverWeight = altIntersections[iAltUsurper].X;
                             dataRow["CrossOverWeight"] = criterion.GetPrimaryScaleWeightValuebyPv(scales, i, crossOverWeight, calcParms);
                         }
