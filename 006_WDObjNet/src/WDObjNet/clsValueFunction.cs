@@ -51,16 +51,14 @@ namespace WDObjNet
                         min = max;
                         max = scale.Min;
                     }
-                    int a = (int)this_slope;
-                    double RValue = (dblPV - min) / (max - min);
-                    return (RValue);
+                    return (dblPV - min) / (max - min);
                 }
                 else if (scale.ScaleType == ScalesType.eST_Verbal)
                 {
                     List<clsScaleOrdinal> Ordinals = scale.ScaleItems;
 
                     double min = 0;
-                    double max = (double)(scale.ScaleItems.Count - 1);
+                    double max = scale.ScaleItems.Count - 1;
                     clsScaleOrdinal orderind = Ordinals.Find(x => x.Item == strValue);
                     if (orderind == null)
                         return (0.5);
@@ -71,11 +69,9 @@ namespace WDObjNet
                     if (scale.Slope == this_slope)
                     {
                         min = max;
-                        max = (double)scale.Min;
+                        max = scale.Min;
                     }
-                    int a = (int)this_slope;
-                    double RValue = (dblPV - min) / (max - min);
-                    return (RValue);
+                    return (dblPV - min) / (max - min);
                 }
                 this.error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNotYetImplementedS1, "ValueFunctions for pairwise");
                 return gCONST.DEFAULT_DBL;
@@ -108,9 +104,8 @@ namespace WDObjNet
                     if (this_slope == SlopeValues.eSV_Negative)
                     {
                         dblmin = dblmax;
-                        dblmax = (double)numericscale.Min;
+                        dblmax = numericscale.Min;
                     }
-                    int a = (int)this_slope;
                     return (x * (dblmax - dblmin) + dblmin);
 
                 }
