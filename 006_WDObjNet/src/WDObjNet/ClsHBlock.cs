@@ -140,7 +140,7 @@ namespace WDObjNet
                 double dblMax = scale.ScaleItems.Count - 1;
                 clsScaleOrdinal foundOItem = scaleOrdinal.Find(x => x.Item == strValue);
                 if (foundOItem == null)
-                    return 0.5;
+                    return gCONST.PV_AVG;
 
                 scaleValue = Convert.ToDouble(foundOItem.Order, CultureInfo.InvariantCulture);
                 if (scale.Slope == SlopeValues.eSV_Negative)

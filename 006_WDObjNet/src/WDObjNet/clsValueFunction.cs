@@ -61,7 +61,7 @@ namespace WDObjNet
                     double max = scale.ScaleItems.Count - 1;
                     clsScaleOrdinal orderind = Ordinals.Find(x => x.Item == strValue);
                     if (orderind == null)
-                        return (0.5);
+                        return gCONST.PV_AVG;
                     dblPV = Convert.ToDouble(orderind.Order, CultureInfo.InvariantCulture);
                     SlopeValues this_slope = SlopeValues.eSV_Postive;
                     if (this.IsVFDefined) this_slope = this.VFSlope;
