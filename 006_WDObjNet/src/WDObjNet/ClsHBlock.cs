@@ -293,7 +293,7 @@ namespace WDObjNet
 
         public int GetFirstParent_HBLockID()
         {
-            int firstChildHbLockId = gCONST.NOT_FOUND_INT;
+            int firstParentHbLockId = gCONST.NOT_FOUND_INT;
 
             Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
             try
@@ -302,7 +302,7 @@ namespace WDObjNet
                 DataRow[] foundRows = ParentCriteria.Select(filter);
                 DataRow dr = foundRows[0];
                 bool result = int.TryParse(dr[XmltagParentHbIndex].ToString(),
-                    out firstChildHbLockId); // should be the first parent always
+                    out firstParentHbLockId); // should be the first parent always
             }
             catch (Exception exc)
             {
@@ -311,12 +311,12 @@ namespace WDObjNet
                 Console.Write("GetFirstParent_HBLockID: " + exc.Message);
             }
 
-            return firstChildHbLockId;
+            return firstParentHbLockId;
         }
 
         public bool CalculatePVs(enPreferenceTechnique preferanceTechnique, colScales allscales)
         {
-            string currentmodenum = MethodBase.GetCurrentMethod().Name;
+            string currentMethodName = MethodBase.GetCurrentMethod().Name;
             Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
             try
             {
@@ -338,7 +338,7 @@ namespace WDObjNet
                             ref dblWeightNumeric, ref strWeightVerbal);
                         if (ok == false)
                         {
-                            Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentmodenum,
+                            Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentMethodName,
                                 $"Failed to calculate verbal item value for {{HblockID, ChildHblockID) ({HbLockId}. {clsPri.ChildHbIndex})");
                             Console.Write(
                                 $"Failed to calculate verbal item value for {{HblockID, ChildHblockID) ({HbLockId}. {clsPri.ChildHbIndex})");
@@ -350,7 +350,7 @@ namespace WDObjNet
             }
             catch (Exception exceptionObj)
             {
-                Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentmodenum,
+                Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentMethodName,
                     "General Failure", exceptionObj.Message);
             }
 
@@ -365,7 +365,7 @@ namespace WDObjNet
         public string GetPrimaryScaleWeightValuebyPv(colScales allscales, int childCounter, double pv,
             ClsCalcParameters calcParms)
         {
-            string currentmodenum = "GetPrimaryScaleWeightValuebyPV";
+            string currentMethodName = "GetPrimaryScaleWeightValuebyPV";
             Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
             string strout = "NotYetSet";
             try
@@ -404,7 +404,7 @@ namespace WDObjNet
             }
             catch (Exception exceptionObj)
             {
-                Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentmodenum,
+                Error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercCalcPvFailedS2, currentMethodName,
                     $"Failed to calculate weight value value for {{HblockID, ChildHblockID) ({HbLockId}. {childCounter}).  Error: {exceptionObj.Message}");
             }
 
