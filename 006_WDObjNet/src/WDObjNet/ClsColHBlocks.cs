@@ -186,8 +186,7 @@ namespace WDObjNet
                     else
                         hblock.MiniAccWeight = 0;
                 }
-                Boolean OK = Walk_Hierarchy_Down_Set_AWs(rootHBlockId, hierarchy, preftechnique, useMiniAWs, rootHBlockId);
-                return OK;
+                return Walk_Hierarchy_Down_Set_AWs(rootHBlockId, hierarchy, preftechnique, useMiniAWs, rootHBlockId);
             }
             catch (Exception e)
             {

@@ -56,8 +56,7 @@ namespace WDObjNet
 
 
                 LevelID = XMLFunctions.xmlGet_IntbyToken(xmlLevel, "HLevelsCounter");
-                RECT objRect = new RECT(xmlLevel.SelectSingleNode("cdpRECT"));
-                LevelRect = objRect;
+                LevelRect = new RECT(xmlLevel.SelectSingleNode("cdpRECT"));
 
                 Name = xmlLevel.SelectSingleNode("Name").InnerText;
                 NoteHandle = XMLFunctions.xmlGet_IntbyToken(xmlLevel, "NoteHandle");
