@@ -145,8 +145,8 @@ namespace WDObjNet
                 ClsHBlock hcriterionRef = hblocks.GetCriterion(refLcHBlockId);
                 clsScale scaleRef = scales.GetScale(ScalesType.eST_Numeric, hcriterionRef.ScaleIndexNumeric);
 
-                ClsHBlock lev1TargetPack = hblocks.Walk_GetNonPhantomDescendant(hcriterionRef.HbLockId, hierarchy);
-                clsLLCriterion lcriterionTarget = llcriteria.GetLCriterion_ByLLIndex(lev1TargetPack.LlIndex);
+                ClsHBlock refDescendant = hblocks.Walk_GetNonPhantomDescendant(hcriterionRef.HbLockId, hierarchy);
+                clsLLCriterion lcriterionRef = llcriteria.GetLCriterion_ByLLIndex(refDescendant.LlIndex);
 
 
                 //remaining behaviour agnostic on level - it will never be called on bottom. 
@@ -165,7 +165,7 @@ namespace WDObjNet
 
                     ClsTradeOff t = new ClsTradeOff(
                                                     hcriterionRef,
-                                                    lcriterionTarget,
+                                                    lcriterionRef,
                                                     scaleRef, 
                             
                                                     phantomTarget,
