@@ -111,8 +111,7 @@ namespace CDPNet
 
         public List<EMDSParameter> RetrieveModelParameters()
         {
-            List<EMDSParameter> parameters = Engine.RetrieveModelParameters();
-            return parameters;
+            return Engine.RetrieveModelParameters();
         }
 
         #endregion
