@@ -82,8 +82,8 @@ namespace WDObjNet
                     }
                     else
                     {
-                        ClsHBlock h_clone = hblocks.Walk_GetNonPhantomAncestor(h.HbLockId, hierarchy);
-                        scale = scales.GetScale(ScalesType.eST_Numeric, h_clone.ScaleIndexNumeric);
+                        ClsHBlock nonPhantomAncestor = hblocks.Walk_GetNonPhantomAncestor(h.HbLockId, hierarchy);
+                        scale = scales.GetScale(ScalesType.eST_Numeric, nonPhantomAncestor.ScaleIndexNumeric);
                     }
                     AltCounter = 0;
                     for (; AltCounter < ll.AltCount; AltCounter++)
@@ -117,9 +117,9 @@ namespace WDObjNet
         public List<clsLLCriterion> GetList_LowestLevelCriteria()
         {
             this.error = CdpErrors.GetEmdsErrorInfo(EnCdpErrCodes.CercNoError);
-            List<clsLLCriterion> prodOffered = (from x in prvListLLCriteria where x.AltCount > 0 select x).ToList();
+            List<clsLLCriterion> criteriaWithAlternatives = (from x in prvListLLCriteria where x.AltCount > 0 select x).ToList();
             List<clsLLCriterion> returnList = new List<clsLLCriterion>();
-            if(prodOffered!=null)returnList.AddRange(prodOffered.OrderBy(x => x.LLIndex).ToList());
+            if(criteriaWithAlternatives!=null)returnList.AddRange(criteriaWithAlternatives.OrderBy(x => x.LLIndex).ToList());
             return returnList;
         }
 
