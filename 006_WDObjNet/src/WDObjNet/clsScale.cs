@@ -92,7 +92,7 @@ namespace WDObjNet
                 XmlNode xmlScaleItemsNode = xmlScalesNode.SelectSingleNode(xmltag_VerbalItem + "s");
                 int iCount = XMLFunctions.xmlGet_IntbyToken(xmlScaleItemsNode, xmltag_VerbalItemsCount);
 
-                XmlNodeList xmlL = (XmlNodeList)xmlScaleItemsNode.SelectNodes(xmltag_VerbalItem);
+                XmlNodeList xmlL = xmlScaleItemsNode.SelectNodes(xmltag_VerbalItem);
 
                 foreach (XmlNode n in xmlL)
                 {
