@@ -93,10 +93,10 @@ namespace WDObjNet
 
         public List<clsScale> GetList_Scales(ScalesType enScaleType)
         {
-            var xA = prvListScales.Where(x => x.ScaleType == enScaleType).ToList();
-            var yA = new List<clsScale>();
-            if (xA != null) yA.AddRange(xA.OrderBy(x => x.TypedIndex));
-            return yA;
+            var scalesOfType = prvListScales.Where(x => x.ScaleType == enScaleType).ToList();
+            var sortedScales = new List<clsScale>();
+            if (scalesOfType != null) sortedScales.AddRange(scalesOfType.OrderBy(x => x.TypedIndex));
+            return sortedScales;
         }
 
         private enum Rating_Factor
