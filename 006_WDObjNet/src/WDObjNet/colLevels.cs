@@ -26,7 +26,7 @@ namespace WDObjNet
             {
                 int iLevelCount = int.Parse(xmlLevelsNode.SelectSingleNode("HLevelsCount").InnerText);
 
-                XmlNodeList xmlL = (XmlNodeList)xmlLevelsNode.SelectNodes("//StoreHLevel");
+                XmlNodeList xmlL = xmlLevelsNode.SelectNodes("//StoreHLevel");
 
                 foreach (XmlNode n in xmlL)
                 {

@@ -32,7 +32,7 @@ namespace WDObjNet
 
                 Console.Write("XX1236 There are "+ iNoteCount.ToString() + " notes in the model file.");
 
-                XmlNodeList xmlL = (XmlNodeList)xmlNotesNode.SelectNodes("//CDPNote");
+                XmlNodeList xmlL = xmlNotesNode.SelectNodes("//CDPNote");
 
                 foreach (XmlNode n in xmlL)
                 {
