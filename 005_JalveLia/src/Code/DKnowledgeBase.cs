@@ -212,7 +212,7 @@ namespace NetWeaver2.Engine
         {
             bool result = false;
             aJoin.Init(this);
-            if ((object)aJoin.masterTable != (object)aJoin.slaveTable &&
+            if (aJoin.masterTable != aJoin.slaveTable &&
                 aJoin.masterTable != null &&
                 aJoin.slaveTable != null &&
                 aJoin.slaveTable.AddJoin(aJoin) == true)
@@ -2079,7 +2079,7 @@ namespace NetWeaver2.Engine
                         
                         aNode.ReadBin(stream);
 
-                        TNW_Callbacks.UpdateStatus((double)i / (double)topicsCount);
+                        TNW_Callbacks.UpdateStatus((double)i / topicsCount);
                     }
                 }
                 finally
@@ -2186,7 +2186,7 @@ namespace NetWeaver2.Engine
                 foreach (DSimpleVarNode v in fVars)
                 {
                     TDbLinkInfo info = v.DbLink;
-                    if (info == null || (object)info.table != (object)aTable)
+                    if (info == null || info.table != aTable)
                         continue;
                     info.table = null;
                 }
@@ -2204,7 +2204,7 @@ namespace NetWeaver2.Engine
             for (int i = DbTableCount() - 1; i >= 0; i--)
             {
                 TDbTableInfo dbi = fDbTables[i];
-                if ((object)dbi.DB == (object)aDB)
+                if (dbi.DB == aDB)
                     RemoveDbTable(dbi);
             }
 
@@ -2224,7 +2224,7 @@ namespace NetWeaver2.Engine
             for (int i = DbTableJoinCount() - 1; i >= 0; i--)
             {
                 TDbTableJoinInfo join = GetDbTableJoin(i);
-                if ((object)aTable == (object)join.masterTable || (object)aTable == (object)join.slaveTable)
+                if (aTable == join.masterTable || aTable == join.slaveTable)
                     RemoveDbTableJoin(join);
             }
 
@@ -2869,7 +2869,7 @@ namespace NetWeaver2.Engine
 
                     stream.WriteInt(tsLst[length2].ID);
                     tsLst[length2].WriteBin(ref stream);
-                    TNW_Callbacks.UpdateStatus((double)length2 / (double)recordCount);
+                    TNW_Callbacks.UpdateStatus((double)length2 / recordCount);
                 }
 
                 stream.WriteInt(1);

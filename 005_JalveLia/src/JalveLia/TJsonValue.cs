@@ -819,7 +819,7 @@ namespace JalveLia.Types
     private void SetAsInteger(int aValue)
     {
       Clear();
-      fValueX = (int)aValue;
+      fValueX = aValue;
       fValueType = TJsonValueTypes.jvNumber;
     }
 

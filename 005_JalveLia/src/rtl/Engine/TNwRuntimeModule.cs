@@ -4091,7 +4091,7 @@ public class TNwRuntimeModule : TNwRuntimeBossObject
                         if (items == null) continue;
 
                         foreach (var item in items)
-                            if ((item as TNwRuntimeDataItem).propTopic.AsTopic == varNode)
+                            if (item.propTopic.AsTopic == varNode)
                             {
                                 section.Items.Add(item);
                                 changed = true;
