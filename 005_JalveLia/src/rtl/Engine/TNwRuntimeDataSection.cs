@@ -61,8 +61,8 @@ namespace NetWeaver2.Engine
 			int                numChoices;
 			List<string>       lst = new List<string>();
 
-			int endVar1 = ItemCount()-1;
-			for(int i = 0;i<=endVar1;i++)
+			int lastItemIndex = ItemCount()-1;
+			for(int i = 0;i<=lastItemIndex;i++)
 			{   dataItem = Items[i] as TNwRuntimeDataItem;
 				node     = dataItem.propTopic.AsTopic as DVarNode;
 				choice   = node.GetValue();
@@ -75,8 +75,8 @@ namespace NetWeaver2.Engine
 					      {	lst.Add("<option SELECTED value=\"" + choiceStr + "\">" + choiceStr + "</option>");
 					      }
 					   lst.Add("<option></option>");
-					   int endVar3 = numChoices-1;
-					   for(int j = 0;j<=endVar3;j++)
+					   int lastChoiceIndex = numChoices-1;
+					   for(int j = 0;j<=lastChoiceIndex;j++)
 					   {   choice = node.GetChoice(j);
 						   str = TLannenoStringUtils.HtmlEncode(choice.AsString(), false);
 						   string ch = TLannenoStringUtils.HtmlEncode(choice.AsStringWithHint(), false);
@@ -156,8 +156,8 @@ namespace NetWeaver2.Engine
 			Array.Resize(ref status, _return);
 
 			int itemCount = _return;
-			int endVar3 = _return-1;
-			for(int i = 0;i<=endVar3;i++)
+			int lastItemIndex = _return-1;
+			for(int i = 0;i<=lastItemIndex;i++)
 			{   TNwRuntimeDataItem item; DBossNode node;
 
 				item = Items[i] as TNwRuntimeDataItem;

@@ -46,10 +46,10 @@ namespace NetWeaver2.Engine
 
         public void CollectDataNeeds(DBossNodeList list)
         {
-            TNwRuntimeProperty xx = propTopic;
-            if (xx != null)
+            TNwRuntimeProperty topicProperty = propTopic;
+            if (topicProperty != null)
             {
-                if (xx.AsTopic != null)
+                if (topicProperty.AsTopic != null)
                 {
                     if (propTopic.AsTopic.ClassID() != NW_NodeCodes.__SVAR)
                     {
