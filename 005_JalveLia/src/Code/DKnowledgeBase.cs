@@ -1918,16 +1918,16 @@ namespace NetWeaver2.Engine
         /// <summary>
         /// Reads a binary file from a stream.
         /// </summary>
-        /// <param name="tststream">Incoming stream.</param>
-        public override void ReadBin(Stream tststream)
+        /// <param name="inputStream">Incoming stream.</param>
+        public override void ReadBin(Stream inputStream)
         {
             DSession.GReading = true;
 
             DBossNode aNode;
             int length;
             MemoryStream stream = new MemoryStream();
-            long startPos = tststream.CanSeek ? tststream.Position : -1;
-            tststream.CopyTo(stream);
+            long startPos = inputStream.CanSeek ? inputStream.Position : -1;
+            inputStream.CopyTo(stream);
 
             stream.Position = (0);
 
@@ -2099,7 +2099,7 @@ namespace NetWeaver2.Engine
             {
                 DSession.GReading = false;
                 DSession.RemoveStream(stream);
-                if (startPos >= 0) tststream.Position = startPos + stream.Position;
+                if (startPos >= 0) inputStream.Position = startPos + stream.Position;
 
                 fDirty = false;
             }
