@@ -124,7 +124,7 @@ namespace EmdsForArcGisPro3
 
         #endregion
 
-        #region CDP prioritization (EmdsMainView.xaml.cs)
+        #region CDP prioritization (EmdsMainView.Prioritization.cs)
 
         private CreateNewPrioritization CreatePaWizard(int levelID, string inputTableName, string resultsTableName, string primaryKeyName)
         {
@@ -263,7 +263,7 @@ namespace EmdsForArcGisPro3
 
         #endregion
 
-        #region NetWeaver analysis (Emds_Plus_Pro/EmdsMainView.xaml.cs)
+        #region NetWeaver analysis (EmdsMainView.NetWeaver.cs)
 
         private static (string, FeatureLayer, RasterLayer) FindLayersByTableName(string tableName)
         {

@@ -17,7 +17,7 @@ using MessageBox = System.Windows.MessageBox;
 namespace EmdsForArcGisPro3
 {
     /// <summary>
-    /// The portfolio task, through the Portfolio*Scope steps of EmdsMainView.2.xaml.cs.
+    /// The portfolio task, through the Portfolio*Scope steps of EmdsMainView.MapScopes.cs.
     /// </summary>
     public partial class EmdsMainView : UserControl
     {

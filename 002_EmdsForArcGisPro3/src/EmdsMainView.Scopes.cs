@@ -6,7 +6,7 @@ using ArcGIS.Desktop.Mapping;
 namespace EmdsForArcGisPro3
 {
     /// <summary>
-    /// The fields of the closure scopes of EmdsMainView.2.xaml.cs: a NetWeaver level, its task, node, topic item and layer.
+    /// The fields of the closure scopes of EmdsMainView.MapScopes.cs: a NetWeaver level, its task, node, topic item and layer.
     /// </summary>
     public partial class EmdsMainView : UserControl
     {

@@ -79,7 +79,7 @@ public class EMDSDataContext : DbContext
 
 #region Data Models
 
-#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
+#if INLINE_ENTITIES // the entity files beside this one hold these classes
 public class ProjectTableLookup
 {
     public Guid ID { get; set; }
@@ -230,7 +230,7 @@ public class AppSetting
     public string EmdsProjectTree { get; set; }
 }
 
-#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
+#if INLINE_ENTITIES // the entity files beside this one hold these classes
 public class TaskDetails
 {
     public Guid Id { get; set; }
@@ -276,7 +276,7 @@ public class Alias
     public Guid TaskDetailId { get; set; }
 }
 
-#if INLINE_ENTITIES // the entity files under EmdsForArcGisPro/ and Emds4ProForm/ hold these classes
+#if INLINE_ENTITIES // the entity files beside this one hold these classes
 public class MetadataCDP
 {
     public Guid Id { get; set; }
