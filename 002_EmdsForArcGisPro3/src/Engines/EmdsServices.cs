@@ -3,7 +3,6 @@ using EmdsForArcGisPro3.DatabaseServices;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using EmdsForArcGisPro3;
@@ -15,8 +14,6 @@ namespace EmdsForArcGisPro3.Engines
         #region Public Functions
         public static async Task<Dictionary<string, object>> RetrieveXmlTreeAsync(string modelFileName)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             EmdsNwProcessor nwProcessor = new EmdsNwProcessor();
@@ -34,8 +31,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> SaveAssessmentCommentsAsync(Guid projectId, Guid spatialReferenceId, string comments)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -52,9 +47,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public Task<Dictionary<string, object>> SaveEmdsProjectCommentsAsync(Guid projectId, string comments)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
-
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -98,8 +90,6 @@ namespace EmdsForArcGisPro3.Engines
              string taskStepsPerfomed,
              string engineType)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -121,8 +111,6 @@ namespace EmdsForArcGisPro3.Engines
             string originalSourceTablesDbTypes, string originalRasterSourceFileNames, string originalRasterSourceTableNames,
             string rasterOverlayName, string comments, string misc)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -167,8 +155,6 @@ namespace EmdsForArcGisPro3.Engines
                 string engineType,
                 Guid parentId)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -187,8 +173,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public Dictionary<string, object> SaveTable(Geodatabase databaseName, string resultsTableName, DataTable tblData)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -205,8 +189,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> SaveTaskCommentsAsync(Guid projectId, Guid spatialReferenceId, Guid provenanceOffset, Guid workflowTaskId, string comments)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -267,8 +249,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             try
             {
                 IProgress<string> reporter = new Progress<string>();
@@ -285,8 +265,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             try
             {
                 response = await DataProcessor.SynchronizeToArcMap(projectId).ConfigureAwait(false);
@@ -302,8 +280,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> UpdateAppSettingsAsync(string versionId, bool downloadDevEdition, bool downloadMajorEditions,
             string defaultProjectDirectory, string generalSymbology, string misc, string ProjectTree)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -321,8 +297,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> UpdateAssessmentStatusAsync(Guid projectId, Guid spatialReferenceId, bool isDeleted)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
             {
@@ -339,8 +313,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> UpdateEmdsProjectTocAsync(Guid projectId, string toc, string layerInformation)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -359,8 +331,6 @@ namespace EmdsForArcGisPro3.Engines
             string fullPath, bool updateShortName, bool updatePath, bool isSpatialite, bool isSqlExpress, bool isSqlLocalDb,
             string userName, string password, string serverName)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
             {
@@ -385,8 +355,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> UpdateProjectStatusAsync(Guid projectId, bool isDeleted)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -403,8 +371,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> UpdateProjectTreeAsync(string tree)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -421,8 +387,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> SaveLayerInformationForEmdsItemAsync(Guid projectId, Guid emdsItemId, string layerName, bool isTask, bool isAssessment)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -439,8 +403,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> RetrieveLayerInformationForEmdsItemAsync(Guid projectId, Guid emdsItemId)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -457,8 +419,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> UpdateTaskStatusAsync(Guid projectId, Guid? spatialReferenceId, Guid? provenanceOffset, Guid? workflowDetailOffset, bool isDeleted)
         {
-            StackTrace stackTrace = new StackTrace(true);
-            stackTrace.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
