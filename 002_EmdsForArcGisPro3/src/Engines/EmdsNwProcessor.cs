@@ -71,8 +71,6 @@ namespace EmdsForArcGisPro3.Engines
 
         ~EmdsNwProcessor()
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
             try
             {
                 AppendToLog("EMDSNwProcessor in :   - Attempting to stop database instance");
@@ -997,8 +995,6 @@ namespace EmdsForArcGisPro3.Engines
             List<string> actualNewColumnNames, string[] spltArgs2, string[] finalTally, DataSet dsOutput, string pKey,
             IProgress<string> progress, DataTable currentDt, string inputDataSet = "", bool IsRaster = false)
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
             AppendToLog("EMDSNwProcessor in :  " + DateTime.Now.ToLongTimeString() + " - start calculate netweaver");
             EMDSParameters actualInputParameters = [];
 
@@ -1150,8 +1146,6 @@ namespace EmdsForArcGisPro3.Engines
             List<string> newColumnNames, List<string> actualNewColumnNames, List<string> nodeMappings, List<string> ignoredNodes,
             List<string> forceFalse, List<string> forceTrue, List<string> forceUndetermined, string levelId, string pKey, IProgress<string> progress)
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
             AppendToLog("EMDSNwProcessor in :  " + DateTime.Now.ToLongTimeString() + " - start calculate netweaver");
             dataQuality ??= new DataTable();
 
@@ -1471,9 +1465,6 @@ namespace EmdsForArcGisPro3.Engines
             string tablePrefix, Geodatabase databaseName,
             IProgress<string> progress)
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
-
             //deserialice inputtable
             List<string> uniqueTopics = [];
             var tTopicsArgs = new[] { "---" };
@@ -1831,8 +1822,6 @@ namespace EmdsForArcGisPro3.Engines
 
         private void GatherListChildren(int ParentId, dynamic node, ref List<NetWeaverTreeViewItem> fullTree)
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
             try
             {
                 DBossNodeList nodeList = new DBossNodeList();
@@ -1879,8 +1868,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         private static XmlElement GatherChildren(ref XmlElement currentNode, dynamic node, ref XmlDocument xmlDoc)
         {
-            StackTrace st = new StackTrace(0, true);
-            st.GetFrame(0);
             try
             {
                 DBossNodeList nodeList = new DBossNodeList();

@@ -23,9 +23,6 @@ public partial class EmdsServices
     /// <param name="connectionString">String representation of the connection to initialize DB process</param>
     public async Task<Dictionary<string, string>> InitDbAsync(string connectionString, string status, string emdsAdminDirectory)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
@@ -44,8 +41,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> InitializeCdpAsync(Guid projectId, string fileName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -74,8 +69,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveNetWeaverTopicsAsync(string modelName, bool useIgnores, string currentGoal)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var nwProcessor = new EmdsNwProcessor();
 
@@ -94,8 +87,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, string>> LoadNetweaverTopicsAsync(string modelName, bool returnList)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var nwProcessor = new EmdsNwProcessor();
 
@@ -121,9 +112,6 @@ public partial class EmdsServices
     string fundingCategoryFieldName, string costFieldName, string priortizationFieldName, double overallBudgetLimit, Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskId,
     string portfolioName, string portfolioDescription, string benefitsUnits, string costUnits, bool isCost, bool isBenefit, bool isCostBenefit, bool isPrioritization, bool isPrioritizationCost, bool isAscending)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         AppendToLog("Server Side - inside lpa process portfolio in emds server service" + Environment.NewLine);
 
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -168,9 +156,6 @@ public partial class EmdsServices
         string portfolioDescription, string benefitsUnits, string costUnits, bool isCost, bool isBenefit,
         bool isCostBenefit, bool isPrioritization, bool isPrioritizationCost, bool isAscending)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         AppendToLog("Server Side - inside lpa process portfolio in emds server service" + Environment.NewLine);
 
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -204,9 +189,6 @@ public partial class EmdsServices
         string portfolioName, string portfolioDescription, string benefitsUnits, string costUnits, bool isCost, bool isBenefit, bool isCostBenefit, bool isAscending,
         string funding, string silos)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var lpaProcessor = new EmdsPortfolioProcessor();
 
@@ -256,9 +238,6 @@ public partial class EmdsServices
                     string newSqliteDatabaseName,
                     string destinationMxd)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -287,9 +266,6 @@ public partial class EmdsServices
 
     public async Task<Dictionary<string, string>> OpenProjectAsync(Guid projectId)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
@@ -363,8 +339,6 @@ public partial class EmdsServices
     //CDP methods
     public static async Task<Dictionary<string, object>> RecalculateCdpAsync(string prioritizationName, string cdpModelFileName, DataTable inputTable, int levelId, string fieldMappingString, Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskId)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
         try
@@ -384,8 +358,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RemoveCdpInstanceFromCacheAsync(Guid projectId, string fileName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -405,8 +377,6 @@ public partial class EmdsServices
 
     public Task<Dictionary<string, object>> RenameTableAsync(Geodatabase databaseName, string originalTableName, string newTableName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         try
@@ -424,9 +394,6 @@ public partial class EmdsServices
  
     public async Task<Dictionary<string, string>> RetrieveAliasTableByNumbersAsync(Guid projectId, Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId, bool isInput)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -445,9 +412,6 @@ public partial class EmdsServices
 
     public async Task<Dictionary<string, string>> RetrieveAppSettingsAsync()
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -468,9 +432,6 @@ public partial class EmdsServices
 
     public async Task<Dictionary<string, object>> RetrieveAssessmentCommentsAsync(Guid projectId, Guid spatialReferenceId, bool showAllInformation)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -489,8 +450,6 @@ public partial class EmdsServices
 
     public Task<Dictionary<string, object>> RetrieveAssessmentNameFromIdAsync(Guid projectId, Guid spatialReferenceId)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -521,8 +480,6 @@ public partial class EmdsServices
 
     public async Task<Dictionary<string, object>> RetrieveAssessmentOverlayNameAsync(Guid projectId, Guid spatialReferenceId, Geodatabase databaseName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         DataProcessor = new EmdsDataProcessor();
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -550,9 +507,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveCDPAllCriteriaAsync(Guid projectId, int levelId, bool suppressPhantoms, string modelFileName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -575,9 +529,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveCDPHierarchyNoteAsync(Guid projectId, string filename)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -600,9 +551,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveCDPLevelsAsync(Guid projectId, string filename)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -625,9 +573,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveCDPLowestCriteriaAsync(Guid projectId, string filename)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
-
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var cdpProcessor = new EmdsCdpProcessor();
 
@@ -660,8 +605,6 @@ public partial class EmdsServices
 
     public static async Task<Dictionary<string, object>> RetrieveCDPMetadataByNumbersAsync(Guid projectId, Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId, string modelFileName)
     {
-        var st = new StackTrace(0, true);
-        var frame = st.GetFrame(0);
         var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         var results = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

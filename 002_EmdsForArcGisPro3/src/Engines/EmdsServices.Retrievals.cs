@@ -18,8 +18,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public static async Task<Dictionary<string, object>> RetrieveCDPModelAsync(Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskOffset, string modelFileName, bool updateMe)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             EmdsCdpProcessor cdpProcessor = new EmdsCdpProcessor();
             try
@@ -46,8 +44,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static async Task<Dictionary<string, object>> RetrieveCDPRulesAsync(Guid projectId, string filename)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             EmdsCdpProcessor cdpProcessor = new EmdsCdpProcessor();
             try
@@ -69,8 +65,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static Dictionary<string, object> RetrieveCDPSensitivityAsync(string prioritizationName, DataTable inputTable, int levelId, string fieldMappingString, Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskId, int targetId, string modelFileName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             EmdsCdpProcessor cdpProcessor = new EmdsCdpProcessor();
             try
@@ -91,8 +85,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static Dictionary<string, object> RetrieveCDPTradeOffsAsync(string prioritizationName, DataTable inputTable, int levelId, string fieldMappingString, Guid projectId, Guid spatialReferenceId, Guid provenanceId, Guid workflowTaskId, int targetId, string modelFileName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             EmdsCdpProcessor cdpProcessor = new EmdsCdpProcessor();
             try
@@ -113,8 +105,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static async Task<Dictionary<string, object>> RetrieveCDPWeightsAsync(Guid projectId, string filename)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             EmdsCdpProcessor cdpProcessor = new EmdsCdpProcessor();
             try
@@ -131,8 +121,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public Dictionary<string, object> RetrieveDataRecordByObjectId(Geodatabase databaseName, string tableName, int objectId)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -148,8 +136,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> RetrieveEmdsProjectCommentsAsync(Guid projectId, bool showAllInformation)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -166,8 +152,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, object>> RetrieveEmdsProjectMetadataAsync(Guid projectId)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -185,8 +169,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> RetrieveEngineTypeAsync(Guid projectId, Guid spatialReferenceId,
             Guid provenanceId, Guid workflowTaskId)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -205,8 +187,6 @@ namespace EmdsForArcGisPro3.Engines
        
         public async Task<Dictionary<string, object>> RetrieveKnowledgeBaseAsync(Guid projectId, Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -225,8 +205,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             try
             {
                 response = await DataProcessor.RetrieveLayers(projectId, spatialReferenceId, provenanceId, workflowTaskId).ConfigureAwait(false);
@@ -243,8 +221,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             try
             {
                 response = await DataProcessor.RetrieveListOfCDPPrioritizations(projectId).ConfigureAwait(false);
@@ -261,8 +237,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> GenerateAssessment(Guid projectId, Geodatabase databaseName, string[] layerNames
             , string[] layerOperations, string overlayName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -280,8 +254,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> RetrieveLookupTableLongNameFromShortNameAsync(string shortTableName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -299,8 +271,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> RetrieveLookupTableShortNameFromLongNameAsync(string longTableName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -319,8 +289,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> RetrieveMiscFieldByNumbersAsync(Guid projectId, Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -336,8 +304,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static async Task<Dictionary<string, string>> RetrieveNetweaverVarsAsync(string modelFileName, string topics)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             EmdsNwProcessor nwProcessor = new EmdsNwProcessor();
             try
@@ -354,8 +320,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public async Task<Dictionary<string, string>> RetrieveProjectListAsync()
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
@@ -386,8 +350,6 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static async Task<Dictionary<string, object>> RetrieveSmileModelParametersAsync(string filename)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             EmdsSmileProcessor smileProcessor = new EmdsSmileProcessor();
             var response = new Dictionary<string, string>();
             var actualResponse = new Dictionary<string, object>();
@@ -412,8 +374,6 @@ namespace EmdsForArcGisPro3.Engines
             string tableName, string sortColumn, string whereClause, bool getInputTable, int startRow,
             int endRow, bool returnShape)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -432,8 +392,6 @@ namespace EmdsForArcGisPro3.Engines
             Guid projectId, Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId,
                 string sortColumn, string whereClause, bool getInputTable, bool returnShape, bool returnShapeAsWkt, Geodatabase geodatabase)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -454,8 +412,6 @@ namespace EmdsForArcGisPro3.Engines
             , Guid? spatialReferenceId, Guid? provenanceId, Guid? workflowTaskId
             , string sortColumn, string whereClause, bool getInputTable, bool returnShape)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -476,9 +432,6 @@ namespace EmdsForArcGisPro3.Engines
             bool isSpatialLite, bool isSqlLocalDb, string username, string password, string servername, long startRow, long endRow, Boolean return1Row
             , Boolean sort, string sortBy, string customWhereClause)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
-
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -504,8 +457,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> RetrieveTableSchema(Geodatabase databaseName,
             string tableName)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -522,8 +473,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> RetrieveTaskCommentsAsync(Guid projectId, Guid spatialReferenceId,
             Guid provenanceId, Guid workflowDetailOffset, bool showAllInformation)
         {
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             try
@@ -544,8 +493,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new EmdsDataProcessor();
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            var st = new StackTrace(0, true);
-            StackFrame frame = st.GetFrame(0);
             try
             {
                 Reporter reporter = new Progress<string>();

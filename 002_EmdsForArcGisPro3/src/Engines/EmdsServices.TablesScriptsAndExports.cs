@@ -17,9 +17,6 @@ namespace EmdsForArcGisPro3.Engines
             int levelId, string scenarioName, Guid? parentTaskOid, string tablePrefix,
             Geodatabase databaseName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             var nwProcessor = new EmdsNwProcessor();
@@ -47,9 +44,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public Dictionary<string, object> RetrieveListOfTasksAndParentsPerAssessment(string projectOid, string assessmentOid)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             try
@@ -66,9 +60,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> RetrieveListOfTasksAndParentsPerAssessmentAsync(string projectOid, string assessmentOid)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor ??= new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -99,9 +90,6 @@ namespace EmdsForArcGisPro3.Engines
             String outputTableName, String modelFileName, String aliasString, String changesToMake,
             string uTopics, int levelId)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             var nwProcessor = new EmdsNwProcessor();
@@ -131,9 +119,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> CreateLpaViewAsync(Geodatabase databaseName,
             string outputViewName, string inputTableName, string dtResultsTable)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -156,9 +141,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> CreateUpdatedInputTable(Geodatabase databaseName,
             string tableName, string analysisname, string scenarionname)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -180,9 +162,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> DeleteProjectAsync(Guid projectId)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -205,9 +184,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> DeleteProjectAssessmentsAsync(Guid projectId, Guid assessmentOid)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -231,9 +207,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> DeleteTablesBasedOnList(Geodatabase databaseName,
             string baseTablesNamesToDelete)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -255,9 +228,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> FixTableNames(Geodatabase databaseName,
             string currentTableName, string newTableName, bool needTemp)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -269,9 +239,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> UpdatePortfolioYearField(Geodatabase databaseName,
             string masterPortfolioName, string tick, string tableName, string aliasName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -284,9 +251,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public Dictionary<string, object> DeleteTableIfExists(Geodatabase databaseName, string tableName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -298,9 +262,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> CopyPortfolioAndAddYearField(Geodatabase databaseName,
             string tableName, string aliasName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -316,9 +277,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> CopyOverlayTableRemovingRows(Geodatabase databaseName,
             string tableName, string tableNameWithInfoToRemove, string tableWithBlockIds)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
@@ -333,9 +291,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> ExecutePythonScriptAsync(string scriptText,
             string scriptFileName, string parameters, string versionType)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -358,9 +313,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> ExecuteRScript(Geodatabase databaseName,
             string projectName, string scriptText, string scriptFileName, string parameters)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -385,8 +337,6 @@ namespace EmdsForArcGisPro3.Engines
 
             var processor = new EmdsSmileProcessor();
 
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
 
             try
             {
@@ -408,9 +358,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> CalculateShapeSectionsForNetCDFFileAsync(string fileName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -431,9 +378,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> ReturnDimensionsForNetCDFFileAsync(string fileName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -457,9 +401,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> RetrieveRasterTableFieldsAsync(string tableName,
             Geodatabase databaseName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -486,9 +427,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> GenerateRasterAssessmentTable(string fileNames,
             DataTable inputTable, string tableName)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -512,9 +450,6 @@ namespace EmdsForArcGisPro3.Engines
         public async Task<Dictionary<string, object>> ReturnDataFromNetCDFFileAsync(string fileName,
             int startX, int startY, int shapeX, int shapeY)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -538,9 +473,6 @@ namespace EmdsForArcGisPro3.Engines
         public Dictionary<string, object> ExecuteSqlScript(String databaseName, String projectName,
             String scriptText, String parameters)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -563,9 +495,6 @@ namespace EmdsForArcGisPro3.Engines
             Geodatabase databaseName, String workflowFileName, String workflowName,
             String activitiesNames, String inputParameters, String outputParameters)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -591,8 +520,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
 
             var cdpServices = new EmdsCdpProcessor();
 
@@ -622,8 +549,6 @@ namespace EmdsForArcGisPro3.Engines
         {
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
 
             IProgress<string> reporter = new Progress<string>();
 
@@ -654,8 +579,6 @@ namespace EmdsForArcGisPro3.Engines
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
 
             try
             {
@@ -684,8 +607,6 @@ namespace EmdsForArcGisPro3.Engines
 
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
 
             try
             {
@@ -710,9 +631,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public static async Task<Dictionary<string, object>> GetLpaQuestionsAsync(string filename)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             var lpaProcessor = new EmdsLpaProcessor();
@@ -740,9 +658,6 @@ namespace EmdsForArcGisPro3.Engines
 
             if (inputFile.Contains(".zip"))
             {
-                StackTrace st = new StackTrace(true);
-                _ = st.GetFrame(0)!;
-
                 DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
                 try
@@ -767,9 +682,6 @@ namespace EmdsForArcGisPro3.Engines
 
         public async Task<Dictionary<string, object>> InitClientConnectionAsync(string sourceApp, string uniqueId)
         {
-            StackTrace st = new StackTrace(true);
-            _ = st.GetFrame(0)!;
-
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
             var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
