@@ -161,9 +161,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 try { UpdateInformation($"Number of records to process = {totalCount}. --- 20"); } catch (Exception se) { Debug.WriteLine(se.Message); }
 
             }
-            Dictionary<string, object> response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-            return response;
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
         public Task<Dictionary<string, object>> RetrieveRasterTableFieldsAsync(string TableName, ArcGIS.Core.Data.Geodatabase DatabaseName, IProgress<string> progress)

@@ -535,8 +535,7 @@ public partial class EmdsDataProcessor
     {
         IProgress<string> progress = new Progress<string>();
 
-        var returnShapeType = SqliteSupportServices.ShapeNameAsync(DatabaseName, TableName, progress).Result;
-        return returnShapeType;
+        return SqliteSupportServices.ShapeNameAsync(DatabaseName, TableName, progress).Result;
     }
 
     /// <summary>
@@ -548,8 +547,7 @@ public partial class EmdsDataProcessor
     {
         IProgress<string> progress = new Progress<string>();
 
-        var returnShapeType = SqliteSupportServices.ShapeTypeAsync(DatabaseName, TableName, progress).Result;
-        return returnShapeType;
+        return SqliteSupportServices.ShapeTypeAsync(DatabaseName, TableName, progress).Result;
     }
 
     /// <summary>

@@ -134,8 +134,7 @@ public partial class EmdsDataProcessor
 
     private static string GenerateShortName(int currentOffset)
     {
-        string shortName = $"tbl{Convert.ToString(currentOffset, CultureInfo.CurrentCulture)}";
-        return shortName;
+        return $"tbl{Convert.ToString(currentOffset, CultureInfo.CurrentCulture)}";
     }
 
 #if !ARCGISPRO

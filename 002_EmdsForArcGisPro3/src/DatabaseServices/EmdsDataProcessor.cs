@@ -120,8 +120,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
         public async Task<Dictionary<string, object>> ExportToExcel(Guid projectId, string spatialReferenceID, string provenanceId, string workflowTaskId, string FileName, bool SingleFile, bool SingleSpreadSheet, IProgress<string> progress)
         {
-            var response = new Dictionary<string, object>();
-            return response;
+            return new Dictionary<string, object>();
         }
 
         public async Task<Dictionary<string, object>> ExportProjectAsync(Guid projectId, string destinationPath, string exportFileName, bool exportTemplates, bool exportModels, IProgress<string> progress)

@@ -1520,9 +1520,7 @@ public partial class EmdsCdpProcessor
             WDObjectLibrary = new CDPNet.WdObjectLibrary(filename)
 
         };
-        string rules = selectedItem.WDObjectLibrary.Engine.HierarchyNote;
-
-        return rules;
+        return selectedItem.WDObjectLibrary.Engine.HierarchyNote;
     }
 
     /// <summary>

@@ -609,15 +609,13 @@ namespace EmdsForArcGisPro3.Engines
                 }
             }
             AppendToLog("EMDSNwProcessor in :   - Finished Retrieve goals");
-            var dict = new Dictionary<string, object> { { "topics", string.Join("---", otherNodesNames) } };
-            return dict;
+            return new Dictionary<string, object> { { "topics", string.Join("---", otherNodesNames) } };
 
         }
 
         public static string ReturnRequestString(string requestString, IProgress<string> progress)
         {
-            string retString = string.Empty;
-            return retString;
+            return string.Empty;
         }
 
         public static DataTable ConvertXmlStringToDataTable(string s, IProgress<string> progress)
@@ -1455,9 +1453,7 @@ namespace EmdsForArcGisPro3.Engines
             string OutputTableName, string modelFileName, string aliasString, string ChangesToMake, string uTopics, int levelId,
             IProgress<string> progress)
         {
-            Dictionary<string, object> responses = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-            return responses;
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
         public async Task<Dictionary<string, object>> CalculateSubsetNetweaverAsync(string aliasString, string modelName, string modelFileName, Guid projectId,
@@ -1627,8 +1623,7 @@ namespace EmdsForArcGisPro3.Engines
             if (progress != null)
                 UpdateInformation("Done --- 100");
             
-            var dictionary = new Dictionary<string, object> { { "Results", isSuccessful } };
-            return dictionary;
+            return new Dictionary<string, object> { { "Results", isSuccessful } };
         }
 
         public async Task<Dictionary<string, string>> LoadNetWeaverTopicsAsync(string modelName, bool returnList, IProgress<string> progress)
@@ -1728,8 +1723,7 @@ namespace EmdsForArcGisPro3.Engines
 
         private int GenerateUniqueId()
         {
-            int returnInt = _idCounter++;
-            return returnInt;
+            return _idCounter++;
         }
 
         public async Task<Dictionary<string, string>> RetrieveNetweaverVarsAsync(string modelFileName, string topics, IProgress<string> progress)
@@ -1753,8 +1747,7 @@ namespace EmdsForArcGisPro3.Engines
                 Debug.WriteLine(ex.Message);
             }
 
-            var vars = new Dictionary<string, string> { { "Vars", endstring.Length >= 3 ? endstring.Remove(endstring.Length - 3) : endstring } };
-            return vars;
+            return new Dictionary<string, string> { { "Vars", endstring.Length >= 3 ? endstring.Remove(endstring.Length - 3) : endstring } };
         }
 
         public static XmlDocument RetrieveXmlTreeActual(string modelFileName, IProgress<string> progress)

@@ -148,8 +148,7 @@ public partial class EmdsServices
     public static Dictionary<string, object> AddSmileMetadata(string modelFileName, string descriptions,
         string answerTableNames, string symbology, string comments, string misc)
     {
-        var response = new Dictionary<string, object>();
-        return response;
+        return new Dictionary<string, object>();
     }
 
     public async Task<Dictionary<string, object>> AddCDPMetadataAsync(Guid projectId, Guid spatialReferenceId,

@@ -230,9 +230,7 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
-            var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-            return response;
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
 
@@ -253,9 +251,7 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
-            var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-
-            return response;
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
 
@@ -279,12 +275,10 @@ namespace EmdsForArcGisPro3.Engines
         {
             DataProcessor = new DatabaseServices.EmdsDataProcessor();
 
-            var response = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 { "NewOverlayName", "somethingelse" }
             };
-
-            return response;
         }
 
 

@@ -349,9 +349,7 @@ namespace EmdsForArcGisPro3.Engines
         {
 
             IProgress<string> reporter = new Progress<string>();
-            Dictionary<string, object> results = await EmdsDataProcessor.UpdateDataIntoSqliteTableAsync(dt, tableName, databaseName, reporter, isNetweaver, isCdp, isLpa, isSmile).ConfigureAwait(false);
-
-            return results;
+            return await EmdsDataProcessor.UpdateDataIntoSqliteTableAsync(dt, tableName, databaseName, reporter, isNetweaver, isCdp, isLpa, isSmile).ConfigureAwait(false);
         }
         public async Task<Dictionary<string, object>> UpdateProjectStatusAsync(Guid projectId, bool isDeleted)
         {
@@ -475,11 +473,10 @@ namespace EmdsForArcGisPro3.Engines
         }
         public static Dictionary<string, object> CompareTaskPaths(Guid projectId, Guid firstTaskId, Guid secondTaskId, bool compareEntireTaskPath)
         {
-            Dictionary<string, object> results = new Dictionary<string, object>()
+            return new Dictionary<string, object>()
             {
                 { "compared", "equal" }
             };
-            return results;
         }
         public Dictionary<string, object> CalculateShapeSectionsForNetCDFFile(string fileName)
         {

@@ -22,8 +22,7 @@ namespace EmdsForArcGisPro3.Engines
 
         public static string term(string functor, List<string> args)
         {
-            string r = functor + "(" + arglist(args) + ")";
-            return r;
+            return functor + "(" + arglist(args) + ")";
         }
     }
 }

@@ -823,13 +823,11 @@ public partial class CreateNewPortfolio
                                         out_feature_class = Path.Combine(MasterGeoDatabaseFileName, newOutTableName);
 
                                         Console.WriteLine(out_feature_class);
-                                        IReadOnlyList<string> parts = Geoprocessing.MakeValueArray(
+                                        return Geoprocessing.MakeValueArray(
                                             MasterWorkspace.GetPath().LocalPath + "\\" +
                                             selectedFeatureClass.GetName().Replace("\\", ""),
 
                                             MasterWorkspace.GetPath().LocalPath + "\\" + newOutTableName);
-
-                                        return parts;
                                     });
                                     IReadOnlyList<string> parts2 = gpParams;
 
