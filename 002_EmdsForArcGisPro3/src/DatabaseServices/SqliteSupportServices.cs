@@ -851,23 +851,23 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                     break;
 
                                 case "System.Char":
-                                    newRow[dc.ColumnName] = (object)reader.GetChar(counter);
+                                    newRow[dc.ColumnName] = reader.GetChar(counter);
                                     break;
 
                                 case "System.DateTime":
-                                    newRow[dc.ColumnName] = (object)reader.GetDateTime(counter);
+                                    newRow[dc.ColumnName] = reader.GetDateTime(counter);
                                     break;
 
                                 case "System.Guid":
-                                    newRow[dc.ColumnName] = (object)reader.GetGuid(counter);
+                                    newRow[dc.ColumnName] = reader.GetGuid(counter);
                                     break;
 
                                 case "System.Blob":
-                                    newRow[dc.ColumnName] = (object)GetBytes(reader, counter);
+                                    newRow[dc.ColumnName] = GetBytes(reader, counter);
                                     break;
 
                                 case "System.Byte[]":
-                                    newRow[dc.ColumnName] = (object)GetBytes(reader, counter);
+                                    newRow[dc.ColumnName] = GetBytes(reader, counter);
                                     break;
                             }
                         }

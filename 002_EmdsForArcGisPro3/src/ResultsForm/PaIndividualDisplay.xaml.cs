@@ -820,7 +820,7 @@ public partial class PaIndividualDisplay : Window
             {
                 Dispatcher.Invoke(new Action(() => { }), DispatcherPriority.Render);
 
-                var oldRow = ((PrioritiesGrid.ItemsSource as DataView)![i] as DataRowView).Row;
+                var oldRow = (PrioritiesGrid.ItemsSource as DataView)![i].Row;
                 var newRow = newData.NewRow();
                 foreach (DataColumn item in newData.Columns)
                     try
