@@ -304,7 +304,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
@@ -501,7 +501,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
@@ -554,7 +554,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
@@ -591,7 +591,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
@@ -725,7 +725,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                             {
                                 if (task.Id == TaskID)
                                 {
-                                    byte[] bkfst = task.Model;
+                                    byte[] modelBytes = task.Model;
                                     string dirstring = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) +
                                                        "\\Emds9_Projects\\models\\";
                                     if (!Directory.Exists(dirstring))
@@ -745,9 +745,9 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                                 security.AddAccessRule(rule);
                                                 dirInfo.SetAccessControl(security);
                                             }
-                                            catch (Exception eeeee)
+                                            catch (Exception ex)
                                             {
-                                                Debug.WriteLine(eeeee.Message);
+                                                Debug.WriteLine(ex.Message);
                                             }
                                         }
                                         catch (Exception e)
@@ -763,7 +763,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                                    .Trim() + DateTime.Now.Millisecond + ".cdpx";
                                     if (File.Exists(savepath))
                                         File.Delete(savepath);
-                                    File.WriteAllBytes(savepath, bkfst);
+                                    File.WriteAllBytes(savepath, modelBytes);
                                     break;
                                 }
                             }
@@ -777,7 +777,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
@@ -811,7 +811,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                             {
                                 if (task.Id == TaskID)
                                 {
-                                    byte[]? bkfst = task.Model;
+                                    byte[]? modelBytes = task.Model;
                                     string dirstring = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) +
                                                        "\\Emds9_Projects\\models\\";
                                     if (!Directory.Exists(dirstring))
@@ -850,7 +850,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                                DateTime.Now.Millisecond + ".nw2";
                                     if (File.Exists(savepath))
                                         File.Delete(savepath);
-                                    File.WriteAllBytes(savepath, bkfst);
+                                    File.WriteAllBytes(savepath, modelBytes);
 
                                     break;
                                 }
@@ -865,7 +865,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                 Context.Database.CloseConnection();
                 Context = null;
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
             }
 
