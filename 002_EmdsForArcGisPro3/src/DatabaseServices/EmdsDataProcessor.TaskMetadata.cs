@@ -594,19 +594,7 @@ public partial class EmdsDataProcessor
                                     // Tag the appropriate results tables with the delete tag
                                     var oldTableName = task.ResultsTables;
                                     var newTableName = $"deleted{DateTime.Now.Millisecond}____{task.ResultsTables}";
-                                    try
-                                    {
-                                        var str = $"Alter table {QuoteTableIdentifier(oldTableName)} RENAME TO {QuoteTableIdentifier(newTableName)}";
-                                        var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
-                                        con.Open();
-                                        var cmd = new SqliteCommand(str, con);
-                                        cmd.ExecuteNonQuery();
-                                        con.Close();
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        Debug.WriteLine(ex.Message);
-                                    }
+                                    RenameTable(oldTableName, newTableName);
                                     task.ResultsTables = newTableName;
                                 }
                                 else
@@ -617,20 +605,8 @@ public partial class EmdsDataProcessor
                                     {
                                         var taggedTableName = task.ResultsTables;
                                         var restoredTableName = taggedTableName.Remove(0, i1 + 4);
-                                        try
-                                        {
-                                            var str = $"Alter table {QuoteTableIdentifier(taggedTableName)} RENAME TO {QuoteTableIdentifier(restoredTableName)}";
-                                            var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
-                                            con.Open();
-                                            var cmd = new SqliteCommand(str, con);
-                                            cmd.ExecuteNonQuery();
-                                            con.Close();
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            Debug.WriteLine(ex.Message);
-                                        }
-                                        EMDSProject.SpatialReferences[i].Provenances[p].TaskDetails[t].ResultsTables = restoredTableName;
+                                        RenameTable(taggedTableName, restoredTableName);
+                                        task.ResultsTables = restoredTableName;
                                     }
                                 }
 
@@ -668,19 +644,7 @@ public partial class EmdsDataProcessor
                                             // Tag the appropriate results tables with the delete tag
                                             var oldTableName = task.ResultsTables;
                                             var newTableName = $"deleted{DateTime.Now.Millisecond}____{task.ResultsTables}";
-                                            try
-                                            {
-                                                var str = $"Alter table {QuoteTableIdentifier(oldTableName)} RENAME TO {QuoteTableIdentifier(newTableName)}";
-                                                var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
-                                                con.Open();
-                                                var cmd = new SqliteCommand(str, con);
-                                                cmd.ExecuteNonQuery();
-                                                con.Close();
-                                            }
-                                            catch (Exception ex)
-                                            {
-                                                Debug.WriteLine(ex.Message);
-                                            }
+                                            RenameTable(oldTableName, newTableName);
                                             task.ResultsTables = newTableName;
                                         }
                                         else if (!SetToDelete)
@@ -691,20 +655,8 @@ public partial class EmdsDataProcessor
                                             {
                                                 var taggedTableName = task.ResultsTables;
                                                 var restoredTableName = taggedTableName.Remove(0, i1 + 4);
-                                                try
-                                                {
-                                                    var str = $"Alter table {QuoteTableIdentifier(taggedTableName)} RENAME TO {QuoteTableIdentifier(restoredTableName)}";
-                                                    var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
-                                                    con.Open();
-                                                    var cmd = new SqliteCommand(str, con);
-                                                    cmd.ExecuteNonQuery();
-                                                    con.Close();
-                                                }
-                                                catch (Exception ex)
-                                                {
-                                                    Debug.WriteLine(ex.Message);
-                                                }
-                                                EMDSProject.SpatialReferences[i].Provenances[j].TaskDetails[k].ResultsTables = restoredTableName;
+                                                RenameTable(taggedTableName, restoredTableName);
+                                                task.ResultsTables = restoredTableName;
                                             }
                                         }
 
@@ -736,6 +688,24 @@ public partial class EmdsDataProcessor
             UpdateInformation("Done --- 100");
 
         return Task.FromResult(answer);
+    }
+
+    // Renames a results table in the project's geodatabase; a table that is not there is left as it is.
+    private void RenameTable(string oldTableName, string newTableName)
+    {
+        try
+        {
+            var str = $"Alter table {QuoteTableIdentifier(oldTableName)} RENAME TO {QuoteTableIdentifier(newTableName)}";
+            var con = new SqliteConnection("Data Source = " + EMDSProject.GeoDatabaseConnectionString);
+            con.Open();
+            var cmd = new SqliteCommand(str, con);
+            cmd.ExecuteNonQuery();
+            con.Close();
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine(ex.Message);
+        }
     }
 
     private static string QuoteTableIdentifier(string tableName)
