@@ -56,6 +56,17 @@ public partial class EmdsDataProcessor
 
     private static string EscapeDoubleQuotes(string value) => value?.Replace("\"", "\"\"");
 
+    // Registers a new table's SHAPE column as its geometry, of the given type or, where its intersections are multi-part, of the multi type.
+    private string RecoverShapeColumn(string databaseName, string tableName, string SRID, string shapeType)
+    {
+        var recovered = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
+            $"select recovergeometrycolumn('{EscapeSingleQuotes(tableName)}','SHAPE',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
+        return recovered == "0"
+            ? ExecuteScalarQueryAgainstSqliteAsync(databaseName,
+                $"select recovergeometrycolumn('{EscapeSingleQuotes(tableName)}','SHAPE',{SRID},'MULTI{EscapeSingleQuotes(shapeType)}','XY')").Result
+            : recovered;
+    }
+
 
     private static byte[] GetBytes(SqliteDataReader reader, int ordinal)
     {
@@ -346,11 +357,7 @@ public partial class EmdsDataProcessor
             cmdText = cmdStr.ToString();
             var result2 = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
             //Recover Geometry Column
-            var mm = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-                $"select recovergeometrycolumn('{outTableName}','shape',{SRID},'{EscapeSingleQuotes(ShapeType(databaseName, outTableName).Trim())}','XY')").Result;
-            if (mm == "0")
-                mm = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-                    $"select recovergeometrycolumn('{outTableName}','shape',{SRID},'MULTI{EscapeSingleQuotes(ShapeType(databaseName, outTableName).Trim())}','XY')").Result;
+            var mm = RecoverShapeColumn(databaseName, outTableName, SRID, ShapeType(databaseName, outTableName).Trim());
             //Spatial and Attribute Indexes
             try
             {
@@ -433,11 +440,7 @@ public partial class EmdsDataProcessor
         cmdText = cmdText.Remove(cmdText.Length - 1) + ")";
         var res4 = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
-        var value = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
-        if (value == "0")
-            value = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-                $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'MULTI{EscapeSingleQuotes(shapeType)}','XY')").Result;
+        var value = RecoverShapeColumn(databaseName, overlayName, SRID, shapeType);
 
         //Spatial and Attribute Indexes
         try
@@ -519,11 +522,7 @@ public partial class EmdsDataProcessor
         cmdText = cmdText.Remove(cmdText.Length - 1) + ")";
         bool inserted = ExecuteSqlAgainstSqliteAsync(databaseName, cmdText, progress).Result;
 
-        dynamic res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-            $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'{EscapeSingleQuotes(shapeType)}','XY')").Result;
-        if (res == "0")
-            res = ExecuteScalarQueryAgainstSqliteAsync(databaseName,
-                $"select recovergeometrycolumn('{EscapeSingleQuotes(overlayName)}','SHAPE',{SRID},'MULTI{EscapeSingleQuotes(shapeType)}','XY')").Result;
+        dynamic res = RecoverShapeColumn(databaseName, overlayName, SRID, shapeType);
 
         //Spatial and Attribute Indexes
         try
