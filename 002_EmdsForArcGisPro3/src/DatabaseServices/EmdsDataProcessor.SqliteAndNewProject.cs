@@ -484,9 +484,13 @@ namespace EmdsForArcGisPro3.DatabaseServices
       Dictionary<string, object> returnInformation = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
       try
       {
-        if (saveError != null) returnInformation.Add("ErrorMsg", saveError);
-        else returnInformation.Add("SpatialReferenceID", Convert.ToString(spatialReference.Id));
-        if (saveError == null) returnInformation.Add("AssessmentName", spatialReference.SpatialReferenceName);
+        if (saveError != null)
+          returnInformation.Add("ErrorMsg", saveError);
+        else
+        {
+          returnInformation.Add("SpatialReferenceID", Convert.ToString(spatialReference.Id));
+          returnInformation.Add("AssessmentName", spatialReference.SpatialReferenceName);
+        }
         try
         {
           Context.Database.CloseConnection();
