@@ -353,10 +353,11 @@ namespace EmdsForArcGisPro3.DatabaseServices
                     process.EnableRaisingEvents = true;
 
                     var tempOutput = new StringBuilder();
+                    DataReceivedEventHandler collectOutput = (s, e) => { if (e.Data != null) lock (tempOutput) tempOutput.AppendLine(e.Data); };
                     process.OutputDataReceived += Process_OutputDataReceived;
                     process.ErrorDataReceived += Proc_ErrorDataReceived;
-                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (tempOutput) tempOutput.AppendLine(e.Data); };
-                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (tempOutput) tempOutput.AppendLine(e.Data); };
+                    process.OutputDataReceived += collectOutput;
+                    process.ErrorDataReceived += collectOutput;
 
                     process.BeginErrorReadLine();
                     process.BeginOutputReadLine();
