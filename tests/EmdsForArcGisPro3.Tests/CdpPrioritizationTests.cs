@@ -22,25 +22,35 @@ public class CdpPrioritizationTests : IDisposable
 
     private static string Model([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "../../examples/CdpExample/sample-model.xml");
 
-    // New Task -> CDP prioritization: the overlay's rows as NewPrioritization hands them to the wizard, then CalculateCdp with the wizard's mapping string.
-    [Fact]
-    public async Task PrioritizationWritesTheEnginesScoresToItsResultsTable()
+    // Runs the SQL on the test's emds.geodatabase and opens it as the add-in does.
+    private Geodatabase Overlay(string sql)
     {
         string file = Path.Combine(_directory, "emds.geodatabase");
         using (var connection = new SqliteConnection("Data Source=" + file))
         {
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
-                                  "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', 'Old quarry', 20, 60, 10);";
+            command.CommandText = sql;
             command.ExecuteNonQuery();
         }
-        var geodatabase = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
-        DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
+        return new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
+    }
 
-        var response = await new EmdsCdpProcessor().CalculateCdpAsync(geodatabase, Guid.NewGuid(), "Best sites", Model(), "overlay", input, 1,
+    // CalculateCdp with the wizard's mapping string for the sample model's three criteria.
+    private static Task<Dictionary<string, object>> Prioritize(Geodatabase geodatabase, DataTable input) =>
+        new EmdsCdpProcessor().CalculateCdpAsync(geodatabase, Guid.NewGuid(), "Best sites", Model(), "overlay", input, 1,
             "Habitat---Habitat---points---1---input----Access---Access---points---2---input----Cost---Cost---kUSD---3---input----site----OBJECTID",
             Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), false, false, null);
+
+    // New Task -> CDP prioritization: the overlay's rows as NewPrioritization hands them to the wizard, then CalculateCdp with the wizard's mapping string.
+    [Fact]
+    public async Task PrioritizationWritesTheEnginesScoresToItsResultsTable()
+    {
+        var geodatabase = Overlay("CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
+                                  "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', 'Old quarry', 20, 60, 10);");
+        DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
+
+        var response = await Prioritize(geodatabase, input);
 
         Assert.Equal(3, input.Rows.Count);
         Assert.Equal("Best_sites__results", response["tableNames"]);
@@ -57,22 +67,12 @@ public class CdpPrioritizationTests : IDisposable
     [Fact]
     public async Task OverlayWithGlobalIdsIsPrioritized()
     {
-        string file = Path.Combine(_directory, "emds.geodatabase");
-        using (var connection = new SqliteConnection("Data Source=" + file))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, GlobalID GUID, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
+        var geodatabase = Overlay("CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, GlobalID GUID, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
                                   "INSERT INTO overlay VALUES (1, 'POINT (0 0)', '{8C6F3D6E-1A0B-4C83-9E51-2B7F0A4D9C11}', 'North meadow', 40, 90, 70), " +
-                                  "(2, 'POINT (1 0)', '{0D2E9B47-5F3C-4E8A-B1D6-7C4A2E9F3B20}', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', '{5A1C7E3B-9D2F-4B6A-8E0C-3F7D1B5A9E42}', 'Old quarry', 20, 60, 10);";
-            command.ExecuteNonQuery();
-        }
-        var geodatabase = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
+                                  "(2, 'POINT (1 0)', '{0D2E9B47-5F3C-4E8A-B1D6-7C4A2E9F3B20}', 'River bend', 80, 30, 50), (3, 'POINT (2 0)', '{5A1C7E3B-9D2F-4B6A-8E0C-3F7D1B5A9E42}', 'Old quarry', 20, 60, 10);");
         DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
 
-        var response = await new EmdsCdpProcessor().CalculateCdpAsync(geodatabase, Guid.NewGuid(), "Best sites", Model(), "overlay", input, 1,
-            "Habitat---Habitat---points---1---input----Access---Access---points---2---input----Cost---Cost---kUSD---3---input----site----OBJECTID",
-            Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), false, false, null);
+        var response = await Prioritize(geodatabase, input);
 
         Assert.Equal(new[] { 0.53, 0.59, 0.46 }, ((DataTable)response["outputDataTable"]).Rows.Cast<DataRow>().Select(r => Convert.ToDouble(r["PriorityScores"])));
     }
@@ -82,21 +82,12 @@ public class CdpPrioritizationTests : IDisposable
     [Fact]
     public async Task PrioritizationWhoseTableCannotBeWrittenNamesNoTable()
     {
-        string file = Path.Combine(_directory, "emds.geodatabase");
-        using var connection = new SqliteConnection("Data Source=" + file);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
-                              "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50);";
-        command.ExecuteNonQuery();
-        var geodatabase = new Geodatabase(new MobileGeodatabaseConnectionPath(new Uri(file)));
+        var geodatabase = Overlay("CREATE TABLE overlay (OBJECTID INTEGER PRIMARY KEY, SHAPE TEXT, site TEXT, Habitat REAL, Access REAL, Cost REAL);" +
+                                  "INSERT INTO overlay VALUES (1, 'POINT (0 0)', 'North meadow', 40, 90, 70), (2, 'POINT (1 0)', 'River bend', 80, 30, 50);");
         DataTable input = await EmdsLpaProcessor.ConvertTableToDataTable(geodatabase.OpenDataset<FeatureClass>("main.overlay"));
-        command.CommandText = "DROP TABLE overlay;";
-        command.ExecuteNonQuery();
+        Overlay("DROP TABLE overlay;");
 
-        var response = await new EmdsCdpProcessor().CalculateCdpAsync(geodatabase, Guid.NewGuid(), "Best sites", Model(), "overlay", input, 1,
-            "Habitat---Habitat---points---1---input----Access---Access---points---2---input----Cost---Cost---kUSD---3---input----site----OBJECTID",
-            Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), false, false, null);
+        var response = await Prioritize(geodatabase, input);
 
         Assert.Equal("", response["tableNames"]);
         Assert.Equal("false", response["Success"]);
