@@ -50,6 +50,10 @@ public class DataLayerTests : IDisposable
         Assert.Equal("Trout Creek", info["ProjectName"]);
         Assert.Equal("first comments", info["Comments"]);
         Assert.Equal(projectId, processor.RetrieveProjectID("trout creek"));
+        var stored = new EmdsDataProcessor();
+        stored.RetrieveProject(projectId);
+        Assert.Equal("emds.sqlite", stored.EMDSProject.EMDSDatabaseName);
+        Assert.Equal(string.Empty, stored.EMDSProject.EMDSRasterFileNames);
     }
 
     [Fact]

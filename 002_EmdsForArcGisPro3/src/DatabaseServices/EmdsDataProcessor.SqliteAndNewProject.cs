@@ -523,7 +523,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                            modificationUserName, modificationDate, workspacePaths,
                            baseLayerNames, geoDatabaseNames, geoDatabaseConnectionStrings,
                            geoDatabaseTypes, 
-                           sdeConnectionFileNames, EMDSDatabaseName, symbology, comments, misc, 
+                           EMDSDatabaseName, string.Empty, symbology, comments, misc, 
                            mapDocumentName, createdByEmdsVersion, progress).Result;
 
         foreach (var info in results)

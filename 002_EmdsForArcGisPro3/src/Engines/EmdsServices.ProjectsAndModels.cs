@@ -253,7 +253,7 @@ public partial class EmdsServices
         { 
             var reporter = new Progress<string>();
 
-            response = await DataProcessor.NewEmdsProject(projectName, creationUserName,  creationDate,  modificationUserName,  modificationDate,  workspacePaths,  baseLayerNames,  geoDatabaseNames,  geoDatabaseConnectionStrings,  geoDatabaseConnectionStrings, string.Empty,  emdsDatabaseName,  symbology, comments, misc, mapDocumentName, createdByEmdsVersion, existingMxd, tempSqliteDatabaseName, newSqliteDatabaseName, destinationMxd, reporter).ConfigureAwait(false);
+            response = await DataProcessor.NewEmdsProject(projectName, creationUserName,  creationDate,  modificationUserName,  modificationDate,  workspacePaths,  baseLayerNames,  geoDatabaseNames,  geoDatabaseConnectionStrings,  geoDatabaseTypes, string.Empty,  emdsDatabaseName,  symbology, comments, misc, mapDocumentName, createdByEmdsVersion, existingMxd, tempSqliteDatabaseName, newSqliteDatabaseName, destinationMxd, reporter).ConfigureAwait(false);
         }
         catch (Exception e)
         {
