@@ -80,6 +80,9 @@ public class DataLayerTests : IDisposable
         var storedTask = fresh.EMDSProject.SpatialReferences.Single().Provenances.Single().TaskDetails.Single(t => t.Id == Guid.Parse((string)task["WorkflowTaskID"]));
         Assert.Equal("Stream condition", storedTask.TaskDetailName);
         Assert.Equal("watersheds_results", storedTask.ResultsTables);
+        await processor.AddLayerInformation("watersheds_results", projectId, assessmentId, provenanceId, storedTask.Id);
+        var layers = await new EmdsDataProcessor().RetrieveLayerInformationForEmdsItem(projectId, storedTask.Id);
+        Assert.Equal("1", layers["ItemCount"]);
     }
 
     // The view keeps its tree as JSON in the app settings (UpdateProjectTree) and reads it back on start (RetrieveAppSettings); opening a project reads its overlay.

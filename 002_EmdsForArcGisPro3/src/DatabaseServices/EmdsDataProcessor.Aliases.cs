@@ -43,6 +43,8 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                 {
                                     if (item3.Id == WorkflowID)
                                     {
+                                        Context.Layers.Add(new Layer { ProjectId = ProjectID, TaskDetailId = item3.Id, LayerName = layerNameToAdd, IsTask = true });
+                                        Context.SaveChanges();
                                         break;
                                     }
                                 }
