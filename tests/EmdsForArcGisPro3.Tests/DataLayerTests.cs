@@ -258,6 +258,18 @@ public class DataLayerTests : IDisposable
         var first = differences.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "1");
         Assert.Equal(0.25, (double)first["difference"], 10);
         Assert.Equal(0.0, (double)differences.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "2")["difference"], 10);
+
+        using (var connection = new SqliteConnection("Data Source=" + database))
+        {
+            connection.Open();
+            connection.EnableExtensions(true);
+            connection.LoadExtension("mod_spatialite");
+            using var command = connection.CreateCommand();
+            command.CommandText = "ALTER TABLE run1 ADD COLUMN shape BLOB; UPDATE run1 SET shape = MakePoint(OBJECTID, 2);";
+            command.ExecuteNonQuery();
+        }
+        var withShapes = EmdsDataProcessor.ReturnDifferenceTable(geodatabase, "run1", "score", "run2", "score", true);
+        Assert.Equal("POINT(1 2)", withShapes.Rows.Cast<DataRow>().Single(r => (string)r["OBJECTID"] == "1")["shape"]);
     }
 
     // A layer read for a grid without its geometry (returnShape false), its shape column not the last one.

@@ -43,7 +43,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
 
 
                 var strSql = string.Empty;
-                strSql = $"Select f1.OBJECTID, f1.{QuoteSqliteIdentifier(SrcField)} as \"original\" , f2.{QuoteSqliteIdentifier(DestField)} as \"secondary\", (f1.{QuoteSqliteIdentifier(SrcField)} - f2.{QuoteSqliteIdentifier(DestField)}) as \"difference\" from {QuoteSqliteIdentifier(SrcTable)} f1 join {QuoteSqliteIdentifier(DestTable)} f2 on f1.OBJECTID = f2.OBJECTID";
+                strSql = $"Select f1.OBJECTID, f1.{QuoteSqliteIdentifier(SrcField)} as \"original\" , f2.{QuoteSqliteIdentifier(DestField)} as \"secondary\", (f1.{QuoteSqliteIdentifier(SrcField)} - f2.{QuoteSqliteIdentifier(DestField)}) as \"difference\"{(returnShapeAsText ? ", ST_AsText(f1.\"shape\") as \"shape\"" : string.Empty)} from {QuoteSqliteIdentifier(SrcTable)} f1 join {QuoteSqliteIdentifier(DestTable)} f2 on f1.OBJECTID = f2.OBJECTID";
                 using var tempcmd = new SqliteCommand(strSql, tempConnection);
                 using var dr = tempcmd.ExecuteReader();
                 while (dr.Read())
