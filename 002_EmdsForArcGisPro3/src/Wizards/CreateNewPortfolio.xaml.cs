@@ -272,6 +272,7 @@ public partial class CreateNewPortfolio
                     StatusProgressBar.Visibility = Visibility.Hidden;
                     return;
                 }
+                response = response2a.ToDictionary(x => x.Key, x => Convert.ToString(x.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
                 string geoTypes = Convert.ToString(response2a["tableGeometries"]);
                 System.Diagnostics.Debug.WriteLine(geoTypes);
                 string serverName = Convert.ToString(response2a["serverDatabaseName"]);
@@ -762,7 +763,7 @@ public partial class CreateNewPortfolio
 
             }
         }
-        // without a funding category, or with the category route's answer (response): the table is written below
+        // without a funding category, or with the answer (response) of a route above: the table is written below
         if (SpFundingCategory.VisibleRowCount == 0 || response.Count > 0)
         {
             if (string.IsNullOrEmpty(string.Empty))
