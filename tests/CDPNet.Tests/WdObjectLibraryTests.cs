@@ -71,6 +71,9 @@ namespace CDPNet.Tests
                 Assert.Equal(2, lib.RetrieveAlternatives().Rows.Count);
                 Assert.Empty(lib.RetrieveModelParameters());
             }
+            var engine = new WDObj();
+            Assert.True(engine.LoadModel(SamplePath));
+            Assert.Empty(engine.RetrieveModelParameters());
         }
 
         [Fact]

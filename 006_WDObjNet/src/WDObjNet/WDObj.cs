@@ -28,7 +28,7 @@ namespace WDObjNet
         internal colScales g_Scales = new colScales();
         internal ColResults g_XResults = new ColResults();
 
-        public List<EMDSParameter_CDP> Parameters;
+        public List<EMDSParameter_CDP> Parameters = new List<EMDSParameter_CDP>();
 
         public Application App { get; } = new Application();
 
