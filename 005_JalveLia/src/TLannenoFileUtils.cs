@@ -123,7 +123,7 @@ public static class TLannenoFileUtils
 
     public static bool FindRealFilePath(ref string fn, string siblingFn)
     {
-        string s = JalveLia.DotNetHelpers.SysUtils.ExpandUNCFileName(JalveLia.DotNetHelpers.SysUtils.ExtractFileName(fn));
+        string s = JalveLia.DotNetHelpers.SysUtils.ExpandUNCFileName(fn);
 
         bool found = false;
         string tFn = string.Empty;

@@ -379,7 +379,15 @@ public class RuntimeModuleTests
         var started = Path.Combine(dir, "started.txt");
         for (var i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(50);
         Assert.True(File.Exists(started));
+        // and one named by its full path, in a folder of its own
+        var elsewhere = Directory.CreateTempSubdirectory().FullName;
+        File.Move(script, Path.Combine(elsewhere, "started.sh"));
+        module.RunScript("ShellExecute(open," + Path.Combine(elsewhere, "started.sh") + ",,,1)");
+        started = Path.Combine(elsewhere, "started.txt");
+        for (var i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(50);
+        Assert.True(File.Exists(started));
         Directory.Delete(dir, true);
+        Directory.Delete(elsewhere, true);
     }
 
     [Fact]
