@@ -60,7 +60,7 @@ namespace WDObjNet
 
             clsNote n = new clsNote(sNote);
             MyListOfNotes.Add(n);
-            return MyListOfNotes.IndexOf(n);
+            return n.NoteHandle = MyListOfNotes.Max(x => x.NoteHandle) + 1;
         }
         public int AddNote(string sQuestion, string sXID, string sNote)
         {
@@ -68,7 +68,7 @@ namespace WDObjNet
 
             clsNote n = new clsNote(sQuestion, sXID, sNote);
             MyListOfNotes.Add(n);
-            return MyListOfNotes.IndexOf(n);
+            return n.NoteHandle = MyListOfNotes.Max(x => x.NoteHandle) + 1;
         }
         public int AddNote(string sNote, int iNoteHandle)
         {   //Adds or updates a note.
@@ -76,7 +76,7 @@ namespace WDObjNet
 
             if (sNote.Trim().Length == 0 | iNoteHandle < 0) return 0;
 
-            clsNote n = iNoteHandle < MyListOfNotes.Count ? MyListOfNotes[iNoteHandle] : null;
+            clsNote n = MyListOfNotes.Find(x => x.NoteHandle == iNoteHandle);
             if (n != null)         //has a note already update the text
             { n.Note = sNote; return iNoteHandle; }
             else
@@ -84,7 +84,7 @@ namespace WDObjNet
 
                 n = new clsNote(sNote);
                 MyListOfNotes.Add(n);
-                return MyListOfNotes.IndexOf(n);
+                return n.NoteHandle = MyListOfNotes.Max(x => x.NoteHandle) + 1;
             }
         }
 
@@ -109,7 +109,7 @@ namespace WDObjNet
 
             if ((sNote.Trim().Length == 0 & sQuestion.Trim().Length == 0 & sXID.Trim().Length == 0) | iNoteHandle < 0) return 0;
 
-            clsNote n = iNoteHandle < MyListOfNotes.Count ? MyListOfNotes[iNoteHandle] : null;
+            clsNote n = MyListOfNotes.Find(x => x.NoteHandle == iNoteHandle);
             if (n != null)         //has a note already update the text
             { n.Note = sNote; n.Question = sQuestion; n.XID = sXID; return iNoteHandle; }
             else
@@ -117,7 +117,7 @@ namespace WDObjNet
 
                 n = new clsNote(sQuestion, sXID, sNote);
                 MyListOfNotes.Add(n);
-                return MyListOfNotes.IndexOf(n);
+                return n.NoteHandle = MyListOfNotes.Max(x => x.NoteHandle) + 1;
             }
         }
 
