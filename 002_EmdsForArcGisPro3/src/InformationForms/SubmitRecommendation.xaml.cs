@@ -44,7 +44,7 @@ namespace EmdsForArcGisPro3.InformationForms
             using (SmtpClient smtpClient = new SmtpClient("smtp.office365.com", 587))
             {
                 smtpClient.UseDefaultCredentials = false;
-                smtpClient.Credentials = new System.Net.NetworkCredential("support@feedback.example", "SMTP_PASSWORD_PLACEHOLDER");
+                smtpClient.Credentials = new System.Net.NetworkCredential("support@feedback.example", Environment.GetEnvironmentVariable("EMDS_SMTP_PASSWORD"));
                 smtpClient.EnableSsl = true;
                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
