@@ -43,8 +43,7 @@ namespace EmdsForArcGisPro3.DatabaseServices
                                 {
                                     if (item3.Id == WorkflowID)
                                     {
-                                        Context.Layers.Add(new Layer { ProjectId = ProjectID, TaskDetailId = item3.Id, LayerName = layerNameToAdd, IsTask = true });
-                                        Context.SaveChanges();
+                                        SaveLayerInformationForEmdsItem(ProjectID, item3.Id, layerNameToAdd, true, false).Wait();
                                         break;
                                     }
                                 }
